@@ -1,0 +1,49 @@
+using Client.Main.Graphics;
+using Client.Main.Objects.Effects.Joints;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+namespace Client.Main.Objects.Effects
+{
+internal sealed class DarkLordExplosionEffect : SourceSkillEffectBase
+{
+    private readonly Vector3 _target;
+    private readonly SourceBombPool _bombs = new(3);
+    private Texture2D _sparkTexture;
+    private Texture2D _explosionTexture;
+
+    /// <summary>
+    /// With zero life and fps, the effect lasts only as long as the pool has a live bomb.
+    /// </summary>
+    public DarkLordExplosionEffect(WalkerObject caster, Vector3 target) : base(caster, totalLife: 0f, fps: 0f, skillNumber: 63)
+    {
+        _target = target;
+    }
+
+    protected override async Task LoadEffectContent()
+    {
+        _sparkTexture = await LoadTexture("Effect/Spark02.jpg");
+        _explosionTexture = await LoadTexture("Effect/Explotion01.jpg");
+    }
+
+    protected override void OnStart()
+    {
+        for (int pk = 0; pk < 3; pk++)
+        {
+            // Offsets run from 0 to 159, so all three bombs land at or past the target on X and Y,
+            // at the target's height.
+            var rand = (float)MuGame.Random.Next(160);
+            var rand2 = (float)MuGame.Random.Next(160);
+            _bombs.Spawn(new Vector3(_target.X + rand, _target.Y + rand2, _target.Z));
+        }
+    }
+
+    /// <summary>
+    /// Without a world the terrain passed on is null.
+    /// </summary>
+    protected override void OnTick(float factor) => _bombs.Move(factor, World?.Terrain);
+
+    protected override bool HasActiveContent() => _bombs.HasLive;
+
+    protected override void OnDraw() => _bombs.Draw(Batch, _sparkTexture, _explosionTexture);
+}
+}
