@@ -1,0 +1,54 @@
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Content;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Client.Main.Controllers
+{
+    /// <summary>
+    /// The graphics objects the whole client shares: the device, the UI sprite batch, a white
+    /// pixel and the UI font.
+    /// </summary>
+    public class GraphicsManager : IDisposable
+    {
+        /// <summary>The point size the SpriteFont is built at (Content/Fonts/Default.spritefont).</summary>
+        private const float FontBaseSize = 14f;
+
+        public static GraphicsManager Instance { get; } = new();
+
+        public GraphicsDevice GraphicsDevice { get; private set; }
+        public SpriteBatch Sprite { get; private set; }
+        public Texture2D Pixel { get; private set; }
+        public SpriteFont Font { get; private set; }
+
+        public void Init(GraphicsDevice graphicsDevice, ContentManager content)
+        {
+            GraphicsDevice = graphicsDevice;
+            Sprite = new SpriteBatch(graphicsDevice);
+            Pixel = new Texture2D(graphicsDevice, 1, 1);
+            Pixel.SetData(new[] { Color.White });
+
+            try
+            {
+                Font = content.Load<SpriteFont>("Fonts/Default");
+            }
+            catch (ContentLoadException)
+            {
+                // Without the built font, text is skipped by every caller.
+                Font = null;
+            }
+        }
+
+        /// <summary>The UI font and the scale that draws it at <paramref name="size"/> points; null without a font.</summary>
+        public static SpriteFont GetUiFont(float size, out float scale)
+        {
+            scale = size / FontBaseSize;
+            return Instance.Font;
+        }
+
+        public void Dispose()
+        {
+            Sprite?.Dispose();
+            Pixel?.Dispose();
+        }
+    }
+}

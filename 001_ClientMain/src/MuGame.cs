@@ -1,0 +1,159 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Client.Main.Controllers;
+using Client.Main.Scenes;
+using Microsoft.Extensions.Logging;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
+
+namespace Client.Main
+{
+    /// <summary>
+    /// The client: opens the 1280×720 window, owns the shared services and the active scene, and
+    /// runs each frame's main-thread work, input, update and draw.
+    /// </summary>
+    public class MuGame : Game
+    {
+        private static readonly object SettingsLock = new();
+
+        private readonly GraphicsDeviceManager _graphics;
+        private readonly ILogger _logger;
+
+        public MuGame()
+        {
+            Instance = this;
+            AppLoggerFactory ??= LoggerFactory.Create(builder => builder
+                .AddSimpleConsole(o => o.SingleLine = true)
+                .SetMinimumLevel(LogLevel.Information));
+            _logger = AppLoggerFactory.CreateLogger<MuGame>();
+
+            _graphics = new GraphicsDeviceManager(this)
+            {
+                PreferredBackBufferWidth = 1280,
+                PreferredBackBufferHeight = 720,
+                GraphicsProfile = GraphicsProfile.HiDef,
+            };
+            Content.RootDirectory = "Content";
+            IsMouseVisible = true;
+            Window.Title = "Client";
+        }
+
+        public static MuGame Instance { get; private set; }
+        public static Random Random { get; } = new();
+        public static int FrameIndex { get; private set; }
+        public static ILoggerFactory AppLoggerFactory { get; private set; }
+
+        /// <summary>The settings file beside the program; a default copy ships with it.</summary>
+        public static string SettingsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "settings.json");
+
+        public BaseScene ActiveScene { get; private set; }
+        public GameTime GameTime { get; private set; } = new();
+        public KeyboardState Keyboard { get; private set; }
+        public KeyboardState PrevKeyboard { get; private set; }
+        public MouseState UiMouseState { get; private set; }
+        public MouseState PrevUiMouseState { get; private set; }
+
+        /// <summary>Runs the action on the main thread at the start of the next update.</summary>
+        public static void ScheduleOnMainThread(Action action)
+            => MainThreadDispatcher.Enqueue(action);
+
+        public static void ScheduleOnMainThread(Action action, MainThreadDispatcher.WorkPriority priority, string name)
+            => MainThreadDispatcher.Enqueue(action, priority, name);
+
+        /// <summary>Replaces the active scene; the old one is disposed and the new one starts loading.</summary>
+        public void ChangeScene(BaseScene scene)
+        {
+            var previous = ActiveScene;
+            ActiveScene = scene;
+            previous?.Dispose();
+            _ = LoadScene(scene);
+        }
+
+        private async Task LoadScene(BaseScene scene)
+        {
+            try
+            {
+                await scene.Load();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Loading {Scene} failed.", scene.GetType().Name);
+            }
+        }
+
+        protected override void Initialize()
+        {
+            base.Initialize();
+            _graphics.ApplyChanges();
+        }
+
+        protected override void LoadContent()
+        {
+            GraphicsManager.Instance.Init(GraphicsDevice, Content);
+            _logger.LogInformation("Data path: {Path}", Constants.DataPath);
+            ChangeScene(new LoginScene());
+        }
+
+        protected override void Update(GameTime gameTime)
+        {
+            GameTime = gameTime;
+            FrameIndex++;
+            MainThreadDispatcher.RunPending(_logger);
+
+            PrevKeyboard = Keyboard;
+            PrevUiMouseState = UiMouseState;
+            if (IsActive)
+            {
+                Keyboard = Microsoft.Xna.Framework.Input.Keyboard.GetState();
+                UiMouseState = Mouse.GetState();
+            }
+
+            ActiveScene?.Update(gameTime);
+            base.Update(gameTime);
+        }
+
+        protected override void Draw(GameTime gameTime)
+        {
+            FPSCounter.Instance.CalcFPS(gameTime);
+            if (ActiveScene != null)
+                ActiveScene.Draw(gameTime);
+            else
+                GraphicsDevice.Clear(Color.Black);
+            base.Draw(gameTime);
+        }
+
+        /// <summary>One top-level object of the settings file; null when the file or the section is missing or unreadable.</summary>
+        public static JsonObject ReadSettingsSection(string section)
+        {
+            lock (SettingsLock)
+                return ReadSettings()[section]?.DeepClone() as JsonObject;
+        }
+
+        /// <summary>Writes one top-level object of the settings file, keeping the others.</summary>
+        public static void PersistSettingsSection(string section, JsonObject value)
+        {
+            lock (SettingsLock)
+            {
+                var root = ReadSettings();
+                root[section] = value?.DeepClone();
+                File.WriteAllText(SettingsPath, root.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+            }
+        }
+
+        private static JsonObject ReadSettings()
+        {
+            try
+            {
+                if (File.Exists(SettingsPath))
+                    return JsonNode.Parse(File.ReadAllText(SettingsPath)) as JsonObject ?? new JsonObject();
+            }
+            catch (JsonException ex)
+            {
+                AppLoggerFactory?.CreateLogger<MuGame>().LogWarning(ex, "The settings file {Path} is not valid JSON.", SettingsPath);
+            }
+
+            return new JsonObject();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Client.Main.Scenes
+{
+    /// <summary>The first scene: the login screen.</summary>
+    public class LoginScene : BaseScene
+    {
+    }
+}
