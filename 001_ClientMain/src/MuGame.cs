@@ -16,6 +16,7 @@ namespace Client.Main
     public class MuGame : Game
     {
         private static readonly object SettingsLock = new();
+        private static int _mainThreadId;
 
         private readonly GraphicsDeviceManager _graphics;
         private readonly ILogger _logger;
@@ -23,6 +24,7 @@ namespace Client.Main
         public MuGame()
         {
             Instance = this;
+            _mainThreadId = Environment.CurrentManagedThreadId;
             AppLoggerFactory ??= LoggerFactory.Create(builder => builder
                 .AddSimpleConsole(o => o.SingleLine = true)
                 .SetMinimumLevel(LogLevel.Information));
@@ -43,6 +45,7 @@ namespace Client.Main
         public static Random Random { get; } = new();
         public static int FrameIndex { get; private set; }
         public static ILoggerFactory AppLoggerFactory { get; private set; }
+        public static Controllers.TaskScheduler TaskScheduler { get; } = new();
 
         /// <summary>The settings file beside the program; a default copy ships with it.</summary>
         public static string SettingsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "settings.json");
@@ -60,6 +63,27 @@ namespace Client.Main
 
         public static void ScheduleOnMainThread(Action action, MainThreadDispatcher.WorkPriority priority, string name)
             => MainThreadDispatcher.Enqueue(action, priority, name);
+
+        /// <summary>Runs the function on the main thread (at once when called there) and hands back its result.</summary>
+        public static Task<T> RunOnMainThread<T>(Func<T> function)
+        {
+            if (Environment.CurrentManagedThreadId == _mainThreadId)
+                return Task.FromResult(function());
+
+            var result = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            ScheduleOnMainThread(() =>
+            {
+                try
+                {
+                    result.SetResult(function());
+                }
+                catch (Exception ex)
+                {
+                    result.SetException(ex);
+                }
+            });
+            return result.Task;
+        }
 
         /// <summary>Replaces the active scene; the old one is disposed and the new one starts loading.</summary>
         public void ChangeScene(BaseScene scene)

@@ -1,5 +1,5 @@
 using Client.Main;
-using Microsoft.Xna.Framework;
+using Client.Main.Scenes;
 
 namespace Client.Tests;
 
@@ -13,22 +13,34 @@ public sealed class GameFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
         Game = new MuGame();
+        Game.RunOneFrame();
+        FirstScene = Game.ActiveScene;
     }
 
     public MuGame Game { get; }
+
+    /// <summary>The scene the first frame showed.</summary>
+    public BaseScene FirstScene { get; }
 
     /// <summary>Runs frames until <paramref name="done"/> holds or <paramref name="maxFrames"/> have run.</summary>
     public bool RunUntil(Func<bool> done, int maxFrames = 600)
     {
         for (int i = 0; i < maxFrames; i++)
         {
-            Game.RunOneFrame();
             if (done())
                 return true;
-            Thread.Sleep(5);
+            Game.RunOneFrame();
+            Thread.Sleep(2);
         }
 
         return done();
+    }
+
+    /// <summary>Runs frames until the task ends (graphics work off the main thread waits for a frame).</summary>
+    public T Await<T>(Task<T> task)
+    {
+        Assert.True(RunUntil(() => task.IsCompleted), "the task did not end");
+        return task.GetAwaiter().GetResult();
     }
 
     public void Dispose() => Game.Dispose();

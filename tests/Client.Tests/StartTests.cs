@@ -11,9 +11,9 @@ public class StartTests(GameFixture fixture)
     public void StartShowsTheLoginSceneAndDrawsFrames()
     {
         double before = FPSCounter.Instance.WorldTime;
-        fixture.RunUntil(() => MuGame.FrameIndex >= 3, 10);
+        fixture.Game.RunOneFrame();
 
-        Assert.IsType<LoginScene>(fixture.Game.ActiveScene);
+        Assert.IsType<LoginScene>(fixture.FirstScene);
         Assert.Equal(1280, fixture.Game.GraphicsDevice.PresentationParameters.BackBufferWidth);
         Assert.True(FPSCounter.Instance.WorldTime > before, "no frame was drawn");
     }

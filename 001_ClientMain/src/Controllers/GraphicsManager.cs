@@ -20,12 +20,26 @@ namespace Client.Main.Controllers
         public Texture2D Pixel { get; private set; }
         public SpriteFont Font { get; private set; }
 
+        /// <summary>The 3-D effect models are drawn with (texture, vertex colour, alpha test).</summary>
+        public AlphaTestEffect AlphaTestEffect3D { get; private set; }
+
+        /// <summary>The 3-D effect terrain, sprites and quads are drawn with.</summary>
+        public BasicEffect BasicEffect3D { get; private set; }
+
+        // The compiled shaders below cannot be built on this machine (the shader compiler needs
+        // Wine) and none ships: they stay null, and their callers skip them.
+        public Effect SceneBloomEffect => null;
+        public Effect SceneWaterEffect => null;
+        public Effect DynamicLightingEffect => null;
+
         public void Init(GraphicsDevice graphicsDevice, ContentManager content)
         {
             GraphicsDevice = graphicsDevice;
             Sprite = new SpriteBatch(graphicsDevice);
             Pixel = new Texture2D(graphicsDevice, 1, 1);
             Pixel.SetData(new[] { Color.White });
+            AlphaTestEffect3D = new AlphaTestEffect(graphicsDevice) { VertexColorEnabled = true, ReferenceAlpha = 2 };
+            BasicEffect3D = new BasicEffect(graphicsDevice) { TextureEnabled = true, VertexColorEnabled = true };
 
             try
             {
@@ -48,6 +62,8 @@ namespace Client.Main.Controllers
         public void Dispose()
         {
             Sprite?.Dispose();
+            AlphaTestEffect3D?.Dispose();
+            BasicEffect3D?.Dispose();
             Pixel?.Dispose();
         }
     }

@@ -1,5 +1,6 @@
 using Client.Main.Controllers;
 using Client.Main.Controls;
+using Client.Main.Helpers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -25,6 +26,14 @@ namespace Client.Main.Scenes
         public GameControlStatus Status { get; protected set; }
         public ChildrenCollection<UIControl> Controls { get; }
 
+        /// <summary>The scene's 3-D world, drawn under the other controls; one of <see cref="Controls"/>.</summary>
+        public WalkableWorldControl World { get; protected set; }
+
+        /// <summary>Whether a control has used this frame's mouse input, so the world ignores it.</summary>
+        public bool IsMouseInputConsumed { get; private set; }
+
+        public void SetMouseInputConsumed() => IsMouseInputConsumed = true;
+
         /// <summary>The colour the frame is cleared to before anything is drawn.</summary>
         protected Color BackgroundColor { get; set; } = Color.Black;
 
@@ -44,23 +53,32 @@ namespace Client.Main.Scenes
             }
         }
 
+        /// <summary>Updates the controls from the topmost down, then the world, which gets the mouse last.</summary>
         public virtual void Update(GameTime gameTime)
         {
-            foreach (var control in Controls.GetSnapshotArray())
-                control.Update(gameTime);
+            IsMouseInputConsumed = false;
+            var controls = Controls.GetSnapshotArray();
+            for (int i = controls.Length - 1; i >= 0; i--)
+            {
+                if (controls[i] != World)
+                    controls[i].Update(gameTime);
+            }
+
+            World?.Update(gameTime);
         }
 
         public virtual void Draw(GameTime gameTime)
         {
             var graphics = GraphicsManager.Instance;
             graphics.GraphicsDevice.Clear(BackgroundColor);
+            World?.Draw(gameTime);
 
-            graphics.Sprite.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp);
-            foreach (var control in Controls.GetSnapshotArray())
+            var controls = Controls.GetSnapshotArray().Where(c => c != World).ToArray();
+            using var scope = new SpriteBatchScope(graphics.Sprite, SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp);
+            foreach (var control in controls)
                 control.Draw(gameTime);
-            foreach (var control in Controls.GetSnapshotArray())
+            foreach (var control in controls)
                 control.DrawAfter(gameTime);
-            graphics.Sprite.End();
         }
 
         public virtual void Dispose()

@@ -235,7 +235,7 @@ namespace Client.Main.Objects.Effects.Joints
                         explosionTexture.Width * particle.Scale,
                         explosionTexture.Height * particle.Scale,
                         particle.Light,
-                        rotation: 0,
+                        0,
                         (sprite % 4 * 0.25f) + 0.005f,
                         (sprite / 4 * 0.25f) + 0.005f,
                         0.24f,

@@ -55,8 +55,8 @@ namespace Client.Main.Objects.Effects.Joints
                 _sparks.SpawnSpark(
                     position,
                     new Vector3(150 + MuGame.Random.Next(60), 0, MuGame.Random.Next(30)),
-                    kindType: 2,
-                    rotation: 0);
+                    2,
+                    0);
             }
 
             for (var i = 0; i < _explosions.Length; i++)
@@ -130,7 +130,7 @@ namespace Client.Main.Objects.Effects.Joints
                     explosionTexture.Width,
                     explosionTexture.Height,
                     light,
-                    rotation: 0,
+                    0,
                     (sprite % 4 * 0.25f) + 0.005f,
                     (sprite / 4 * 0.25f) + 0.005f,
                     0.24f,

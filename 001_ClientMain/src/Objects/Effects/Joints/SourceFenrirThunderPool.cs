@@ -126,7 +126,7 @@ namespace Client.Main.Objects.Effects.Joints
 
                 // The flare has a fixed size of 2, and its light is 0.3 below the bolt's on each
                 // channel.
-                batch.AddSprite(bolt.Position, 2.0f, bolt.Light - new Vector3(0.3f), rotation: 0);
+                batch.AddSprite(bolt.Position, 2.0f, bolt.Light - new Vector3(0.3f), 0);
             }
 
             batch.End();

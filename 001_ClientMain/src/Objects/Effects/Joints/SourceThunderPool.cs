@@ -188,7 +188,7 @@ internal sealed class SourceThunderPool
 
             var currentFactor = (thunder.Trail.MaxTails - 1) / frameFactor;
             batch.AddTrail(thunder.Trail, SourceQuadBatch.TrailFaces.Both, thunder.Light,
-                SourceQuadBatch.TrailShade.Flat, currentFactor, uv, expand: false, uv * 2f, 0);
+                SourceQuadBatch.TrailShade.Flat, currentFactor, uv, false, uv * 2f, 0);
         }
 
         batch.End();

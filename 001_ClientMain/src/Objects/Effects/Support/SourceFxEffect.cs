@@ -4,7 +4,6 @@ using Client.Main.Controls;
 using Client.Main.Controllers;
 using Client.Main.Graphics;
 using Client.Main.Models;
-using Client.Main.Objects.Monsters;
 using Client.Main.Objects.Player;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;

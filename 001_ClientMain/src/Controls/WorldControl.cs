@@ -1,0 +1,128 @@
+using Client.Main.Controllers;
+using Client.Main.Graphics;
+using Client.Main.Objects;
+using Microsoft.Extensions.Logging;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace Client.Main.Controls
+{
+    /// <summary>
+    /// A 3-D world: its terrain and the objects in it. Each frame it updates the objects, culls
+    /// them against the camera, draws the terrain, the solid objects, the transparent ones from far
+    /// to near, and then every object's after-draw pass.
+    /// </summary>
+    public class WorldControl : UIControl
+    {
+        public WorldControl(short worldIndex)
+        {
+            WorldIndex = worldIndex;
+            Terrain = new TerrainControl(worldIndex);
+            Objects = new ChildrenCollection<WorldObject>(this);
+            Objects.ItemAdded += (_, obj) =>
+            {
+                obj.World = this;
+                if (Status == GameControlStatus.Ready && obj.Status == GameControlStatus.NonInitialized)
+                    _ = obj.Load();
+            };
+            AutoViewSize = false;
+            ViewSize = new Point(1280, 720);
+            Interactive = true;
+        }
+
+        public short WorldIndex { get; }
+        public TerrainControl Terrain { get; }
+        public ChildrenCollection<WorldObject> Objects { get; }
+        public Exception InitializationError { get; private set; }
+
+        /// <summary>The point the camera looks at; the walkable world follows its walker.</summary>
+        protected virtual Vector3 CameraTarget => new(TerrainControl.Size * TerrainControl.TerrainScale / 2f, TerrainControl.Size * TerrainControl.TerrainScale / 2f, 0);
+
+        public override async Task Load()
+        {
+            Status = GameControlStatus.Initializing;
+            try
+            {
+                await Terrain.Load();
+                await CreateMapObjects();
+                foreach (var obj in Objects.GetSnapshotArray())
+                {
+                    if (obj.Status == GameControlStatus.NonInitialized)
+                        await obj.Load();
+                }
+
+                await base.Load();
+            }
+            catch (Exception ex)
+            {
+                InitializationError = ex;
+                Status = GameControlStatus.Error;
+                MuGame.AppLoggerFactory?.CreateLogger(GetType().Name).LogError(ex, "World {World} failed to load.", WorldIndex);
+            }
+        }
+
+        /// <summary>Adds the world's own objects before it is ready.</summary>
+        protected virtual Task CreateMapObjects() => Task.CompletedTask;
+
+        public void RemoveObject(WorldObject obj) => Objects.Remove(obj);
+
+        public override void Update(GameTime gameTime)
+        {
+            base.Update(gameTime);
+            if (Status != GameControlStatus.Ready)
+                return;
+
+            var viewport = GraphicsManager.Instance.GraphicsDevice?.Viewport;
+            Camera.Instance.FollowTarget(CameraTarget, viewport?.AspectRatio ?? 16f / 9f);
+
+            var frustum = Camera.Instance.Frustum;
+            foreach (var obj in Objects.GetSnapshotArray())
+            {
+                obj.Update(gameTime);
+                obj.OutOfView = !obj.RenderPolicy.KeepSceneDraw && !frustum.Intersects(obj.BoundingBoxWorld);
+            }
+        }
+
+        public override void Draw(GameTime gameTime)
+        {
+            if (Status != GameControlStatus.Ready || !Visible)
+                return;
+
+            var device = GraphicsManager.Instance.GraphicsDevice;
+            device.DepthStencilState = DepthStencilState.Default;
+            device.BlendState = BlendState.Opaque;
+            device.RasterizerState = RasterizerState.CullCounterClockwise;
+            device.SamplerStates[0] = SamplerState.LinearWrap;
+            Terrain.Draw();
+
+            var objects = Objects.GetSnapshotArray();
+            var transparent = new List<WorldObject>();
+            foreach (var obj in objects)
+            {
+                if (obj.IsTransparent || obj.RenderPolicy.ForceTransparent)
+                    transparent.Add(obj);
+                else
+                    obj.Draw(gameTime);
+            }
+
+            transparent.Sort((a, b) => a.Depth.CompareTo(b.Depth));
+            foreach (var obj in transparent)
+                obj.Draw(gameTime);
+
+            foreach (var obj in objects)
+                obj.DrawAfter(gameTime);
+
+            device.DepthStencilState = DepthStencilState.Default;
+            device.BlendState = BlendState.AlphaBlend;
+            device.RasterizerState = RasterizerState.CullCounterClockwise;
+        }
+
+        public override void Dispose()
+        {
+            foreach (var obj in Objects.GetSnapshotArray())
+                obj.Dispose();
+            Objects.Clear();
+            base.Dispose();
+        }
+    }
+}
