@@ -29,6 +29,7 @@ namespace Client.Main
                 .AddSimpleConsole(o => o.SingleLine = true)
                 .SetMinimumLevel(LogLevel.Information));
             _logger = AppLoggerFactory.CreateLogger<MuGame>();
+            Network = new Networking.NetworkManager(AppLoggerFactory);
 
             _graphics = new GraphicsDeviceManager(this)
             {
@@ -46,6 +47,7 @@ namespace Client.Main
         public static int FrameIndex { get; private set; }
         public static ILoggerFactory AppLoggerFactory { get; private set; }
         public static Controllers.TaskScheduler TaskScheduler { get; } = new();
+        public static Networking.NetworkManager Network { get; private set; }
 
         /// <summary>The settings file beside the program; a default copy ships with it.</summary>
         public static string SettingsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "settings.json");
@@ -130,7 +132,7 @@ namespace Client.Main
             if (IsActive)
             {
                 Keyboard = Microsoft.Xna.Framework.Input.Keyboard.GetState();
-                UiMouseState = Mouse.GetState();
+                UiMouseState = Controls.UI.UiScaler.ToVirtual(Mouse.GetState());
             }
 
             ActiveScene?.Update(gameTime);

@@ -1,5 +1,7 @@
+using System.Text.Json.Nodes;
 using Client.Main;
 using Client.Main.Scenes;
+using GameServer;
 
 namespace Client.Tests;
 
@@ -13,11 +15,20 @@ public sealed class GameFixture : IDisposable
     {
         Environment.SetEnvironmentVariable("ALSOFT_DRIVERS", "null");
         Game = new MuGame();
+        Server = GameServerHost.StartAsync("127.0.0.1", 0, MuGame.AppLoggerFactory).GetAwaiter().GetResult();
+
+        // The client finds the server through its settings file, pointed at the stand-in's port.
+        MuGame.SettingsPath = Path.Combine(Directory.CreateTempSubdirectory("mu-settings").FullName, "settings.json");
+        MuGame.PersistSettingsSection("Connection", new JsonObject { ["Host"] = "127.0.0.1", ["Port"] = Server.Port });
+
         Game.RunOneFrame();
         FirstScene = Game.ActiveScene;
     }
 
     public MuGame Game { get; }
+
+    /// <summary>The game server stand-in, in process.</summary>
+    public GameServerHost Server { get; }
 
     /// <summary>The scene the first frame showed.</summary>
     public BaseScene FirstScene { get; }
@@ -43,7 +54,40 @@ public sealed class GameFixture : IDisposable
         return task.GetAwaiter().GetResult();
     }
 
-    public void Dispose() => Game.Dispose();
+    /// <summary>Logs a new account in through the login scene, creates a character and enters the game with it.</summary>
+    public GameScene EnterGame(string account)
+    {
+        if (Game.ActiveScene is GameScene { Status: GameControlStatus.Ready } ready)
+            return ready;
+
+        var login = Assert.IsType<LoginScene>(Game.ActiveScene);
+        RunUntil(() => login.Status == GameControlStatus.Ready);
+        _ = login.LoginAsync(account, "secret");
+        Assert.True(RunUntil(() => Game.ActiveScene is SelectCharacterScene { Status: GameControlStatus.Ready }), "no character list");
+        var select = (SelectCharacterScene)Game.ActiveScene;
+
+        var created = new TaskCompletionSource<byte>();
+        MuGame.Network.CharacterCreated += (result, _) => created.TrySetResult(result);
+        _ = MuGame.Network.GetCharacterService().SendCreateCharacterAsync("Hero" + account, MUnique.OpenMU.Network.Packets.CharacterClassNumber.DarkKnight);
+        Assert.Equal(1, Await(created.Task));
+
+        select.Enter(MuGame.Network.Characters.Last());
+        Assert.True(RunUntil(() => Game.ActiveScene is GameScene { Status: GameControlStatus.Ready } scene
+            && scene.Hero.Status == GameControlStatus.Ready), "the game scene did not load");
+        var game = (GameScene)Game.ActiveScene;
+
+        // The hero stands where the server put the character.
+        var state = MuGame.Network.GetCharacterState();
+        Assert.Equal(new Microsoft.Xna.Framework.Vector2(state.PositionX, state.PositionY), game.Hero.Location);
+        Assert.Equal(state.Id, game.Hero.NetworkId);
+        return game;
+    }
+
+    public void Dispose()
+    {
+        Game.Dispose();
+        Server.DisposeAsync().AsTask().Wait();
+    }
 }
 
 [CollectionDefinition(Name)]

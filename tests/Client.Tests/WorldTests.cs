@@ -10,17 +10,10 @@ namespace Client.Tests;
 [Collection(GameCollection.Name)]
 public class WorldTests(GameFixture fixture)
 {
-    private GameScene EnterGame()
-    {
-        Assert.True(fixture.RunUntil(() => fixture.Game.ActiveScene is GameScene { Status: GameControlStatus.Ready } scene
-            && scene.Hero.Status == GameControlStatus.Ready), "the game scene did not load");
-        return (GameScene)fixture.Game.ActiveScene;
-    }
-
     [Fact]
     public void HeroWalksAroundABlockedTileAndStopsAtOne()
     {
-        var scene = EnterGame();
+        var scene = fixture.EnterGame("walker");
         var hero = scene.Hero;
         var terrain = scene.World.Terrain;
         hero.Location = new Vector2(100, 100);

@@ -70,8 +70,7 @@ namespace Client.Main.Controls
         protected virtual Rectangle ParentArea
             => Parent?.DisplayRectangle ?? new Rectangle(Point.Zero, ScreenSize);
 
-        private static Point ScreenSize
-            => GraphicsManager.Instance?.GraphicsDevice?.Viewport.Bounds.Size ?? new Point(1280, 720);
+        private static Point ScreenSize => UI.UiScaler.VirtualSize;
 
         /// <summary>The control's rectangle on the screen, after alignment, margin and offset.</summary>
         public Rectangle DisplayRectangle

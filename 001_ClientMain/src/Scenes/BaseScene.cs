@@ -34,6 +34,9 @@ namespace Client.Main.Scenes
 
         public void SetMouseInputConsumed() => IsMouseInputConsumed = true;
 
+        /// <summary>The control that takes the keyboard (a focused text field).</summary>
+        public UIControl FocusControl { get; set; }
+
         /// <summary>The colour the frame is cleared to before anything is drawn.</summary>
         protected Color BackgroundColor { get; set; } = Color.Black;
 
@@ -74,7 +77,8 @@ namespace Client.Main.Scenes
             World?.Draw(gameTime);
 
             var controls = Controls.GetSnapshotArray().Where(c => c != World).ToArray();
-            using var scope = new SpriteBatchScope(graphics.Sprite, SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp);
+            using var scope = new SpriteBatchScope(graphics.Sprite, SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp,
+                transformMatrix: Main.Controls.UI.UiScaler.SpriteTransform);
             foreach (var control in controls)
                 control.Draw(gameTime);
             foreach (var control in controls)

@@ -85,7 +85,7 @@ public static class OrnateWidgets
         bool hover = state.Hover && !state.Disabled;
         Texture2D texture = hover ? OrnateAssets.ButtonPrimaryHover : OrnateAssets.ButtonPrimary;
         OrnateDraw.Plate(sb, texture, hover ? OrnateStyle.ButtonPrimaryHover : OrnateStyle.ButtonPrimary,
-            rect, plaque: hover, tint: Color.White * a);
+            rect, highlighted: hover, tint: Color.White * a);
 
         PlateLayout layout = hover ? OrnateStyle.ButtonPrimaryHover : OrnateStyle.ButtonPrimary;
         Rectangle inner = OrnateDraw.PlateInner(texture, layout, rect);
@@ -107,7 +107,7 @@ public static class OrnateWidgets
         // Cards that are neither selected nor hovered are darkened through the tint, not with
         // separate art.
         Color tint = selected || state.Hover ? Color.White : new Color(172, 166, 156);
-        OrnateDraw.Plate(sb, texture, layout, rect, plaque: selected, tint: tint * alpha);
+        OrnateDraw.Plate(sb, texture, layout, rect, highlighted: selected, tint: tint * alpha);
         return CardSocket(rect, selected);
     }
 
@@ -324,7 +324,7 @@ public static class OrnateWidgets
         float a = (enabled ? (hover ? 1f : 0.85f) : 0.25f) * alpha;
         if (texture is null)
         {
-            OrnateDraw.TextCentered(sb, right ? ">" : "<", rect, 14f, OrnateStyle.Gold, a, outline: false);
+            OrnateDraw.TextCentered(sb, right ? ">" : "<", rect, 14f, OrnateStyle.Gold, a);
             return;
         }
 

@@ -1,0 +1,290 @@
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Text;
+using Client.Main.Core.Client;
+using Client.Main.Networking.Services;
+using Microsoft.Extensions.Logging;
+using MUnique.OpenMU.Network;
+using MUnique.OpenMU.Network.Packets;
+using MUnique.OpenMU.Network.SimpleModulus;
+using MUnique.OpenMU.Network.Xor;
+using Pipelines.Sockets.Unofficial;
+
+namespace Client.Main.Networking
+{
+    /// <summary>A monster or NPC the server puts into view.</summary>
+    public readonly record struct ObjectSpawn(ushort Id, ushort Type, byte X, byte Y, byte TargetX, byte TargetY, byte Direction);
+
+    /// <summary>Another player the server puts into view.</summary>
+    public readonly record struct PlayerSpawn(ushort Id, byte X, byte Y, byte TargetX, byte TargetY, byte Direction,
+        string Name, CharacterClassNumber Class, byte[] Appearance);
+
+    /// <summary>
+    /// The game connection: connects to the server named in the settings, keeps the hero's state,
+    /// sends through <see cref="CharacterService"/>, and reads every packet the server sends (or a
+    /// diagnostics run injects) into the state and the events the scenes listen to. Events are
+    /// raised on the network thread.
+    /// </summary>
+    public sealed class NetworkManager : IAsyncDisposable
+    {
+        private readonly ILoggerFactory _loggerFactory;
+        private readonly ILogger _logger;
+        private readonly CharacterState _state = new();
+        private readonly CharacterService _service;
+        private readonly FriendManager _friends;
+        private readonly BuffManager _buffs = new();
+        private SocketConnection _socket;
+        private IConnection _connection;
+
+        public NetworkManager(ILoggerFactory loggerFactory)
+        {
+            _loggerFactory = loggerFactory;
+            _logger = loggerFactory.CreateLogger<NetworkManager>();
+            _service = new CharacterService(() => _connection, loggerFactory);
+            _friends = new FriendManager(loggerFactory);
+        }
+
+        public bool IsConnected => _connection?.Connected == true;
+
+        /// <summary>The monsters and NPCs in view, by id, as last reported (so a scene that starts late sees them too).</summary>
+        public ConcurrentDictionary<ushort, ObjectSpawn> ObjectsInView { get; } = new();
+
+        /// <summary>The other players in view, by id.</summary>
+        public ConcurrentDictionary<ushort, PlayerSpawn> PlayersInView { get; } = new();
+
+        /// <summary>The account's characters from the last character list.</summary>
+        public List<(string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance)> Characters { get; } = new();
+
+        public event Action<byte> LoginResult;
+        public event Action CharacterListReceived;
+        public event Action<byte, string> CharacterCreated;
+        public event Action<byte> CharacterDeleted;
+        public event Action EnteredGame;
+        public event Action Disconnected;
+        public event Action<IReadOnlyList<ObjectSpawn>> ObjectsAdded;
+        public event Action<PlayerSpawn> PlayerAdded;
+        public event Action<IReadOnlyList<ushort>> ObjectsRemoved;
+        public event Action<ushort, byte, byte, byte> ObjectWalked;
+        public event Action<ushort, ushort, ushort> SkillAnimation;
+
+        public CharacterState GetCharacterState() => _state;
+        public CharacterService GetCharacterService() => _service;
+        public FriendManager GetFriendManager() => _friends;
+        public BuffManager GetBuffManager() => _buffs;
+
+        /// <summary>Connects to the server of the settings file's "Connection" section (127.0.0.1 by default).</summary>
+        public async Task<bool> ConnectAsync()
+        {
+            var settings = MuGame.ReadSettingsSection("Connection");
+            string host = (string)settings?["Host"] ?? "127.0.0.1";
+            int port = (int?)settings?["Port"] ?? 44405;
+            return await ConnectAsync(host, port);
+        }
+
+        public async Task<bool> ConnectAsync(string host, int port)
+        {
+            if (IsConnected)
+                return true;
+
+            try
+            {
+                var address = IPAddress.TryParse(host, out var parsed) ? parsed : (await Dns.GetHostAddressesAsync(host))[0];
+                _socket = await SocketConnection.ConnectAsync(new IPEndPoint(address, port));
+                var encryptor = new PipelinedXor32Encryptor(new PipelinedSimpleModulusEncryptor(_socket.Output, PipelinedSimpleModulusEncryptor.DefaultClientKey).Writer);
+                var connection = new Connection(_socket, null, encryptor, _loggerFactory.CreateLogger<Connection>());
+                connection.PacketReceived += packet =>
+                {
+                    HandlePacket(packet.ToArray());
+                    return ValueTask.CompletedTask;
+                };
+                connection.Disconnected += () =>
+                {
+                    _logger.LogInformation("Disconnected from the game server.");
+                    Disconnected?.Invoke();
+                    return ValueTask.CompletedTask;
+                };
+                _connection = connection;
+                _ = connection.BeginReceiveAsync();
+                _logger.LogInformation("Connected to the game server {Host}:{Port}.", host, port);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning("Could not connect to the game server {Host}:{Port}: {Message}", host, port, ex.Message);
+                _socket?.Dispose();
+                _socket = null;
+                return false;
+            }
+        }
+
+        /// <summary>Hands a packet to the same handlers as the socket (the stress mode's crowds).</summary>
+        public Task InjectPacketForDiagnosticsAsync(byte[] packet)
+        {
+            HandlePacket(packet);
+            return Task.CompletedTask;
+        }
+
+        private void HandlePacket(byte[] data)
+        {
+            try
+            {
+                if (data.Length < 3)
+                    return;
+                bool c2 = data[0] is 0xC2 or 0xC4;
+                int code = c2 ? data[3] : data[2];
+                int sub = data.Length > (c2 ? 4 : 3) ? data[c2 ? 4 : 3] : -1;
+                switch (code, sub)
+                {
+                    case (0xF1, 0x01): LoginResult?.Invoke(data[4]); break;
+                    case (0xF3, 0x00): ReadCharacterList(data); break;
+                    case (0xF3, 0x01): ReadCharacterCreated(data); break;
+                    case (0xF3, 0x02): CharacterDeleted?.Invoke(data[4]); break;
+                    case (0xF3, 0x03): ReadEnterGame(data); break;
+                    case (0xF3, 0x10): ReadInventory(data); break;
+                    case (0xF3, 0x11): ReadSkills(data); break;
+                    case (0x13, _): ReadObjectsAdded(data); break;
+                    case (0x12, _): ReadPlayerAdded(data); break;
+                    case (0x14, _): ReadObjectsRemoved(data); break;
+                    case (0xD4, _): ReadObjectWalked(data); break;
+                    case (0x19, _): SkillAnimation?.Invoke(ReadUInt16(data, 3), ReadUInt16(data, 5), ReadUInt16(data, 7)); break;
+                    default: _logger.LogDebug("Unhandled packet {Header:X2} {Code:X2}.", data[0], code); break;
+                }
+            }
+            catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentException)
+            {
+                _logger.LogWarning("Malformed packet {Packet}.", Convert.ToHexString(data));
+            }
+        }
+
+        private void ReadCharacterList(byte[] data)
+        {
+            lock (Characters)
+            {
+                Characters.Clear();
+                for (int i = 0, at = 6; i < data[5] && at + 14 <= data.Length; i++, at += 14)
+                    Characters.Add((ReadName(data, at + 1), (CharacterClassNumber)data[at + 13], ReadUInt16(data, at + 11), Array.Empty<byte>()));
+            }
+
+            CharacterListReceived?.Invoke();
+        }
+
+        private void ReadCharacterCreated(byte[] data)
+        {
+            string name = ReadName(data, 5);
+            if (data[4] == 1)
+            {
+                lock (Characters)
+                    Characters.Add((name, (CharacterClassNumber)data[18], ReadUInt16(data, 16), Array.Empty<byte>()));
+            }
+
+            CharacterCreated?.Invoke(data[4], name);
+        }
+
+        private void ReadEnterGame(byte[] data)
+        {
+            var s = _state;
+            s.PositionX = data[4];
+            s.PositionY = data[5];
+            s.MapId = data[6];
+            s.Id = ReadUInt16(data, 8);
+            s.Level = ReadUInt16(data, 10);
+            s.Strength = ReadUInt16(data, 12);
+            s.Agility = ReadUInt16(data, 14);
+            s.Vitality = ReadUInt16(data, 16);
+            s.Energy = ReadUInt16(data, 18);
+            s.Leadership = ReadUInt16(data, 20);
+            s.InventoryZen = (uint)(ReadUInt16(data, 22) << 16 | ReadUInt16(data, 24));
+            s.CurrentHealth = ReadUInt16(data, 26);
+            s.MaximumHealth = ReadUInt16(data, 28);
+            s.CurrentMana = ReadUInt16(data, 30);
+            s.MaximumMana = ReadUInt16(data, 32);
+            s.LevelUpPoints = ReadUInt16(data, 34);
+            s.Experience = ReadUInt64(data, 36);
+            s.ExperienceForNextLevel = ReadUInt64(data, 44);
+            s.CurrentAbility = ReadUInt16(data, 52);
+            s.MaximumAbility = ReadUInt16(data, 54);
+            ObjectsInView.Clear();
+            PlayersInView.Clear();
+            EnteredGame?.Invoke();
+        }
+
+        private void ReadInventory(byte[] data)
+        {
+            _state.ClearInventory();
+            for (int i = 0, at = 6; i < data[5] && at + 13 <= data.Length; i++, at += 13)
+                _state.AddOrUpdateInventoryItem(data[at], data.AsSpan(at + 1, 12).ToArray());
+            _state.RaiseInventoryChanged();
+        }
+
+        private void ReadSkills(byte[] data)
+        {
+            _state.ClearSkills();
+            for (int i = 0, at = 5; i < data[4] && at + 3 <= data.Length; i++, at += 3)
+                _state.AddOrUpdateSkill(new SkillEntryState { SkillId = ReadUInt16(data, at), SkillLevel = data[at + 2] });
+        }
+
+        private void ReadObjectsAdded(byte[] data)
+        {
+            var spawns = new List<ObjectSpawn>();
+            for (int i = 0, at = 5; i < data[4] && at + 10 <= data.Length; i++, at += 10)
+                spawns.Add(new ObjectSpawn(ReadUInt16(data, at), ReadUInt16(data, at + 2), data[at + 4], data[at + 5], data[at + 6], data[at + 7], (byte)(data[at + 8] >> 4)));
+            foreach (var spawn in spawns)
+                ObjectsInView[spawn.Id] = spawn;
+            ObjectsAdded?.Invoke(spawns);
+        }
+
+        private void ReadPlayerAdded(byte[] data)
+        {
+            // The id comes low byte first in this packet; the appearance is the class byte, a zero and the item bytes.
+            var id = (ushort)(data[4] | data[5] << 8);
+            var spawn = new PlayerSpawn(id, data[6], data[7], data[8], data[9], (byte)(data[10] >> 4),
+                ReadName(data, 16), (CharacterClassNumber)data[26], data.AsSpan(26, data.Length - 26).ToArray());
+            PlayersInView[id] = spawn;
+            PlayerAdded?.Invoke(spawn);
+        }
+
+        private void ReadObjectsRemoved(byte[] data)
+        {
+            var ids = new List<ushort>();
+            for (int i = 0, at = 4; i < data[3] && at + 2 <= data.Length; i++, at += 2)
+                ids.Add(ReadUInt16(data, at));
+            foreach (var id in ids)
+            {
+                ObjectsInView.TryRemove(id, out _);
+                PlayersInView.TryRemove(id, out _);
+            }
+
+            ObjectsRemoved?.Invoke(ids);
+        }
+
+        private void ReadObjectWalked(byte[] data)
+        {
+            ushort id = ReadUInt16(data, 3);
+            byte x = data[5], y = data[6], direction = (byte)(data[7] >> 4);
+            if (ObjectsInView.TryGetValue(id, out var obj))
+                ObjectsInView[id] = obj with { X = x, Y = y, TargetX = x, TargetY = y, Direction = direction };
+            if (PlayersInView.TryGetValue(id, out var player))
+                PlayersInView[id] = player with { X = x, Y = y, TargetX = x, TargetY = y, Direction = direction };
+            ObjectWalked?.Invoke(id, x, y, direction);
+        }
+
+        private static ushort ReadUInt16(byte[] data, int at) => (ushort)(data[at] << 8 | data[at + 1]);
+
+        private static ulong ReadUInt64(byte[] data, int at) => (ulong)ReadUInt16(data, at) << 48 | (ulong)ReadUInt16(data, at + 2) << 32 | (ulong)ReadUInt16(data, at + 4) << 16 | ReadUInt16(data, at + 6);
+
+        private static string ReadName(byte[] data, int at)
+        {
+            var field = data.AsSpan(at, 10);
+            int end = field.IndexOf((byte)0);
+            return Encoding.UTF8.GetString(end < 0 ? field : field[..end]);
+        }
+
+        public async ValueTask DisposeAsync()
+        {
+            if (_connection != null)
+                await _connection.DisconnectAsync();
+            _socket?.Dispose();
+        }
+    }
+}

@@ -1,0 +1,156 @@
+// Part of the game server stand-in (a plain stand-in for the game's server, which cannot be had here).
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging;
+
+namespace GameServer;
+
+/// <summary>
+/// The game server stand-in: listens for clients, keeps every account, character and the world in memory,
+/// and lets the monsters wander. Usable in-process by tests.
+/// </summary>
+public sealed class GameServerHost : IAsyncDisposable
+{
+    private readonly TcpListener _listener;
+    private readonly World _world;
+    private readonly ILoggerFactory _loggerFactory;
+    private readonly ILogger _logger;
+    private readonly CancellationTokenSource _stopping = new();
+    private readonly HashSet<ClientSession> _sessions = new();
+    private Task _accepting = Task.CompletedTask;
+    private Task _wandering = Task.CompletedTask;
+    private int _disposed;
+
+    private GameServerHost(TcpListener listener, ILoggerFactory loggerFactory)
+    {
+        _listener = listener;
+        _loggerFactory = loggerFactory;
+        _logger = loggerFactory.CreateLogger<GameServerHost>();
+        _world = new World(loggerFactory.CreateLogger<World>());
+        Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>The port the server listens on (the one picked when 0 was asked for).</summary>
+    public int Port { get; }
+
+    /// <summary>Starts listening on <paramref name="host"/> and <paramref name="port"/> (0 = any free port).</summary>
+    public static async Task<GameServerHost> StartAsync(string host, int port, ILoggerFactory loggerFactory)
+    {
+        if (!IPAddress.TryParse(host, out var address))
+        {
+            var addresses = await Dns.GetHostAddressesAsync(host);
+            address = addresses.FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? addresses[0];
+        }
+
+        var listener = new TcpListener(address, port);
+        listener.Start();
+        var server = new GameServerHost(listener, loggerFactory);
+        server._accepting = server.AcceptLoopAsync();
+        server._wandering = server.WanderLoopAsync();
+        return server;
+    }
+
+    /// <summary>Stops listening and the monsters, and closes every client.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0)
+            return;
+
+        _stopping.Cancel();
+        _listener.Stop();
+        await _accepting;
+        await _wandering;
+        ClientSession[] sessions;
+        lock (_sessions)
+            sessions = _sessions.ToArray();
+        foreach (var session in sessions)
+        {
+            try
+            {
+                await session.CloseAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogDebug(ex, "Closing {Client} failed.", session);
+            }
+        }
+
+        _stopping.Dispose();
+    }
+
+    private async Task AcceptLoopAsync()
+    {
+        while (!_stopping.IsCancellationRequested)
+        {
+            Socket socket;
+            try
+            {
+                socket = await _listener.AcceptSocketAsync(_stopping.Token);
+            }
+            catch (Exception) when (_stopping.IsCancellationRequested)
+            {
+                return;
+            }
+            catch (SocketException ex)
+            {
+                _logger.LogWarning(ex, "Accepting a client failed.");
+                continue;
+            }
+
+            try
+            {
+                socket.NoDelay = true;
+                var session = new ClientSession(socket, _world, _loggerFactory);
+                lock (_sessions)
+                    _sessions.Add(session);
+                _logger.LogInformation("Client {Client} connected.", session);
+                _ = RunSessionAsync(session);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Setting up a client failed.");
+                socket.Dispose();
+            }
+        }
+    }
+
+    private async Task RunSessionAsync(ClientSession session)
+    {
+        try
+        {
+            await session.RunAsync();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The connection of {Client} failed.", session);
+        }
+        finally
+        {
+            lock (_sessions)
+                _sessions.Remove(session);
+        }
+    }
+
+    /// <summary>Every quarter second, lets the monsters whose time has come (3-5 s each) take a step.</summary>
+    private async Task WanderLoopAsync()
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromMilliseconds(250));
+        try
+        {
+            while (await timer.WaitForNextTickAsync(_stopping.Token))
+            {
+                try
+                {
+                    _world.Wander();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "Moving the monsters failed.");
+                }
+            }
+        }
+        catch (OperationCanceledException)
+        {
+        }
+    }
+}

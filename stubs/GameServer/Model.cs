@@ -1,0 +1,73 @@
+// Part of the game server stand-in (a plain stand-in for the game's server, which cannot be had here).
+using MUnique.OpenMU.Network.Packets;
+
+namespace GameServer;
+
+/// <summary>An account, made by its first login.</summary>
+internal sealed class Account(string name, string password)
+{
+    public string Name { get; } = name;
+    public string Password { get; } = password;
+    public List<Character> Characters { get; } = new();
+}
+
+/// <summary>A character of an account; its position is kept while it is away.</summary>
+internal sealed class Character
+{
+    public required string Name { get; init; }
+    public required CharacterClassNumber Class { get; init; }
+    public required byte Slot { get; init; }
+    public ushort Level { get; init; } = 1;
+    public byte Map { get; set; }
+    public byte X { get; set; } = 135;
+    public byte Y { get; set; } = 128;
+    public byte Direction { get; set; } = 2;
+    public ushort Strength { get; init; }
+    public ushort Agility { get; init; }
+    public ushort Vitality { get; init; }
+    public ushort Energy { get; init; }
+    public ushort Leadership { get; init; }
+    public uint Zen { get; set; }
+    public ulong Experience { get; set; }
+    public ushort[] Skills { get; init; } = [];
+
+    public ushort MaxHealth => (ushort)(60 + Vitality);
+    public ushort MaxMana => (ushort)(20 + Energy);
+    public ulong ExperienceForNextLevel => (ulong)(Level + 10) * (ulong)(Level + 1) * (ulong)(Level + 1) * 10;
+
+    /// <summary>A new level-1 character with the stats and skills of its class.</summary>
+    public static Character Create(string name, CharacterClassNumber cls, byte slot)
+    {
+        Character Make(int str, int agi, int vit, int ene, int lead, params ushort[] skills) => new()
+        {
+            Name = name, Class = cls, Slot = slot, Strength = (ushort)str, Agility = (ushort)agi,
+            Vitality = (ushort)vit, Energy = (ushort)ene, Leadership = (ushort)lead, Skills = skills,
+        };
+
+        return cls switch
+        {
+            CharacterClassNumber.DarkWizard => Make(18, 18, 15, 30, 0, 1, 2, 3),
+            CharacterClassNumber.DarkKnight => Make(28, 20, 25, 10, 0, 19, 20, 21, 22),
+            CharacterClassNumber.FairyElf => Make(22, 25, 20, 15, 0, 24, 26, 27),
+            CharacterClassNumber.MagicGladiator => Make(26, 26, 26, 26, 0, 19, 56),
+            CharacterClassNumber.DarkLord => Make(26, 20, 20, 15, 25, 60, 61),
+            CharacterClassNumber.Summoner => Make(21, 21, 18, 23, 0, 214, 215),
+            _ => Make(32, 27, 25, 20, 0, 260, 261),
+        };
+    }
+}
+
+/// <summary>A monster or NPC; wandering ones step around their spawn tile.</summary>
+internal sealed class Monster(ushort id, ushort type, byte x, byte y, bool wanders)
+{
+    public ushort Id { get; } = id;
+    public ushort Type { get; } = type;
+    public byte Map => 0;
+    public byte SpawnX { get; } = x;
+    public byte SpawnY { get; } = y;
+    public byte X { get; set; } = x;
+    public byte Y { get; set; } = y;
+    public byte Direction { get; set; } = 2;
+    public bool Wanders { get; } = wanders;
+    public long NextMoveAt { get; set; }
+}
