@@ -150,7 +150,7 @@ internal sealed class World
         var cls = (CharacterClassNumber)p[14];
         Character? created = null;
         byte result;
-        if (name.Length is < 4 or > 10 || !name.All(char.IsAsciiLetterOrDigit) || !CreatableClasses.Contains(cls) || FindCharacter(name) is not null)
+        if (name.Length is < 3 or > 10 || !name.All(char.IsAsciiLetterOrDigit) || !CreatableClasses.Contains(cls) || FindCharacter(name) is not null)
             result = 0;
         else if (account.Characters.Count >= MaxCharacters)
             result = 2;

@@ -1,7 +1,11 @@
+using System.Reflection;
 using System.Text.Json.Nodes;
 using Client.Main;
+using Client.Main.Controls.UI.Ornate;
 using Client.Main.Scenes;
 using GameServer;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 
 namespace Client.Tests;
 
@@ -54,24 +58,50 @@ public sealed class GameFixture : IDisposable
         return task.GetAwaiter().GetResult();
     }
 
-    /// <summary>Logs a new account in through the login scene, creates a character and enters the game with it.</summary>
+    /// <summary>Types into the focused text field, as the window's text input does ('\r' is Enter).</summary>
+    public void Type(string text)
+    {
+        var raise = typeof(GameWindow).GetMethod("OnTextInput", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        foreach (var character in text)
+        {
+            raise.Invoke(Game.Window, new object[] { new TextInputEventArgs(character, character == '\r' ? Keys.Enter : Keys.None) });
+            Game.RunOneFrame();
+        }
+    }
+
+    /// <summary>Completes a click on a hit of an ornate window, where its click tracker hands it on.</summary>
+    public void Click(OrnateWindowControl window, int hit)
+    {
+        typeof(OrnateWindowControl).GetMethod("OnActivate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, new object[] { hit });
+        Game.RunOneFrame();
+    }
+
+    /// <summary>Logs in through the login form with a new account and waits for the character list.</summary>
+    public SelectCharacterScene LogIn(string account)
+    {
+        var login = Assert.IsType<LoginScene>(Game.ActiveScene);
+        RunUntil(() => login.Status == GameControlStatus.Ready);
+        Type(account + "\r");
+        Type("secret\r");
+        Assert.True(RunUntil(() => Game.ActiveScene is SelectCharacterScene { Status: GameControlStatus.Ready }), "no character list");
+        return (SelectCharacterScene)Game.ActiveScene;
+    }
+
+    /// <summary>Logs a new account in, creates a character with the create dialog and enters the game with it.</summary>
     public GameScene EnterGame(string account)
     {
         if (Game.ActiveScene is GameScene { Status: GameControlStatus.Ready } ready)
             return ready;
 
-        var login = Assert.IsType<LoginScene>(Game.ActiveScene);
-        RunUntil(() => login.Status == GameControlStatus.Ready);
-        _ = login.LoginAsync(account, "secret");
-        Assert.True(RunUntil(() => Game.ActiveScene is SelectCharacterScene { Status: GameControlStatus.Ready }), "no character list");
-        var select = (SelectCharacterScene)Game.ActiveScene;
+        var select = Game.ActiveScene as SelectCharacterScene ?? LogIn(account);
+        if (select.Characters.Count == 0)
+        {
+            select.DiagnosticsOpenCreation();
+            Type("Hero" + account + "\r");
+            Assert.True(RunUntil(() => select.Characters.Count > 0), "the character was not created");
+        }
 
-        var created = new TaskCompletionSource<byte>();
-        MuGame.Network.CharacterCreated += (result, _) => created.TrySetResult(result);
-        _ = MuGame.Network.GetCharacterService().SendCreateCharacterAsync("Hero" + account, MUnique.OpenMU.Network.Packets.CharacterClassNumber.DarkKnight);
-        Assert.Equal(1, Await(created.Task));
-
-        select.Enter(MuGame.Network.Characters.Last());
+        select.Enter(select.Characters[select.SelectedIndex]);
         Assert.True(RunUntil(() => Game.ActiveScene is GameScene { Status: GameControlStatus.Ready } scene
             && scene.Hero.Status == GameControlStatus.Ready), "the game scene did not load");
         var game = (GameScene)Game.ActiveScene;
@@ -94,4 +124,14 @@ public sealed class GameFixture : IDisposable
 public sealed class GameCollection : ICollectionFixture<GameFixture>
 {
     public const string Name = "game";
+}
+
+/// <summary>Runs a class's tests in the order they are declared.</summary>
+public sealed class DeclarationOrderer : Xunit.Sdk.ITestCaseOrderer
+{
+    public const string TypeName = "Client.Tests.DeclarationOrderer";
+    public const string AssemblyName = "Client.Tests";
+
+    public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : Xunit.Abstractions.ITestCase
+        => testCases.OrderBy(c => ((Xunit.Sdk.ReflectionMethodInfo)c.TestMethod.Method).MethodInfo.MetadataToken);
 }

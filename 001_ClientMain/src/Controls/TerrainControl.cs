@@ -55,6 +55,12 @@ namespace Client.Main.Controls
 
         public byte GetBaseTextureIndexAt(int x, int y) => Inside(x, y) ? _baseTextures[y * Size + x] : (byte)0;
 
+        public void SetBaseTextureIndex(int x, int y, byte index)
+        {
+            if (Inside(x, y))
+                _baseTextures[y * Size + x] = index;
+        }
+
         /// <summary>The ground height under a world position, interpolated between the tile corners.</summary>
         public float RequestTerrainHeight(float x, float y)
         {

@@ -107,7 +107,8 @@ namespace Client.Main.Objects
         /// <summary>Loads the object's content and its children, then marks it ready (or failed).</summary>
         public virtual async Task Load()
         {
-            if (Status == GameControlStatus.Disposed)
+            // Loading twice (an object added to a ready world, then loaded by its owner) does it once.
+            if (Status is GameControlStatus.Disposed or GameControlStatus.Initializing or GameControlStatus.Ready)
                 return;
 
             Status = GameControlStatus.Initializing;

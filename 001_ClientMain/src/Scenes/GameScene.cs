@@ -3,6 +3,7 @@ using Client.Main.Networking;
 using Client.Main.Objects;
 using Client.Main.Objects.Player;
 using Client.Main.Worlds;
+using Microsoft.Extensions.Logging;
 using Microsoft.Xna.Framework;
 using MUnique.OpenMU.Network.Packets;
 
@@ -22,6 +23,7 @@ namespace Client.Main.Scenes
         };
 
         private readonly NetworkManager _network = MuGame.Network;
+        private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<GameScene>();
 
         public GameScene((string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance) character)
         {
@@ -97,6 +99,8 @@ namespace Client.Main.Scenes
 
             walker.NetworkId = id;
             walker.Direction = (Direction)(direction % 8);
+            _logger.LogInformation("{Kind} {Id} ({Name}) appears at {X},{Y}.", walker.GetType().Name, id,
+                walker is PlayerObject player ? player.Name : ((MonsterObject)walker).Type.ToString(), x, y);
             World.Objects.Add(walker);
             walker.Location = new Vector2(x, y);
             if (targetX != x || targetY != y)
@@ -121,7 +125,10 @@ namespace Client.Main.Scenes
         private void OnObjectWalked(ushort id, byte x, byte y, byte direction) => MuGame.ScheduleOnMainThread(() =>
         {
             if (World != null && World.TryGetWalkerById(id, out var walker) && walker != Hero)
+            {
+                _logger.Log(walker is PlayerObject ? LogLevel.Information : LogLevel.Debug, "{Id} walks to {X},{Y}.", id, x, y);
                 walker.MoveTo(new Vector2(x, y), sendToServer: false, usePathfinding: true);
+            }
         });
 
         public override void Dispose()

@@ -16,7 +16,7 @@ namespace Client.Main.Scenes
 
         public LoginScene()
         {
-            World = new LorenciaWorld();
+            World = new SelectWorld();
             Controls.Add(World);
             Controls.Add(_form);
             _form.LoginRequested += (_, login) => _ = LoginAsync(login.Account, login.Password);
@@ -30,8 +30,7 @@ namespace Client.Main.Scenes
             _form.FocusAccount();
         }
 
-        /// <summary>Connects and logs in; the form calls it with what was typed.</summary>
-        public async Task LoginAsync(string account, string password)
+        private async Task LoginAsync(string account, string password)
         {
             if (account.Length == 0 || password.Length == 0)
             {

@@ -2,7 +2,6 @@ using Client.Main.Graphics;
 using Client.Main.Models;
 using Client.Main.Objects.Effects.Joints;
 using Client.Main.Objects.Effects.Particles;
-using Client.Telemetry;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

@@ -59,12 +59,12 @@ internal sealed class WaterfallMist : SourceParticleSystem
         {
             var spec = new DropletSpec(
                 Rate: _rate * 1.5f,
-                Speed: 8f,
-                HorizontalTravel: new Vector2(15f, 70f),
-                FallDistance: new Vector2(10f, 80f),
-                Scale: 650f,
-                LifeTime: new Vector2(0.5f, 1.0f),
-                Alpha: new Vector2(0.32f, 0.6f),
+                8f,
+                new Vector2(15f, 70f),
+                new Vector2(10f, 80f),
+                650f,
+                new Vector2(0.5f, 1.0f),
+                new Vector2(0.32f, 0.6f),
                 300f);
             _spray = new WaterDroplets(_lipStart, _lipEnd, spec) { World = this.World };
             this.World.Objects.Add(_spray);

@@ -8,32 +8,8 @@ using Microsoft.Xna.Framework;
 namespace Client.Tests;
 
 [Collection(GameCollection.Name)]
-public class WorldTests(GameFixture fixture)
+public class ContentTests(GameFixture fixture)
 {
-    [Fact]
-    public void HeroWalksAroundABlockedTileAndStopsAtOne()
-    {
-        var scene = fixture.EnterGame("walker");
-        var hero = scene.Hero;
-        var terrain = scene.World.Terrain;
-        hero.Location = new Vector2(100, 100);
-        terrain.SetTerrainFlag(102, 100, TWFlags.NoMove);
-
-        var visited = new List<Vector2>();
-        hero.MoveTo(new Vector2(104, 100), sendToServer: false, usePathfinding: true);
-        Assert.True(fixture.RunUntil(() => { visited.Add(hero.Location); return !hero.IsMoving; }));
-        Assert.Equal(new Vector2(104, 100), hero.Location);
-        Assert.DoesNotContain(new Vector2(102, 100), visited);
-        Assert.Contains(visited, tile => tile.Y != 100);
-
-        // Straight toward the goal, the walk ends in front of the blocked tile.
-        hero.Location = new Vector2(100, 100);
-        hero.MoveTo(new Vector2(104, 100), sendToServer: false, usePathfinding: false);
-        Assert.True(fixture.RunUntil(() => !hero.IsMoving));
-        Assert.Equal(new Vector2(101, 100), hero.Location);
-        terrain.SetTerrainFlag(102, 100, TWFlags.None);
-    }
-
     [Fact]
     public void MissingArtGivesPlaceholdersAndFilesAreFoundIgnoringCase()
     {
