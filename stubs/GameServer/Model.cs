@@ -46,13 +46,13 @@ internal sealed class Character
 
         return cls switch
         {
-            CharacterClassNumber.DarkWizard => Make(18, 18, 15, 30, 0, 1, 2, 3),
-            CharacterClassNumber.DarkKnight => Make(28, 20, 25, 10, 0, 19, 20, 21, 22),
-            CharacterClassNumber.FairyElf => Make(22, 25, 20, 15, 0, 24, 26, 27),
-            CharacterClassNumber.MagicGladiator => Make(26, 26, 26, 26, 0, 19, 56),
-            CharacterClassNumber.DarkLord => Make(26, 20, 20, 15, 25, 60, 61),
-            CharacterClassNumber.Summoner => Make(21, 21, 18, 23, 0, 214, 215),
-            _ => Make(32, 27, 25, 20, 0, 260, 261),
+            CharacterClassNumber.DarkWizard => Make(18, 18, 15, 30, 0, 1, 3, 8, 9, 16, 17),
+            CharacterClassNumber.DarkKnight => Make(28, 20, 25, 10, 0, 41, 42, 43, 47, 48),
+            CharacterClassNumber.FairyElf => Make(22, 25, 20, 15, 0, 24, 26, 27, 28, 77),
+            CharacterClassNumber.MagicGladiator => Make(26, 26, 26, 26, 0, 55, 56, 57),
+            CharacterClassNumber.DarkLord => Make(26, 20, 20, 15, 25, 61, 63, 65),
+            CharacterClassNumber.Summoner => Make(21, 21, 18, 23, 0, 214, 215, 218, 223),
+            _ => Make(32, 27, 25, 20, 0, 260, 261, 264, 266),
         };
     }
 }

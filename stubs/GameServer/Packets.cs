@@ -96,12 +96,19 @@ internal static class Packets
     });
 
     /// <summary>
-    /// Nothing assigned, in the client's KeyConfiguration layout: [0..19] skill hotkeys 0xFFFF, [20] game options 1,
-    /// [21..23] potion hotkeys 0xFF, [24] chat log box 0, [25] Ctrl+F4 potion hotkey 0xFF, [26..29] potion levels 0.
+    /// In the client's KeyConfiguration layout: [0..19] skill hotkeys (the character's skills on F1.., the rest 0xFFFF),
+    /// [20] game options 1, [21..23] potion hotkeys 0xFF, [24] chat log box 0, [25] Ctrl+F4 potion hotkey 0xFF,
+    /// [26..29] potion levels 0.
     /// </summary>
-    public static byte[] KeyConfiguration() => C1(0xF3, 0x30, 34, p =>
+    public static byte[] KeyConfiguration(ushort[] skills) => C1(0xF3, 0x30, 34, p =>
     {
         p.AsSpan(4, 20).Fill(0xFF);
+        for (int i = 0; i < Math.Min(skills.Length, 10); i++)
+        {
+            p[4 + i * 2] = (byte)(skills[i] >> 8);
+            p[5 + i * 2] = (byte)skills[i];
+        }
+
         p[24] = 1;
         p.AsSpan(25, 3).Fill(0xFF);
         p[29] = 0xFF;
@@ -155,6 +162,22 @@ internal static class Packets
         field[..10].Clear();
         bytes.AsSpan(0, Math.Min(10, bytes.Length)).CopyTo(field);
     }
+
+    /// <summary>C1 [len] 07 (length 7): [3] 1 starts / 0 ends, [4..5] holder id, [6] effect number.</summary>
+    public static byte[] BuffStatus(bool active, ushort holder, byte effect) => C1(0x07, null, 7, p =>
+    {
+        p[3] = active ? (byte)1 : (byte)0;
+        p[4] = (byte)(holder >> 8);
+        p[5] = (byte)holder;
+        p[6] = effect;
+    });
+
+    /// <summary>C1 [len] F3 40 (length 7): fireworks over tile [4],[5] of kind [6].</summary>
+    public static byte[] Fireworks(byte x, byte y) => C1(0xF3, 0x40, 7, p =>
+    {
+        p[4] = x;
+        p[5] = y;
+    });
 
     private static byte[] C1(byte code, byte? subCode, int length, Action<byte[]> fill) => Build(0xC1, code, subCode, length, fill);
 

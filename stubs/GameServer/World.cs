@@ -196,7 +196,7 @@ internal sealed class World
         s.Send(Packets.EnterGame(c, s.Id));
         s.Send(Packets.EmptyInventory());
         s.Send(Packets.Skills(c.Skills));
-        s.Send(Packets.KeyConfiguration());
+        s.Send(Packets.KeyConfiguration(c.Skills));
         var monsters = _monsters.Where(m => Sees(c, m.Map, m.X, m.Y)).ToList();
         if (monsters.Count > 0)
             s.Send(Packets.AddMonsters(monsters));
@@ -207,6 +207,7 @@ internal sealed class World
         }
 
         _players.Add(s);
+        s.Send(Packets.Fireworks(c.X, c.Y));
         _logger.LogInformation("{Name} entered the game as object {Id} at {X},{Y}.", c.Name, s.Id, c.X, c.Y);
     }
 
@@ -266,10 +267,32 @@ internal sealed class World
             return;
         }
 
-        var packet = Packets.SkillAnimation(Packets.ReadUInt16(p, 3), s.Id, Packets.ReadUInt16(p, 5));
-        s.Send(packet);
-        foreach (var other in _players.Where(o => o != s && Sees(o.Character!, c.Map, c.X, c.Y)))
-            other.Send(packet);
+        ushort skill = Packets.ReadUInt16(p, 3), target = Packets.ReadUInt16(p, 5);
+        SendToRange(c, Packets.SkillAnimation(skill, s.Id, target));
+
+        // A buff skill puts its effect on the target (or the caster) for a while.
+        if (BuffEffects.TryGetValue(skill, out byte effect))
+        {
+            ushort holder = target != 0 ? target : s.Id;
+            SendToRange(c, Packets.BuffStatus(true, holder, effect));
+            _ = Task.Delay(BuffDuration).ContinueWith(_ =>
+            {
+                lock (_sync)
+                    SendToRange(c, Packets.BuffStatus(false, holder, effect));
+            });
+        }
+    }
+
+    /// <summary>Buff skills and the effect number each puts on its holder.</summary>
+    private static readonly Dictionary<ushort, byte> BuffEffects = new() { [16] = 8, [27] = 2, [28] = 1, [218] = 81, [266] = 82 };
+
+    private static readonly TimeSpan BuffDuration = TimeSpan.FromSeconds(10);
+
+    /// <summary>Sends a packet to every player who sees the character, itself included.</summary>
+    private void SendToRange(Character c, byte[] packet)
+    {
+        foreach (var player in _players.Where(o => Sees(o.Character!, c.Map, c.X, c.Y)))
+            player.Send(packet);
     }
 
     private void Ignore(ClientSession s, string what) => _logger.LogWarning("Ignored from {Client}: {What}.", s, what);

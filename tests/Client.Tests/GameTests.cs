@@ -113,4 +113,50 @@ public class GameTests(GameFixture fixture)
         Assert.True(fixture.RunUntil(() => !world.TryGetWalkerById(0x0200, out _)));
         Assert.True(world.TryGetWalkerById(0x0201, out _));
     }
+
+    [Fact]
+    public void ASkillAnimationPacketAddsItsEffectWhichRunsAndLeaves()
+    {
+        var scene = fixture.EnterGame("caster");
+        var world = scene.World;
+        int before = world.Objects.Count;
+
+        // C1 19: skill 8 (Twister) cast by the hero on no target.
+        var id = scene.Hero.NetworkId;
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 9, 0x19, 0, 8, (byte)(id >> 8), (byte)id, 0, 0 });
+        Assert.True(fixture.RunUntil(() => world.Objects.Any(o => o.GetType().Name == "TwisterEffect")), "no twister");
+        Assert.True(fixture.RunUntil(() => world.Objects.Count == before, 2000), "the twister did not leave");
+
+        // A target with the high bit set, an unknown target and an unknown caster do not break the game.
+        foreach (var packet in new[]
+        {
+            new byte[] { 0xC1, 9, 0x19, 0, 43, (byte)(id >> 8), (byte)id, 0x80, 0x64 },
+            new byte[] { 0xC1, 9, 0x19, 0, 214, (byte)(id >> 8), (byte)id, 0x12, 0x34 },
+            new byte[] { 0xC1, 9, 0x19, 0, 43, 0x7F, 0x7F, 0, 0 },
+        })
+        {
+            _ = MuGame.Network.InjectPacketForDiagnosticsAsync(packet);
+        }
+
+        Assert.True(fixture.RunUntil(() => world.Objects.Count == before, 2000), "an effect stayed");
+    }
+
+    [Fact]
+    public void EveryRegisteredSkillBuildsItsEffectForACasterAndTarget()
+    {
+        var scene = fixture.EnterGame("registry");
+        Assert.True(fixture.RunUntil(() => scene.World.Objects.OfType<MonsterObject>().Any()), "no monster to aim at");
+        var target = scene.World.Objects.OfType<MonsterObject>().First();
+        var caster = new PlayerObject { NetworkId = 999 };
+
+        foreach (var (skillId, visual) in Client.Main.Objects.Effects.Skills.SkillVisualEffectRegistry.Registered)
+        {
+            var effect = visual.CreateEffect(new Client.Main.Objects.Effects.Skills.SkillEffectContext
+            {
+                Caster = caster, World = scene.World, SkillId = skillId, TargetId = target.NetworkId, TargetPosition = target.Position,
+            });
+            Assert.True(effect != null, $"skill {skillId} ({visual.GetType().Name}) built nothing");
+            effect.Dispose();
+        }
+    }
 }

@@ -17,22 +17,11 @@ namespace Client.Data.BMD
         public string Sound { get; set; }
     }
 
-    /// <summary>Per-skill data the effects read; filled from the skill table when it loads.</summary>
+    /// <summary>Per-skill data the effects read, from the skill table.</summary>
     public static class SkillDefinitions
     {
-        private static readonly Dictionary<int, SkillBMD> Skills = new();
-
-        public static void Register(int skillId, SkillBMD skill)
-        {
-            lock (Skills)
-                Skills[skillId] = skill;
-        }
-
         /// <summary>The sound the skill's cast plays; null when it has none.</summary>
         public static string GetSkillSound(int skillId)
-        {
-            lock (Skills)
-                return Skills.TryGetValue(skillId, out var skill) ? skill.Sound : null;
-        }
+            => global::Client.Main.Core.Utilities.SkillDatabase.GetSkillDefinition(skillId)?.Sound;
     }
 }

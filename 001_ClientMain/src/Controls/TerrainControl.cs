@@ -22,6 +22,9 @@ namespace Client.Main.Controls
 
         private static readonly Vector3 AmbientLight = new(0.85f, 0.85f, 0.8f);
 
+        /// <summary>The colour of ground whose texture is missing: dark, so glows and effects show on it.</summary>
+        private static readonly Vector3 BlankGround = new(0.22f, 0.26f, 0.2f);
+
         private readonly float[] _heights = new float[Size * Size];
         private readonly TWFlags[] _flags = new TWFlags[Size * Size];
         private readonly byte[] _baseTextures = new byte[Size * Size];
@@ -156,6 +159,8 @@ namespace Client.Main.Controls
         {
             float wx = x * TerrainScale, wy = y * TerrainScale;
             var light = EvaluateTerrainLight(wx, wy);
+            if (_groundTexture == null)
+                light *= BlankGround;
             return new VertexPositionColorTexture(new Vector3(wx, wy, RequestTerrainHeight(wx, wy)), new Color(light),
                 new Vector2(x / 4f, y / 4f));
         }

@@ -57,15 +57,39 @@ namespace Client.Main.Controls
                 Walker.MoveTo(tile, sendToServer: true, usePathfinding: true);
         }
 
-        /// <summary>The tile where the ray through a screen point meets the ground.</summary>
-        public bool TryGetTileUnderMouse(Point screen, out Vector2 tile)
+        /// <summary>The ray from the camera through a back-buffer point.</summary>
+        public static Ray PickRay(Point screen)
         {
-            tile = default;
             var viewport = GraphicsManager.Instance.GraphicsDevice.Viewport;
             var camera = Camera.Instance;
             var near = viewport.Unproject(new Vector3(screen.X, screen.Y, 0f), camera.Projection, camera.View, Matrix.Identity);
             var far = viewport.Unproject(new Vector3(screen.X, screen.Y, 1f), camera.Projection, camera.View, Matrix.Identity);
-            var ray = new Ray(near, Vector3.Normalize(far - near));
+            return new Ray(near, Vector3.Normalize(far - near));
+        }
+
+        /// <summary>The nearest walker (other than the hero) under a back-buffer point, or null.</summary>
+        public WalkerObject PickWalker(Point screen)
+        {
+            var ray = PickRay(screen);
+            WalkerObject nearest = null;
+            float nearestDistance = float.MaxValue;
+            lock (_walkers)
+            {
+                foreach (var walker in _walkers.Values)
+                {
+                    if (walker != Walker && ray.Intersects(walker.BoundingBoxWorld) is float distance && distance < nearestDistance)
+                        (nearest, nearestDistance) = (walker, distance);
+                }
+            }
+
+            return nearest;
+        }
+
+        /// <summary>The tile where the ray through a back-buffer point meets the ground.</summary>
+        public bool TryGetTileUnderMouse(Point screen, out Vector2 tile)
+        {
+            tile = default;
+            var ray = PickRay(screen);
 
             // Meet the ground plane, then settle on the height found there.
             float height = 0f;

@@ -67,6 +67,12 @@ namespace Client.Main.Networking
         public event Action<IReadOnlyList<ushort>> ObjectsRemoved;
         public event Action<ushort, byte, byte, byte> ObjectWalked;
         public event Action<ushort, ushort, ushort> SkillAnimation;
+        public event Action<ushort, byte, ushort> AttackAnimation;
+        public event Action<byte, byte, byte> Fireworks;
+        public event Action<ushort, byte> NovaStage;
+
+        /// <summary>The hero's hotkeys as the server keeps them.</summary>
+        public KeyConfiguration KeyConfiguration { get; private set; } = new();
 
         public CharacterState GetCharacterState() => _state;
         public CharacterService GetCharacterService() => _service;
@@ -143,11 +149,16 @@ namespace Client.Main.Networking
                     case (0xF3, 0x03): ReadEnterGame(data); break;
                     case (0xF3, 0x10): ReadInventory(data); break;
                     case (0xF3, 0x11): ReadSkills(data); break;
+                    case (0xF3, 0x30): KeyConfiguration = KeyConfiguration.Parse(data.AsSpan(4)) ?? KeyConfiguration; break;
+                    case (0xF3, 0x40): Fireworks?.Invoke(data[4], data[5], data[6]); break;
+                    case (0x18, _): AttackAnimation?.Invoke(ReadUInt16(data, 3), data[5], ReadUInt16(data, 6)); break;
+                    case (0x1A, _): NovaStage?.Invoke(ReadUInt16(data, 3), data[5]); break;
                     case (0x13, _): ReadObjectsAdded(data); break;
                     case (0x12, _): ReadPlayerAdded(data); break;
                     case (0x14, _): ReadObjectsRemoved(data); break;
                     case (0xD4, _): ReadObjectWalked(data); break;
                     case (0x19, _): SkillAnimation?.Invoke(ReadUInt16(data, 3), ReadUInt16(data, 5), ReadUInt16(data, 7)); break;
+                    case (0x07, _): ReadBuffStatus(data); break;
                     default: _logger.LogDebug("Unhandled packet {Header:X2} {Code:X2}.", data[0], code); break;
                 }
             }
@@ -267,6 +278,18 @@ namespace Client.Main.Networking
             if (PlayersInView.TryGetValue(id, out var player))
                 PlayersInView[id] = player with { X = x, Y = y, TargetX = x, TargetY = y, Direction = direction };
             ObjectWalked?.Invoke(id, x, y, direction);
+        }
+
+        private void ReadBuffStatus(byte[] data)
+        {
+            bool active = data[3] != 0;
+            ushort playerId = ReadUInt16(data, 4);
+            byte effectId = data[6];
+            if (active)
+                _state.ActivateBuff(effectId, playerId);
+            else
+                _state.DeactivateBuff(effectId, playerId);
+            _buffs.ProcessMagicEffectStatus(playerId, effectId, active);
         }
 
         private static ushort ReadUInt16(byte[] data, int at) => (ushort)(data[at] << 8 | data[at + 1]);

@@ -1,10 +1,14 @@
 using Client.Main.Controls;
 using Client.Main.Networking;
 using Client.Main.Objects;
+using Client.Main.Objects.Effects;
+using Client.Main.Objects.Effects.Skills;
 using Client.Main.Objects.Player;
 using Client.Main.Worlds;
 using Microsoft.Extensions.Logging;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
+using Client.Main.Core.Client;
 using MUnique.OpenMU.Network.Packets;
 
 namespace Client.Main.Scenes
@@ -23,6 +27,7 @@ namespace Client.Main.Scenes
         };
 
         private readonly NetworkManager _network = MuGame.Network;
+        private MoveTargetPostEffectObject _moveTarget;
         private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<GameScene>();
 
         public GameScene((string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance) character)
@@ -30,15 +35,28 @@ namespace Client.Main.Scenes
             var state = _network.GetCharacterState();
             Hero = new PlayerObject(character.Class, character.Appearance) { Name = character.Name, NetworkId = state.Id };
             Hero.Location = new Vector2(state.PositionX, state.PositionY);
-            Hero.WalkRequested += (_, path) => _ = _network.GetCharacterService().SendWalkRequestAsync(path);
+            Hero.WalkRequested += (_, path) =>
+            {
+                _ = _network.GetCharacterService().SendWalkRequestAsync(path);
+                ShowMoveTarget(path[^1]);
+            };
 
             _network.ObjectsAdded += OnObjectsAdded;
             _network.PlayerAdded += OnPlayerAdded;
             _network.ObjectsRemoved += OnObjectsRemoved;
             _network.ObjectWalked += OnObjectWalked;
+            _network.SkillAnimation += OnSkillAnimation;
+            _network.AttackAnimation += OnAttackAnimation;
+            _network.Fireworks += OnFireworks;
+            _network.NovaStage += OnNovaStage;
+            _network.GetBuffManager().BuffChanged += OnBuffChanged;
+            BuffEffects = new BuffEffectManager(() => World);
         }
 
         public PlayerObject Hero { get; }
+
+        /// <summary>The lasting buff and debuff visuals on the walkers.</summary>
+        public BuffEffectManager BuffEffects { get; }
 
         public override async Task Load()
         {
@@ -131,8 +149,92 @@ namespace Client.Main.Scenes
             }
         });
 
+        private void OnSkillAnimation(ushort skillId, ushort casterId, ushort targetId) => MuGame.ScheduleOnMainThread(() =>
+        {
+            if (World == null || !World.TryGetWalkerById(casterId, out var caster))
+                return;
+            World.TryGetWalkerById((ushort)(targetId & 0x7FFF), out var target);
+            SkillVisualEffectRegistry.Play(new SkillEffectContext
+            {
+                Caster = caster,
+                World = World,
+                SkillId = skillId,
+                TargetId = targetId,
+                TargetPosition = target?.Position,
+            });
+        });
+
+        private void OnAttackAnimation(ushort attackerId, byte action, ushort targetId) => MuGame.ScheduleOnMainThread(() =>
+        {
+            if (World != null && World.TryGetWalkerById(attackerId, out var attacker) && attacker is PlayerObject player)
+            {
+                player.CurrentAction = (PlayerAction)action;
+                Objects.Effects.ArrowProjectileSpawner.SpawnNormal(player, targetId);
+            }
+        });
+
+        private void OnFireworks(byte x, byte y, byte kind) => MuGame.ScheduleOnMainThread(() =>
+        {
+            if (World != null)
+                FireworksEffect.Spawn(World, x, y, kind);
+        });
+
+        private void OnNovaStage(ushort casterId, byte stage) => MuGame.ScheduleOnMainThread(() =>
+        {
+            if (World != null)
+                NovaChargeEffect.UpdateStage(World, casterId, stage);
+        });
+
+        /// <summary>The marker on the tile the hero was sent to; it goes when the hero arrives.</summary>
+        private void ShowMoveTarget(Point tile)
+        {
+            if (_moveTarget != null)
+                World?.RemoveObject(_moveTarget);
+            _moveTarget?.Dispose();
+            var position = new Vector3((tile.X + 0.5f) * TerrainControl.TerrainScale, (tile.Y + 0.5f) * TerrainControl.TerrainScale, 0);
+            position.Z = World?.Terrain.RequestTerrainHeight(position.X, position.Y) ?? 0;
+            Hero.MoveTargetPosition = position;
+            _moveTarget = new MoveTargetPostEffectObject { Position = position };
+            World?.Objects.Add(_moveTarget);
+        }
+
+        public override void Update(GameTime gameTime)
+        {
+            base.Update(gameTime);
+            if (Status != GameControlStatus.Ready || World == null)
+                return;
+
+            if (_moveTarget != null && !Hero.IsMoving)
+            {
+                World.RemoveObject(_moveTarget);
+                _moveTarget.Dispose();
+                _moveTarget = null;
+            }
+
+            // F1–F10 use the skill on that hotkey on the walker under the mouse.
+            var game = MuGame.Instance;
+            var hotkeys = _network.KeyConfiguration.SkillHotkeys;
+            for (int i = 0; i < hotkeys.Length; i++)
+            {
+                var key = Keys.F1 + i;
+                if (game.Keyboard.IsKeyDown(key) && game.PrevKeyboard.IsKeyUp(key) && hotkeys[i] != KeyConfiguration.EmptySkill)
+                {
+                    var target = World.PickWalker((game.UiMouseState.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint());
+                    _ = _network.GetCharacterService().SendSkillUseAsync(hotkeys[i], target?.NetworkId ?? 0);
+                }
+            }
+        }
+
+        private void OnBuffChanged(ushort playerId, byte effectId, bool active)
+            => MuGame.ScheduleOnMainThread(() => BuffEffects.Apply(playerId, effectId, active));
+
         public override void Dispose()
         {
+            _network.SkillAnimation -= OnSkillAnimation;
+            _network.AttackAnimation -= OnAttackAnimation;
+            _network.Fireworks -= OnFireworks;
+            _network.NovaStage -= OnNovaStage;
+            _network.GetBuffManager().BuffChanged -= OnBuffChanged;
             _network.ObjectsAdded -= OnObjectsAdded;
             _network.PlayerAdded -= OnPlayerAdded;
             _network.ObjectsRemoved -= OnObjectsRemoved;

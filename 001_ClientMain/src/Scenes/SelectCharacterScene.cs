@@ -1,7 +1,6 @@
 using Client.Main.Controls;
 using Client.Main.Controls.UI.Ornate;
 using Client.Main.Controls.UI.SelectCharacter;
-using Client.Main.Graphics;
 using Client.Main.Networking;
 using Client.Main.Objects.Player;
 using Client.Main.Worlds;
@@ -247,20 +246,11 @@ namespace Client.Main.Scenes
             if (mouse.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released
                 && _creation == null && _dialog == null && !_panel.DisplayRectangle.Contains(mouse.Position))
             {
-                var ray = PickRay((mouse.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint());
+                var ray = WalkableWorldControl.PickRay((mouse.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint());
                 int hit = _figures.FindIndex(f => ray.Intersects(f.BoundingBoxWorld) != null);
                 if (hit >= 0)
                     Select(hit);
             }
-        }
-
-        private static Ray PickRay(Point screen)
-        {
-            var viewport = Controllers.GraphicsManager.Instance.GraphicsDevice.Viewport;
-            var camera = Camera.Instance;
-            var near = viewport.Unproject(new Vector3(screen.X, screen.Y, 0f), camera.Projection, camera.View, Matrix.Identity);
-            var far = viewport.Unproject(new Vector3(screen.X, screen.Y, 1f), camera.Projection, camera.View, Matrix.Identity);
-            return new Ray(near, Vector3.Normalize(far - near));
         }
 
         public void DiagnosticsOpenCreation() => OpenCreation();

@@ -18,6 +18,7 @@ namespace Client.Main.Core.Client
         private readonly object _lock = new();
         private readonly Dictionary<byte, byte[]> _inventory = new();
         private readonly Dictionary<ushort, SkillEntryState> _skills = new();
+        private readonly HashSet<(byte EffectId, ushort PlayerId)> _buffs = new();
 
         public ushort Id { get; set; }
         public string Name { get; set; }
@@ -92,6 +93,24 @@ namespace Client.Main.Core.Client
             lock (_lock)
                 _skills[skill.SkillId] = skill;
             SkillsChanged?.Invoke();
+        }
+
+        public bool HasActiveBuff(byte effectId, ushort playerId)
+        {
+            lock (_lock)
+                return _buffs.Contains((effectId, playerId));
+        }
+
+        public void ActivateBuff(byte effectId, ushort playerId)
+        {
+            lock (_lock)
+                _buffs.Add((effectId, playerId));
+        }
+
+        public void DeactivateBuff(byte effectId, ushort playerId)
+        {
+            lock (_lock)
+                _buffs.Remove((effectId, playerId));
         }
 
         public void ClearSkills()

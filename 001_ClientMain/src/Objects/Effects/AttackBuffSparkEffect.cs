@@ -85,7 +85,7 @@ internal sealed class AttackBuffSparkEffect : SourceSkillEffectBase
         // Bones the model cannot resolve are skipped without drawing.
         if (player.TryGetBoneWorldMatrix(bone, out var matrix))
         {
-            Batch.AddSprite(matrix.Translation, scale: 1.5f, lightColor: light);
+            Batch.AddSprite(matrix.Translation, scale: 1.5f, light: light);
         }
     }
 }

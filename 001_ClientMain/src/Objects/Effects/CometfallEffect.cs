@@ -31,7 +31,7 @@ internal sealed class CometfallEffect : SourceSkillEffectBase
     private readonly Blast[] _blasts = new Blast[2];
     private readonly Burst[] _rings = new Burst[2];
     private readonly Burst[] _explosions = new Burst[2];
-    private readonly SourceStonePool _stones = new(maxStones: 12, trailTails: 48);
+    private readonly SourceStonePool _stones = new(maxStones: 12, 48);
 
     public CometfallEffect(WalkerObject caster, Vector3 target)
         : base(caster, 5f, ReleaseDelaySeconds, 256)

@@ -16,7 +16,7 @@ internal sealed class DarkLordCriticalDamageEffect : SourceSkillEffectBase
     private readonly bool[] _active = new bool[2];
     private float _life = 10f;
 
-    public DarkLordCriticalDamageEffect(WalkerObject caster) : base(caster, totalLife: 5f, fps: 0.56f, skillNumber: 1) { }
+    public DarkLordCriticalDamageEffect(WalkerObject caster) : base(caster, 5f, 0.56f, 1) { }
 
     protected override async Task LoadEffectContent()
     {

@@ -14,7 +14,7 @@ internal sealed class DarkLordExplosionEffect : SourceSkillEffectBase
     /// <summary>
     /// With zero life and fps, the effect lasts only as long as the pool has a live bomb.
     /// </summary>
-    public DarkLordExplosionEffect(WalkerObject caster, Vector3 target) : base(caster, totalLife: 0f, fps: 0f, skillNumber: 63)
+    public DarkLordExplosionEffect(WalkerObject caster, Vector3 target) : base(caster, 0f, 0f, 63)
     {
         _target = target;
     }

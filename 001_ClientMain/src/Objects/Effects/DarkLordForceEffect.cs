@@ -34,7 +34,7 @@ internal sealed class DarkLordForceEffect : SourceSkillEffectBase
     private readonly Wave[] _trailWaves = new Wave[32];
     private readonly Beam[] _beams = new Beam[BeamCount];
 
-    public DarkLordForceEffect(WalkerObject caster) : base(caster, totalLife: 3f, fps: 0.56f, skillNumber: 1608) { }
+    public DarkLordForceEffect(WalkerObject caster) : base(caster, 3f, 0.56f, 1608) { }
 
     protected override async Task LoadEffectContent()
     {

@@ -205,7 +205,7 @@ internal sealed class ElectricSpikeEffect : SourceSkillEffectBase
                 continue;
             }
 
-            Batch.AddTrail(joint.Trail, SourceQuadBatch.TrailFaces.Both, joint.Light, SourceQuadBatch.TrailShade.FlareForce, (this._maxTails - 1) / 2, time, depthWrite: false);
+            Batch.AddTrail(joint.Trail, SourceQuadBatch.TrailFaces.Both, joint.Light, SourceQuadBatch.TrailShade.FlareForce, (this._maxTails - 1) / 2, time, false);
         }
 
         Batch.End();

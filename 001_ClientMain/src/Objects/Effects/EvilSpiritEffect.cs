@@ -55,7 +55,7 @@ internal sealed class EvilSpiritEffect : SourceSkillEffectBase
 
     /// <summary>Creates the evil-spirits controller for <paramref name="caster" />; load and start wait for <see cref="SourceSkillEffectBase.Play" />.</summary>
     public EvilSpiritEffect(WalkerObject caster)
-        : base(caster, emissionSeconds: 5f, releaseDelay: ReleaseDelaySeconds, soundChannelHandle: 512)
+        : base(caster, 5f, ReleaseDelaySeconds, 512)
     {
     }
 
@@ -63,7 +63,7 @@ internal sealed class EvilSpiritEffect : SourceSkillEffectBase
     {
         this._spiritTexture = await LoadTexture(SpiritTexturePath);
 
-        this._laserModel = await LoadModel(LaserModelPath, firstTexture: -2, lastTexture: -1);
+        this._laserModel = await LoadModel(LaserModelPath, -2, -1);
         if (this._laserModel != null)
         {
             this._laserModel.AnimationSpeed = 0f;

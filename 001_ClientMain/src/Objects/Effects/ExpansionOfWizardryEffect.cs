@@ -91,7 +91,7 @@ internal sealed class ExpansionOfWizardryEffect : SourceSkillEffectBase
 
     /// <summary>Creates the Expansion of Wizardry controller for <paramref name="caster" />; load and start wait for <see cref="SourceSkillEffectBase.Play" />.</summary>
     public ExpansionOfWizardryEffect(WalkerObject caster)
-        : base(caster, emissionSeconds: 0f, releaseDelay: 0f, soundChannelHandle: 2048)
+        : base(caster, 0f, 0f, 2048)
     {
     }
 
@@ -102,14 +102,14 @@ internal sealed class ExpansionOfWizardryEffect : SourceSkillEffectBase
         this._ghostTexture = await LoadTexture(GhostTexturePath);
         this._lightTexture = await LoadTexture(LightTexturePath);
 
-        this._bodyModel = await LoadModel(BodyModelPath, firstTexture: -1, lastTexture: -1);
+        this._bodyModel = await LoadModel(BodyModelPath, -1, -1);
         if (this._bodyModel != null)
         {
             this._bodyModel.AnimationSpeed = 0f;
             this._bodyModel.UseNormalBlend();
         }
 
-        this._flareModel = await LoadModel(FlareModelPath, firstTexture: -1, lastTexture: -1);
+        this._flareModel = await LoadModel(FlareModelPath, -1, -1);
         if (this._flareModel != null)
         {
             this._flareModel.AnimationSpeed = 0f;

@@ -53,7 +53,7 @@ internal sealed class FireBallEffect : SourceSkillEffectBase
     private readonly Fire[] _fires;
 
     public FireBallEffect(WalkerObject caster, WalkerObject target, bool meteor = false)
-        : base(caster, lifeSeconds: 5f, releaseDelaySeconds: ReleaseDelaySeconds, particleCapacity: 256)
+        : base(caster, 5f, ReleaseDelaySeconds, 256)
     {
         _target = target;
         _meteor = meteor;

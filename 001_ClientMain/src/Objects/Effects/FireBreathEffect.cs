@@ -34,7 +34,7 @@ internal sealed class FireBreathEffect : SourceSkillEffectBase
     private readonly SourceSparkPool _sparkPool = new(48, 192);
 
     public FireBreathEffect(WalkerObject caster)
-        : base(caster, lifeSeconds: 5f, releaseDelaySeconds: ReleaseDelaySeconds, particleCapacity: 512)
+        : base(caster, 5f, ReleaseDelaySeconds, 512)
     {
     }
 

@@ -3,7 +3,6 @@ using Microsoft.Xna.Framework.Graphics;
 using Client.Main.Graphics;
 using Client.Main.Models;
 using Client.Main.Objects;
-using Client.Main.Objects.Monsters;
 using Client.Main.Objects.Player;
 using Client.Main.Objects.Effects.Joints;
 
@@ -158,9 +157,9 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
                 // FireSlash src: CreateJoint (6, ..., Vector(0.5f, 0.5f, 1.f), 3, 10, 10.f, 10.f, 10.f, 10)
                 if (FpsCheck(1, factor))
                 {
-                    _thunders.Spawn(start, _handPosition, direction, elements: 3,
-                        elementSize: 10f, tailSize: 10f, randomTailSize: 10f,
-                        frequency: 10, light: ThunderLight);
+                    _thunders.Spawn(start, _handPosition, direction, 3,
+                        10f, 10f, 10f,
+                        10, ThunderLight);
                 }
             }
             else
@@ -246,17 +245,17 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
             //   rand() % 10 + 5.f, 5.f, 10.f, 10, Vector3(0.5f, 0.5f, 1.f))
             if (FpsCheck(1, factor))
             {
-                _thunders.Spawn(previous, _slashPosition, _slashAngle, elements: 3,
-                    elementSize: MuGame.Random.Next(10) + 5f, tailSize: 5f,
-                    randomTailSize: 10f, frequency: 10, light: ThunderLight);
+                _thunders.Spawn(previous, _slashPosition, _slashAngle, 3,
+                    MuGame.Random.Next(10) + 5f, 5f,
+                    10f, 10, ThunderLight);
             }
 
             // FireSlash src: CreateJoint (..., 3, rand() % 8 + 4.f, 5.f, ...)
             if (FpsCheck(1, factor))
             {
-                _thunders.Spawn(previous, _slashPosition, _slashAngle, elements: 3,
-                    elementSize: MuGame.Random.Next(8) + 4f, tailSize: 5f,
-                    randomTailSize: 10f, frequency: 10, light: ThunderLight);
+                _thunders.Spawn(previous, _slashPosition, _slashAngle, 3,
+                    MuGame.Random.Next(8) + 4f, 5f,
+                    10f, 10, ThunderLight);
             }
         }
 
@@ -400,7 +399,7 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
                     SamplerState.LinearWrap))
         {
             Batch.AddTrail(_trail, SourceQuadBatch.TrailFaces.Two, new Vector3(_slashLight),
-                SourceQuadBatch.TrailShade.JointForce, _trail.MaxTails - 1, 0f, false, 0f, SourceQuadBatch.TrailShadeFlags.None);
+                SourceQuadBatch.TrailShade.JointForce, _trail.MaxTails - 1, 0f, false, 0f, 0);
 
             Batch.End();
         }
@@ -426,11 +425,11 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
                     float u = (frame % 4) * 0.25f;
                     Batch.AddSpriteRegion(
                         p.Position,
-                        w: _fireTexture.Width * p.Scale * 0.25f,
-                        h: _fireTexture.Height * p.Scale,
+                        _fireTexture.Width * p.Scale * 0.25f,
+                        _fireTexture.Height * p.Scale,
                         p.Light,
-                        rotation: 0f,
-                        u, v: 0f, width: 0.25f, height: 1f);
+                        0f,
+                        u, 0f, 0.25f, 1f);
                 }
             }
 
@@ -448,7 +447,7 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
             {
                 if (p.Live)
                 {
-                    Batch.AddSprite(p.Position, p.Scale, p.Light, rotation: 0f);
+                    Batch.AddSprite(p.Position, p.Scale, p.Light, 0f);
                 }
             }
 

@@ -82,7 +82,7 @@ namespace Client.Main.Objects.Effects
         private readonly ModelFx[] _models = new ModelFx[192];
         private readonly Particle[] _explosions = new Particle[8];
         private readonly Particle[] _fires = new Particle[128];
-        private readonly SourceSparkPool _sparkPool = new SourceSparkPool(joints: 96, sparks: 32);
+        private readonly SourceSparkPool _sparkPool = new SourceSparkPool(96, 32);
         private readonly SourceModelRenderer[] _renderers = new SourceModelRenderer[(int)Kind.Count];
         private readonly float[] _kindFrame = new float[(int)Kind.Count];
         private readonly int _kind;

@@ -34,7 +34,7 @@ internal sealed class HealingCircleEffect : SourceSkillEffectBase
     private float _lifeTime;
 
     public HealingCircleEffect(WalkerObject caster, WalkerObject owner, int subType, string sound)
-        : base(caster, lifeSeconds: 5f, releaseDelaySeconds: ReleaseDelaySeconds, priority: 256)
+        : base(caster, 5f, ReleaseDelaySeconds, 256)
     {
         _owner = owner;
         _sound = sound;

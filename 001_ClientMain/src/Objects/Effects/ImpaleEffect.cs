@@ -4,7 +4,6 @@ using Client.Main.Controllers;
 using Client.Main.Graphics;
 using Client.Main.Objects.Effects.Joints;
 using Client.Main.Objects.Player;
-using Client.Main.Objects.Triggers;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System.Threading.Tasks;

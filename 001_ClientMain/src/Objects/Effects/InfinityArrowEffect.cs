@@ -50,7 +50,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
         for (int i = 0; i < ArrowPaths.Length; i++)
         {
             // A model that fails to load leaves its slot null; drawing skips null arrows.
-            var arrow = await LoadModel(ArrowPaths[i], folderModel: -2, folderTexture: -1);
+            var arrow = await LoadModel(ArrowPaths[i], -2, -1);
             if (arrow != null)
             {
                 // The arrows do not animate on their own; their frame is set explicitly.
@@ -60,7 +60,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
             _arrows[i] = arrow;
         }
 
-        var carrier = await LoadModel(CarrierPath, folderModel: -2, folderTexture: -1);
+        var carrier = await LoadModel(CarrierPath, -2, -1);
         _carrier = carrier;
         if (_carrier != null)
         {
@@ -84,7 +84,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
 
     private Vector3 ChestPosition
     {
-        get { return GetCasterBonePosition(ChestBone, verticalOffset: 100f); }
+        get { return GetCasterBonePosition(ChestBone, 100f); }
     }
 
     protected override void OnTick(float factor)

@@ -57,7 +57,7 @@ internal sealed class LanceEffect : SourceSkillEffectBase
     }
 
     public LanceEffect(WalkerObject caster, WalkerObject target)
-        : base(caster, apexHeight: 5f, fuseTime: 0.56f, jointCap: 64)
+        : base(caster, 5f, 0.56f, 64)
     {
         _target = target;
     }

@@ -22,7 +22,7 @@ internal sealed class NovaReleaseEffect : SourceSkillEffectBase
     private float _circleLifeTime;
 
     public NovaReleaseEffect(WalkerObject caster, byte stage)
-        : base(caster, lifeTimeSeconds: 14f, startDelaySeconds: ReleaseDelaySeconds, maximumVertices: 1024 * 2)
+        : base(caster, 14f, ReleaseDelaySeconds, 1024 * 2)
     {
         this._stage = stage;
     }

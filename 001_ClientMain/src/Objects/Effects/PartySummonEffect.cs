@@ -35,15 +35,15 @@ internal sealed class PartySummonEffect : SourceSkillEffectBase
     /// HasActiveContent are what run out.
     /// </summary>
     public PartySummonEffect(WalkerObject caster)
-        : base(caster, lifeTimeSeconds: float.MaxValue, startDelaySeconds: 0.2f, maximumVertices: 25664)
+        : base(caster, float.MaxValue, 0.2f, 25664)
     {
     }
 
     protected override async Task LoadEffectContent()
     {
         // Either model may come back null, and every later use checks for that.
-        this._circle = await LoadModel(CircleModelPath, bodyLights: 0);
-        this._circleLight = await LoadModel(CircleLightModelPath, bodyLights: 0);
+        this._circle = await LoadModel(CircleModelPath, 0);
+        this._circleLight = await LoadModel(CircleLightModelPath, 0);
         foreach (var model in new[] { this._circle, this._circleLight })
         {
             if (model != null)

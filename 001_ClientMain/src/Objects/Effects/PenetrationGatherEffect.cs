@@ -22,7 +22,7 @@ internal sealed class PenetrationGatherEffect : SourceSkillEffectBase
     private int _sprites;
 
     public PenetrationGatherEffect(WalkerObject caster)
-        : base(caster, lifeTimeSeconds: float.MaxValue, startDelaySeconds: StartDelaySeconds, maximumVertices: 128)
+        : base(caster, float.MaxValue, StartDelaySeconds, 128)
     {
     }
 

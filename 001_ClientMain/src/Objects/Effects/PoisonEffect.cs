@@ -40,7 +40,7 @@ internal sealed class PoisonEffect : SourceSkillEffectBase
     protected override async System.Threading.Tasks.Task LoadEffectContent()
     {
         this._smokeTexture = await LoadTexture(SmokeTexturePath);
-        this._model = await this.LoadModel(ModelPath, skillId: SkillId, bodyPartType: -1);
+        this._model = await this.LoadModel(ModelPath, SkillId, -1);
         if (this._model != null)
         {
             // The animation is frozen here because OnTick sets the frame from _poisonFrame.
@@ -159,8 +159,8 @@ internal sealed class PoisonEffect : SourceSkillEffectBase
                 new Vector3(0F, 0F, MathHelper.ToRadians(this._poisonAngle.Z)),
                 scale: 1F,
                 light: light,
-                color: MathF.Max(alpha, 0.003F),
-                opacity: MathF.Min(1F, MathF.Max(alpha, 0.003F)));
+                MathF.Max(alpha, 0.003F),
+                MathF.Min(1F, MathF.Max(alpha, 0.003F)));
         }
 
         if (this.Batch.Begin(this._smokeTexture, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))

@@ -37,7 +37,7 @@ namespace Client.Main.Objects.Effects
         private readonly Smoke[] _smokes = new Smoke[400];
 
         public PowerSlashEffect(WalkerObject caster)
-            : base(caster, light: 0f, loop: 0f, period: 512)
+            : base(caster, 0f, 0f, 512)
         {
         }
 

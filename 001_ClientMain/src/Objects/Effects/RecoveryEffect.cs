@@ -53,7 +53,7 @@ namespace Client.Main.Objects.Effects
         private readonly float[] _twlightAngle = new float[3];
 
         public RecoveryEffect(WalkerObject caster, WalkerObject target, bool remoteCaster)
-            : base(target, light: 0f, loop: 0f, period: 256)
+            : base(target, 0f, 0f, 256)
         {
             _target = target;
             _remoteCaster = remoteCaster;

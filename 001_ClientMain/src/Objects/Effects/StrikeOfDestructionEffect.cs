@@ -570,8 +570,8 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
         TerrainControl terrain = World?.Terrain;
 
         // One shared decal pass: the two blows and every model but the grand crack.
-        if (Batch.Begin(_decalTexture, Blendings.OneOneAdditive, depthState: DepthStencilState.DepthRead,
-            samplerState: SamplerState.LinearClamp))
+        if (Batch.Begin(_decalTexture, Blendings.OneOneAdditive, depth: DepthStencilState.DepthRead,
+            sampler: SamplerState.LinearClamp))
         {
             // Blows show their decal, sprite and flare only in their last 24 ticks. The first 16
             // ticks after OnStart draw nothing for the blows.
@@ -644,8 +644,8 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
         // blow 0 -- an additive sword flash 65 units above the blow.
         if (_blow0.Live && _blow0.LifeTime <= 24f
             && Batch.Begin(_swordTexture, Blendings.OneOneAdditive,
-                depthState: DepthStencilState.DepthRead,
-                samplerState: SamplerState.LinearClamp))
+                depth: DepthStencilState.DepthRead,
+                sampler: SamplerState.LinearClamp))
         {
             Batch.AddSprite(_blow0.Position + new Vector3(0f, 0f, 65f),
                 MuGame.Random.Next(10) * 0.011f + 3f,
@@ -656,8 +656,8 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
         // blow 1 -- a bluish flare 100 units above the blow.
         if (_blow1.Live && _blow1.LifeTime <= 24f
             && Batch.Begin(_lightTexture, Blendings.OneOneAdditive,
-                depthState: DepthStencilState.DepthRead,
-                samplerState: SamplerState.LinearClamp))
+                depth: DepthStencilState.DepthRead,
+                sampler: SamplerState.LinearClamp))
         {
             // Halves red and green and keeps blue, so the flare fades with the blow's light but
             // stays bluish.
@@ -676,8 +676,8 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
         DrawWaterfalls(_waterfall3Texture, waterfall5: false);
 
         if (Batch.Begin(_smokeTexture, Blendings.OneOneAdditive,
-            depthState: DepthStencilState.DepthRead,
-            samplerState: SamplerState.LinearClamp))
+            depth: DepthStencilState.DepthRead,
+            sampler: SamplerState.LinearClamp))
         {
             for (int i = 0; i < _smokes.Length; i++)
             {
@@ -697,8 +697,8 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
     {
         // When the batch cannot begin, no waterfall of this texture is drawn this frame.
         if (!Batch.Begin(texture, Blendings.OneOneAdditive,
-            depthState: DepthStencilState.DepthRead,
-            samplerState: SamplerState.LinearClamp))
+            depth: DepthStencilState.DepthRead,
+            sampler: SamplerState.LinearClamp))
         {
             return;
         }

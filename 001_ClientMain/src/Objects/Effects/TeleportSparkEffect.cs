@@ -32,7 +32,7 @@ internal sealed class TeleportSparkEffect : SourceSkillEffectBase
     private float _lifeTime = 10f;
 
     public TeleportSparkEffect(WalkerObject owner, Vector3 position, bool playSound)
-        : base(owner, duration: 0f, lifeSeconds: 0f, skillFrameOffset: 128)
+        : base(owner, 0f, 0f, 128)
     {
         this._position = position;
         this._playSound = playSound;

@@ -51,7 +51,7 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
     private readonly SourceModelRenderer[] _stoneRenderers = new SourceModelRenderer[2];
 
     public TwisterEffect(WalkerObject caster)
-        : base(caster, duration: 5f, lifeSeconds: ReleaseDelaySeconds, skillFrameOffset: 1024)
+        : base(caster, 5f, ReleaseDelaySeconds, 1024)
     {
     }
 

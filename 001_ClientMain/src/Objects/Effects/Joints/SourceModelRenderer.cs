@@ -245,7 +245,7 @@ internal sealed class SourceModelRenderer : ModelObject
     public bool ChromeBrightPass { get; set; }
     public bool ChromePass5 { get; set; }
 
-    public void DrawInstance(Vector3 position, Vector3 angleRadians, float scale, Vector3 light, float blendMeshLight, float alpha = 1f)
+    public void DrawInstance(Vector3 position, Vector3 angleRadians, float scale, Vector3 light, float blendMeshLight = 1f, float alpha = 1f)
     {
         // Near-zero light or alpha skips all drawing, including the chrome pass.
         if (Status != GameControlStatus.Ready || Model == null || blendMeshLight <= 0.002f || alpha <= 0.002f)

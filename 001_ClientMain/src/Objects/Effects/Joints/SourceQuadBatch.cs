@@ -112,7 +112,7 @@ internal sealed class SourceQuadBatch : IDisposable
     /// Resets the quad count without flushing, so quads added since the last End are dropped. Call
     /// End before starting the next batch.
     /// </summary>
-    public bool Begin(Texture2D texture, BlendState blend, DepthStencilState depth, SamplerState sampler)
+    public bool Begin(Texture2D texture, BlendState blend, DepthStencilState depth, SamplerState sampler = null)
     {
         if (_effect == null || texture == null || texture.IsDisposed)
         {
@@ -122,7 +122,7 @@ internal sealed class SourceQuadBatch : IDisposable
         _texture = texture;
         _blend = blend;
         _depth = depth;
-        _sampler = sampler;
+        _sampler = sampler ?? SamplerState.LinearClamp;
         _quadCount = 0;
         _begun = true;
         // Clears any tint left by an earlier BeginFlatColor.
@@ -425,6 +425,10 @@ internal sealed class SourceQuadBatch : IDisposable
             (u * cos - v * sin) * aspect + 0.5f,
             (u * sin + v * cos) + 0.5f);
     }
+
+    /// <summary>A white, two-sided, flat-lit trail whose texture spans <paramref name="segments"/> segments.</summary>
+    public void AddTrail(SourceTrail trail, int segments)
+        => AddTrail(trail, TrailFaces.Both, Vector3.One, TrailShade.Flat, segments);
 
     public void AddTrail(
         SourceTrail trail,

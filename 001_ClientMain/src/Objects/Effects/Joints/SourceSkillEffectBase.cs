@@ -30,7 +30,7 @@ internal abstract class SourceSkillEffectBase : EffectObject
 
     protected abstract void OnDraw();
 
-    protected SourceSkillEffectBase(WalkerObject caster, float triggerFrame, float triggerTimeoutSeconds, int maxQuads)
+    protected SourceSkillEffectBase(WalkerObject caster, float triggerFrame = 0f, float triggerTimeoutSeconds = 0f, int maxQuads = 64)
     {
         Caster = caster ?? throw new ArgumentNullException(nameof(caster));
         _triggerFrame = triggerFrame;

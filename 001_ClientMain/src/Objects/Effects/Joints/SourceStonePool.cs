@@ -116,7 +116,7 @@ internal sealed class SourceStonePool
     /// <summary>
     /// Regular stone (sub 0), stationary stone (sub 1) or heavier, faster stone (sub 10).
     /// </summary>
-    public void Spawn(Vector3 position, Vector3 angleDeg, Vector3 light, int subType)
+    public void Spawn(Vector3 position, Vector3 angleDeg, Vector3 light, int subType = 0)
     {
         // When every slot is live the spawn is dropped.
         for (var i = 0; i < _stones.Length; i++)

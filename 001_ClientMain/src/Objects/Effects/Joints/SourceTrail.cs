@@ -42,7 +42,7 @@ internal sealed class SourceTrail
         Clear();
     }
 
-    public void Push(Vector3 position, Vector3 angleDeg, float scale)
+    public void Push(Vector3 position, Vector3 angleDeg, float scale = 1f)
     {
         SourceJointMath.AngleBasis(angleDeg, out var right, out _, out var up);
         Push(position, right, up, scale);
@@ -55,7 +55,7 @@ internal sealed class SourceTrail
         Push(position, right, up, scale);
     }
 
-    public void Push(Vector3 position, Vector3 right, Vector3 up, float scale)
+    public void Push(Vector3 position, Vector3 right, Vector3 up, float scale = 1f)
     {
         // Once Count reaches MaxTails, each push overwrites the oldest point.
         _head = (_head + 1) % MaxTails;

@@ -75,9 +75,9 @@ internal sealed class BeastUppercutEffect : SourceSkillEffectBase
     /// </summary>
     public BeastUppercutEffect(WalkerObject caster, ushort targetId)
         : base(caster,
-            delaySeconds: caster is PlayerObject && caster.IsMainWalker ? 2.0f : 0f,
-            dynamicLightIntensity: 0.56f,
-            maxBatchSprites: 512)
+            caster is PlayerObject && caster.IsMainWalker ? 2.0f : 0f,
+            0.56f,
+            512)
     {
         // Only the low 15 bits identify the target; the top bit is dropped.
         _targetId = (ushort)(targetId & 0x7FFF);

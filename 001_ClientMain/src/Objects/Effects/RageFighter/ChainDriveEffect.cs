@@ -271,7 +271,7 @@ namespace Client.Main.Objects.Effects.RageFighter
                 SourceJointMath.AngleBasis(angleDeg, out ribbon.Right, out _, out ribbon.Up);
                 var trail = _ribbonTrails[i];
                 trail.Reset(ribbon.MaxTails);
-                trail.Push(position, ribbon.Right, ribbon.Up, width: 100f);
+                trail.Push(position, ribbon.Right, ribbon.Up, 100f);
                 // _liveCount counts live entries across every pool. Each spawn adds one and each
                 // expiry removes one, and HasActiveContent depends on this balance. When a pool is
                 // full, the spawn is dropped and nothing is counted.
@@ -288,7 +288,7 @@ namespace Client.Main.Objects.Effects.RageFighter
             {
                 ref var ribbon = ref _ribbons[i];
                 if (!ribbon.Live) continue;
-                _ribbonTrails[i].Push(position, ribbon.Right, ribbon.Up, width: 100f);
+                _ribbonTrails[i].Push(position, ribbon.Right, ribbon.Up, 100f);
                 ribbon.LifeTime -= factor;
                 if (ribbon.LifeTime < 0f) { ribbon.Live = false; _liveCount--; }
             }

@@ -399,8 +399,8 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
                 _magicScale,
                 _magicLight,
                 -_ownerAngle.Z,
-                textureV: 1f,
-                priority: 5f);
+                1f,
+                5f);
             Batch.AddTerrainDecal(
                 terrain,
                 _origin.X,
@@ -409,8 +409,8 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
                 _magicScale,
                 _magicLight,
                 -_ownerAngle.Z,
-                textureV: 1f,
-                priority: 5f);
+                1f,
+                5f);
             Batch.End();
         }
 
@@ -427,8 +427,8 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
                 _cloudScale,
                 _cloudLight,
                 cloudAngle,
-                textureV: 1f,
-                priority: 5f);
+                1f,
+                5f);
             Batch.End();
         }
 
@@ -446,7 +446,7 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
                     continue;
                 }
 
-                _windRenderer.DrawInstance(_origin, windAngle, wave.Scale, wave.Light * 6f, textureScrollU: 1f, textureScrollV: 1f);
+                _windRenderer.DrawInstance(_origin, windAngle, wave.Scale, wave.Light * 6f, 1f, 1f);
             }
         }
 
@@ -456,12 +456,12 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
                 MathHelper.ToRadians(_shockAngle.X),
                 MathHelper.ToRadians(_shockAngle.Y),
                 MathHelper.ToRadians(_shockAngle.Z));
-            _shockRenderer.DrawInstance(_shockPosition, shockAngle, _shockScale, _shockLight, textureScrollU: 1f, textureScrollV: 1f);
+            _shockRenderer.DrawInstance(_shockPosition, shockAngle, _shockScale, _shockLight, 1f, 1f);
             // While in sub type 3 the wave is drawn a second time, doubling its additive
             // brightness.
             if (_shockSubType == 3)
             {
-                _shockRenderer.DrawInstance(_shockPosition, shockAngle, _shockScale, _shockLight, textureScrollU: 1f, textureScrollV: 1f);
+                _shockRenderer.DrawInstance(_shockPosition, shockAngle, _shockScale, _shockLight, 1f, 1f);
             }
         }
 

@@ -24,6 +24,6 @@ public sealed class WeaknessSkillEffect : ISkillVisualEffect
     /// </summary>
     public WorldObject? CreateEffect(SkillEffectContext context)
         => context.Caster != null && context.World != null
-            ? new SummonerCurseEffect(context.Caster, debuff: true)
+            ? new SummonerCurseEffect(context.Caster, weakness: true)
             : null;
 }

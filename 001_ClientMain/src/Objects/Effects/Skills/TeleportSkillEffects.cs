@@ -15,7 +15,7 @@ public sealed class TeleportSkillEffect : ISkillVisualEffect
             return null;
         }
 
-        return new TeleportSparkEffect(context.Caster, context.Caster.WorldPosition.Translation);
+        return new TeleportSparkEffect(context.Caster, context.Caster.WorldPosition.Translation, true);
     }
 }
 

@@ -90,6 +90,31 @@ namespace Client.Main.Objects.Effects.Summoner
         private float _circleLife;
         private int _jointCount;
 
+        /// <summary>
+        /// Kind and Skill share ordinals 0–3, so the kind selects the base class's cast tint. The
+        /// release lights follow the same per-kind palette as the base: purple Sleep, white Blind
+        /// (drawn with negative blend), amber Thorns and red Berserker.
+        /// </summary>
+        public AliceBuffEffect(WalkerObject caster, WalkerObject? target, Kind kind)
+            : base(caster, (Skill)kind, 1024)
+        {
+            this._target = target!;
+            (Vector3 shiny, Vector3 pin, Vector3 particle) = kind switch
+            {
+                Kind.Sleep => (new Vector3(0.5f, 0.2f, 0.8f), new Vector3(0.7f, 0f, 0.8f), new Vector3(0.6f, 0.1f, 0.8f)),
+                Kind.Blind => (Vector3.One, Vector3.One, Vector3.One),
+                Kind.Thorns => (new Vector3(0.8f, 0.5f, 0.2f), new Vector3(0.8f, 0.5f, 0.2f), new Vector3(0.8f, 0.5f, 0.2f)),
+                Kind.Berserker => (new Vector3(1f, 0.1f, 0.2f), new Vector3(1f, 0.1f, 0.2f), new Vector3(1f, 0.1f, 0.2f)),
+                _ => (Vector3.One, new Vector3(0.25f, 1f, 0.7f), new Vector3(0.25f, 1f, 0.7f)),
+            };
+            this._circleLight = particle;
+            // The ring light is added to the terrain light, so it is kept at half strength.
+            this._ringLight = particle * 0.5f;
+            this._flareLight = pin;
+            this._shinyLight = shiny;
+            this._jointLight = particle;
+        }
+
         protected override async Task LoadReleaseContent()
         {
             this._magicTexture = await LoadTexture(MagicTexturePath);

@@ -321,7 +321,7 @@ internal sealed class ChainLightningEffect : SourceSkillEffectBase
 
         // Flashes are drawn after the pooled thunder. End is only reached after a successful
         // Begin.
-        if (_flashCount == 0 || !this.Batch.Begin(_lightTexture, blending: Blendings.OneOneAdditive, depthStencil: DepthStencilState.DepthRead, samplerState: SamplerState.LinearClamp))
+        if (_flashCount == 0 || !this.Batch.Begin(_lightTexture, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))
         {
             return;
         }

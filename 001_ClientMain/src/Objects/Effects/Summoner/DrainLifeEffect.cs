@@ -497,7 +497,7 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
         this.DrawJoints(_ghostTexture, ghost: true);
         this.DrawJoints(_energyTexture, ghost: false);
 
-        if (this.Batch.Begin(_lightTexture, blending: Blendings.OneOneAdditive, depthStencil: DepthStencilState.DepthRead, samplerState: SamplerState.LinearClamp))
+        if (this.Batch.Begin(_lightTexture, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))
         {
             for (var index = 0; index < _particles.Length; index++)
             {
@@ -511,7 +511,7 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
             this.Batch.End();
         }
 
-        if (this.Batch.Begin(_flareTexture, blending: Blendings.OneOneAdditive, depthStencil: DepthStencilState.DepthRead, samplerState: SamplerState.LinearClamp))
+        if (this.Batch.Begin(_flareTexture, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))
         {
             for (var index = 0; index < s_joints.Length; index++)
             {
@@ -533,7 +533,7 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
 
     private void DrawJoints(Texture2D texture, bool ghost)
     {
-        if (!this.Batch.Begin(texture, blending: Blendings.OneOneAdditive, depthStencil: DepthStencilState.DepthRead, samplerState: SamplerState.LinearClamp))
+        if (!this.Batch.Begin(texture, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))
         {
             return;
         }

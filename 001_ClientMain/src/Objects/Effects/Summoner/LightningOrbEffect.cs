@@ -7,7 +7,6 @@ using Client.Main.Graphics;
 using Client.Main.Models;
 using Client.Main.Objects.Effects.Joints;
 using Client.Main.Objects.Player;
-using Client.Main.Objects.World;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System.Threading.Tasks;

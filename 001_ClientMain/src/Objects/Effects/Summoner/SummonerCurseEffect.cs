@@ -48,7 +48,7 @@ internal sealed class SummonerCurseEffect : AliceSkillEffectBase
     private float _pinLife;
 
     public SummonerCurseEffect(WalkerObject caster, bool weakness)
-        : base(caster, weakness ? Skill.CurseSummoning : Skill.Enervation, maxQuads: 256)
+        : base(caster, weakness ? Skill.Weakness : Skill.Enervation, maxQuads: 256)
     {
         _weakness = weakness;
     }
