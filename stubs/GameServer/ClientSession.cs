@@ -14,7 +14,7 @@ namespace GameServer;
 /// One connected client: its decrypted packets go to the world one after another, and the packets the world
 /// queues for it leave in that same order through one send loop (so nothing is sent while the world's lock is held).
 /// </summary>
-internal sealed class ClientSession
+internal sealed class ClientSession : IHostedSession
 {
     private readonly Channel<byte[]> _outgoing = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
     private readonly SocketConnection _socket;
@@ -43,6 +43,9 @@ internal sealed class ClientSession
 
     /// <summary>The object id of the character in the game.</summary>
     public ushort Id { get; set; }
+
+    /// <summary>Whether the player set itself offline for its friends (until it leaves the game).</summary>
+    public bool AppearsOffline { get; set; }
 
     /// <summary>Queues a packet; after the client is gone it is dropped.</summary>
     public void Send(byte[] packet) => _outgoing.Writer.TryWrite(packet);

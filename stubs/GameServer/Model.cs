@@ -1,5 +1,6 @@
 // Part of the game server stand-in (a plain stand-in for the game's server, which cannot be had here).
 using MUnique.OpenMU.Network.Packets;
+using MUnique.OpenMU.Network.Packets.ServerToClient;
 
 namespace GameServer;
 
@@ -30,6 +31,23 @@ internal sealed class Character
     public uint Zen { get; set; }
     public ulong Experience { get; set; }
     public ushort[] Skills { get; init; } = [];
+
+    /// <summary>The names of the characters this one added as friends (one-sided).</summary>
+    public List<string> Friends { get; } = new();
+
+    /// <summary>The letters this character received.</summary>
+    public List<Letter> Letters { get; } = new();
+
+    /// <summary>The index the next letter to this character gets (counting up from 1).</summary>
+    public ushort NextLetterIndex { get; set; } = 1;
+
+    /// <summary>The 30 bytes of the key configuration the client saved, or null for the default.</summary>
+    public byte[]? KeyConfiguration { get; set; }
+
+    /// <summary>The guild the character is in, or null.</summary>
+    public Guild? Guild { get; set; }
+
+    public GuildMemberRole GuildRole { get; set; }
 
     public ushort MaxHealth => (ushort)(60 + Vitality);
     public ushort MaxMana => (ushort)(20 + Energy);
@@ -70,4 +88,54 @@ internal sealed class Monster(ushort id, ushort type, byte x, byte y, bool wande
     public byte Direction { get; set; } = 2;
     public bool Wanders { get; } = wanders;
     public long NextMoveAt { get; set; }
+}
+
+/// <summary>A letter in a character's box.</summary>
+internal sealed class Letter
+{
+    public required ushort Index { get; init; }
+    public required string Sender { get; init; }
+    public required string Timestamp { get; init; }
+    public required string Subject { get; init; }
+    public required string Text { get; init; }
+    public bool Read { get; set; }
+}
+
+/// <summary>A guild and its members (the stand-in has just one, "Lorencia").</summary>
+internal sealed class Guild
+{
+    public required uint Id { get; init; }
+    public required string Name { get; init; }
+    public byte Type { get; init; }
+
+    /// <summary>8x8 colour indexes, packed 4 bits each, high nibble first (32 bytes).</summary>
+    public required byte[] Mark { get; init; }
+
+    public List<Character> Members { get; } = new();
+
+    /// <summary>The one guild of the stand-in, with a diamond in its mark.</summary>
+    public static Guild CreateLorencia()
+    {
+        var mark = new byte[32];
+        for (int i = 0; i < 64; i++)
+        {
+            int x = i % 8, y = i / 8;
+            int distance = Math.Abs(2 * x - 7) + Math.Abs(2 * y - 7); // 2..14 from the middle
+            byte colour = distance <= 6 ? (byte)4 : distance <= 8 ? (byte)1 : (byte)0;
+            mark[i / 2] |= (byte)(i % 2 == 0 ? colour << 4 : colour);
+        }
+
+        return new Guild { Id = 1, Name = "Lorencia", Type = 0, Mark = mark };
+    }
+}
+
+/// <summary>A private chat room on the chat server: the tokens handed out for it and who is in it.</summary>
+internal sealed class ChatRoom(ushort id)
+{
+    public ushort Id { get; } = id;
+
+    /// <summary>Token -> the name of the character it was given to.</summary>
+    public Dictionary<uint, string> Tokens { get; } = new();
+
+    public List<ChatSession> Members { get; } = new();
 }

@@ -2,6 +2,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using MUnique.OpenMU.Network;
+using MUnique.OpenMU.Network.Packets.ServerToClient;
 
 namespace GameServer;
 
@@ -9,6 +10,15 @@ namespace GameServer;
 internal static class Packets
 {
     public static ushort ReadUInt16(byte[] p, int at) => BinaryPrimitives.ReadUInt16BigEndian(p.AsSpan(at));
+
+    public static uint ReadUInt32(byte[] p, int at) => BinaryPrimitives.ReadUInt32BigEndian(p.AsSpan(at));
+
+    /// <summary>Applies the Xor3 key in place (the key index counts from the span's start); its own inverse.</summary>
+    public static void Xor3(Span<byte> data)
+    {
+        for (int i = 0; i < data.Length; i++)
+            data[i] ^= DefaultKeys.Xor3Keys[i % 3];
+    }
 
     /// <summary>A 10-byte, zero-padded UTF-8 name field.</summary>
     public static string ReadName(ReadOnlySpan<byte> field)
@@ -100,7 +110,7 @@ internal static class Packets
     /// [20] game options 1, [21..23] potion hotkeys 0xFF, [24] chat log box 0, [25] Ctrl+F4 potion hotkey 0xFF,
     /// [26..29] potion levels 0.
     /// </summary>
-    public static byte[] KeyConfiguration(ushort[] skills) => C1(0xF3, 0x30, 34, p =>
+    public static byte[] DefaultKeyConfiguration(ushort[] skills) => C1(0xF3, 0x30, 34, p =>
     {
         p.AsSpan(4, 20).Fill(0xFF);
         for (int i = 0; i < Math.Min(skills.Length, 10); i++)
@@ -113,6 +123,9 @@ internal static class Packets
         p.AsSpan(25, 3).Fill(0xFF);
         p[29] = 0xFF;
     });
+
+    /// <summary>The key configuration the client saved (30 bytes).</summary>
+    public static byte[] KeyConfiguration(byte[] saved) => C1(0xF3, 0x30, 34, p => saved.AsSpan(0, 30).CopyTo(p.AsSpan(4)));
 
     public static byte[] AddMonsters(IReadOnlyList<Monster> monsters) => C2(0x13, null, 5 + 10 * monsters.Count, p =>
     {
@@ -156,11 +169,14 @@ internal static class Packets
         BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(7), target);
     });
 
-    private static void WriteName(Span<byte> field, string name)
+    private static void WriteName(Span<byte> field, string name) => WriteText(field[..10], name);
+
+    /// <summary>Text into a fixed, zero-padded field (cut at the field's end).</summary>
+    private static void WriteText(Span<byte> field, string text)
     {
-        var bytes = Encoding.UTF8.GetBytes(name);
-        field[..10].Clear();
-        bytes.AsSpan(0, Math.Min(10, bytes.Length)).CopyTo(field);
+        var bytes = Encoding.UTF8.GetBytes(text);
+        field.Clear();
+        bytes.AsSpan(0, Math.Min(field.Length, bytes.Length)).CopyTo(field);
     }
 
     /// <summary>C1 [len] 07 (length 7): [3] 1 starts / 0 ends, [4..5] holder id, [6] effect number.</summary>
@@ -178,6 +194,178 @@ internal static class Packets
         p[4] = x;
         p[5] = y;
     });
+
+    // ---- Messenger ----
+
+    /// <summary>C2 C0: [4] max letters [5] count, then 11 bytes each from 6: name, server id.</summary>
+    public static byte[] FriendList(IReadOnlyList<(string Name, byte ServerId)> friends) => C2(0xC0, null, 6 + 11 * friends.Count, p =>
+    {
+        p[4] = 50;
+        p[5] = (byte)friends.Count;
+        for (int i = 0; i < friends.Count; i++)
+        {
+            WriteName(p.AsSpan(6 + 11 * i), friends[i].Name);
+            p[16 + 11 * i] = friends[i].ServerId;
+        }
+    });
+
+    public static byte[] AddFriendResult(byte result, string name, byte serverId) => C1(0xC1, null, 15, p =>
+    {
+        p[3] = result;
+        WriteName(p.AsSpan(4), name);
+        p[14] = serverId;
+    });
+
+    public static byte[] DeleteFriendResult(byte result, string name) => C1(0xC3, null, 14, p =>
+    {
+        p[3] = result;
+        WriteName(p.AsSpan(4), name);
+    });
+
+    public static byte[] FriendOnlineState(string name, byte serverId) => C1(0xC4, null, 14, p =>
+    {
+        WriteName(p.AsSpan(3), name);
+        p[13] = serverId;
+    });
+
+    public static byte[] LetterSendResult(byte result, uint letterId) => C1(0xC5, null, 8, p =>
+    {
+        p[3] = result;
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(4), letterId);
+    });
+
+    public static byte[] LetterHeader(Letter l, bool isNew) => C1(0xC6, null, 69, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), l.Index);
+        WriteName(p.AsSpan(5), l.Sender);
+        WriteText(p.AsSpan(15, 20), l.Timestamp);
+        WriteText(p.AsSpan(35, 32), l.Subject);
+        p[67] = l.Read ? (byte)1 : (byte)0;
+        p[68] = isNew ? (byte)1 : (byte)0;
+    });
+
+    public static byte[] LetterText(Letter l)
+    {
+        var text = Encoding.UTF8.GetBytes(l.Text);
+        return C2(0xC7, null, 8 + text.Length, p =>
+        {
+            BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), l.Index);
+            BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(6), (ushort)text.Length);
+            text.CopyTo(p.AsSpan(8));
+        });
+    }
+
+    public static byte[] DeleteLetterResult(byte result, ushort index) => C1(0xC8, null, 6, p =>
+    {
+        p[3] = result;
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), index);
+    });
+
+    /// <summary>C1 CA (length 35): [3] result [4..18] chat host (ASCII) [19..20] room id [21..24] token [25..34] other party.</summary>
+    public static byte[] ChatRoomOpened(byte result, string host, ushort roomId, uint token, string otherParty) => C1(0xCA, null, 35, p =>
+    {
+        p[3] = result;
+        var hostBytes = Encoding.ASCII.GetBytes(host);
+        hostBytes.AsSpan(0, Math.Min(15, hostBytes.Length)).CopyTo(p.AsSpan(4));
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(19), roomId);
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(21), token);
+        WriteName(p.AsSpan(25), otherParty);
+    });
+
+    public static byte[] ChatInvitationResult(byte result, uint requestId) => C1(0xCB, null, 8, p =>
+    {
+        p[3] = result;
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(4), requestId);
+    });
+
+    // ---- Chat server ----
+
+    /// <summary>C2 02: [4..5] 0 [6] count [7] 0, then 11 bytes each from 8: member index, name.</summary>
+    public static byte[] ChatMemberList(IReadOnlyList<ChatSession> members) => C2(0x02, null, 8 + 11 * members.Count, p =>
+    {
+        p[6] = (byte)members.Count;
+        for (int i = 0; i < members.Count; i++)
+        {
+            p[8 + 11 * i] = members[i].Index;
+            WriteName(p.AsSpan(9 + 11 * i), members[i].Name);
+        }
+    });
+
+    /// <summary>C1 01 (length 15): [3] 0 joined / 1 left [4] member index [5..14] name.</summary>
+    public static byte[] ChatMemberChanged(bool left, byte index, string name) => C1(0x01, null, 15, p =>
+    {
+        p[3] = left ? (byte)1 : (byte)0;
+        p[4] = index;
+        WriteName(p.AsSpan(5), name);
+    });
+
+    /// <summary>C1 04: [3] sender's member index [4] n [5..] the (still Xor3'd) text bytes.</summary>
+    public static byte[] ChatMessage(byte senderIndex, ReadOnlySpan<byte> hiddenText)
+    {
+        var text = hiddenText.ToArray();
+        return C1(0x04, null, 5 + text.Length, p =>
+        {
+            p[3] = senderIndex;
+            p[4] = (byte)text.Length;
+            text.CopyTo(p.AsSpan(5));
+        });
+    }
+
+    // ---- Guild ----
+
+    public static byte[] PlayerGuild(ushort playerId, Guild? guild, GuildMemberRole role) => C1(0x65, null, 10, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), playerId);
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(5), guild?.Id ?? 0);
+        p[9] = guild is null ? (byte)0 : (byte)role;
+    });
+
+    public static byte[] GuildInfo(Guild g) => C1(0x52, null, 56, p =>
+    {
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(3), g.Id);
+        p[7] = g.Type;
+        WriteText(p.AsSpan(8, 8), g.Name);
+        // [16..23] alliance name: none
+        g.Mark.AsSpan(0, 32).CopyTo(p.AsSpan(24));
+    });
+
+    /// <summary>C2 51: [4] in a guild [5..8] total score [9] current score [10..17] rival [18] count, then 12 bytes each from 19.</summary>
+    public static byte[] GuildMemberList(Guild? g, IReadOnlyList<(string Name, byte ServerId, GuildMemberRole Role)> members) =>
+        C2(0x51, null, 19 + 12 * members.Count, p =>
+        {
+            p[4] = g is null ? (byte)0 : (byte)1;
+            BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(5), g is null ? 0u : (uint)(100 * members.Count));
+            p[9] = g is null ? (byte)0 : (byte)members.Count;
+            p[18] = (byte)members.Count;
+            for (int i = 0; i < members.Count; i++)
+            {
+                var e = p.AsSpan(19 + 12 * i, 12);
+                WriteName(e, members[i].Name);
+                e[10] = members[i].ServerId;
+                e[11] = (byte)members[i].Role;
+            }
+        });
+
+    public static byte[] KickResult(byte result) => C1(0x53, null, 4, p => p[3] = result);
+
+    // ---- Mini-game ----
+
+    /// <summary>C2 93: [4] event type 1 [5] own rank [6] count, then 22 bytes each from 7: name, score, experience, zen.</summary>
+    public static byte[] EventScore(byte ownRank, IReadOnlyList<(string Name, uint Score, uint Experience, uint Zen)> rows) =>
+        C2(0x93, null, 7 + 22 * rows.Count, p =>
+        {
+            p[4] = 1;
+            p[5] = ownRank;
+            p[6] = (byte)rows.Count;
+            for (int i = 0; i < rows.Count; i++)
+            {
+                var e = p.AsSpan(7 + 22 * i, 22);
+                WriteName(e, rows[i].Name);
+                BinaryPrimitives.WriteUInt32BigEndian(e[10..], rows[i].Score);
+                BinaryPrimitives.WriteUInt32BigEndian(e[14..], rows[i].Experience);
+                BinaryPrimitives.WriteUInt32BigEndian(e[18..], rows[i].Zen);
+            }
+        });
 
     private static byte[] C1(byte code, byte? subCode, int length, Action<byte[]> fill) => Build(0xC1, code, subCode, length, fill);
 

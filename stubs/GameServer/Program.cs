@@ -9,8 +9,8 @@ var settings = JsonSerializer.Deserialize<ServerSettings>(File.ReadAllText(setti
 
 using var loggerFactory = LoggerFactory.Create(b => b.AddSimpleConsole(o => o.SingleLine = true));
 var logger = loggerFactory.CreateLogger("GameServer");
-await using var host = await GameServerHost.StartAsync(settings.Host, settings.Port, loggerFactory);
-logger.LogInformation("Game server listening on {Host}:{Port}", settings.Host, host.Port);
+await using var host = await GameServerHost.StartAsync(settings.Host, settings.Port, loggerFactory, settings.ChatPort);
+logger.LogInformation("Game server listening on {Host}:{Port}, chat server on port {ChatPort}", settings.Host, host.Port, host.ChatPort);
 
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
@@ -19,4 +19,4 @@ await stop.Task;
 logger.LogInformation("Game server stopping.");
 
 /// <summary>The contents of server-settings.json.</summary>
-internal sealed record ServerSettings(string Host = "127.0.0.1", int Port = 44405);
+internal sealed record ServerSettings(string Host = "127.0.0.1", int Port = 44405, int ChatPort = GameServerHost.ChatRoomDefaultPort);

@@ -1,6 +1,8 @@
 // Part of the game server stand-in (a plain stand-in for the game's server, which cannot be had here).
 using Microsoft.Extensions.Logging;
+using System.Text;
 using MUnique.OpenMU.Network.Packets;
+using MUnique.OpenMU.Network.Packets.ServerToClient;
 
 namespace GameServer;
 
@@ -9,6 +11,11 @@ internal sealed class World
 {
     private const int ViewRange = 15;
     private const int MaxCharacters = 5;
+    private const int MaxLetters = 50;
+    private const int MaxLetterLength = 1000;
+    private const int MaxChatMessageLength = 60;
+    private const byte Online = 0, Offline = 0xFF;
+    private const byte MiniGameGoalX = 130, MiniGameGoalY = 120;
 
     private static readonly CharacterClassNumber[] CreatableClasses =
     [
@@ -29,12 +36,18 @@ internal sealed class World
         new(104, 2, 142, 126, wanders: true),
     ];
 
+    private readonly Dictionary<ushort, ChatRoom> _chatRooms = new();
+    private readonly Guild _guild = Guild.CreateLorencia();
     private readonly ILogger _logger;
+    private readonly string _chatHost;
     private ushort _nextPlayerId = 2000;
+    private ushort _nextChatRoomId = 1;
 
-    public World(ILogger logger)
+    /// <param name="chatHost">The host of the chat listener, told to clients in "chat room opened".</param>
+    public World(ILogger logger, string chatHost = "127.0.0.1")
     {
         _logger = logger;
+        _chatHost = chatHost;
         foreach (var m in _monsters)
             m.NextMoveAt = Environment.TickCount64 + Random.Shared.Next(3000, 5001);
     }
@@ -53,6 +66,18 @@ internal sealed class World
                 case [0xC1, _, 0xF3, 0x03, ..] when p.Length >= 14: EnterGame(s, p); break;
                 case [0xC1, _, 0xD4, _, _, var n, ..] when p.Length >= 6 + 2 * n: Walk(s, p); break;
                 case [0xC1, _, 0x19, ..] when p.Length >= 7: UseSkill(s, p); break;
+                case [0xC1, _, 0xF3, 0x30, ..] when p.Length >= 34: SaveKeyConfiguration(s, p); break;
+                case [0xC1, _, 0xC1, ..] when p.Length >= 13: AddFriend(s, p); break;
+                case [0xC1, _, 0xC3, ..] when p.Length >= 13: DeleteFriend(s, p); break;
+                case [0xC2, _, _, 0xC5, ..] when p.Length >= 52: SendLetter(s, p); break;
+                case [0xC1, _, 0xC7, ..] when p.Length >= 5: ReadLetter(s, p); break;
+                case [0xC1, _, 0xC8, ..] when p.Length >= 5: DeleteLetter(s, p); break;
+                case [0xC1, _, 0xC9, ..] when p.Length >= 4: SetOnlineState(s, p); break;
+                case [0xC1, _, 0xCA, ..] when p.Length >= 13: OpenChatRoom(s, p); break;
+                case [0xC1, _, 0xCB, ..] when p.Length >= 19: InviteToChatRoom(s, p); break;
+                case [0xC1, _, 0x52, ..] when p.Length >= 7: GuildInfo(s, p); break;
+                case [0xC1, _, 0x51, ..]: GuildMemberList(s); break;
+                case [0xC1, _, 0x53, ..] when p.Length >= 33: KickGuildMember(s, p); break;
                 default: Ignore(s, "unknown or malformed packet " + Convert.ToHexString(p)); break;
             }
         }
@@ -67,8 +92,10 @@ internal sealed class World
                 return;
             _players.Remove(s);
             s.Character = null;
+            s.AppearsOffline = false;
             foreach (var other in _players.Where(o => Sees(o.Character!, c.Map, c.X, c.Y)))
                 other.Send(Packets.RemoveObjects([s.Id]));
+            TellFriendsOf(c, Offline);
             _logger.LogInformation("{Name} left the game.", c.Name);
         }
     }
@@ -158,6 +185,7 @@ internal sealed class World
         {
             byte slot = (byte)Enumerable.Range(0, MaxCharacters).First(i => account.Characters.All(c => c.Slot != i));
             account.Characters.Add(created = Character.Create(name, cls, slot));
+            JoinGuild(created);
             result = 1;
         }
 
@@ -177,7 +205,10 @@ internal sealed class World
         var c = account.Characters.Find(c => NameEquals(c.Name, name));
         bool ok = c is not null && !IsInGame(c);
         if (ok)
+        {
             account.Characters.Remove(c!);
+            c!.Guild?.Members.Remove(c);
+        }
         _logger.LogInformation("Delete character {Name} on {Account}: {Result}.", name, account.Name, ok ? "done" : "refused");
         s.Send(Packets.DeleteResult(ok ? (byte)1 : (byte)0));
     }
@@ -196,17 +227,24 @@ internal sealed class World
         s.Send(Packets.EnterGame(c, s.Id));
         s.Send(Packets.EmptyInventory());
         s.Send(Packets.Skills(c.Skills));
-        s.Send(Packets.KeyConfiguration(c.Skills));
+        s.Send(c.KeyConfiguration is { } keys ? Packets.KeyConfiguration(keys) : Packets.DefaultKeyConfiguration(c.Skills));
+        s.Send(Packets.FriendList(c.Friends.Select(f => (f, ServerIdOf(f))).ToList()));
+        foreach (var letter in c.Letters)
+            s.Send(Packets.LetterHeader(letter, isNew: false));
+        s.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
         var monsters = _monsters.Where(m => Sees(c, m.Map, m.X, m.Y)).ToList();
         if (monsters.Count > 0)
             s.Send(Packets.AddMonsters(monsters));
         foreach (var other in _players.Where(o => Sees(c, o.Character!.Map, o.Character.X, o.Character.Y)))
         {
             s.Send(Packets.AddPlayer(other.Id, other.Character!));
+            s.Send(Packets.PlayerGuild(other.Id, other.Character!.Guild, other.Character.GuildRole));
             other.Send(Packets.AddPlayer(s.Id, c));
+            other.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
         }
 
         _players.Add(s);
+        TellFriendsOf(c, Online);
         s.Send(Packets.Fireworks(c.X, c.Y));
         _logger.LogInformation("{Name} entered the game as object {Id} at {X},{Y}.", c.Name, s.Id, c.X, c.Y);
     }
@@ -242,7 +280,9 @@ internal sealed class World
             else if (now)
             {
                 other.Send(Packets.AddPlayer(s.Id, c));
+                other.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
                 s.Send(Packets.AddPlayer(other.Id, oc));
+                s.Send(Packets.PlayerGuild(other.Id, oc.Guild, oc.GuildRole));
             }
             else if (was)
             {
@@ -257,6 +297,9 @@ internal sealed class World
             s.Send(Packets.AddMonsters(came));
         foreach (var chunk in gone.Chunk(100))
             s.Send(Packets.RemoveObjects(chunk));
+
+        if (c.Map == 0 && tx == MiniGameGoalX && ty == MiniGameGoalY)
+            FinishMiniGame(s);
     }
 
     private void UseSkill(ClientSession s, byte[] p)
@@ -281,6 +324,398 @@ internal sealed class World
                     SendToRange(c, Packets.BuffStatus(false, holder, effect));
             });
         }
+    }
+
+    private void SaveKeyConfiguration(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "key configuration outside the game");
+            return;
+        }
+
+        c.KeyConfiguration = p.AsSpan(4, 30).ToArray();
+        _logger.LogInformation("{Name} saved a key configuration.", c.Name);
+    }
+
+    // ---- Messenger ----
+
+    private void AddFriend(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "add friend outside the game");
+            return;
+        }
+
+        string name = Packets.ReadName(p.AsSpan(3, 10));
+        var friend = FindCharacter(name);
+        byte result;
+        if (friend is null)
+            result = 0;
+        else if (friend == c)
+            result = 3;
+        else if (c.Friends.Any(f => NameEquals(f, friend.Name)))
+            result = 2;
+        else
+        {
+            c.Friends.Add(friend.Name);
+            result = 1;
+        }
+
+        _logger.LogInformation("{Name} adds friend {Friend}: result {Result}.", c.Name, name, result);
+        s.Send(Packets.AddFriendResult(result, friend?.Name ?? name, friend is null ? Offline : ServerIdOf(friend.Name)));
+    }
+
+    private void DeleteFriend(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "delete friend outside the game");
+            return;
+        }
+
+        string name = Packets.ReadName(p.AsSpan(3, 10));
+        int removed = c.Friends.RemoveAll(f => NameEquals(f, name));
+        _logger.LogInformation("{Name} deletes friend {Friend}: {Result}.", c.Name, name, removed > 0 ? "done" : "not a friend");
+        s.Send(Packets.DeleteFriendResult(removed > 0 ? (byte)1 : (byte)0, name));
+    }
+
+    private void SendLetter(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "letter outside the game");
+            return;
+        }
+
+        uint letterId = Packets.ReadUInt32(p, 4);
+        string receiverName = Packets.ReadName(p.AsSpan(8, 10));
+        string subject = Packets.ReadName(p.AsSpan(18, 32));
+        int n = Packets.ReadUInt16(p, 50);
+        if (n > MaxLetterLength || p.Length < 52 + n)
+        {
+            Ignore(s, $"letter with message length {n} in a packet of {p.Length} bytes");
+            return;
+        }
+
+        var receiver = FindCharacter(receiverName);
+        byte result = receiver is null ? (byte)0 : receiver.Letters.Count >= MaxLetters ? (byte)2 : (byte)1;
+        _logger.LogInformation("{Name} sends letter {Id} to {Receiver}: result {Result}.", c.Name, letterId, receiverName, result);
+        s.Send(Packets.LetterSendResult(result, letterId));
+        if (result != 1)
+            return;
+
+        var letter = new Letter
+        {
+            Index = receiver!.NextLetterIndex++,
+            Sender = c.Name,
+            Timestamp = DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+            Subject = subject,
+            Text = Encoding.UTF8.GetString(p, 52, n),
+        };
+        receiver.Letters.Add(letter);
+        SessionOf(receiver.Name)?.Send(Packets.LetterHeader(letter, isNew: true));
+    }
+
+    private void ReadLetter(ClientSession s, byte[] p)
+    {
+        ushort index = Packets.ReadUInt16(p, 3);
+        if (s.Character?.Letters.Find(l => l.Index == index) is not { } letter)
+        {
+            Ignore(s, $"read letter {index}: outside the game or no such letter");
+            return;
+        }
+
+        letter.Read = true;
+        s.Send(Packets.LetterText(letter));
+    }
+
+    private void DeleteLetter(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "delete letter outside the game");
+            return;
+        }
+
+        ushort index = Packets.ReadUInt16(p, 3);
+        bool ok = c.Letters.RemoveAll(l => l.Index == index) > 0;
+        s.Send(Packets.DeleteLetterResult(ok ? (byte)1 : (byte)0, index));
+    }
+
+    private void SetOnlineState(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c || p[3] > 1)
+        {
+            Ignore(s, $"online state {p[3]}: outside the game or not 0/1");
+            return;
+        }
+
+        s.AppearsOffline = p[3] == 0;
+        _logger.LogInformation("{Name} sets itself {State}.", c.Name, s.AppearsOffline ? "offline" : "online");
+        TellFriendsOf(c, ServerIdOf(c.Name));
+    }
+
+    private void OpenChatRoom(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "open chat room outside the game");
+            return;
+        }
+
+        string name = Packets.ReadName(p.AsSpan(3, 10));
+        var friend = SessionOf(name);
+        if (friend is null || friend == s || friend.AppearsOffline)
+        {
+            _logger.LogInformation("{Name} opens a chat room with {Friend}: offline.", c.Name, name);
+            s.Send(Packets.ChatRoomOpened(0, "", 0, 0, name));
+            return;
+        }
+
+        var fc = friend.Character!;
+        var room = NewChatRoom();
+        _logger.LogInformation("{Name} opens chat room {Room} with {Friend}.", c.Name, room.Id, fc.Name);
+        s.Send(Packets.ChatRoomOpened(1, _chatHost, room.Id, IssueToken(room, c.Name), fc.Name));
+        friend.Send(Packets.ChatRoomOpened(1, _chatHost, room.Id, IssueToken(room, fc.Name), c.Name));
+    }
+
+    private void InviteToChatRoom(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "chat invitation outside the game");
+            return;
+        }
+
+        string name = Packets.ReadName(p.AsSpan(3, 10));
+        ushort roomId = Packets.ReadUInt16(p, 13);
+        uint requestId = Packets.ReadUInt32(p, 15);
+        var invitee = SessionOf(name);
+        bool ok = _chatRooms.TryGetValue(roomId, out var room) && room.Tokens.Values.Any(n => NameEquals(n, c.Name))
+            && invitee is not null && invitee != s && !invitee.AppearsOffline;
+        _logger.LogInformation("{Name} invites {Invitee} to chat room {Room}: {Result}.", c.Name, name, roomId, ok ? "ok" : "failed");
+        s.Send(Packets.ChatInvitationResult(ok ? (byte)1 : (byte)0, requestId));
+        if (ok)
+            invitee!.Send(Packets.ChatRoomOpened(1, _chatHost, roomId, IssueToken(room!, invitee.Character!.Name), c.Name));
+    }
+
+    private ChatRoom NewChatRoom()
+    {
+        while (_nextChatRoomId == 0 || _chatRooms.ContainsKey(_nextChatRoomId))
+            _nextChatRoomId++;
+        var room = new ChatRoom(_nextChatRoomId++);
+        _chatRooms.Add(room.Id, room);
+        return room;
+    }
+
+    private static uint IssueToken(ChatRoom room, string characterName)
+    {
+        uint token;
+        do
+            token = (uint)Random.Shared.NextInt64(1, uint.MaxValue);
+        while (room.Tokens.ContainsKey(token));
+        room.Tokens[token] = characterName;
+        return token;
+    }
+
+    /// <summary>The state friends see: online only while in the game and not set offline.</summary>
+    private byte ServerIdOf(string name) => SessionOf(name) is { AppearsOffline: false } ? Online : Offline;
+
+    /// <summary>Tells everyone in the game who has the character as a friend its online state.</summary>
+    private void TellFriendsOf(Character c, byte serverId)
+    {
+        var packet = Packets.FriendOnlineState(c.Name, serverId);
+        foreach (var player in _players.Where(o => o.Character!.Friends.Any(f => NameEquals(f, c.Name))))
+            player.Send(packet);
+    }
+
+    private ClientSession? SessionOf(string name) => _players.Find(o => NameEquals(o.Character!.Name, name));
+
+    // ---- Chat server ----
+
+    /// <summary>Handles one whole packet of a chat client; unknown and malformed ones are logged and ignored.</summary>
+    public void HandleChat(ChatSession cs, byte[] p)
+    {
+        lock (_sync)
+        {
+            if (cs.IsClosing)
+                return;
+            switch (p)
+            {
+                case [0xC1, _, 0x00, ..] when p.Length >= 16: ChatAuthenticate(cs, p); break;
+                case [0xC1, _, 0x04, _, var n, ..] when n <= MaxChatMessageLength && p.Length >= 5 + n: ChatMessage(cs, p, n); break;
+                case [0xC1, _, 0x01, ..]: ChatLeave(cs); break;
+                case [0xC1, _, 0x05, ..]: break; // keep-alive
+                default: IgnoreChat(cs, "unknown or malformed packet " + Convert.ToHexString(p)); break;
+            }
+        }
+    }
+
+    /// <summary>Takes a gone chat client out of its room.</summary>
+    public void LeaveChat(ChatSession cs)
+    {
+        lock (_sync)
+            RemoveFromChatRoom(cs);
+    }
+
+    private void ChatAuthenticate(ChatSession cs, byte[] p)
+    {
+        if (cs.Room is not null)
+        {
+            IgnoreChat(cs, "second authentication");
+            return;
+        }
+
+        ushort roomId = (ushort)(p[4] | (p[5] << 8)); // low byte first
+        var field = p.AsSpan(6, 10).ToArray();
+        Packets.Xor3(field);
+        string tokenText = Packets.ReadName(field);
+        if (!_chatRooms.TryGetValue(roomId, out var room)
+            || !uint.TryParse(tokenText, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out uint token)
+            || !room.Tokens.TryGetValue(token, out var name))
+        {
+            _logger.LogWarning("Chat client {Client} gave a wrong token '{Token}' for room {Room}; closing it.", cs, tokenText, roomId);
+            cs.Close();
+            return;
+        }
+
+        byte index = 0;
+        while (room.Members.Any(m => m.Index == index))
+            index++;
+        (cs.Room, cs.Index, cs.Name) = (room, index, name);
+        foreach (var other in room.Members)
+            other.Send(Packets.ChatMemberChanged(left: false, index, name));
+        room.Members.Add(cs);
+        cs.Send(Packets.ChatMemberList(room.Members.OrderBy(m => m.Index).ToList()));
+        _logger.LogInformation("{Name} joined chat room {Room} as member {Index}.", name, room.Id, index);
+    }
+
+    private void ChatMessage(ChatSession cs, byte[] p, int n)
+    {
+        if (cs.Room is not { } room)
+        {
+            IgnoreChat(cs, "message before authentication");
+            return;
+        }
+
+        var packet = Packets.ChatMessage(cs.Index, p.AsSpan(5, n));
+        foreach (var member in room.Members)
+            member.Send(packet);
+    }
+
+    private void ChatLeave(ChatSession cs)
+    {
+        RemoveFromChatRoom(cs);
+        cs.Close();
+    }
+
+    private void RemoveFromChatRoom(ChatSession cs)
+    {
+        if (cs.Room is not { } room)
+            return;
+        room.Members.Remove(cs);
+        cs.Room = null;
+        foreach (var other in room.Members)
+            other.Send(Packets.ChatMemberChanged(left: true, cs.Index, cs.Name));
+        _logger.LogInformation("{Name} left chat room {Room}.", cs.Name, room.Id);
+        if (room.Members.Count == 0)
+        {
+            _chatRooms.Remove(room.Id);
+            _logger.LogInformation("Chat room {Room} is empty and dropped.", room.Id);
+        }
+    }
+
+    private void IgnoreChat(ChatSession cs, string what) => _logger.LogWarning("Ignored from {Client}: {What}.", cs, what);
+
+    // ---- Guild ----
+
+    /// <summary>A new character joins the guild; the first one (or the first after it emptied) becomes its master.</summary>
+    private void JoinGuild(Character c)
+    {
+        c.GuildRole = _guild.Members.Count == 0 ? GuildMemberRole.GuildMaster : GuildMemberRole.Member;
+        c.Guild = _guild;
+        _guild.Members.Add(c);
+    }
+
+    private void GuildInfo(ClientSession s, byte[] p)
+    {
+        uint id = Packets.ReadUInt32(p, 3);
+        if (s.Character is null || id != _guild.Id)
+        {
+            Ignore(s, $"guild info {id}: outside the game or no such guild");
+            return;
+        }
+
+        s.Send(Packets.GuildInfo(_guild));
+    }
+
+    private void GuildMemberList(ClientSession s)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "guild member list outside the game");
+            return;
+        }
+
+        var members = c.Guild?.Members.Select(m => (m.Name, IsInGame(m) ? Online : Offline, m.GuildRole)).ToList() ?? [];
+        s.Send(Packets.GuildMemberList(c.Guild, members));
+    }
+
+    private void KickGuildMember(ClientSession s, byte[] p)
+    {
+        if (s.Character is not { } c)
+        {
+            Ignore(s, "guild kick outside the game");
+            return;
+        }
+
+        string name = Packets.ReadName(p.AsSpan(3, 10));
+        var removed = new List<Character>();
+        byte result;
+        if (c.Guild is not { } g)
+            result = 0;
+        else if (NameEquals(name, c.Name))
+        {
+            // Own name: a member leaves; the master disbands the guild.
+            removed.AddRange(c.GuildRole == GuildMemberRole.GuildMaster ? g.Members : [c]);
+            result = 2;
+        }
+        else if (c.GuildRole != GuildMemberRole.GuildMaster)
+            result = 0;
+        else if (g.Members.Find(m => NameEquals(m.Name, name)) is { } member)
+        {
+            removed.Add(member);
+            result = 1;
+        }
+        else
+            result = 3;
+
+        _logger.LogInformation("{Name} kicks {Member} from the guild: result {Result}.", c.Name, name, result);
+        s.Send(Packets.KickResult(result));
+        foreach (var m in removed)
+        {
+            m.Guild!.Members.Remove(m);
+            (m.Guild, m.GuildRole) = (null, GuildMemberRole.Undefined);
+            if (_players.Find(o => o.Character == m) is { } session)
+                SendToRange(m, Packets.PlayerGuild(session.Id, null, GuildMemberRole.Undefined));
+        }
+    }
+
+    // ---- Mini-game ----
+
+    /// <summary>The player finished a round: every player in the game gets a made-up score; he sees the top 10 and his rank.</summary>
+    private void FinishMiniGame(ClientSession s)
+    {
+        var rows = _players
+            .Select(o => (Session: o, Score: (uint)(100 * (1 + o.Character!.Level) + Random.Shared.Next(100))))
+            .OrderByDescending(r => r.Score)
+            .ToList();
+        int rank = rows.FindIndex(r => r.Session == s) + 1;
+        var top = rows.Take(10).Select(r => (r.Session.Character!.Name, r.Score, r.Score * 10, r.Score * 5)).ToList();
+        _logger.LogInformation("{Name} finished the mini-game at rank {Rank}.", s.Character!.Name, rank);
+        s.Send(Packets.EventScore((byte)Math.Min(rank, 255), top));
     }
 
     /// <summary>Buff skills and the effect number each puts on its holder.</summary>

@@ -23,13 +23,16 @@ public sealed class GameFixture : IDisposable
 
         // The client finds the server through its settings file, pointed at the stand-in's port.
         MuGame.SettingsPath = Path.Combine(Directory.CreateTempSubdirectory("mu-settings").FullName, "settings.json");
-        MuGame.PersistSettingsSection("Connection", new JsonObject { ["Host"] = "127.0.0.1", ["Port"] = Server.Port });
+        MuGame.PersistSettingsSection("Connection", new JsonObject { ["Host"] = "127.0.0.1", ["Port"] = Server.Port, ["ChatPort"] = Server.ChatPort });
 
         Game.RunOneFrame();
         FirstScene = Game.ActiveScene;
     }
 
     public MuGame Game { get; }
+
+    /// <summary>The account the client logged in with.</summary>
+    public string Account { get; private set; }
 
     /// <summary>The game server stand-in, in process.</summary>
     public GameServerHost Server { get; }
@@ -81,6 +84,7 @@ public sealed class GameFixture : IDisposable
     {
         var login = Assert.IsType<LoginScene>(Game.ActiveScene);
         RunUntil(() => login.Status == GameControlStatus.Ready);
+        Account = account;
         Type(account + "\r");
         Type("secret\r");
         Assert.True(RunUntil(() => Game.ActiveScene is SelectCharacterScene { Status: GameControlStatus.Ready }), "no character list");
@@ -111,6 +115,20 @@ public sealed class GameFixture : IDisposable
         Assert.Equal(new Microsoft.Xna.Framework.Vector2(state.PositionX, state.PositionY), game.Hero.Location);
         Assert.Equal(state.Id, game.Hero.NetworkId);
         return game;
+    }
+
+    /// <summary>Another player in the game: a second network connection that logs in, creates a character and enters.</summary>
+    public Client.Main.Networking.NetworkManager SecondPlayer(string name)
+    {
+        var other = new Client.Main.Networking.NetworkManager(MuGame.AppLoggerFactory);
+        Assert.True(Await(other.ConnectAsync("127.0.0.1", Server.Port)));
+        var entered = new TaskCompletionSource<bool>();
+        other.LoginResult += result => _ = other.GetCharacterService().SendCreateCharacterAsync(name, MUnique.OpenMU.Network.Packets.CharacterClassNumber.FairyElf);
+        other.CharacterCreated += (result, created) => _ = other.GetCharacterService().SendSelectCharacterAsync(created);
+        other.EnteredGame += () => entered.TrySetResult(true);
+        _ = other.GetCharacterService().SendLoginAsync(name.ToLowerInvariant(), "secret");
+        Assert.True(Await(entered.Task));
+        return other;
     }
 
     public void Dispose()

@@ -5,6 +5,8 @@ using Client.Main.Controls.UI.Ornate;
 using Client.Main.Objects;
 using Client.Main.Objects.Player;
 using Client.Main.Scenes;
+using Client.Main.Controls.UI.Game;
+using Client.Main.Controls.UI.Game.Friends;
 using Microsoft.Xna.Framework;
 
 namespace Client.Tests;
@@ -158,5 +160,124 @@ public class GameTests(GameFixture fixture)
             Assert.True(effect != null, $"skill {skillId} ({visual.GetType().Name}) built nothing");
             effect.Dispose();
         }
+    }
+
+    [Fact]
+    public void FriendsSeeEachOtherAndExchangeLetters()
+    {
+        var scene = fixture.EnterGame("mailer");
+        var friends = MuGame.Network.GetFriendManager();
+        var other = fixture.SecondPlayer("Penpal");
+
+        // ADD in the friend window: an empty name does nothing, a new one is added online.
+        scene.FriendList.Show();
+        var field = scene.FriendList.Controls.OfType<Client.Main.Controls.TextFieldControl>().Single();
+        field.Focus();
+        fixture.Type("\r");
+        fixture.Type("Penpal\r");
+        Assert.True(fixture.RunUntil(() => friends.GetFriends().Any(f => f.Name == "Penpal" && f.IsOnline)), "the friend was not added online");
+
+        // A letter written in the compose window reaches the other player, who reads and deletes it.
+        scene.LetterCompose.ShowFor("Penpal", "Hello");
+        fixture.Type("See you in Devias\r");
+        var letters = other.GetFriendManager();
+        Assert.True(fixture.RunUntil(() => letters.GetLetters().Count == 1), "the letter did not arrive");
+        var letter = letters.GetLetters()[0];
+        _ = other.GetCharacterService().SendLetterReadRequestAsync(letter.Index);
+        Assert.True(fixture.RunUntil(() => letters.GetLetters()[0].Message == "See you in Devias"));
+        _ = other.GetCharacterService().SendLetterDeleteRequestAsync(letter.Index);
+        Assert.True(fixture.RunUntil(() => letters.GetLetters().Count == 0));
+
+        // The friend leaves the game: it is shown offline.
+        fixture.Await(other.DisposeAsync().AsTask().ContinueWith(_ => true));
+        Assert.True(fixture.RunUntil(() => friends.GetFriends().Single(f => f.Name == "Penpal").IsOnline == false), "still online");
+        scene.FriendList.Hide();
+        scene.LetterCompose.Hide();
+    }
+
+    [Fact]
+    public void AChatRoomCarriesMessagesBothWays()
+    {
+        var scene = fixture.EnterGame("talker");
+        var other = fixture.SecondPlayer("Listener");
+        var otherInvite = new TaskCompletionSource<Client.Main.Core.Client.ChatRoomInvite>();
+        other.GetFriendManager().ChatRoomOpened += invite => otherInvite.TrySetResult(invite);
+
+        // CHAT on the friend: the game scene joins the room and opens its window.
+        _ = MuGame.Network.GetCharacterService().SendChatRoomCreateRequestAsync("Listener");
+        Assert.True(fixture.RunUntil(() => scene.Controls.OfType<ChatRoomWindow>().Any()), "no chat window");
+        var window = scene.Controls.OfType<ChatRoomWindow>().Single();
+
+        var invite = fixture.Await(otherInvite.Task);
+        var session = new Client.Main.Networking.ChatRoomSession(MuGame.AppLoggerFactory, invite.RoomId, invite.Token, invite.FriendName);
+        var heard = new List<(string, string)>();
+        session.MessageReceived += (sender, text) => { lock (heard) heard.Add((sender, text)); };
+        Assert.True(fixture.Await(session.ConnectAsync("127.0.0.1", fixture.Server.ChatPort)));
+
+        window.Controls.OfType<Client.Main.Controls.TextFieldControl>().Single().Focus();
+        fixture.Type("hello there\r");
+        Assert.True(fixture.RunUntil(() => { lock (heard) return heard.Contains((scene.Hero.Name, "hello there")); }), "the message did not arrive");
+        Assert.True(fixture.Await(session.SendMessageAsync("hi back")));
+        Assert.True(fixture.RunUntil(() => { lock (heard) return heard.Contains(("Listener", "hi back")); }), "the reply was not relayed");
+
+        fixture.Await(session.LeaveAsync().ContinueWith(_ => true));
+        window.Hide();
+        fixture.Await(other.DisposeAsync().AsTask().ContinueWith(_ => true));
+    }
+
+    [Fact]
+    public void TheGuildWindowShowsTheGuildAndAKickByAMemberIsRefused()
+    {
+        var scene = fixture.EnterGame("guildie");
+        var guilds = MuGame.Network.GetGuildManager();
+        string notice = null;
+        MuGame.Network.Notice += message => notice = message;
+
+        scene.GuildWindow.Show();
+        Assert.True(fixture.RunUntil(() => guilds.HasGuild && guilds.OwnGuild != null && guilds.GetMembers().Count > 0), "no guild shown");
+        Assert.Contains(guilds.OwnGuild.Mark, index => index != 0);
+
+        if (!guilds.IsGuildMaster)
+        {
+            var someone = guilds.GetMembers().First(m => m.Name != scene.Hero.Name).Name;
+            _ = MuGame.Network.GetCharacterService().SendGuildKickPlayerAsync(someone, "");
+            Assert.True(fixture.RunUntil(() => notice != null), "no refusal");
+            Assert.Contains(guilds.GetMembers(), m => m.Name == someone);
+        }
+
+        scene.GuildWindow.Hide();
+    }
+
+    [Fact]
+    public void TheEndOfAMiniGameOpensTheResultWindow()
+    {
+        var scene = fixture.EnterGame("gamer");
+        var results = scene.Controls.OfType<MiniGameScoreWindow>().Single();
+        scene.Hero.MoveTo(new Vector2(130, 120), sendToServer: true, usePathfinding: true);
+        Assert.True(fixture.RunUntil(() => results.Visible, 3000), "no result window");
+        results.Hide();
+    }
+
+    [Fact]
+    public void ChangedHotkeysComeBackFromTheServer()
+    {
+        fixture.EnterGame("keys");
+        var keys = MuGame.Network.KeyConfiguration;
+        Assert.Null(Client.Main.Core.Client.KeyConfiguration.Parse(new byte[25]));
+
+        keys.SkillHotkeys[9] = 1234;
+        fixture.Await(MuGame.Network.SaveKeyConfigurationAsync(keys).ContinueWith(_ => true));
+        keys.SkillHotkeys[9] = 0;
+
+        // A later enter game hands the saved keys back.
+        var again = new Client.Main.Networking.NetworkManager(MuGame.AppLoggerFactory);
+        fixture.Await(MuGame.Network.DisposeAsync().AsTask().ContinueWith(_ => true));
+        var entered = new TaskCompletionSource<bool>();
+        again.LoginResult += result => _ = again.GetCharacterService().RequestCharacterListAsync();
+        again.CharacterListReceived += () => _ = again.GetCharacterService().SendSelectCharacterAsync(MuGame.Network.GetCharacterState().Name ?? again.Characters[0].Name);
+        again.EnteredGame += () => entered.TrySetResult(true);
+        Assert.True(fixture.Await(again.ConnectAsync("127.0.0.1", fixture.Server.Port)));
+        _ = again.GetCharacterService().SendLoginAsync(fixture.Account, "secret");
+        Assert.True(fixture.RunUntil(() => entered.Task.IsCompleted && again.KeyConfiguration.SkillHotkeys[9] == 1234, 1200), "the hotkey was lost");
     }
 }

@@ -34,6 +34,7 @@ namespace Client.Main.Networking
         private readonly CharacterService _service;
         private readonly FriendManager _friends;
         private readonly BuffManager _buffs = new();
+        private readonly GuildManager _guilds;
         private SocketConnection _socket;
         private IConnection _connection;
 
@@ -43,6 +44,7 @@ namespace Client.Main.Networking
             _logger = loggerFactory.CreateLogger<NetworkManager>();
             _service = new CharacterService(() => _connection, loggerFactory);
             _friends = new FriendManager(loggerFactory);
+            _guilds = new GuildManager(loggerFactory);
         }
 
         public bool IsConnected => _connection?.Connected == true;
@@ -78,6 +80,20 @@ namespace Client.Main.Networking
         public CharacterService GetCharacterService() => _service;
         public FriendManager GetFriendManager() => _friends;
         public BuffManager GetBuffManager() => _buffs;
+        public GuildManager GetGuildManager() => _guilds;
+
+        /// <summary>A line the server's answer wants shown to the player (a refused friend, a failed kick…).</summary>
+        public event Action<string> Notice;
+
+        /// <summary>The end of a mini-game: its type, the player's rank and the top rows.</summary>
+        public event Action<byte, int, IReadOnlyList<(string Name, uint Score, uint Experience, uint Money)>> EventScore;
+
+        /// <summary>Hands changed hotkeys to the server, which keeps them for the next enter game.</summary>
+        public Task SaveKeyConfigurationAsync(KeyConfiguration configuration)
+        {
+            KeyConfiguration = configuration;
+            return _service.SendKeyConfigurationAsync(configuration);
+        }
 
         /// <summary>Connects to the server of the settings file's "Connection" section (127.0.0.1 by default).</summary>
         public async Task<bool> ConnectAsync()
@@ -159,6 +175,21 @@ namespace Client.Main.Networking
                     case (0xD4, _): ReadObjectWalked(data); break;
                     case (0x19, _): SkillAnimation?.Invoke(ReadUInt16(data, 3), ReadUInt16(data, 5), ReadUInt16(data, 7)); break;
                     case (0x07, _): ReadBuffStatus(data); break;
+                    case (0xC0, _): ReadFriendList(data); break;
+                    case (0xC1, _): ReadFriendAdded(data); break;
+                    case (0xC3, _): if (data[3] == 1) _friends.RemoveFriend(ReadName(data, 4)); break;
+                    case (0xC4, _): _friends.UpdateFriendServer(ReadName(data, 3), data[13]); break;
+                    case (0xC5, _): _friends.RaiseLetterSendResult(data[3]); break;
+                    case (0xC6, _): ReadLetterHeader(data); break;
+                    case (0xC7, _): _friends.SetLetterText(ReadUInt16(data, 4), Encoding.UTF8.GetString(data, 8, Math.Min(ReadUInt16(data, 6), data.Length - 8))); break;
+                    case (0xC8, _): if (data[3] == 1) _friends.RemoveLetter(ReadUInt16(data, 4)); break;
+                    case (0xCA, _): ReadChatRoomOpened(data); break;
+                    case (0xCB, _): _friends.RaiseChatInvitationResult(data[3] == 1, (uint)(ReadUInt16(data, 4) << 16 | ReadUInt16(data, 6))); break;
+                    case (0x65, _): ReadPlayerGuild(data); break;
+                    case (0x52, _): ReadGuildInfo(data); break;
+                    case (0x51, _): ReadGuildMembers(data); break;
+                    case (0x53, _): ReadGuildKickResult(data); break;
+                    case (0x93, _): ReadEventScore(data); break;
                     default: _logger.LogDebug("Unhandled packet {Header:X2} {Code:X2}.", data[0], code); break;
                 }
             }
@@ -292,16 +323,116 @@ namespace Client.Main.Networking
             _buffs.ProcessMagicEffectStatus(playerId, effectId, active);
         }
 
+        private void ReadFriendList(byte[] data)
+        {
+            var friends = new List<FriendEntry>();
+            for (int i = 0, at = 6; i < data[5] && at + 11 <= data.Length; i++, at += 11)
+                friends.Add(new FriendEntry { Name = ReadName(data, at), ServerId = data[at + 10] });
+            _friends.Initialize(friends, data[4]);
+        }
+
+        private void ReadFriendAdded(byte[] data)
+        {
+            string name = ReadName(data, 4);
+            switch (data[3])
+            {
+                case 1: _friends.AddOrUpdateFriend(name, data[14]); break;
+                case 2: Notice?.Invoke($"{name} is already on your friend list."); break;
+                case 3: Notice?.Invoke("You cannot add yourself."); break;
+                default: Notice?.Invoke($"There is no character named {name}."); break;
+            }
+        }
+
+        private void ReadLetterHeader(byte[] data)
+        {
+            var subject = data.AsSpan(35, 32);
+            int end = subject.IndexOf((byte)0);
+            var letter = new LetterEntry
+            {
+                Index = ReadUInt16(data, 3),
+                Sender = ReadName(data, 5),
+                Timestamp = Encoding.ASCII.GetString(data, 15, 20).TrimEnd('\0'),
+                Subject = Encoding.UTF8.GetString(end < 0 ? subject : subject[..end]),
+                IsRead = data[67] == 1,
+            };
+            _friends.AddLetter(letter, data[68] == 1);
+        }
+
+        private void ReadChatRoomOpened(byte[] data)
+        {
+            if (data[3] != 1)
+            {
+                Notice?.Invoke("Your friend is not online.");
+                return;
+            }
+
+            string host = Encoding.ASCII.GetString(data, 4, 15).TrimEnd('\0');
+            uint token = (uint)(ReadUInt16(data, 21) << 16 | ReadUInt16(data, 23));
+            _friends.RaiseChatRoomOpened(new ChatRoomInvite(host, ReadUInt16(data, 19), token, ReadName(data, 25)));
+        }
+
+        private void ReadPlayerGuild(byte[] data)
+        {
+            ushort player = ReadUInt16(data, 3);
+            uint guild = (uint)(ReadUInt16(data, 5) << 16 | ReadUInt16(data, 7));
+            bool self = player == _state.Id;
+            if (guild == 0)
+                _guilds.RemovePlayer(player, self);
+            else
+                _guilds.AssignPlayer(player, guild, (MUnique.OpenMU.Network.Packets.ServerToClient.GuildMemberRole)data[9], self);
+        }
+
+        private void ReadGuildInfo(byte[] data)
+        {
+            _guilds.StoreGuild(new GuildInfo
+            {
+                Id = (uint)(ReadUInt16(data, 3) << 16 | ReadUInt16(data, 5)),
+                Type = data[7],
+                Name = ReadText(data, 8, 8),
+                AllianceName = ReadText(data, 16, 8),
+                Mark = GuildInfo.UnpackMark(data.AsSpan(24, 32)),
+            });
+        }
+
+        private void ReadGuildMembers(byte[] data)
+        {
+            var members = new List<GuildMemberInfo>();
+            for (int i = 0, at = 19; i < data[18] && at + 12 <= data.Length; i++, at += 12)
+                members.Add(new GuildMemberInfo { Name = ReadName(data, at), ServerId = data[at + 10], Role = (MUnique.OpenMU.Network.Packets.ServerToClient.GuildMemberRole)data[at + 11] });
+            _guilds.UpdateMemberList(data[4] == 1, (uint)(ReadUInt16(data, 5) << 16 | ReadUInt16(data, 7)), data[9], ReadText(data, 10, 8), members);
+        }
+
+        private void ReadGuildKickResult(byte[] data)
+        {
+            _guilds.RaiseGuildKickResult(data[3]);
+            if (data[3] == 0)
+                Notice?.Invoke("Only the guild master may remove members.");
+            else if (data[3] == 3)
+                Notice?.Invoke("There is no such guild member.");
+        }
+
+        private void ReadEventScore(byte[] data)
+        {
+            var rows = new List<(string, uint, uint, uint)>();
+            for (int i = 0, at = 7; i < data[6] && at + 22 <= data.Length; i++, at += 22)
+                rows.Add((ReadName(data, at), ReadUInt32(data, at + 10), ReadUInt32(data, at + 14), ReadUInt32(data, at + 18)));
+            EventScore?.Invoke(data[4], data[5], rows);
+        }
+
+        private static uint ReadUInt32(byte[] data, int at) => (uint)(ReadUInt16(data, at) << 16 | ReadUInt16(data, at + 2));
+
+        private static string ReadText(byte[] data, int at, int length)
+        {
+            var field = data.AsSpan(at, length);
+            int end = field.IndexOf((byte)0);
+            return Encoding.UTF8.GetString(end < 0 ? field : field[..end]);
+        }
+
         private static ushort ReadUInt16(byte[] data, int at) => (ushort)(data[at] << 8 | data[at + 1]);
 
         private static ulong ReadUInt64(byte[] data, int at) => (ulong)ReadUInt16(data, at) << 48 | (ulong)ReadUInt16(data, at + 2) << 32 | (ulong)ReadUInt16(data, at + 4) << 16 | ReadUInt16(data, at + 6);
 
-        private static string ReadName(byte[] data, int at)
-        {
-            var field = data.AsSpan(at, 10);
-            int end = field.IndexOf((byte)0);
-            return Encoding.UTF8.GetString(end < 0 ? field : field[..end]);
-        }
+        private static string ReadName(byte[] data, int at) => ReadText(data, at, 10);
 
         public async ValueTask DisposeAsync()
         {

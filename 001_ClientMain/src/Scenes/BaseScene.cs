@@ -34,6 +34,11 @@ namespace Client.Main.Scenes
 
         public void SetMouseInputConsumed() => IsMouseInputConsumed = true;
 
+        /// <summary>Whether a window has used this frame's Esc, so nothing behind it does.</summary>
+        public bool IsKeyboardEscapeConsumed { get; private set; }
+
+        public void ConsumeKeyboardEscape() => IsKeyboardEscapeConsumed = true;
+
         /// <summary>The control that takes the keyboard (a focused text field).</summary>
         public UIControl FocusControl { get; set; }
 
@@ -60,6 +65,7 @@ namespace Client.Main.Scenes
         public virtual void Update(GameTime gameTime)
         {
             IsMouseInputConsumed = false;
+            IsKeyboardEscapeConsumed = false;
             var controls = Controls.GetSnapshotArray();
             for (int i = controls.Length - 1; i >= 0; i--)
             {

@@ -1,4 +1,8 @@
 using Client.Main.Controls;
+using Client.Main.Controls.UI.Game;
+using Client.Main.Controls.UI.Game.Common;
+using Client.Main.Controls.UI.Game.Friends;
+using Client.Main.Controls.UI.Game.Guild;
 using Client.Main.Networking;
 using Client.Main.Objects;
 using Client.Main.Objects.Effects;
@@ -28,6 +32,7 @@ namespace Client.Main.Scenes
 
         private readonly NetworkManager _network = MuGame.Network;
         private MoveTargetPostEffectObject _moveTarget;
+        private readonly MiniGameScoreWindow _scores = new();
         private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<GameScene>();
 
         public GameScene((string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance) character)
@@ -51,7 +56,23 @@ namespace Client.Main.Scenes
             _network.NovaStage += OnNovaStage;
             _network.GetBuffManager().BuffChanged += OnBuffChanged;
             BuffEffects = new BuffEffectManager(() => World);
+
+            var friends = _network.GetFriendManager();
+            FriendList = new FriendListWindow(friends);
+            GuildWindow = new GuildInfoWindow(_network.GetGuildManager(), state);
+            LetterCompose = new LetterComposeWindow(friends);
+            LetterRead = new LetterReadWindow(friends);
+            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores })
+                Controls.Add(window);
+            friends.ChatRoomOpened += OnChatRoomOpened;
+            _network.EventScore += OnEventScore;
+            _network.Notice += OnNotice;
         }
+
+        public FriendListWindow FriendList { get; }
+        public GuildInfoWindow GuildWindow { get; }
+        public LetterComposeWindow LetterCompose { get; }
+        public LetterReadWindow LetterRead { get; }
 
         public PlayerObject Hero { get; }
 
@@ -211,8 +232,19 @@ namespace Client.Main.Scenes
                 _moveTarget = null;
             }
 
-            // F1–F10 use the skill on that hotkey on the walker under the mouse.
             var game = MuGame.Instance;
+            if (FocusControl == null)
+            {
+                if (game.Keyboard.IsKeyDown(Keys.F) && game.PrevKeyboard.IsKeyUp(Keys.F))
+                {
+                    if (FriendList.Visible) FriendList.Hide(); else FriendList.Show();
+                }
+
+                if (game.Keyboard.IsKeyDown(Keys.G) && game.PrevKeyboard.IsKeyUp(Keys.G))
+                    GuildWindow.Toggle();
+            }
+
+            // F1–F10 use the skill on that hotkey on the walker under the mouse.
             var hotkeys = _network.KeyConfiguration.SkillHotkeys;
             for (int i = 0; i < hotkeys.Length; i++)
             {
@@ -225,11 +257,36 @@ namespace Client.Main.Scenes
             }
         }
 
+        /// <summary>A chat room with a friend was opened: join it on the chat server and show its window.</summary>
+        private void OnChatRoomOpened(ChatRoomInvite invite) => MuGame.ScheduleOnMainThread(async () =>
+        {
+            var session = new Networking.ChatRoomSession(MuGame.AppLoggerFactory, invite.RoomId, invite.Token, invite.FriendName);
+            var window = new ChatRoomWindow(session, Hero.Name);
+            Controls.Add(window);
+            window.Show();
+            var settings = MuGame.ReadSettingsSection("Connection");
+            await session.ConnectAsync(invite.Host, (int?)settings?["ChatPort"] ?? Networking.ChatRoomSession.DefaultPort);
+        });
+
+        private void OnEventScore(byte type, int ownRank, IReadOnlyList<(string Name, uint Score, uint Experience, uint Money)> rows)
+            => MuGame.ScheduleOnMainThread(() => _scores.ShowResults(type switch
+            {
+                1 => "BLOOD CASTLE",
+                2 => "DEVIL SQUARE",
+                3 => "CHAOS CASTLE",
+                _ => "EVENT RESULT",
+            }, ownRank, rows.Select(r => new MiniGameScoreWindow.Entry(r.Name, r.Score, r.Experience, r.Money))));
+
+        private void OnNotice(string message) => MuGame.ScheduleOnMainThread(() => RequestDialog.ShowInfo(message));
+
         private void OnBuffChanged(ushort playerId, byte effectId, bool active)
             => MuGame.ScheduleOnMainThread(() => BuffEffects.Apply(playerId, effectId, active));
 
         public override void Dispose()
         {
+            _network.GetFriendManager().ChatRoomOpened -= OnChatRoomOpened;
+            _network.EventScore -= OnEventScore;
+            _network.Notice -= OnNotice;
             _network.SkillAnimation -= OnSkillAnimation;
             _network.AttackAnimation -= OnAttackAnimation;
             _network.Fireworks -= OnFireworks;

@@ -99,6 +99,9 @@ namespace Client.Main.Scenes
                 return;
             _entering = true;
             _enteringCharacter = character;
+            var state = _network.GetCharacterState();
+            state.Name = character.Name;
+            state.Class = character.Class;
             _ = _network.GetCharacterService().SendSelectCharacterAsync(character.Name);
         }
 

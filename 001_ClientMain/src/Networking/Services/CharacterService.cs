@@ -75,6 +75,96 @@ namespace Client.Main.Networking.Services
             return SendAsync(packet);
         }
 
+        public Task SendFriendAddRequestAsync(string name) => SendNamed(0xC1, name);
+
+        public Task SendFriendDeleteAsync(string name) => SendNamed(0xC3, name);
+
+        public Task SendSetFriendOnlineStateAsync(bool online)
+        {
+            var packet = NewC1(4, 0xC9);
+            packet[3] = online ? (byte)1 : (byte)0;
+            return SendAsync(packet);
+        }
+
+        public Task SendLetterAsync(uint letterId, string receiver, string subject, string message)
+        {
+            var text = Encoding.UTF8.GetBytes(message ?? string.Empty);
+            int length = Math.Min(text.Length, Core.Client.FriendManager.MaxLetterLength);
+            var packet = new byte[52 + length];
+            packet[0] = 0xC2;
+            packet[1] = (byte)(packet.Length >> 8);
+            packet[2] = (byte)packet.Length;
+            packet[3] = 0xC5;
+            WriteUInt32(packet, 4, letterId);
+            WriteName(packet, 8, receiver);
+            var subjectBytes = Encoding.UTF8.GetBytes(subject ?? string.Empty);
+            Array.Copy(subjectBytes, 0, packet, 18, Math.Min(subjectBytes.Length, 32));
+            WriteUInt16(packet, 50, (ushort)length);
+            Array.Copy(text, 0, packet, 52, length);
+            return SendAsync(packet);
+        }
+
+        public Task SendLetterReadRequestAsync(ushort letterIndex) => SendIndexed(0xC7, letterIndex);
+
+        public Task SendLetterDeleteRequestAsync(ushort letterIndex) => SendIndexed(0xC8, letterIndex);
+
+        public Task SendChatRoomCreateRequestAsync(string name) => SendNamed(0xCA, name);
+
+        public Task SendChatRoomInvitationAsync(string name, ushort roomId, uint requestId)
+        {
+            var packet = NewC1(19, 0xCB);
+            WriteName(packet, 3, name);
+            WriteUInt16(packet, 13, roomId);
+            WriteUInt32(packet, 15, requestId);
+            return SendAsync(packet);
+        }
+
+        public Task SendGuildListRequestAsync() => SendAsync(NewC1(3, 0x51));
+
+        public Task SendGuildInfoRequestAsync(uint guildId)
+        {
+            var packet = NewC1(7, 0x52);
+            WriteUInt32(packet, 3, guildId);
+            return SendAsync(packet);
+        }
+
+        public Task SendGuildKickPlayerAsync(string name, string securityCode)
+        {
+            var packet = NewC1(33, 0x53);
+            WriteName(packet, 3, name);
+            var code = Encoding.ASCII.GetBytes(securityCode ?? string.Empty);
+            Array.Copy(code, 0, packet, 13, Math.Min(code.Length, 20));
+            return SendAsync(packet);
+        }
+
+        /// <summary>Stores the hotkeys on the server (it sends them back at the next enter game).</summary>
+        public Task SendKeyConfigurationAsync(Core.Client.KeyConfiguration configuration)
+        {
+            var packet = NewC1(34, 0xF3, 0x30);
+            configuration.ToBytes().AsSpan(0, 30).CopyTo(packet.AsSpan(4));
+            return SendAsync(packet);
+        }
+
+        private Task SendNamed(byte code, string name)
+        {
+            var packet = NewC1(13, code);
+            WriteName(packet, 3, name);
+            return SendAsync(packet);
+        }
+
+        private Task SendIndexed(byte code, ushort index)
+        {
+            var packet = NewC1(5, code);
+            WriteUInt16(packet, 3, index);
+            return SendAsync(packet);
+        }
+
+        internal static void WriteUInt32(byte[] packet, int offset, uint value)
+        {
+            WriteUInt16(packet, offset, (ushort)(value >> 16));
+            WriteUInt16(packet, offset + 2, (ushort)value);
+        }
+
         private static byte[] NewC1(int length, byte code, byte? subCode = null)
         {
             var packet = new byte[length];

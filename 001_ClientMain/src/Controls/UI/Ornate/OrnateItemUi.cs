@@ -156,7 +156,7 @@ public static class OrnateItemUi
         var plateTint = state.Selected
             ? (open ? new Color(255, 150, 130) : new Color(240, 110, 95))
             : Color.White;
-        OrnateDraw.Plate(sb, texture, plate, rect, open || state.Selected, plateTint * a, fill: 0.6f);
+        OrnateDraw.Plate(sb, texture, plate, rect, open || state.Selected, plateTint * a, overhang: 0.6f);
 
         var inner = OrnateDraw.PlateInner(texture, plate, rect);
         // The icon is 2 px taller than the button and raised 1 px. At height 30 it spans rect.Y-2
@@ -171,7 +171,7 @@ public static class OrnateItemUi
         var size = OrnateDraw.FitSize(fitLabel ?? label, 14f, textRect.Width, 10f);
         Glyph(sb, glyph, icon, Color.White, a);
         var ink = state.Disabled ? OrnateStyle.TextDisabled : open || state.Selected ? Color.White : OrnateStyle.Gold;
-        OrnateDraw.TextCentered(sb, label, textRect, size, ink, a, emboss: true);
+        OrnateDraw.TextCentered(sb, label, textRect, size, ink, a, bold: true);
     }
 
     /// <summary>Small tooltip above an anchor while an interaction is in progress.</summary>
@@ -207,7 +207,7 @@ public static class OrnateItemUi
     /// <summary>Framed currency readout with an engraved zen mark and a right-aligned amount.</summary>
     public static void ZenField(SpriteBatch sb, Rectangle rect, long amount, float alpha, string? caption = null)
     {
-        OrnateWidgets.InputFrame(sb, rect, disabled: false, focused: false, alpha);
+        OrnateWidgets.InputFrame(sb, rect, focused: false, error: false, alpha);
         var side = rect.Height - 6;
         Glyph(sb, "zen", new Rectangle(rect.X + 4, rect.Center.Y - side / 2, side, side), Color.White, alpha);
         // Without the zen glyph, a gold letter stands in for the mark.

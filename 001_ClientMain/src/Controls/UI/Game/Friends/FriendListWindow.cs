@@ -408,7 +408,7 @@ public sealed class FriendListWindow : MessengerWindowBase
                 enabled: true,
                 selected ? ModernHudTheme.AccentBright : ModernHudTheme.Accent,
                 Alpha,
-                fontSize: 12f);
+                textSize: 12f);
         }
 
         // List panel.
@@ -440,7 +440,7 @@ public sealed class FriendListWindow : MessengerWindowBase
                 enabled: _nameField.Value.Trim().Length > 0,
                 ModernHudTheme.Success,
                 Alpha,
-                fontSize: 12f);
+                textSize: 12f);
 
         var buttons = GetButtons();
         for (var i = 0; i < buttons.Count; i++)
@@ -454,7 +454,7 @@ public sealed class FriendListWindow : MessengerWindowBase
                 button.Enabled,
                 button.Accent,
                 Alpha,
-                fontSize: 13f);
+                textSize: 13f);
         }
     }
 
