@@ -170,6 +170,24 @@ namespace Client.Main.Controls
                 Scene?.Controls.MoveToEnd(this);
         }
 
+        /// <summary>Whether a window drawn over this control's top window lies under the mouse.</summary>
+        protected bool IsCoveredByOtherUi()
+        {
+            var top = this;
+            while (top.Parent != null)
+                top = top.Parent;
+            var controls = Scene?.Controls.GetSnapshotArray();
+            if (controls == null)
+                return false;
+
+            var mouse = MuGame.Instance.UiMouseState.Position;
+            return controls.SkipWhile(c => c != top).Skip(1)
+                .Any(c => c.Visible && c.Interactive && c != Scene.World && c.DisplayRectangle.Contains(mouse));
+        }
+
+        /// <summary>The pointer position hit tests use: the diagnostics override when one is set.</summary>
+        protected Point PointerForHitTest(Point point) => UI.Ornate.OrnatePointer.DiagnosticPosition ?? point;
+
         protected void DrawBackground()
         {
             var sprite = GraphicsManager.Instance.Sprite;
