@@ -280,4 +280,45 @@ public class GameTests(GameFixture fixture)
         _ = again.GetCharacterService().SendLoginAsync(fixture.Account, "secret");
         Assert.True(fixture.RunUntil(() => entered.Task.IsCompleted && again.KeyConfiguration.SkillHotkeys[9] == 1234, 1200), "the hotkey was lost");
     }
+
+    [Fact]
+    public void EquippedItemsGlowAndItemsOnTheGroundComeAndGo()
+    {
+        var scene = fixture.EnterGame("items");
+        var world = scene.World;
+
+        // C2 12 with a +9 excellent sword (group 0, number 5) in the right hand, nothing else but
+        // wings (group 12, number 1); C2 20 with a Jewel of Bless (group 14, number 13) on a tile.
+        var player = new byte[54];
+        player[0] = 0xC2; player[2] = 54; player[3] = 0x12;
+        player[4] = 0x02; player[5] = 0x05; player[6] = player[8] = 127; player[7] = player[9] = 131;
+        "Shiny"u8.CopyTo(player.AsSpan(16));
+        player.AsSpan(28, 25).Fill(0xFF);
+        player[28] = 0x00; player[29] = 5; player[30] = 9 << 4 | 0x08;
+        for (int at = 33; at < 49; at += 3)
+            player[at] = 0;
+        player[49] = 0xC0; player[50] = 1;
+        var drop = new byte[] { 0xC2, 0, 21, 0x20, 1, 0x05, 0x03, 128, 131, 0xE0, 13, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0 };
+
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(player);
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(drop);
+        ModelObject Dropped() => world.Objects.OfType<ModelObject>().FirstOrDefault(o => o.GetType().Name == "DroppedItemModel");
+        Assert.True(fixture.RunUntil(() => world.TryGetWalkerById(0x0502, out _) && Dropped() is { Status: GameControlStatus.Ready }), "the player or the item did not appear");
+        fixture.RunUntil(() => false, 10);
+
+        world.TryGetWalkerById(0x0502, out var walker);
+        var shiny = Assert.IsType<PlayerObject>(walker);
+        Assert.Equal(9, shiny.Weapon1.ItemLevel);
+        Assert.Equal((0, 5), (shiny.Weapon1.MaterialItemGroup, shiny.Weapon1.MaterialItemIndex));
+        Assert.True(shiny.Weapon1.IsExcellentItem);
+        Assert.IsType<Client.Main.Objects.Effects.ItemLinkEffect>(Assert.Single(shiny.Weapon1.ItemEffects));
+        Assert.True(shiny.Weapon2.Hidden, "the empty left hand shows an item");
+        var wings = Assert.Single(shiny.Children.OfType<Client.Main.Objects.Wings.WingObject>());
+        Assert.Equal((12, 1), (wings.MaterialItemGroup, wings.MaterialItemIndex));
+        Assert.NotEmpty(wings.ItemEffects);
+        Assert.Equal("Item/Jewel01.bmd", Dropped().ItemModelPath);
+
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 8, 0x14, 2, 0x05, 0x02, 0x05, 0x03 });
+        Assert.True(fixture.RunUntil(() => !world.TryGetWalkerById(0x0502, out _) && Dropped() == null), "the player or the item stayed");
+    }
 }

@@ -1,6 +1,7 @@
 using Client.Main.Controllers;
 using Client.Main.Graphics;
 using Client.Main.Objects;
+using Client.Main.Objects.Effects;
 using Microsoft.Extensions.Logging;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
@@ -10,7 +11,7 @@ namespace Client.Main.Controls
     /// <summary>
     /// A 3-D world: its terrain and the objects in it. Each frame it updates the objects, culls
     /// them against the camera, draws the terrain, the solid objects, the transparent ones from far
-    /// to near, and then every object's after-draw pass.
+    /// to near, then every object's after-draw pass, and last the item effects' batches.
     /// </summary>
     public class WorldControl : UIControl
     {
@@ -109,8 +110,20 @@ namespace Client.Main.Controls
             foreach (var obj in transparent)
                 obj.Draw(gameTime);
 
-            foreach (var obj in objects)
-                obj.DrawAfter(gameTime);
+            // Item effects queue their quads during the after-draw pass; the batches are drawn once, after it.
+            ItemEffectSystem.BeginDraw();
+            try
+            {
+                foreach (var obj in objects)
+                    obj.DrawAfter(gameTime);
+            }
+            finally
+            {
+                ItemEffectSystem.EndDraw();
+            }
+
+            ItemLinkEffect.EndWorldBatch(device);
+            FullSetAuraEffect.EndWorldBatch(device);
 
             device.DepthStencilState = DepthStencilState.Default;
             device.BlendState = BlendState.AlphaBlend;

@@ -20,6 +20,9 @@ namespace Client.Main.Networking
     public readonly record struct PlayerSpawn(ushort Id, byte X, byte Y, byte TargetX, byte TargetY, byte Direction,
         string Name, CharacterClassNumber Class, byte[] Appearance);
 
+    /// <summary>An item lying on a tile: its ground id and its 12 item bytes.</summary>
+    public readonly record struct ItemDrop(ushort Id, byte X, byte Y, byte[] Item);
+
     /// <summary>
     /// The game connection: connects to the server named in the settings, keeps the hero's state,
     /// sends through <see cref="CharacterService"/>, and reads every packet the server sends (or a
@@ -55,6 +58,9 @@ namespace Client.Main.Networking
         /// <summary>The other players in view, by id.</summary>
         public ConcurrentDictionary<ushort, PlayerSpawn> PlayersInView { get; } = new();
 
+        /// <summary>The items on the ground in view, by id.</summary>
+        public ConcurrentDictionary<ushort, ItemDrop> ItemsOnGround { get; } = new();
+
         /// <summary>The account's characters from the last character list.</summary>
         public List<(string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance)> Characters { get; } = new();
 
@@ -67,6 +73,7 @@ namespace Client.Main.Networking
         public event Action<IReadOnlyList<ObjectSpawn>> ObjectsAdded;
         public event Action<PlayerSpawn> PlayerAdded;
         public event Action<IReadOnlyList<ushort>> ObjectsRemoved;
+        public event Action<IReadOnlyList<ItemDrop>> ItemsDropped;
         public event Action<ushort, byte, byte, byte> ObjectWalked;
         public event Action<ushort, ushort, ushort> SkillAnimation;
         public event Action<ushort, byte, ushort> AttackAnimation;
@@ -172,6 +179,7 @@ namespace Client.Main.Networking
                     case (0x13, _): ReadObjectsAdded(data); break;
                     case (0x12, _): ReadPlayerAdded(data); break;
                     case (0x14, _): ReadObjectsRemoved(data); break;
+                    case (0x20, _): ReadItemsDropped(data); break;
                     case (0xD4, _): ReadObjectWalked(data); break;
                     case (0x19, _): SkillAnimation?.Invoke(ReadUInt16(data, 3), ReadUInt16(data, 5), ReadUInt16(data, 7)); break;
                     case (0x07, _): ReadBuffStatus(data); break;
@@ -248,6 +256,7 @@ namespace Client.Main.Networking
             s.MaximumAbility = ReadUInt16(data, 54);
             ObjectsInView.Clear();
             PlayersInView.Clear();
+            ItemsOnGround.Clear();
             EnteredGame?.Invoke();
         }
 
@@ -295,9 +304,21 @@ namespace Client.Main.Networking
             {
                 ObjectsInView.TryRemove(id, out _);
                 PlayersInView.TryRemove(id, out _);
+                ItemsOnGround.TryRemove(id, out _);
             }
 
             ObjectsRemoved?.Invoke(ids);
+        }
+
+        private void ReadItemsDropped(byte[] data)
+        {
+            // C2 20: count, then 16 bytes an item: id (high byte first), x, y and the 12 item bytes.
+            var drops = new List<ItemDrop>();
+            for (int i = 0, at = 5; i < data[4] && at + 16 <= data.Length; i++, at += 16)
+                drops.Add(new ItemDrop(ReadUInt16(data, at), data[at + 2], data[at + 3], data.AsSpan(at + 4, 12).ToArray()));
+            foreach (var drop in drops)
+                ItemsOnGround[drop.Id] = drop;
+            ItemsDropped?.Invoke(drops);
         }
 
         private void ReadObjectWalked(byte[] data)

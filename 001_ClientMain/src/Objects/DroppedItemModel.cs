@@ -1,5 +1,4 @@
 using Microsoft.Xna.Framework;
-using MUnique.OpenMU.Network.Packets.ServerToClient;
 
 namespace Client.Main.Objects;
 

@@ -1,7 +1,10 @@
 using Client.Data.BMD;
 using Client.Main.Content;
 using Client.Main.Controllers;
+using Client.Main.Core.Utilities;
 using Client.Main.Graphics;
+using Client.Main.Objects.Effects;
+using Client.Main.Objects.Player;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -37,6 +40,7 @@ namespace Client.Main.Objects
         private MeshDirtyFlags _dirty = MeshDirtyFlags.All;
         private bool _buffersBuilt;
         private int _action;
+        private readonly List<ItemEffect> _itemEffects = new();
 
         public BMD Model
         {
@@ -90,6 +94,14 @@ namespace Client.Main.Objects
         public int ItemLevel { get; set; }
         public int MaterialItemGroup { get; set; } = -1;
         public int MaterialItemIndex { get; set; } = -1;
+        public bool IsExcellentItem { get; set; }
+        public bool IsAncientItem { get; set; }
+
+        /// <summary>The model file of the item this object shows (<see cref="SetItem"/>); null when it shows none.</summary>
+        public string ItemModelPath { get; private set; }
+
+        /// <summary>The glow and particle effects of the item this object shows.</summary>
+        public IReadOnlyList<ItemEffect> ItemEffects => _itemEffects;
 
         protected virtual bool AllowAnimationUpdates => true;
         protected virtual bool AllowLightingUpdates => true;
@@ -105,6 +117,8 @@ namespace Client.Main.Objects
         public override async Task LoadContent()
         {
             await base.LoadContent();
+            if (ItemModelPath != null)
+                Model = await BMDLoader.Instance.Prepare(ItemModelPath);
             if (_model == null)
                 return;
 
@@ -117,6 +131,11 @@ namespace Client.Main.Objects
             if (Status == GameControlStatus.Ready && AllowAnimationUpdates)
                 Animate(gameTime);
             base.Update(gameTime);
+            if (Status == GameControlStatus.Ready)
+            {
+                foreach (var effect in _itemEffects)
+                    ItemEffectSystem.Update(effect, gameTime);
+            }
         }
 
         private void Animate(GameTime gameTime)
@@ -253,6 +272,12 @@ namespace Client.Main.Objects
         {
             if (Visible && _model != null)
                 DrawModel(true);
+            if (Visible)
+            {
+                foreach (var effect in _itemEffects)
+                    ItemEffectSystem.Draw(effect);
+            }
+
             base.DrawAfter(gameTime);
         }
 
@@ -302,6 +327,138 @@ namespace Client.Main.Objects
 
             DrawVertices(vertices, texture, blend == ItemOverlayBlend.Additive ? Blendings.OneOneAdditive : BlendState.NonPremultiplied,
                 alpha, tint);
+        }
+
+        private static readonly string[] ItemKinds =
+        {
+            "Sword", "Axe", "Mace", "Spear", "Bow", "Staff", "Shield", "HelmMale", "ArmorMale",
+            "PantMale", "GloveMale", "BootMale", "Wing", "Helper", "Potion", "Book",
+        };
+
+        private const string ChromeTexture = "Effect/Chrome01.jpg";
+
+        /// <summary>The model of an item kind: the item table's, else <c>Item/{Kind}{index + 1:00}.bmd</c>.</summary>
+        public static string GetItemModelPath(int group, int index)
+        {
+            if (group < 0 || group >= ItemKinds.Length || index < 0)
+                return null;
+            return ItemDatabase.GetItemDefinition(new[] { (byte)(group << 4 | (index >> 8 & 0x0F)), (byte)index })?.TexturePath
+                ?? $"Item/{ItemKinds[group]}{index + 1:00}.bmd";
+        }
+
+        /// <summary>
+        /// Makes this object show an item (group -1: none): its kind and level for the glow rules,
+        /// the extra mesh passes and the link effects, and the model that the next load reads.
+        /// </summary>
+        public void SetItem(int group, int index, int level, bool excellent = false, bool ancient = false)
+        {
+            ItemModelPath = GetItemModelPath(group, index);
+            bool shown = ItemModelPath != null;
+            MaterialItemGroup = shown ? group : -1;
+            MaterialItemIndex = shown ? index : -1;
+            ItemLevel = shown ? level : 0;
+            IsExcellentItem = shown && excellent;
+            IsAncientItem = shown && ancient;
+        }
+
+        /// <summary>Attaches an item effect: it ticks with this object's update and draws in its after-draw pass.</summary>
+        public void AddItemEffect(ItemEffect effect)
+        {
+            effect.Owner = this;
+            _itemEffects.Add(effect);
+        }
+
+        /// <summary>
+        /// The pose and light of an item lying on the ground: weapons, shields and wings lie flat,
+        /// helpers, jewels, potions and scrolls stand and turn slowly; a higher level lies brighter.
+        /// </summary>
+        protected void ApplyItemObjectAttribute(double totalMilliseconds)
+        {
+            int group = MaterialItemGroup;
+            if (group < 0)
+                return;
+            Angle = group >= 13
+                ? new Vector3(0f, 0f, (float)(totalMilliseconds * 0.001 % MathHelper.TwoPi))
+                : group <= 6 || group == 12 ? new Vector3(MathHelper.PiOver2, 0f, Angle.Z) : new Vector3(0f, 0f, Angle.Z);
+            int level = ItemVisualRules.GetRenderLevel(group, MaterialItemIndex, ItemLevel);
+            Light = new Vector3(1f + 0.04f * Math.Clamp(level, 0, 15));
+        }
+
+        /// <summary>A mesh that only the item's extra passes draw (<see cref="WeaponMeshPasses"/>).</summary>
+        protected bool IsSpecialItemOverlayOnlyMesh(int mesh)
+            => WeaponMeshPasses.Find(MaterialItemGroup, MaterialItemIndex)?.OverlayOnly(mesh) ?? false;
+
+        /// <summary>
+        /// Draws the item's passes over the finished model: the chrome shine of its level, the
+        /// excellent and ancient shine (<see cref="ItemVisualRules"/>), then its own passes
+        /// (<see cref="WeaponMeshPasses"/>). A pass whose texture is missing is left out.
+        /// </summary>
+        protected void DrawSpecialItemPasses(GameTime gameTime)
+        {
+            int group = MaterialItemGroup, index = MaterialItemIndex;
+            if (!Visible || _model == null || group < 0)
+                return;
+
+            double t = gameTime.TotalGameTime.TotalMilliseconds;
+            var chromeUv = new Vector2((float)(t * 0.0001 % 1.0), (float)(t * 0.00005 % 1.0));
+            int level = ItemVisualRules.GetRenderLevel(group, index, ItemLevel);
+            if (level >= 5 || ItemVisualRules.GetLowLevelChromeMode(group, index) != 0)
+                DrawBaseMeshOverlay(ItemOverlayMode.FilterType1, ItemVisualRules.GetChromeColor(group, index) * (level >= 7 ? 1f : 0.5f), ChromeTexture, chromeUv);
+            var tint = ItemVisualRules.GetChrome2Tint(group, index);
+            if (level >= 9)
+                DrawBaseMeshOverlay(ItemOverlayMode.FilterType1, new Vector3(tint.X, tint.Y, tint.Z) * 0.6f, ChromeTexture, -chromeUv);
+            float pulse = (float)Math.Sin(t * 0.002) * 0.25f + 0.5f;
+            if (level >= 11 || tint.W > 0f)
+                DrawBaseMeshOverlay(ItemOverlayMode.BrightPass, new Vector3(pulse * 0.6f), null, Vector2.Zero);
+            if (IsExcellentItem && ItemVisualRules.AllowsExcellentGlow(group, index))
+                DrawBaseMeshOverlay(ItemOverlayMode.FilterType1, new Vector3(pulse * 0.4f, pulse * 0.6f, pulse), ChromeTexture, new Vector2(0f, (float)(t * 0.0002 % 1.0)));
+            if (IsAncientItem)
+                DrawBaseMeshOverlay(ItemOverlayMode.FilterType1, ItemVisualRules.GetAncientColor(group, index) * pulse, ChromeTexture, chromeUv);
+
+            if (WeaponMeshPasses.Find(group, index) is not { } spec)
+                return;
+            foreach (var pass in spec.Passes)
+            {
+                bool chrome = pass.Mode is WeaponMeshPasses.Mode.Chrome or WeaponMeshPasses.Mode.Chrome4 or WeaponMeshPasses.Mode.Chrome5;
+                string path = pass.Texture ?? (chrome ? ChromeTexture : null);
+                var texture = path == null ? null : ItemTexture(path);
+                if (path != null && texture == null)
+                    continue;
+                var mode = pass.Mode is WeaponMeshPasses.Mode.Texture ? ItemOverlayMode.BrightPass : ItemOverlayMode.FilterType1;
+                var blend = pass.Opaque || pass.BlendAlpha >= 0f ? ItemOverlayBlend.Alpha : ItemOverlayBlend.Additive;
+                DrawMeshItemOverlay(pass.Mesh, mode, pass.Color(t), texture, pass.Uv?.Invoke(t) ?? (chrome ? chromeUv : Vector2.Zero),
+                    blend, pass.BlendAlpha >= 0f ? pass.BlendAlpha : 1f);
+            }
+        }
+
+        /// <summary>One additive overlay over every mesh the model draws itself.</summary>
+        private void DrawBaseMeshOverlay(ItemOverlayMode mode, Vector3 light, string texturePath, Vector2 uv)
+        {
+            var texture = texturePath == null ? null : ItemTexture(texturePath);
+            if (texturePath != null && texture == null)
+                return;
+            for (int mesh = 0; mesh < _model.Meshes.Length; mesh++)
+            {
+                if (mesh != HiddenMesh && HiddenMesh != -2 && ShouldRenderMesh(mesh) && !IsOverlayOnlyMesh(mesh))
+                    DrawMeshItemOverlay(mesh, mode, light, texture, uv, ItemOverlayBlend.Additive, 1f);
+            }
+        }
+
+        /// <summary>A pass texture once it has loaded (null until then, and for a missing file).</summary>
+        private static Texture2D ItemTexture(string path)
+        {
+            var texture = TextureLoader.Instance.GetTexture2D(path);
+            if (texture == null)
+                _ = TextureLoader.Instance.Prepare(path);
+            return texture;
+        }
+
+        public override void Dispose()
+        {
+            foreach (var effect in _itemEffects)
+                effect.Dispose();
+            _itemEffects.Clear();
+            base.Dispose();
         }
 
         private void DrawVertices(VertexPositionColorTexture[] vertices, Texture2D texture, BlendState blend, float lightScale, Vector3? tint = null)

@@ -2,7 +2,10 @@ using Microsoft.Xna.Framework;
 
 namespace Client.Main.Objects
 {
-    /// <summary>A weapon held on one of its parent's bones (a hand), following that bone.</summary>
+    /// <summary>
+    /// A weapon held on one of its parent's bones (a hand), following that bone, drawn with the
+    /// extra passes of its item.
+    /// </summary>
     public class WeaponObject : ModelObject
     {
         public WeaponObject(int parentBoneLink)
@@ -12,6 +15,14 @@ namespace Client.Main.Objects
         }
 
         public int ParentBoneLink { get; }
+
+        protected override bool IsOverlayOnlyMesh(int mesh) => IsSpecialItemOverlayOnlyMesh(mesh);
+
+        public override void Draw(GameTime gameTime)
+        {
+            base.Draw(gameTime);
+            DrawSpecialItemPasses(gameTime);
+        }
 
         public override Matrix WorldPosition
         {

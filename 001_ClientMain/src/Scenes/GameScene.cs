@@ -20,7 +20,7 @@ namespace Client.Main.Scenes
     /// <summary>
     /// The game: the world of the character's map with the hero (a <see cref="PlayerObject"/>)
     /// on its tile. A click on the ground walks the hero and the server hears of it; the
-    /// monsters, NPCs and players the server reports come, walk and go.
+    /// monsters, NPCs, players and items on the ground the server reports come, walk and go.
     /// </summary>
     public class GameScene : BaseScene
     {
@@ -33,6 +33,7 @@ namespace Client.Main.Scenes
         private readonly NetworkManager _network = MuGame.Network;
         private MoveTargetPostEffectObject _moveTarget;
         private readonly MiniGameScoreWindow _scores = new();
+        private readonly Dictionary<ushort, DroppedItemModel> _droppedItems = new();
         private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<GameScene>();
 
         public GameScene((string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance) character)
@@ -49,6 +50,7 @@ namespace Client.Main.Scenes
             _network.ObjectsAdded += OnObjectsAdded;
             _network.PlayerAdded += OnPlayerAdded;
             _network.ObjectsRemoved += OnObjectsRemoved;
+            _network.ItemsDropped += OnItemsDropped;
             _network.ObjectWalked += OnObjectWalked;
             _network.SkillAnimation += OnSkillAnimation;
             _network.AttackAnimation += OnAttackAnimation;
@@ -89,6 +91,7 @@ namespace Client.Main.Scenes
             OnObjectsAdded(_network.ObjectsInView.Values.ToList());
             foreach (var player in _network.PlayersInView.Values)
                 OnPlayerAdded(player);
+            OnItemsDropped(_network.ItemsOnGround.Values.ToList());
         }
 
         /// <summary>Moves the hero into a new world of the given type, replacing the current one.</summary>
@@ -100,6 +103,7 @@ namespace Client.Main.Scenes
             if (previous != null)
             {
                 previous.Objects.Remove(Hero);
+                _droppedItems.Clear();
                 Controls.Remove(previous);
                 previous.Dispose();
             }
@@ -152,8 +156,37 @@ namespace Client.Main.Scenes
             {
                 if (World != null && World.TryGetWalkerById(id, out var walker) && walker != Hero)
                     Remove(walker);
+                RemoveItem(id);
             }
         });
+
+        /// <summary>Lays each reported item on its tile, with its model and glow (replacing one with its id).</summary>
+        private void OnItemsDropped(IReadOnlyList<ItemDrop> drops) => MuGame.ScheduleOnMainThread(() =>
+        {
+            foreach (var drop in drops)
+            {
+                if (World == null)
+                    return;
+                RemoveItem(drop.Id);
+                var details = new ItemDetails(drop.Item);
+                var item = new DroppedItemModel();
+                item.SetItem(drop.Item[0] >> 4, (drop.Item[0] & 0x0F) << 8 | drop.Item[1], details.Level, details.IsExcellent, details.IsAncient);
+                float x = (drop.X + 0.5f) * TerrainControl.TerrainScale, y = (drop.Y + 0.5f) * TerrainControl.TerrainScale;
+                item.Position = new Vector3(x, y, World.Terrain.RequestTerrainHeight(x, y));
+                item.Angle = new Vector3(0f, 0f, drop.Id % 8 * MathHelper.PiOver4);
+                _logger.LogInformation("Item {Id} ({Model} +{Level}) lies at {X},{Y}.", drop.Id, item.ItemModelPath, details.Level, drop.X, drop.Y);
+                _droppedItems[drop.Id] = item;
+                World.Objects.Add(item);
+            }
+        });
+
+        private void RemoveItem(ushort id)
+        {
+            if (!_droppedItems.Remove(id, out var item))
+                return;
+            World?.RemoveObject(item);
+            item.Dispose();
+        }
 
         private void Remove(WalkerObject walker)
         {
@@ -295,6 +328,7 @@ namespace Client.Main.Scenes
             _network.ObjectsAdded -= OnObjectsAdded;
             _network.PlayerAdded -= OnPlayerAdded;
             _network.ObjectsRemoved -= OnObjectsRemoved;
+            _network.ItemsDropped -= OnItemsDropped;
             _network.ObjectWalked -= OnObjectWalked;
             base.Dispose();
         }

@@ -23,6 +23,14 @@ namespace Client.Main.Objects.Wings
             Children.Add(flash);
         }
 
+        protected override bool IsOverlayOnlyMesh(int mesh) => IsSpecialItemOverlayOnlyMesh(mesh);
+
+        public override void Draw(GameTime gameTime)
+        {
+            base.Draw(gameTime);
+            DrawSpecialItemPasses(gameTime);
+        }
+
         public override void Update(GameTime gameTime)
         {
             base.Update(gameTime);
