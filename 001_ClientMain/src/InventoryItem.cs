@@ -6,6 +6,8 @@ namespace Client.Main
     /// <summary>
     /// What the item bytes say beyond the item's kind: [2] level, [3] durability, [4] options
     /// (bit 0 skill, bit 1 luck, bits 2–4 option level, bit 5 ancient), [5] excellent option bits.
+    /// Bytes [6]–[11] (ancient set, harmony, 380 option, sockets) are read by
+    /// Client.Data.ItemDataParser.
     /// </summary>
     public class ItemDetails
     {

@@ -179,9 +179,9 @@ public static class SourceItemAttributes
         if (p.SuccessfulBlocking == 0) return;
         if (ip.ExcellentFlags > 0 && p.Level != 0)
             ip.SuccessfulBlocking = B(ip.SuccessfulBlocking + (p.SuccessfulBlocking * 25 / p.Level) + 5);
-        ip.SuccessfulBlocking = B(ip.SuccessfulBlocking + Math.Min(9, p.Level) * 3);
-        if (p.Level - 9 > 0)
-            ip.SuccessfulBlocking = B(ip.SuccessfulBlocking + p.Level - 6);
+        ip.SuccessfulBlocking = B(ip.SuccessfulBlocking + Math.Min(9, ip.Level) * 3);
+        if (ip.Level - 9 > 0)
+            ip.SuccessfulBlocking = B(ip.SuccessfulBlocking + ip.Level - 6);
     }
 
     /// <summary>
@@ -192,9 +192,9 @@ public static class SourceItemAttributes
     {
         if (p.MagicDefense > 0)
         {
-            ip.MagicDefense = W(ip.MagicDefense + Math.Min(9, p.Level) * 3);
-            if (p.Level - 9 > 0)
-                ip.MagicDefense = W(ip.MagicDefense + p.Level - 6);
+            ip.MagicDefense = W(ip.MagicDefense + Math.Min(9, ip.Level) * 3);
+            if (ip.Level - 9 > 0)
+                ip.MagicDefense = W(ip.MagicDefense + ip.Level - 6);
         }
 
         int baseDef = p.Defense;
@@ -273,7 +273,7 @@ public static class SourceItemAttributes
         // item level, so 180 at level 3 with 4 gives 192. All other types need no level.
         if (p.RequireLevel != 0 && ((ip.Type >= 0 && ip.Type < 6144) ||
                                     ip.Type == 6693 || (ip.Type >= 6151 && ip.Type <= 6184) ||
-                                    (ip.Type >= 6187 && ip.Type < 6184 && ip.Type != 6193)))
+                                    (ip.Type >= 6187 && ip.Type < 6656 && ip.Type != 6193)))
             ip.RequireLevel = p.RequireLevel;
         else if (p.RequireLevel != 0 && ((ip.Type >= 6144 && ip.Type <= 6151) ||
                                          ip.Type is >= 6185 and <= 6186 or 6193 or >= 6656))

@@ -117,7 +117,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
             // These types replace whatever colour was chosen above with the plain level-based
             // rule.
             var specialHighlight = (ip.Type >= 6147 && ip.Type <= 6150)
-                            || ip.Type >= 6686
+                            || ip.Type == 6686
                             || (ip.Type >= 6180 && ip.Type <= 6184)
                             || (ip.Type >= 6186 && ip.Type <= 6187)
                             || (ip.Type >= 6193 && ip.Type <= 6194);
@@ -836,7 +836,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                         if (bIsEquippedItem && optionEntry.IsActive)
                         {
                             if (optionEntry.FulfillsClassRequirement == false &&
-                                optionEntry.OptionNumber >= 191)
+                                optionEntry.OptionNumber + 166 >= 191)
                                 _t.TextListColor[textIndex] = 2;
                             else
                                 _t.TextListColor[textIndex] = optionEntry.IsFullOption ? 3 : optionEntry.IsExtOption ? 4 : 1;
