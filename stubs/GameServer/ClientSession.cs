@@ -47,6 +47,9 @@ internal sealed class ClientSession : IHostedSession
     /// <summary>Whether the player set itself offline for its friends (until it leaves the game).</summary>
     public bool AppearsOffline { get; set; }
 
+    /// <summary>The NPC whose dialog the player opened last (the merchant or the vault keeper), or null.</summary>
+    public Monster? TalkingTo { get; set; }
+
     /// <summary>Queues a packet; after the client is gone it is dropped.</summary>
     public void Send(byte[] packet) => _outgoing.Writer.TryWrite(packet);
 

@@ -10,6 +10,11 @@ internal sealed class Account(string name, string password)
     public string Name { get; } = name;
     public string Password { get; } = password;
     public List<Character> Characters { get; } = new();
+
+    /// <summary>The account's vault: slot (0-119) -> item.</summary>
+    public Dictionary<byte, Item> Vault { get; } = new();
+
+    public uint VaultZen { get; set; }
 }
 
 /// <summary>A character of an account; its position is kept while it is away.</summary>
@@ -49,6 +54,17 @@ internal sealed class Character
 
     public GuildMemberRole GuildRole { get; set; }
 
+    /// <summary>The inventory: slot (0-11 equipment, 12-75 bag, 204-235 personal shop) -> item.</summary>
+    public Dictionary<byte, Item> Inventory { get; } = new();
+
+    /// <summary>The prices the owner set on the items in the personal shop's slots.</summary>
+    public Dictionary<byte, uint> ShopPrices { get; } = new();
+
+    /// <summary>The title of the personal shop while it is open, else null.</summary>
+    public string? ShopTitle { get; set; }
+
+    public bool ShopOpen => ShopTitle is not null;
+
     public ushort MaxHealth => (ushort)(60 + Vitality);
     public ushort MaxMana => (ushort)(20 + Energy);
     public ulong ExperienceForNextLevel => (ulong)(Level + 10) * (ulong)(Level + 1) * (ulong)(Level + 1) * 10;
@@ -59,10 +75,10 @@ internal sealed class Character
         Character Make(int str, int agi, int vit, int ene, int lead, params ushort[] skills) => new()
         {
             Name = name, Class = cls, Slot = slot, Strength = (ushort)str, Agility = (ushort)agi,
-            Vitality = (ushort)vit, Energy = (ushort)ene, Leadership = (ushort)lead, Skills = skills,
+            Vitality = (ushort)vit, Energy = (ushort)ene, Leadership = (ushort)lead, Skills = skills, Zen = 50000,
         };
 
-        return cls switch
+        var c = cls switch
         {
             CharacterClassNumber.DarkWizard => Make(18, 18, 15, 30, 0, 1, 3, 8, 9, 16, 17),
             CharacterClassNumber.DarkKnight => Make(28, 20, 25, 10, 0, 41, 42, 43, 47, 48),
@@ -72,6 +88,14 @@ internal sealed class Character
             CharacterClassNumber.Summoner => Make(21, 21, 18, 23, 0, 214, 215, 218, 223),
             _ => Make(32, 27, 25, 20, 0, 260, 261, 264, 266),
         };
+
+        // The starter items. The sword comes somewhat worn (30 of 36), so a repair has something to do; the jewel
+        // sits at 22, clear of the 2x2 shield at 12 (which covers 12, 13, 20 and 21).
+        c.Inventory[0] = Item.Create(0, 1, level: 9, durability: 30, skill: true, luck: true, optionLevel: 2);
+        c.Inventory[12] = Item.Create(6, 0);
+        c.Inventory[14] = Item.Create(14, 1, durability: 3);
+        c.Inventory[22] = Item.Create(14, 13);
+        return c;
     }
 }
 
@@ -138,4 +162,14 @@ internal sealed class ChatRoom(ushort id)
     public Dictionary<uint, string> Tokens { get; } = new();
 
     public List<ChatSession> Members { get; } = new();
+}
+
+/// <summary>An item lying on the ground (nobody picks it up in the stand-in).</summary>
+internal sealed class GroundItem(ushort id, byte map, byte x, byte y, Item item)
+{
+    public ushort Id { get; } = id;
+    public byte Map { get; } = map;
+    public byte X { get; } = x;
+    public byte Y { get; } = y;
+    public Item Item { get; } = item;
 }

@@ -95,8 +95,8 @@ internal static class Packets
         BinaryPrimitives.WriteUInt16BigEndian(s[54..], 20);
     });
 
-    /// <summary>The stand-in's characters carry no items.</summary>
-    public static byte[] EmptyInventory() => C2(0xF3, 0x10, 6, p => p[5] = 0);
+    /// <summary>C2 F3 10: [5] count, then 13 bytes each from 6: slot, item (ordered by slot).</summary>
+    public static byte[] Inventory(IReadOnlyDictionary<byte, Item> items) => SlotItems(0xF3, 0x10, 6, items, p => p[5] = (byte)items.Count);
 
     public static byte[] Skills(ushort[] skills) => C1(0xF3, 0x11, 5 + 3 * skills.Length, p =>
     {
@@ -364,6 +364,144 @@ internal static class Packets
                 BinaryPrimitives.WriteUInt32BigEndian(e[10..], rows[i].Score);
                 BinaryPrimitives.WriteUInt32BigEndian(e[14..], rows[i].Experience);
                 BinaryPrimitives.WriteUInt32BigEndian(e[18..], rows[i].Zen);
+            }
+        });
+
+    // ---- Items, NPC shop and vault ----
+
+    /// <summary>C1 F3 20 (length 8): [4..7] the inventory's zen.</summary>
+    public static byte[] Zen(uint zen) => C1(0xF3, 0x20, 8, p => BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(4), zen));
+
+    /// <summary>C1 F3 13 (length 17): [4] slot [5..16] item.</summary>
+    public static byte[] ItemAdded(byte slot, Item item) => C1(0xF3, 0x13, 17, p =>
+    {
+        p[4] = slot;
+        item.Data.CopyTo(p, 5);
+    });
+
+    /// <summary>C1 F3 14 (length 5): [4] slot.</summary>
+    public static byte[] ItemRemoved(byte slot) => C1(0xF3, 0x14, 5, p => p[4] = slot);
+
+    /// <summary>C1 24 (length 8): [3] 1 ok / 0 refused [4] from storage [5] from slot [6] to storage [7] to slot.</summary>
+    public static byte[] MoveResult(bool ok, byte fromStorage, byte fromSlot, byte toStorage, byte toSlot) => C1(0x24, null, 8, p =>
+        (p[3], p[4], p[5], p[6], p[7]) = (ok ? (byte)1 : (byte)0, fromStorage, fromSlot, toStorage, toSlot));
+
+    /// <summary>C1 30 (length 7): [3..4] NPC id [5] kind (0 merchant, 1 vault keeper) [6] 0.</summary>
+    public static byte[] NpcDialog(ushort npcId, byte kind) => C1(0x30, null, 7, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), npcId);
+        p[5] = kind;
+    });
+
+    /// <summary>C2 31: [4] storage (0 NPC shop, 1 vault) [5..8] vault zen [9] count, then 13 bytes each from 10: slot, item.</summary>
+    public static byte[] StorageContents(byte storage, uint vaultZen, IReadOnlyDictionary<byte, Item> items) => SlotItems(0x31, null, 10, items, p =>
+    {
+        p[4] = storage;
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(5), vaultZen);
+        p[9] = (byte)items.Count;
+    });
+
+    /// <summary>C1 32 (length 5): [3] 1 ok / 0 no room / 2 not enough zen [4] shop slot.</summary>
+    public static byte[] NpcBuyResult(byte result, byte slot) => C1(0x32, null, 5, p => (p[3], p[4]) = (result, slot));
+
+    /// <summary>C1 33 (length 5): [3] 1 ok / 0 refused [4] slot.</summary>
+    public static byte[] NpcSellResult(byte result, byte slot) => C1(0x33, null, 5, p => (p[3], p[4]) = (result, slot));
+
+    /// <summary>C1 34 (length 5): [3] 1 ok / 0 nothing to repair / 2 not enough zen [4] slot.</summary>
+    public static byte[] RepairResult(byte result, byte slot) => C1(0x34, null, 5, p => (p[3], p[4]) = (result, slot));
+
+    /// <summary>C1 35 (length 12): [3] 1 ok / 0 refused [4..7] vault zen [8..11] inventory zen.</summary>
+    public static byte[] VaultZen(bool ok, uint vaultZen, uint zen) => C1(0x35, null, 12, p =>
+    {
+        p[3] = ok ? (byte)1 : (byte)0;
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(4), vaultZen);
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(8), zen);
+    });
+
+    // ---- Personal shops ----
+
+    /// <summary>C1 3F 01 (length 10): [4] 1 ok / 0 refused [5] slot [6..9] price.</summary>
+    public static byte[] ShopPriceResult(bool ok, byte slot, uint price) => C1(0x3F, 0x01, 10, p =>
+    {
+        (p[4], p[5]) = (ok ? (byte)1 : (byte)0, slot);
+        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(6), price);
+    });
+
+    /// <summary>C1 3F 02 (length 5): [4] 1 ok / 0 refused.</summary>
+    public static byte[] ShopOpenResult(bool ok) => C1(0x3F, 0x02, 5, p => p[4] = ok ? (byte)1 : (byte)0);
+
+    /// <summary>C1 3F 03 (length 5): [4] 1.</summary>
+    public static byte[] ShopCloseResult() => C1(0x3F, 0x03, 5, p => p[4] = 1);
+
+    /// <summary>C1 3F 10 (length 42): [4..5] owner id [6..41] title.</summary>
+    public static byte[] ShopOpened(ushort ownerId, string title) => C1(0x3F, 0x10, 42, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), ownerId);
+        WriteText(p.AsSpan(6, 36), title);
+    });
+
+    /// <summary>C1 3F 11 (length 6): [4..5] owner id.</summary>
+    public static byte[] ShopClosed(ushort ownerId) => C1(0x3F, 0x11, 6, p => BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), ownerId));
+
+    /// <summary>
+    /// C2 3F 05: [5..6] owner id [7..16] owner name [17..52] title [53] count, then 17 bytes each from 54:
+    /// shop slot, item, price.
+    /// </summary>
+    public static byte[] ShopItems(ushort ownerId, string ownerName, string title, IReadOnlyList<(byte Slot, Item Item, uint Price)> items) =>
+        C2(0x3F, 0x05, 54 + 17 * items.Count, p =>
+        {
+            BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(5), ownerId);
+            WriteName(p.AsSpan(7, 10), ownerName);
+            WriteText(p.AsSpan(17, 36), title);
+            p[53] = (byte)items.Count;
+            for (int i = 0; i < items.Count; i++)
+            {
+                var e = p.AsSpan(54 + 17 * i, 17);
+                e[0] = items[i].Slot;
+                items[i].Item.Data.CopyTo(e[1..]);
+                BinaryPrimitives.WriteUInt32BigEndian(e[13..], items[i].Price);
+            }
+        });
+
+    /// <summary>C1 3F 06 (length 8): [4] 1 ok / 0 gone or closed / 2 not enough zen / 3 no room [5..6] owner id [7] shop slot.</summary>
+    public static byte[] ShopBuyResult(byte result, ushort ownerId, byte slot) => C1(0x3F, 0x06, 8, p =>
+    {
+        p[4] = result;
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(5), ownerId);
+        p[7] = slot;
+    });
+
+    /// <summary>C1 3F 07 (length 7), to the seller: [4..5] buyer id [6] sold slot.</summary>
+    public static byte[] ShopItemSold(ushort buyerId, byte slot) => C1(0x3F, 0x07, 7, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(4), buyerId);
+        p[6] = slot;
+    });
+
+    /// <summary>C2 20: [4] count, then 16 bytes each from 5: id, x, y, item.</summary>
+    public static byte[] DroppedItems(IReadOnlyList<GroundItem> items) => C2(0x20, null, 5 + 16 * items.Count, p =>
+    {
+        p[4] = (byte)items.Count;
+        for (int i = 0; i < items.Count; i++)
+        {
+            var e = p.AsSpan(5 + 16 * i, 16);
+            BinaryPrimitives.WriteUInt16BigEndian(e, items[i].Id);
+            (e[2], e[3]) = (items[i].X, items[i].Y);
+            items[i].Item.Data.CopyTo(e[4..]);
+        }
+    });
+
+    /// <summary>A packet whose items start at <paramref name="at"/>, 13 bytes each (slot, item), ordered by slot.</summary>
+    private static byte[] SlotItems(byte code, byte? subCode, int at, IReadOnlyDictionary<byte, Item> items, Action<byte[]> fillHead) =>
+        C2(code, subCode, at + 13 * items.Count, p =>
+        {
+            fillHead(p);
+            int i = 0;
+            foreach (var (slot, item) in items.OrderBy(e => e.Key))
+            {
+                p[at + 13 * i] = slot;
+                item.Data.CopyTo(p, at + 13 * i + 1);
+                i++;
             }
         });
 

@@ -7,7 +7,7 @@ using MUnique.OpenMU.Network.Packets.ServerToClient;
 namespace GameServer;
 
 /// <summary>All game state and rules of the stand-in. Every public member takes the one lock.</summary>
-internal sealed class World
+internal sealed partial class World
 {
     private const int ViewRange = 15;
     private const int MaxCharacters = 5;
@@ -78,6 +78,17 @@ internal sealed class World
                 case [0xC1, _, 0x52, ..] when p.Length >= 7: GuildInfo(s, p); break;
                 case [0xC1, _, 0x51, ..]: GuildMemberList(s); break;
                 case [0xC1, _, 0x53, ..] when p.Length >= 33: KickGuildMember(s, p); break;
+                case [0xC1, _, 0x24, ..] when p.Length >= 7: MoveItem(s, p); break;
+                case [0xC1, _, 0x30, ..] when p.Length >= 5: TalkToNpc(s, p); break;
+                case [0xC1, _, 0x32, ..] when p.Length >= 4: BuyFromMerchant(s, p); break;
+                case [0xC1, _, 0x33, ..] when p.Length >= 4: SellToMerchant(s, p); break;
+                case [0xC1, _, 0x34, ..] when p.Length >= 4: Repair(s, p); break;
+                case [0xC1, _, 0x35, ..] when p.Length >= 8: MoveVaultZen(s, p); break;
+                case [0xC1, _, 0x3F, 0x01, ..] when p.Length >= 9: SetShopPrice(s, p); break;
+                case [0xC1, _, 0x3F, 0x02, ..] when p.Length >= 40: OpenShop(s, p); break;
+                case [0xC1, _, 0x3F, 0x03, ..]: CloseShop(s); break;
+                case [0xC1, _, 0x3F, 0x05, ..] when p.Length >= 6: ShopList(s, p); break;
+                case [0xC1, _, 0x3F, 0x06, ..] when p.Length >= 7: BuyFromPlayer(s, p); break;
                 default: Ignore(s, "unknown or malformed packet " + Convert.ToHexString(p)); break;
             }
         }
@@ -93,6 +104,8 @@ internal sealed class World
             _players.Remove(s);
             s.Character = null;
             s.AppearsOffline = false;
+            s.TalkingTo = null;
+            c.ShopTitle = null; // the others see the owner go anyway
             foreach (var other in _players.Where(o => Sees(o.Character!, c.Map, c.X, c.Y)))
                 other.Send(Packets.RemoveObjects([s.Id]));
             TellFriendsOf(c, Offline);
@@ -225,7 +238,7 @@ internal sealed class World
 
         (s.Character, s.Id) = (c, _nextPlayerId++);
         s.Send(Packets.EnterGame(c, s.Id));
-        s.Send(Packets.EmptyInventory());
+        s.Send(Packets.Inventory(c.Inventory));
         s.Send(Packets.Skills(c.Skills));
         s.Send(c.KeyConfiguration is { } keys ? Packets.KeyConfiguration(keys) : Packets.DefaultKeyConfiguration(c.Skills));
         s.Send(Packets.FriendList(c.Friends.Select(f => (f, ServerIdOf(f))).ToList()));
@@ -235,10 +248,15 @@ internal sealed class World
         var monsters = _monsters.Where(m => Sees(c, m.Map, m.X, m.Y)).ToList();
         if (monsters.Count > 0)
             s.Send(Packets.AddMonsters(monsters));
+        var groundItems = _groundItems.Where(g => Sees(c, g.Map, g.X, g.Y)).ToList();
+        if (groundItems.Count > 0)
+            s.Send(Packets.DroppedItems(groundItems));
         foreach (var other in _players.Where(o => Sees(c, o.Character!.Map, o.Character.X, o.Character.Y)))
         {
             s.Send(Packets.AddPlayer(other.Id, other.Character!));
             s.Send(Packets.PlayerGuild(other.Id, other.Character!.Guild, other.Character.GuildRole));
+            if (other.Character.ShopTitle is { } title)
+                s.Send(Packets.ShopOpened(other.Id, title));
             other.Send(Packets.AddPlayer(s.Id, c));
             other.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
         }
@@ -281,8 +299,12 @@ internal sealed class World
             {
                 other.Send(Packets.AddPlayer(s.Id, c));
                 other.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
+                if (c.ShopTitle is { } title)
+                    other.Send(Packets.ShopOpened(s.Id, title));
                 s.Send(Packets.AddPlayer(other.Id, oc));
                 s.Send(Packets.PlayerGuild(other.Id, oc.Guild, oc.GuildRole));
+                if (oc.ShopTitle is { } otherTitle)
+                    s.Send(Packets.ShopOpened(other.Id, otherTitle));
             }
             else if (was)
             {
@@ -295,6 +317,10 @@ internal sealed class World
         gone.AddRange(_monsters.Where(m => InRange(c.Map, oldX, oldY, m.Map, m.X, m.Y) && !Sees(c, m.Map, m.X, m.Y)).Select(m => m.Id));
         if (came.Count > 0)
             s.Send(Packets.AddMonsters(came));
+        var cameItems = _groundItems.Where(g => !InRange(c.Map, oldX, oldY, g.Map, g.X, g.Y) && Sees(c, g.Map, g.X, g.Y)).ToList();
+        gone.AddRange(_groundItems.Where(g => InRange(c.Map, oldX, oldY, g.Map, g.X, g.Y) && !Sees(c, g.Map, g.X, g.Y)).Select(g => g.Id));
+        if (cameItems.Count > 0)
+            s.Send(Packets.DroppedItems(cameItems));
         foreach (var chunk in gone.Chunk(100))
             s.Send(Packets.RemoveObjects(chunk));
 

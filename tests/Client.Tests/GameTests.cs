@@ -7,6 +7,10 @@ using Client.Main.Objects.Player;
 using Client.Main.Scenes;
 using Client.Main.Controls.UI.Game;
 using Client.Main.Controls.UI.Game.Friends;
+using Client.Main.Controls.UI.Game.Inventory;
+using Client.Main.Core.Utilities;
+using System.Reflection;
+using Client.Main.Controls;
 using Microsoft.Xna.Framework;
 
 namespace Client.Tests;
@@ -258,6 +262,82 @@ public class GameTests(GameFixture fixture)
         results.Hide();
     }
 
+    private static InventoryItem Item(byte[] data) => PlayerShopUi.CreateItem(data, Point.Zero);
+
+    /// <summary>Talks to the NPC of <paramref name="type"/> and picks the one entry of its menu.</summary>
+    private void OpenNpc(Client.Main.Scenes.GameScene scene, ushort type)
+    {
+        var network = MuGame.Network;
+        Assert.True(fixture.RunUntil(() => network.ObjectsInView.Values.Any(o => o.Type == type)), $"NPC {type} is not in view");
+        var earlier = scene.Controls.OfType<OrnateMenuWindow>().ToList();
+        _ = network.GetCharacterService().SendTalkToNpcAsync(network.ObjectsInView.Values.First(o => o.Type == type).Id);
+        OrnateMenuWindow menu = null;
+        Assert.True(fixture.RunUntil(() => (menu = scene.Controls.OfType<OrnateMenuWindow>().Except(earlier).FirstOrDefault()) != null), "no NPC menu");
+        fixture.Click(menu, 10);
+    }
+
+    [Fact]
+    public void TheMerchantSellsAndTheVaultKeepsTheItem()
+    {
+        var scene = fixture.EnterGame("mailer");
+        var state = MuGame.Network.GetCharacterState();
+
+        OpenNpc(scene, 253);
+        Assert.True(NpcShopControl.Instance.Visible && NpcShopControl.Instance.IsRepairShop && scene.InventoryControl.Visible);
+        Assert.True(fixture.RunUntil(() => state.GetShopItems().Count > 0), "the merchant shows no goods");
+        var before = state.GetInventoryItems();
+        uint zen = state.InventoryZen;
+        _ = MuGame.Network.GetCharacterService().SendNpcBuyAsync(state.GetShopItems().Keys.First());
+        Assert.True(fixture.RunUntil(() => state.GetInventoryItems().Count == before.Count + 1 && state.InventoryZen < zen), "nothing was bought");
+        var bought = state.GetInventoryItems().First(entry => !before.ContainsKey(entry.Key));
+
+        // Dropped on the vault, the item leaves the inventory for the vault.
+        OpenNpc(scene, 250);
+        Assert.True(VaultControl.Instance.Visible);
+        VaultControl.Instance.Store(Item(bought.Value), bought.Key, null);
+        Assert.True(fixture.RunUntil(() => state.GetVaultItems().Values.Any(v => v.AsSpan().SequenceEqual(bought.Value))
+            && !state.GetInventoryItems().ContainsKey(bought.Key)), "the vault did not take the item");
+        VaultControl.Instance.Visible = NpcShopControl.Instance.Visible = false;
+    }
+
+    [Fact]
+    public void AnItemOfTheOwnShopIsSoldToAnotherPlayer()
+    {
+        var scene = fixture.EnterGame("mailer");
+        var state = MuGame.Network.GetCharacterState();
+        var buyer = fixture.SecondPlayer("Shopper");
+        var (slot, data) = state.GetInventoryItems().First(entry => entry.Key >= 12 && entry.Key < 76);
+
+        // The item goes into the shop at a typed price: "0" is refused, "5k" (typed on after it) is 5,000 zen.
+        scene.OwnPlayerShop.Show();
+        scene.OwnPlayerShop.QuickAdd(Item(data), slot);
+        fixture.Type("0\r");
+        Assert.False(state.IsPlayerShopPricePending);
+        fixture.Type("5k\r");
+        Assert.True(fixture.RunUntil(() => state.GetInventoryItems().ContainsKey(204) && !state.IsPlayerShopMovePending), "the item did not enter the shop");
+
+        fixture.RunUntil(() => false, 3);
+        scene.OwnPlayerShop.Controls.OfType<TextFieldControl>().First().Value = "Gems";
+        typeof(OwnPlayerShopControl).GetMethod("OpenShop", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scene.OwnPlayerShop, null);
+        Assert.True(fixture.RunUntil(() => state.IsPlayerShopOpen), "the shop did not open");
+
+        // The other player sees the shop, asks for its items and buys: the zen and the item change hands.
+        Assert.True(fixture.RunUntil(() => buyer.PlayerShopsInView.GetValueOrDefault(state.Id) == "Gems"), "the buyer does not see the shop");
+        var list = new TaskCompletionSource<IReadOnlyList<(byte Slot, byte[] Content, uint Price)>>();
+        buyer.PlayerShopListReceived += (_, _, _, items) => list.TrySetResult(items);
+        _ = buyer.GetCharacterService().SendPlayerShopItemListRequestAsync(state.Id);
+        var offer = Assert.Single(fixture.Await(list.Task));
+        Assert.Equal(5000u, offer.Price);
+
+        var wallet = buyer.GetCharacterState();
+        uint sellerZen = state.InventoryZen, buyerZen = wallet.InventoryZen;
+        _ = buyer.GetCharacterService().SendPlayerShopBuyAsync(state.Id, offer.Slot);
+        Assert.True(fixture.RunUntil(() => !state.GetInventoryItems().ContainsKey(204) && state.InventoryZen == sellerZen + 5000
+            && wallet.InventoryZen == buyerZen - 5000 && wallet.GetInventoryItems().Values.Any(v => v.AsSpan().SequenceEqual(data))), "the sale did not go through");
+        fixture.Await(buyer.DisposeAsync().AsTask().ContinueWith(_ => true));
+        scene.OwnPlayerShop.Hide();
+    }
+
     [Fact]
     public void ChangedHotkeysComeBackFromTheServer()
     {
@@ -302,7 +382,7 @@ public class GameTests(GameFixture fixture)
 
         _ = MuGame.Network.InjectPacketForDiagnosticsAsync(player);
         _ = MuGame.Network.InjectPacketForDiagnosticsAsync(drop);
-        ModelObject Dropped() => world.Objects.OfType<ModelObject>().FirstOrDefault(o => o.GetType().Name == "DroppedItemModel");
+        ModelObject Dropped() => world.Objects.OfType<ModelObject>().FirstOrDefault(o => o.GetType().Name == "DroppedItemModel" && o.MaterialItemGroup == 14);
         Assert.True(fixture.RunUntil(() => world.TryGetWalkerById(0x0502, out _) && Dropped() is { Status: GameControlStatus.Ready }), "the player or the item did not appear");
         fixture.RunUntil(() => false, 10);
 

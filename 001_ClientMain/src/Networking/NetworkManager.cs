@@ -80,6 +80,21 @@ namespace Client.Main.Networking
         public event Action<byte, byte, byte> Fireworks;
         public event Action<ushort, byte> NovaStage;
 
+        /// <summary>An NPC answered a talk: its id and kind (0 merchant, 1 vault keeper).</summary>
+        public event Action<ushort, byte> NpcDialog;
+
+        /// <summary>The items of another player's shop: owner id, owner name, title, items.</summary>
+        public event Action<ushort, string, string, IReadOnlyList<(byte Slot, byte[] Content, uint Price)>> PlayerShopListReceived;
+
+        /// <summary>The answer to a purchase from a player's shop: owner id, success.</summary>
+        public event Action<ushort, bool> PlayerShopPurchaseResult;
+
+        /// <summary>A player near the hero opened (title) or closed (null) a shop.</summary>
+        public event Action<ushort, string> PlayerShopChanged;
+
+        /// <summary>The open shops of players in view: owner id → title.</summary>
+        public ConcurrentDictionary<ushort, string> PlayerShopsInView { get; } = new();
+
         /// <summary>The hero's hotkeys as the server keeps them.</summary>
         public KeyConfiguration KeyConfiguration { get; private set; } = new();
 
@@ -198,6 +213,32 @@ namespace Client.Main.Networking
                     case (0x51, _): ReadGuildMembers(data); break;
                     case (0x53, _): ReadGuildKickResult(data); break;
                     case (0x93, _): ReadEventScore(data); break;
+                    case (0xF3, 0x20): _state.InventoryZen = ReadUInt32(data, 4); _state.RaiseInventoryChanged(); break;
+                    case (0xF3, 0x13): _state.AddOrUpdateInventoryItem(data[4], data.AsSpan(5, 12).ToArray()); _state.RaiseInventoryChanged(); break;
+                    case (0xF3, 0x14): _state.RemoveInventoryItem(data[4]); _state.RaiseInventoryChanged(); break;
+                    case (0x24, _): ReadItemMoved(data); break;
+                    case (0x30, _): NpcDialog?.Invoke(ReadUInt16(data, 3), data[5]); break;
+                    case (0x31, _): ReadStorage(data); break;
+                    case (0x32, _): if (data[3] != 1) Notice?.Invoke(data[3] == 2 ? "You do not have enough zen." : "There is no room in your inventory."); break;
+                    case (0x33, _): if (data[3] != 1) Notice?.Invoke("The merchant does not take this item."); break;
+                    case (0x34, _): if (data[3] != 1) Notice?.Invoke(data[3] == 2 ? "You do not have enough zen for the repair." : "This item needs no repair."); break;
+                    case (0x3F, 0x01): _state.CompletePlayerShopPrice(data[5], data[4] == 1); break;
+                    case (0x3F, 0x02):
+                        _state.IsPlayerShopOpen = data[4] == 1;
+                        if (data[4] != 1) Notice?.Invoke("Your shop could not be opened: it needs a title and priced items.");
+                        break;
+                    case (0x3F, 0x03): _state.IsPlayerShopOpen = false; break;
+                    case (0x3F, 0x05): ReadPlayerShopList(data); break;
+                    case (0x3F, 0x06): ReadPlayerShopPurchase(data); break;
+                    case (0x3F, 0x07): Notice?.Invoke("An item of your shop was sold."); break;
+                    case (0x3F, 0x10):
+                        PlayerShopsInView[ReadUInt16(data, 4)] = ReadText(data, 6, 36);
+                        PlayerShopChanged?.Invoke(ReadUInt16(data, 4), ReadText(data, 6, 36));
+                        break;
+                    case (0x3F, 0x11):
+                        PlayerShopsInView.TryRemove(ReadUInt16(data, 4), out _);
+                        PlayerShopChanged?.Invoke(ReadUInt16(data, 4), null);
+                        break;
                     default: _logger.LogDebug("Unhandled packet {Header:X2} {Code:X2}.", data[0], code); break;
                 }
             }
@@ -266,6 +307,69 @@ namespace Client.Main.Networking
             for (int i = 0, at = 6; i < data[5] && at + 13 <= data.Length; i++, at += 13)
                 _state.AddOrUpdateInventoryItem(data[at], data.AsSpan(at + 1, 12).ToArray());
             _state.RaiseInventoryChanged();
+        }
+
+        /// <summary>An answered item move: the dictionaries follow it, and a pending shop move hears of it.</summary>
+        private void ReadItemMoved(byte[] data)
+        {
+            bool ok = data[3] == 1;
+            byte fromStorage = data[4], fromSlot = data[5], toStorage = data[6], toSlot = data[7];
+            if (ok)
+            {
+                var item = (fromStorage == 1 ? _state.GetVaultItems() : _state.GetInventoryItems()).GetValueOrDefault(fromSlot);
+                if (fromStorage == 1) _state.RemoveVaultItem(fromSlot); else _state.RemoveInventoryItem(fromSlot);
+                if (item != null && toStorage == 1) _state.AddOrUpdateVaultItem(toSlot, item);
+                else if (item != null) _state.AddOrUpdateInventoryItem(toSlot, item);
+            }
+
+            if (fromStorage == 0 && toStorage == 0)
+                _state.CompletePlayerShopMove(toSlot, ok);
+            _state.RaiseInventoryChanged();
+            if (fromStorage == 1 || toStorage == 1)
+                _state.RaiseVaultItemsChanged();
+            if (!ok)
+                Notice?.Invoke("The item cannot be moved there.");
+        }
+
+        private void ReadStorage(byte[] data)
+        {
+            bool vault = data[4] == 1;
+            if (vault) _state.ClearVaultItems(); else _state.ClearShopItems();
+            for (int i = 0, at = 10; i < data[9] && at + 13 <= data.Length; i++, at += 13)
+            {
+                var item = data.AsSpan(at + 1, 12).ToArray();
+                if (vault) _state.AddOrUpdateVaultItem(data[at], item); else _state.AddOrUpdateShopItem(data[at], item);
+            }
+
+            if (vault)
+            {
+                _state.VaultZen = ReadUInt32(data, 5);
+                _state.RaiseVaultItemsChanged();
+            }
+            else
+            {
+                _state.RaiseShopItemsChanged();
+            }
+        }
+
+        private void ReadPlayerShopList(byte[] data)
+        {
+            var items = new List<(byte Slot, byte[] Content, uint Price)>();
+            for (int i = 0, at = 54; i < data[53] && at + 17 <= data.Length; i++, at += 17)
+                items.Add((data[at], data.AsSpan(at + 1, 12).ToArray(), ReadUInt32(data, at + 13)));
+            PlayerShopListReceived?.Invoke(ReadUInt16(data, 5), ReadName(data, 7), ReadText(data, 17, 36), items);
+        }
+
+        private void ReadPlayerShopPurchase(byte[] data)
+        {
+            if (data[4] != 1)
+                Notice?.Invoke(data[4] switch
+                {
+                    2 => "You do not have enough zen.",
+                    3 => "There is no room in your inventory.",
+                    _ => "The item is no longer for sale.",
+                });
+            PlayerShopPurchaseResult?.Invoke(ReadUInt16(data, 5), data[4] == 1);
         }
 
         private void ReadSkills(byte[] data)

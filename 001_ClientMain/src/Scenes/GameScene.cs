@@ -3,6 +3,8 @@ using Client.Main.Controls.UI.Game;
 using Client.Main.Controls.UI.Game.Common;
 using Client.Main.Controls.UI.Game.Friends;
 using Client.Main.Controls.UI.Game.Guild;
+using Client.Main.Controls.UI.Game.Inventory;
+using Client.Main.Controls.UI.Ornate;
 using Client.Main.Networking;
 using Client.Main.Objects;
 using Client.Main.Objects.Effects;
@@ -64,8 +66,21 @@ namespace Client.Main.Scenes
             GuildWindow = new GuildInfoWindow(_network.GetGuildManager(), state);
             LetterCompose = new LetterComposeWindow(friends);
             LetterRead = new LetterReadWindow(friends);
-            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores })
+            OwnPlayerShop = new OwnPlayerShopControl(state);
+            PlayerShop = new PlayerShopControl();
+            InventoryControl = new InventoryControl(state);
+            // The own shop comes before the inventory, which drops carried items into it, and the
+            // storages after it, so they see the click a drop has consumed.
+            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores,
+                         OwnPlayerShop, PlayerShop, InventoryControl, new NpcShopControl(state), new VaultControl(state) })
                 Controls.Add(window);
+            PlayerShop.BuyRequested += (owner, ownerName, slot) => _ = _network.GetCharacterService().SendPlayerShopBuyAsync(owner, slot);
+            PlayerShop.RefreshRequested += (owner, _) => RequestPlayerShop(owner);
+            _network.PlayerShopListReceived += OnPlayerShopList;
+            _network.PlayerShopPurchaseResult += OnPlayerShopPurchase;
+            _network.PlayerShopChanged += OnPlayerShopChanged;
+            _network.NpcDialog += OnNpcDialog;
+
             friends.ChatRoomOpened += OnChatRoomOpened;
             _network.EventScore += OnEventScore;
             _network.Notice += OnNotice;
@@ -75,6 +90,10 @@ namespace Client.Main.Scenes
         public GuildInfoWindow GuildWindow { get; }
         public LetterComposeWindow LetterCompose { get; }
         public LetterReadWindow LetterRead { get; }
+
+        public InventoryControl InventoryControl { get; }
+        public OwnPlayerShopControl OwnPlayerShop { get; }
+        public PlayerShopControl PlayerShop { get; }
 
         public PlayerObject Hero { get; }
 
@@ -275,6 +294,20 @@ namespace Client.Main.Scenes
 
                 if (game.Keyboard.IsKeyDown(Keys.G) && game.PrevKeyboard.IsKeyUp(Keys.G))
                     GuildWindow.Toggle();
+
+                if (game.Keyboard.IsKeyDown(Keys.I) && game.PrevKeyboard.IsKeyUp(Keys.I)
+                    || game.Keyboard.IsKeyDown(Keys.V) && game.PrevKeyboard.IsKeyUp(Keys.V))
+                    InventoryControl.Toggle();
+            }
+
+            // A click on an NPC talks to it; on a player with an open shop, asks for the shop.
+            if (!IsMouseInputConsumed && game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released
+                && World.PickWalker((game.UiMouseState.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint()) is { } clicked)
+            {
+                if (clicked is MonsterObject && _network.ObjectsInView.TryGetValue(clicked.NetworkId, out var npc) && npc.Type is NpcMerchant or NpcVaultKeeper)
+                    _ = _network.GetCharacterService().SendTalkToNpcAsync(clicked.NetworkId);
+                else if (clicked is PlayerObject && _network.PlayerShopsInView.ContainsKey(clicked.NetworkId))
+                    RequestPlayerShop(clicked.NetworkId);
             }
 
             // F1–F10 use the skill on that hotkey on the walker under the mouse.
@@ -289,6 +322,62 @@ namespace Client.Main.Scenes
                 }
             }
         }
+
+        private const ushort NpcMerchant = 253;
+        private const ushort NpcVaultKeeper = 250;
+
+        private void RequestPlayerShop(ushort ownerId)
+        {
+            PlayerShop.ExpectShop(ownerId);
+            _ = _network.GetCharacterService().SendPlayerShopItemListRequestAsync(ownerId);
+        }
+
+        private void OnPlayerShopList(ushort ownerId, string ownerName, string title, IReadOnlyList<(byte Slot, byte[] Content, uint Price)> items)
+            => MuGame.ScheduleOnMainThread(() => PlayerShop.AcceptList(ownerId, ownerName, title, items, isUpdate: false));
+
+        private void OnPlayerShopPurchase(ushort ownerId, bool success) => MuGame.ScheduleOnMainThread(() => PlayerShop.PurchaseFinished(ownerId, success));
+
+        private void OnPlayerShopChanged(ushort ownerId, string title)
+        {
+            if (title == null)
+                MuGame.ScheduleOnMainThread(() => PlayerShop.CloseIfOwner(ownerId));
+        }
+
+        /// <summary>
+        /// An NPC answered (its goods or the vault follow into the character state): its action
+        /// menu, the greeting on the info line, opens the window beside the inventory.
+        /// </summary>
+        private void OnNpcDialog(ushort npcId, byte kind) => MuGame.ScheduleOnMainThread(() =>
+        {
+            OrnateMenuWindow menu = null;
+            void Close()
+            {
+                Controls.Remove(menu);
+                menu.Dispose();
+            }
+
+            menu = new OrnateMenuWindow(kind == 1 ? "VAULT KEEPER" : "MERCHANT", new[]
+            {
+                new OrnateMenuEntry(kind == 1 ? "Open vault" : "Trade and repair", kind == 1 ? "vault" : "shop", () =>
+                {
+                    Close();
+                    InventoryControl.Show();
+                    if (kind == 1)
+                        VaultControl.Instance.Show();
+                    else
+                    {
+                        NpcShopControl.Instance.SetRepairShop(true);
+                        NpcShopControl.Instance.Show();
+                    }
+                }),
+            })
+            {
+                InfoLine = () => kind == 1 ? "Your belongings are safe with me." : "Take a look at my wares.",
+                ShowCloseButton = true,
+            };
+            menu.CloseRequested += (_, _) => Close();
+            Controls.Add(menu);
+        });
 
         /// <summary>A chat room with a friend was opened: join it on the chat server and show its window.</summary>
         private void OnChatRoomOpened(ChatRoomInvite invite) => MuGame.ScheduleOnMainThread(async () =>
@@ -318,6 +407,11 @@ namespace Client.Main.Scenes
         public override void Dispose()
         {
             _network.GetFriendManager().ChatRoomOpened -= OnChatRoomOpened;
+            _network.PlayerShopListReceived -= OnPlayerShopList;
+            _network.PlayerShopPurchaseResult -= OnPlayerShopPurchase;
+            _network.PlayerShopChanged -= OnPlayerShopChanged;
+            _network.NpcDialog -= OnNpcDialog;
+
             _network.EventScore -= OnEventScore;
             _network.Notice -= OnNotice;
             _network.SkillAnimation -= OnSkillAnimation;

@@ -145,6 +145,74 @@ namespace Client.Main.Networking.Services
             return SendAsync(packet);
         }
 
+        /// <summary>Moves an item between storages (0 inventory, 1 vault) and slots.</summary>
+        public Task<bool> SendItemMoveAsync(byte fromStorage, byte fromSlot, byte toStorage, byte toSlot)
+        {
+            var packet = NewC1(7, 0x24);
+            packet[3] = fromStorage;
+            packet[4] = fromSlot;
+            packet[5] = toStorage;
+            packet[6] = toSlot;
+            return SendAsync(packet);
+        }
+
+        public Task SendTalkToNpcAsync(ushort npcId)
+        {
+            var packet = NewC1(5, 0x30);
+            WriteUInt16(packet, 3, npcId);
+            return SendAsync(packet);
+        }
+
+        public Task SendNpcBuyAsync(byte shopSlot) => SendSlot(0x32, shopSlot);
+
+        public Task SendNpcSellAsync(byte inventorySlot) => SendSlot(0x33, inventorySlot);
+
+        public Task SendRepairAsync(byte inventorySlot) => SendSlot(0x34, inventorySlot);
+
+        /// <summary>A personal-shop move is an inventory move into or out of the shop slots 204–235.</summary>
+        public Task<bool> SendPlayerShopMoveAsync(byte fromSlot, byte toSlot) => SendItemMoveAsync(0, fromSlot, 0, toSlot);
+
+        public Task<bool> SendPlayerShopSetItemPriceAsync(byte slot, uint price)
+        {
+            var packet = NewC1(9, 0x3F, 0x01);
+            packet[4] = slot;
+            WriteUInt32(packet, 5, price);
+            return SendAsync(packet);
+        }
+
+        public Task SendPlayerShopOpenAsync(string title)
+        {
+            var packet = NewC1(40, 0x3F, 0x02);
+            var bytes = Encoding.UTF8.GetBytes(title ?? string.Empty);
+            Array.Copy(bytes, 0, packet, 4, Math.Min(bytes.Length, 36));
+            return SendAsync(packet);
+        }
+
+        public Task SendPlayerShopCloseAsync() => SendAsync(NewC1(4, 0x3F, 0x03));
+
+        /// <summary>Asks for the items of another player's open shop.</summary>
+        public Task SendPlayerShopItemListRequestAsync(ushort ownerId)
+        {
+            var packet = NewC1(6, 0x3F, 0x05);
+            WriteUInt16(packet, 4, ownerId);
+            return SendAsync(packet);
+        }
+
+        public Task SendPlayerShopBuyAsync(ushort ownerId, byte shopSlot)
+        {
+            var packet = NewC1(7, 0x3F, 0x06);
+            WriteUInt16(packet, 4, ownerId);
+            packet[6] = shopSlot;
+            return SendAsync(packet);
+        }
+
+        private Task SendSlot(byte code, byte slot)
+        {
+            var packet = NewC1(4, code);
+            packet[3] = slot;
+            return SendAsync(packet);
+        }
+
         private Task SendNamed(byte code, string name)
         {
             var packet = NewC1(13, code);
@@ -194,13 +262,13 @@ namespace Client.Main.Networking.Services
             }
         }
 
-        private async Task SendAsync(byte[] packet)
+        private async Task<bool> SendAsync(byte[] packet)
         {
             var connection = _connection();
             if (connection is not { Connected: true })
             {
                 _logger.LogWarning("Not connected: packet {Code:X2} not sent.", packet[2]);
-                return;
+                return false;
             }
 
             try
@@ -210,10 +278,12 @@ namespace Client.Main.Networking.Services
                     packet.CopyTo(connection.Output.GetSpan(packet.Length));
                     return packet.Length;
                 });
+                return true;
             }
             catch (Exception ex)
             {
                 _logger.LogWarning(ex, "Packet {Code:X2} could not be sent.", packet[2]);
+                return false;
             }
         }
     }
