@@ -53,7 +53,7 @@ namespace Client.Main.Controls
 
             var game = MuGame.Instance;
             bool clicked = game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released;
-            if (clicked && Scene?.IsMouseInputConsumed != true && TryGetTileUnderMouse((game.UiMouseState.Position.ToVector2() * UI.UiScaler.Scale).ToPoint(), out var tile))
+            if (clicked && Scene is { IsMouseInputConsumed: false, IsPointerOverUi: false } && TryGetTileUnderMouse((game.UiMouseState.Position.ToVector2() * UI.UiScaler.Scale).ToPoint(), out var tile))
                 Walker.MoveTo(tile, sendToServer: true, usePathfinding: true);
         }
 

@@ -34,6 +34,11 @@ namespace Client.Main.Scenes
 
         public void SetMouseInputConsumed() => IsMouseInputConsumed = true;
 
+        /// <summary>Whether the pointer is over a shown window, so a press there is not meant for the world.</summary>
+        public bool IsPointerOverUi => Controls.GetSnapshotArray().Where(c => c != World && c.Visible)
+            .SelectMany(c => c.Controls.GetSnapshotArray().Prepend(c))
+            .Any(c => c.Visible && c.Interactive && c.DisplayRectangle.Contains(MuGame.Instance.UiMouseState.Position));
+
         /// <summary>Whether a window has used this frame's Esc, so nothing behind it does.</summary>
         public bool IsKeyboardEscapeConsumed { get; private set; }
 

@@ -69,11 +69,16 @@ namespace Client.Main.Scenes
             OwnPlayerShop = new OwnPlayerShopControl(state);
             PlayerShop = new PlayerShopControl();
             InventoryControl = new InventoryControl(state);
-            // The own shop comes before the inventory, which drops carried items into it, and the
-            // storages after it, so they see the click a drop has consumed.
-            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores,
-                         OwnPlayerShop, PlayerShop, InventoryControl, new NpcShopControl(state), new VaultControl(state) })
+            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores })
                 Controls.Add(window);
+
+            // The item windows share one parent, where they find each other; the own shop comes
+            // before the inventory, which drops carried items into it, and the storages after it, so
+            // they see the click a drop has consumed.
+            var itemWindows = new UIControl { AutoViewSize = false, ViewSize = Main.Controls.UI.UiScaler.VirtualSize };
+            foreach (var window in new UIControl[] { OwnPlayerShop, PlayerShop, InventoryControl, new NpcShopControl(state), new VaultControl(state) })
+                itemWindows.Controls.Add(window);
+            Controls.Add(itemWindows);
             PlayerShop.BuyRequested += (owner, ownerName, slot) => _ = _network.GetCharacterService().SendPlayerShopBuyAsync(owner, slot);
             PlayerShop.RefreshRequested += (owner, _) => RequestPlayerShop(owner);
             _network.PlayerShopListReceived += OnPlayerShopList;
@@ -301,7 +306,7 @@ namespace Client.Main.Scenes
             }
 
             // A click on an NPC talks to it; on a player with an open shop, asks for the shop.
-            if (!IsMouseInputConsumed && game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released
+            if (!IsMouseInputConsumed && !IsPointerOverUi && game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released
                 && World.PickWalker((game.UiMouseState.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint()) is { } clicked)
             {
                 if (clicked is MonsterObject && _network.ObjectsInView.TryGetValue(clicked.NetworkId, out var npc) && npc.Type is NpcMerchant or NpcVaultKeeper)
