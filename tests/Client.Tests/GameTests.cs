@@ -401,4 +401,16 @@ public class GameTests(GameFixture fixture)
         _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 8, 0x14, 2, 0x05, 0x02, 0x05, 0x03 });
         Assert.True(fixture.RunUntil(() => !world.TryGetWalkerById(0x0502, out _) && Dropped() == null), "the player or the item stayed");
     }
+
+    [Fact]
+    public void MasterSkillIndexesBecomeTheMasterClassSkills()
+    {
+        var state = MuGame.Network.GetCharacterState();
+        state.Class = MUnique.OpenMU.Network.Packets.CharacterClassNumber.DarkKnight;
+
+        // C2 F3 53 with index 41 (level 3) and index 2, which no master class has.
+        fixture.Await(MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC2, 0, 10, 0xF3, 0x53, 2, 41, 3, 2, 1 }).ContinueWith(_ => true));
+        Assert.Equal(3, state.GetSkills().Single(skill => skill.SkillId == 326).SkillLevel);
+        Assert.DoesNotContain(state.GetSkills(), skill => skill.SkillId == 0);
+    }
 }

@@ -187,6 +187,7 @@ namespace Client.Main.Networking
                     case (0xF3, 0x03): ReadEnterGame(data); break;
                     case (0xF3, 0x10): ReadInventory(data); break;
                     case (0xF3, 0x11): ReadSkills(data); break;
+                    case (0xF3, 0x53): ReadMasterSkills(data); break;
                     case (0xF3, 0x30): KeyConfiguration = KeyConfiguration.Parse(data.AsSpan(4)) ?? KeyConfiguration; break;
                     case (0xF3, 0x40): Fireworks?.Invoke(data[4], data[5], data[6]); break;
                     case (0x18, _): AttackAnimation?.Invoke(ReadUInt16(data, 3), data[5], ReadUInt16(data, 6)); break;
@@ -370,6 +371,16 @@ namespace Client.Main.Networking
                     _ => "The item is no longer for sale.",
                 });
             PlayerShopPurchaseResult?.Invoke(ReadUInt16(data, 5), data[4] == 1);
+        }
+
+        /// <summary>The master skills (C2 F3 53: [5] count, then index and level): each index is the skill of the hero's master class.</summary>
+        private void ReadMasterSkills(byte[] data)
+        {
+            for (int i = 0, at = 6; i < data[5] && at + 2 <= data.Length; i++, at += 2)
+            {
+                if (Core.Utilities.MasterSkillIndexMap.TryGetSkillNumber((byte)_state.Class, data[at], out ushort skill))
+                    _state.AddOrUpdateSkill(new SkillEntryState { SkillId = skill, SkillLevel = data[at + 1] });
+            }
         }
 
         private void ReadSkills(byte[] data)
