@@ -413,4 +413,28 @@ public class GameTests(GameFixture fixture)
         Assert.Equal(3, state.GetSkills().Single(skill => skill.SkillId == 326).SkillLevel);
         Assert.DoesNotContain(state.GetSkills(), skill => skill.SkillId == 0);
     }
+
+    [Fact]
+    public void AHotbarSlotCastsTheSkillPutOnItThroughTheHud()
+    {
+        // An earlier test closed the game's connection: log in again through the login scene.
+        if (!MuGame.Network.IsConnected)
+            fixture.Game.ChangeScene(new LoginScene());
+        var scene = fixture.EnterGame("hotbar");
+        var hud = scene.ModernHud;
+        var twister = MuGame.Network.GetCharacterState().GetSkills().Single(skill => skill.SkillId == 8);
+
+        // Slot F4 opens the picker over the learned skills; the picked skill goes on the slot and into the hotkeys.
+        hud.BeginSkillAssignment(3);
+        var picker = Assert.Single(scene.Controls.OfType<Client.Main.Controls.UI.Game.Skills.SkillSelectionPanel>(), p => p.Visible);
+        hud.SetHotbarSkillAt(3, twister);
+        picker.Close();
+        Assert.Equal(8, MuGame.Network.KeyConfiguration.SkillHotkeys[3]);
+
+        hud.UseSlot(3);
+        Assert.True(fixture.RunUntil(() => scene.World.Objects.Any(o => o.GetType().Name == "TwisterEffect")), "the server's twister did not come back");
+
+        // Poison asks for level 30 and 140 energy, which a new wizard lacks: its icon is drawn locked.
+        Assert.False(Client.Main.Core.Client.SkillManager.MeetsDemandConditions(1));
+    }
 }

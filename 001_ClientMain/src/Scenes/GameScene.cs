@@ -3,6 +3,7 @@ using Client.Main.Controls.UI.Game;
 using Client.Main.Controls.UI.Game.Common;
 using Client.Main.Controls.UI.Game.Friends;
 using Client.Main.Controls.UI.Game.Guild;
+using Client.Main.Controls.UI.Game.Hud;
 using Client.Main.Controls.UI.Game.Inventory;
 using Client.Main.Controls.UI.Ornate;
 using Client.Main.Networking;
@@ -61,6 +62,9 @@ namespace Client.Main.Scenes
             _network.GetBuffManager().BuffChanged += OnBuffChanged;
             BuffEffects = new BuffEffectManager(() => World);
 
+            ModernHud = new ModernBottomHud(_network);
+            Controls.Add(ModernHud);
+
             var friends = _network.GetFriendManager();
             FriendList = new FriendListWindow(friends);
             GuildWindow = new GuildInfoWindow(_network.GetGuildManager(), state);
@@ -90,6 +94,9 @@ namespace Client.Main.Scenes
             _network.EventScore += OnEventScore;
             _network.Notice += OnNotice;
         }
+
+        /// <summary>The bar at the bottom of the screen with the skill hotbar.</summary>
+        public ModernBottomHud ModernHud { get; }
 
         public FriendListWindow FriendList { get; }
         public GuildInfoWindow GuildWindow { get; }
@@ -315,16 +322,12 @@ namespace Client.Main.Scenes
                     RequestPlayerShop(clicked.NetworkId);
             }
 
-            // F1–F10 use the skill on that hotkey on the walker under the mouse.
-            var hotkeys = _network.KeyConfiguration.SkillHotkeys;
-            for (int i = 0; i < hotkeys.Length; i++)
+            // F1–F10 use the skill on that hotbar slot on the walker under the mouse.
+            for (int i = 0; i < KeyConfiguration.SkillHotkeyCount; i++)
             {
                 var key = Keys.F1 + i;
-                if (game.Keyboard.IsKeyDown(key) && game.PrevKeyboard.IsKeyUp(key) && hotkeys[i] != KeyConfiguration.EmptySkill)
-                {
-                    var target = World.PickWalker((game.UiMouseState.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint());
-                    _ = _network.GetCharacterService().SendSkillUseAsync(hotkeys[i], target?.NetworkId ?? 0);
-                }
+                if (game.Keyboard.IsKeyDown(key) && game.PrevKeyboard.IsKeyUp(key))
+                    ModernHud.UseSlot(i);
             }
         }
 

@@ -148,7 +148,7 @@ public class SkillSelectionPanel : UIControl, IUiTexturePreloadable
         // The hover index is cleared because the slot list was just rebuilt, and an old index
         // could point past its end.
         _hovered = -1;
-        OrnateAssets.PreloadAsync("Hud/slot", "Hud/slot_active");
+        OrnateAssets.PreloadAsync(["Hud/slot", "Hud/slot_active"]);
 
         Visible = true;
         BringToFront();
