@@ -112,6 +112,17 @@ namespace Client.Main
         {
             base.Initialize();
             _graphics.ApplyChanges();
+            // The options saved by the settings window; they apply as they are restored.
+            Controls.UI.Game.PauseMenu.Settings.SettingsPersistence.Restore();
+        }
+
+        /// <summary>Applies the frame-rate and synchronisation options (<see cref="Constants"/>) to the window.</summary>
+        public void ApplyGraphicsOptions()
+        {
+            IsFixedTimeStep = !Constants.UNLIMITED_FPS;
+            _graphics.SynchronizeWithVerticalRetrace = !Constants.DISABLE_VSYNC;
+            _graphics.PreferMultiSampling = Constants.MSAA_ENABLED;
+            _graphics.ApplyChanges();
         }
 
         protected override void LoadContent()

@@ -60,6 +60,7 @@ internal sealed partial class World
             switch (p)
             {
                 case [0xC1, _, 0xF1, 0x01, ..] when p.Length >= 24: Login(s, p); break;
+                case [0xC1, _, 0xF1, 0x02, ..] when p.Length >= 5: Logout(s, p); break;
                 case [0xC1, _, 0xF3, 0x00, ..]: CharacterList(s); break;
                 case [0xC1, _, 0xF3, 0x01, ..] when p.Length >= 15: CreateCharacter(s, p); break;
                 case [0xC1, _, 0xF3, 0x02, ..] when p.Length >= 14: DeleteCharacter(s, p); break;
@@ -167,6 +168,18 @@ internal sealed partial class World
 
         _logger.LogInformation("Login of {Account}: result {Result}.", name, result);
         s.Send(Packets.LoginResult(result));
+    }
+
+    /// <summary>
+    /// Logout of type 1 (back to the character select): the character leaves the world, the
+    /// account stays logged in and may ask for its list and enter again.
+    /// </summary>
+    private void Logout(ClientSession s, byte[] p)
+    {
+        if (p[4] != 1 || s.Character is null)
+            Ignore(s, $"logout of type {p[4]}: only type 1 in the game is handled");
+        else
+            Leave(s);
     }
 
     private void CharacterList(ClientSession s)

@@ -5,6 +5,7 @@ using Client.Main.Controls.UI.Game.Friends;
 using Client.Main.Controls.UI.Game.Guild;
 using Client.Main.Controls.UI.Game.Hud;
 using Client.Main.Controls.UI.Game.Inventory;
+using Client.Main.Controls.UI.Game.PauseMenu;
 using Client.Main.Controls.UI.Ornate;
 using Client.Main.Networking;
 using Client.Main.Objects;
@@ -93,6 +94,12 @@ namespace Client.Main.Scenes
             friends.ChatRoomOpened += OnChatRoomOpened;
             _network.EventScore += OnEventScore;
             _network.Notice += OnNotice;
+
+            // Added last, so the open menu is drawn over the windows and sees Esc first.
+            PauseMenu = new PauseMenuControl();
+            PauseMenu.CharacterSelectRequested += (_, _) => LeaveToCharacterSelect();
+            PauseMenu.ExitRequested += (_, _) => MuGame.Instance.Exit();
+            Controls.Add(PauseMenu);
         }
 
         /// <summary>The bar at the bottom of the screen with the skill hotbar.</summary>
@@ -108,6 +115,9 @@ namespace Client.Main.Scenes
         public PlayerShopControl PlayerShop { get; }
 
         public PlayerObject Hero { get; }
+
+        /// <summary>The Esc menu with the settings window.</summary>
+        public PauseMenuControl PauseMenu { get; }
 
         /// <summary>The lasting buff and debuff visuals on the walkers.</summary>
         public BuffEffectManager BuffEffects { get; }
@@ -310,6 +320,13 @@ namespace Client.Main.Scenes
                 if (game.Keyboard.IsKeyDown(Keys.I) && game.PrevKeyboard.IsKeyUp(Keys.I)
                     || game.Keyboard.IsKeyDown(Keys.V) && game.PrevKeyboard.IsKeyUp(Keys.V))
                     InventoryControl.Toggle();
+
+                // Esc no window has used (an open menu uses its own) opens the pause menu.
+                if (game.Keyboard.IsKeyDown(Keys.Escape) && game.PrevKeyboard.IsKeyUp(Keys.Escape) && !IsKeyboardEscapeConsumed)
+                {
+                    ConsumeKeyboardEscape();
+                    PauseMenu.Show();
+                }
             }
 
             // A click on an NPC talks to it; on a player with an open shop, asks for the shop.
@@ -329,6 +346,34 @@ namespace Client.Main.Scenes
                 if (game.Keyboard.IsKeyDown(key) && game.PrevKeyboard.IsKeyUp(key))
                     ModernHud.UseSlot(i);
             }
+        }
+
+        /// <summary>
+        /// Leaves the world for the character select: the server takes the hero out of the game, and
+        /// the account's character list it sends then opens the select scene.
+        /// </summary>
+        private void LeaveToCharacterSelect()
+        {
+            PauseMenu.Hide();
+            _network.CharacterListReceived -= OnCharacterList;
+            _network.CharacterListReceived += OnCharacterList;
+            _ = LeaveGameAsync();
+        }
+
+        private async Task LeaveGameAsync()
+        {
+            var service = _network.GetCharacterService();
+            await service.SendLogoutAsync(1);
+            await service.RequestCharacterListAsync();
+        }
+
+        private void OnCharacterList()
+        {
+            _network.CharacterListReceived -= OnCharacterList;
+            List<(string, CharacterClassNumber, ushort, byte[])> characters;
+            lock (_network.Characters)
+                characters = _network.Characters.ToList();
+            MuGame.ScheduleOnMainThread(() => MuGame.Instance.ChangeScene(new SelectCharacterScene(characters, _network)));
         }
 
         private const ushort NpcMerchant = 253;
@@ -415,6 +460,7 @@ namespace Client.Main.Scenes
         public override void Dispose()
         {
             _network.GetFriendManager().ChatRoomOpened -= OnChatRoomOpened;
+            _network.CharacterListReceived -= OnCharacterList;
             _network.PlayerShopListReceived -= OnPlayerShopList;
             _network.PlayerShopPurchaseResult -= OnPlayerShopPurchase;
             _network.PlayerShopChanged -= OnPlayerShopChanged;

@@ -28,6 +28,14 @@ namespace Client.Main.Networking.Services
 
         public Task RequestCharacterListAsync() => SendAsync(NewC1(4, 0xF3, 0x00));
 
+        /// <summary>Leaves the game; type 1 goes back to the character select (the account stays logged in).</summary>
+        public Task SendLogoutAsync(byte type)
+        {
+            var packet = NewC1(5, 0xF1, 0x02);
+            packet[4] = type;
+            return SendAsync(packet);
+        }
+
         public Task SendCreateCharacterAsync(string name, CharacterClassNumber characterClass)
         {
             var packet = NewC1(15, 0xF3, 0x01);
