@@ -95,6 +95,9 @@ internal static class Packets
         BinaryPrimitives.WriteUInt16BigEndian(s[54..], 20);
     });
 
+    /// <summary>C1 8E 03, the answer to a warp: [4] result (1 done, 0 no such gate, 2 level too low, 3 not enough zen), [5] map, [6] x, [7] y of the character.</summary>
+    public static byte[] WarpResult(byte result, Character c) => C1(0x8E, 0x03, 8, p => (p[4], p[5], p[6], p[7]) = (result, c.Map, c.X, c.Y));
+
     /// <summary>C2 F3 10: [5] count, then 13 bytes each from 6: slot, item (ordered by slot).</summary>
     public static byte[] Inventory(IReadOnlyDictionary<byte, Item> items) => SlotItems(0xF3, 0x10, 6, items, p => p[5] = (byte)items.Count);
 

@@ -90,6 +90,7 @@ internal sealed partial class World
                 case [0xC1, _, 0x3F, 0x03, ..]: CloseShop(s); break;
                 case [0xC1, _, 0x3F, 0x05, ..] when p.Length >= 6: ShopList(s, p); break;
                 case [0xC1, _, 0x3F, 0x06, ..] when p.Length >= 7: BuyFromPlayer(s, p); break;
+                case [0xC1, _, 0x8E, 0x02, ..] when p.Length >= 6: Warp(s, p); break;
                 default: Ignore(s, "unknown or malformed packet " + Convert.ToHexString(p)); break;
             }
         }
@@ -258,13 +259,24 @@ internal sealed partial class World
         foreach (var letter in c.Letters)
             s.Send(Packets.LetterHeader(letter, isNew: false));
         s.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
+        ShowSurroundings(s, c);
+
+        _players.Add(s);
+        TellFriendsOf(c, Online);
+        s.Send(Packets.Fireworks(c.X, c.Y));
+        _logger.LogInformation("{Name} entered the game as object {Id} at {X},{Y}.", c.Name, s.Id, c.X, c.Y);
+    }
+
+    /// <summary>Sends the character what is in view at its place, and the other players there the character.</summary>
+    private void ShowSurroundings(ClientSession s, Character c)
+    {
         var monsters = _monsters.Where(m => Sees(c, m.Map, m.X, m.Y)).ToList();
         if (monsters.Count > 0)
             s.Send(Packets.AddMonsters(monsters));
         var groundItems = _groundItems.Where(g => Sees(c, g.Map, g.X, g.Y)).ToList();
         if (groundItems.Count > 0)
             s.Send(Packets.DroppedItems(groundItems));
-        foreach (var other in _players.Where(o => Sees(c, o.Character!.Map, o.Character.X, o.Character.Y)))
+        foreach (var other in _players.Where(o => o != s && Sees(c, o.Character!.Map, o.Character.X, o.Character.Y)))
         {
             s.Send(Packets.AddPlayer(other.Id, other.Character!));
             s.Send(Packets.PlayerGuild(other.Id, other.Character!.Guild, other.Character.GuildRole));
@@ -272,12 +284,9 @@ internal sealed partial class World
                 s.Send(Packets.ShopOpened(other.Id, title));
             other.Send(Packets.AddPlayer(s.Id, c));
             other.Send(Packets.PlayerGuild(s.Id, c.Guild, c.GuildRole));
+            if (c.ShopTitle is { } ownTitle)
+                other.Send(Packets.ShopOpened(s.Id, ownTitle));
         }
-
-        _players.Add(s);
-        TellFriendsOf(c, Online);
-        s.Send(Packets.Fireworks(c.X, c.Y));
-        _logger.LogInformation("{Name} entered the game as object {Id} at {X},{Y}.", c.Name, s.Id, c.X, c.Y);
     }
 
     private void Walk(ClientSession s, byte[] p)

@@ -437,4 +437,29 @@ public class GameTests(GameFixture fixture)
         // Poison asks for level 30 and 140 energy, which a new wizard lacks: its icon is drawn locked.
         Assert.False(Client.Main.Core.Client.SkillManager.MeetsDemandConditions(1));
     }
+
+    [Fact]
+    public void AGateOfTheWarpListChangesTheMapThroughTheLoadingScreen()
+    {
+        // The hotkey test closed the scene's connection: then the warper logs in anew.
+        if (!MuGame.Network.IsConnected)
+            fixture.Game.ChangeScene(new LoginScene());
+        var scene = fixture.EnterGame("warper");
+        var state = MuGame.Network.GetCharacterState();
+        var gates = Client.Main.Data.GateDataManager.Instance.Gates;
+        var noria = gates.Single(g => g.Name == "Noria");
+        uint zen = state.InventoryZen;
+        var loading = scene.Controls.OfType<Client.Main.Controls.UI.Loading.LoadingScreenView>().Single();
+
+        // Picked in the warp list, the gate goes to the server, whose answer changes the map behind the loading screen.
+        scene.MoveCommandWindow.ToggleVisibility();
+        fixture.Click(scene.MoveCommandWindow, 10 + gates.ToList().IndexOf(noria));
+        Assert.True(fixture.RunUntil(() => loading.Visible), "no loading screen");
+        Assert.Equal("Noria", loading.Title);
+        Assert.True(fixture.RunUntil(() => !loading.Visible && scene.World is Client.Main.Worlds.NoriaWorld { Status: GameControlStatus.Ready }), "Noria did not arrive");
+        Assert.Equal(new Vector2(noria.X, noria.Y), scene.Hero.Location);
+        Assert.Same(scene.World, scene.Hero.World);
+        Assert.Single(scene.World.Objects.OfType<Client.Main.Objects.Effects.Scene.SplashMist>());
+        Assert.True(fixture.RunUntil(() => state.InventoryZen == zen - noria.Zen), "the gate was not paid");
+    }
 }

@@ -69,6 +69,9 @@ namespace Client.Main.Networking
         public event Action<byte, string> CharacterCreated;
         public event Action<byte> CharacterDeleted;
         public event Action EnteredGame;
+
+        /// <summary>A warp put the hero on another map (map, x, y); what was in view there is gone.</summary>
+        public event Action<byte, byte, byte> MapChanged;
         public event Action Disconnected;
         public event Action<IReadOnlyList<ObjectSpawn>> ObjectsAdded;
         public event Action<PlayerSpawn> PlayerAdded;
@@ -218,6 +221,7 @@ namespace Client.Main.Networking
                     case (0xF3, 0x13): _state.AddOrUpdateInventoryItem(data[4], data.AsSpan(5, 12).ToArray()); _state.RaiseInventoryChanged(); break;
                     case (0xF3, 0x14): _state.RemoveInventoryItem(data[4]); _state.RaiseInventoryChanged(); break;
                     case (0x24, _): ReadItemMoved(data); break;
+                    case (0x8E, 0x03): ReadWarpResult(data); break;
                     case (0x30, _): NpcDialog?.Invoke(ReadUInt16(data, 3), data[5]); break;
                     case (0x31, _): ReadStorage(data); break;
                     case (0x32, _): if (data[3] != 1) Notice?.Invoke(data[3] == 2 ? "You do not have enough zen." : "There is no room in your inventory."); break;
@@ -300,6 +304,30 @@ namespace Client.Main.Networking
             PlayersInView.Clear();
             ItemsOnGround.Clear();
             EnteredGame?.Invoke();
+        }
+
+        /// <summary>The answer to a warp (C1 8E 03: [4] result, [5] map, [6] x, [7] y; 1 done, 2 level too low, 3 not enough zen, else no such gate).</summary>
+        private void ReadWarpResult(byte[] data)
+        {
+            if (data[4] != 1)
+            {
+                Notice?.Invoke(data[4] switch
+                {
+                    2 => "Your level is too low for this gate.",
+                    3 => "You do not have enough zen.",
+                    _ => "There is no such gate.",
+                });
+                return;
+            }
+
+            _state.MapId = data[5];
+            _state.PositionX = data[6];
+            _state.PositionY = data[7];
+            ObjectsInView.Clear();
+            PlayersInView.Clear();
+            ItemsOnGround.Clear();
+            PlayerShopsInView.Clear();
+            MapChanged?.Invoke(data[5], data[6], data[7]);
         }
 
         private void ReadInventory(byte[] data)

@@ -1,11 +1,13 @@
 using Client.Main.Controls;
 using Client.Main.Controls.UI.Game;
+using Client.Main.Controls.UI.Game.Character;
 using Client.Main.Controls.UI.Game.Common;
 using Client.Main.Controls.UI.Game.Friends;
 using Client.Main.Controls.UI.Game.Guild;
 using Client.Main.Controls.UI.Game.Hud;
 using Client.Main.Controls.UI.Game.Inventory;
 using Client.Main.Controls.UI.Game.PauseMenu;
+using Client.Main.Controls.UI.Loading;
 using Client.Main.Controls.UI.Ornate;
 using Client.Main.Networking;
 using Client.Main.Objects;
@@ -32,6 +34,9 @@ namespace Client.Main.Scenes
         {
             [0] = typeof(LorenciaWorld),
             [2] = typeof(DeviasWorld),
+            [3] = typeof(NoriaWorld),
+            [38] = typeof(KanturuWorld),
+            [51] = typeof(GateOfGraceWorld),
         };
 
         private readonly NetworkManager _network = MuGame.Network;
@@ -39,6 +44,9 @@ namespace Client.Main.Scenes
         private readonly MiniGameScoreWindow _scores = new();
         private readonly Dictionary<ushort, DroppedItemModel> _droppedItems = new();
         private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<GameScene>();
+        private readonly CharacterInfoWindowControl _characterInfoWindow;
+        private static readonly TimeSpan LoadingScreenMinimum = TimeSpan.FromSeconds(0.5);
+        private readonly LoadingScreenView _loadingScreen = new() { Visible = false, ViewSize = Main.Controls.UI.UiScaler.VirtualSize };
 
         public GameScene((string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance) character)
         {
@@ -74,7 +82,9 @@ namespace Client.Main.Scenes
             OwnPlayerShop = new OwnPlayerShopControl(state);
             PlayerShop = new PlayerShopControl();
             InventoryControl = new InventoryControl(state);
-            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores })
+            MoveCommandWindow = new MoveCommandWindowControl(state);
+            _characterInfoWindow = new CharacterInfoWindowControl(state);
+            foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores, MoveCommandWindow, _characterInfoWindow })
                 Controls.Add(window);
 
             // The item windows share one parent, where they find each other; the own shop comes
@@ -94,6 +104,8 @@ namespace Client.Main.Scenes
             friends.ChatRoomOpened += OnChatRoomOpened;
             _network.EventScore += OnEventScore;
             _network.Notice += OnNotice;
+            _network.MapChanged += OnMapChanged;
+            Controls.Add(_loadingScreen);
 
             // Added last, so the open menu is drawn over the windows and sees Esc first.
             PauseMenu = new PauseMenuControl();
@@ -113,6 +125,9 @@ namespace Client.Main.Scenes
         public InventoryControl InventoryControl { get; }
         public OwnPlayerShopControl OwnPlayerShop { get; }
         public PlayerShopControl PlayerShop { get; }
+
+        /// <summary>The warp list (M).</summary>
+        public MoveCommandWindowControl MoveCommandWindow { get; }
 
         public PlayerObject Hero { get; }
 
@@ -136,9 +151,42 @@ namespace Client.Main.Scenes
         }
 
         /// <summary>Moves the hero into a new world of the given type, replacing the current one.</summary>
-        public void ChangeMap(Type worldType) => _ = ChangeWorld(worldType);
+        public void ChangeMap(Type worldType) => _ = ChangeMapAsync(worldType);
 
-        private async Task ChangeWorld(Type worldType)
+        /// <summary>
+        /// The loading screen (the world's title, the load's progress, tips) covers the change until the
+        /// new world and the hero in it are ready; then what the server reported there is put into it.
+        /// </summary>
+        private async Task ChangeMapAsync(Type worldType)
+        {
+            _loadingScreen.SetDestination(worldType);
+            _loadingScreen.StatusText = $"Loading {_loadingScreen.Title}...";
+            _loadingScreen.Visible = true;
+            _loadingScreen.BringToFront();
+            var shown = System.Diagnostics.Stopwatch.StartNew();
+            await ChangeWorld(worldType, progress => _loadingScreen.Progress = progress);
+            // The screen stays at least through its fade-in, so a quick change does not flash it.
+            if (shown.Elapsed < LoadingScreenMinimum)
+                await Task.Delay(LoadingScreenMinimum - shown.Elapsed);
+            MuGame.ScheduleOnMainThread(() =>
+            {
+                _loadingScreen.Visible = false;
+                _logger.LogInformation("Hero stands at {X},{Y} in {World}.", Hero.Location.X, Hero.Location.Y, worldType.Name);
+                OnObjectsAdded(_network.ObjectsInView.Values.ToList());
+                foreach (var player in _network.PlayersInView.Values)
+                    OnPlayerAdded(player);
+                OnItemsDropped(_network.ItemsOnGround.Values.ToList());
+            });
+        }
+
+        /// <summary>The server moved the hero to another map: the hero stands on its tile in that map's world.</summary>
+        private void OnMapChanged(byte map, byte x, byte y) => MuGame.ScheduleOnMainThread(() =>
+        {
+            Hero.Location = new Vector2(x, y);
+            ChangeMap(WorldsByMap.GetValueOrDefault(map, typeof(LorenciaWorld)));
+        });
+
+        private async Task ChangeWorld(Type worldType, Action<float> progress = null)
         {
             var previous = World;
             if (previous != null)
@@ -149,16 +197,20 @@ namespace Client.Main.Scenes
                 previous.Dispose();
             }
 
+            progress?.Invoke(0.2f);
+
             var world = (WalkableWorldControl)Activator.CreateInstance(worldType);
             world.Walker = Hero;
             World = world;
             Controls.Add(world);
             if (world.Status == GameControlStatus.NonInitialized)
                 await world.Load();
+            progress?.Invoke(0.8f);
             Hero.Location = Hero.Location;
             world.Objects.Add(Hero);
             if (Hero.Status == GameControlStatus.NonInitialized)
                 await Hero.Load();
+            progress?.Invoke(1f);
         }
 
         private void OnObjectsAdded(IReadOnlyList<ObjectSpawn> spawns) => MuGame.ScheduleOnMainThread(() =>
@@ -176,7 +228,7 @@ namespace Client.Main.Scenes
         /// <summary>Puts a walker the server reports into the world (replacing one with its id) and walks it to its target.</summary>
         private void Place(WalkerObject walker, ushort id, byte x, byte y, byte targetX, byte targetY, byte direction)
         {
-            if (World == null)
+            if (World == null || _loadingScreen.Visible)
                 return;
             if (World.TryGetWalkerById(id, out var existing))
                 Remove(existing);
@@ -206,7 +258,7 @@ namespace Client.Main.Scenes
         {
             foreach (var drop in drops)
             {
-                if (World == null)
+                if (World == null || _loadingScreen.Visible)
                     return;
                 RemoveItem(drop.Id);
                 var details = new ItemDetails(drop.Item);
@@ -320,6 +372,14 @@ namespace Client.Main.Scenes
                 if (game.Keyboard.IsKeyDown(Keys.I) && game.PrevKeyboard.IsKeyUp(Keys.I)
                     || game.Keyboard.IsKeyDown(Keys.V) && game.PrevKeyboard.IsKeyUp(Keys.V))
                     InventoryControl.Toggle();
+
+                if (game.Keyboard.IsKeyDown(Keys.M) && game.PrevKeyboard.IsKeyUp(Keys.M))
+                    MoveCommandWindow.ToggleVisibility();
+
+                if (game.Keyboard.IsKeyDown(Keys.C) && game.PrevKeyboard.IsKeyUp(Keys.C))
+                {
+                    if (_characterInfoWindow.Visible) _characterInfoWindow.Visible = false; else _characterInfoWindow.ShowWindow();
+                }
 
                 // Esc no window has used (an open menu uses its own) opens the pause menu.
                 if (game.Keyboard.IsKeyDown(Keys.Escape) && game.PrevKeyboard.IsKeyUp(Keys.Escape) && !IsKeyboardEscapeConsumed)
@@ -468,6 +528,7 @@ namespace Client.Main.Scenes
 
             _network.EventScore -= OnEventScore;
             _network.Notice -= OnNotice;
+            _network.MapChanged -= OnMapChanged;
             _network.SkillAnimation -= OnSkillAnimation;
             _network.AttackAnimation -= OnAttackAnimation;
             _network.Fireworks -= OnFireworks;

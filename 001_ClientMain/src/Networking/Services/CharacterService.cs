@@ -171,6 +171,14 @@ namespace Client.Main.Networking.Services
             return SendAsync(packet);
         }
 
+        /// <summary>Asks to be moved through gate <paramref name="gateId"/> of the warp list.</summary>
+        public Task SendWarpRequestAsync(ushort gateId)
+        {
+            var packet = NewC1(6, 0x8E, 0x02);
+            WriteUInt16(packet, 4, gateId);
+            return SendAsync(packet);
+        }
+
         public Task SendNpcBuyAsync(byte shopSlot) => SendSlot(0x32, shopSlot);
 
         public Task SendNpcSellAsync(byte inventorySlot) => SendSlot(0x33, inventorySlot);
