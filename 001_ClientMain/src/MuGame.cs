@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Client.Main.Controllers;
+using Client.Main.Diagnostics;
 using Client.Main.Scenes;
 using Microsoft.Extensions.Logging;
 using Microsoft.Xna.Framework;
@@ -114,6 +115,10 @@ namespace Client.Main
             _graphics.ApplyChanges();
             // The options saved by the settings window; they apply as they are restored.
             Controls.UI.Game.PauseMenu.Settings.SettingsPersistence.Restore();
+            // With MU_STRESS=1 the stress mode takes over once the device, the network and the
+            // settings are ready: it loads the data and builds its own first scene.
+            if (StressHarness.Enabled)
+                StressHarness.Start(this);
         }
 
         /// <summary>Applies the frame-rate and synchronisation options (<see cref="Constants"/>) to the window.</summary>
@@ -129,11 +134,14 @@ namespace Client.Main
         {
             GraphicsManager.Instance.Init(GraphicsDevice, Content);
             _logger.LogInformation("Data path: {Path}", Constants.DataPath);
-            ChangeScene(new LoginScene());
+            if (!StressHarness.Enabled)
+                ChangeScene(new LoginScene());
         }
 
         protected override void Update(GameTime gameTime)
         {
+            FrameProfiler.BeginUpdate();
+            UpdatePassProfiler.BeginFrame();
             GameTime = gameTime;
             FrameIndex++;
             MainThreadDispatcher.RunPending(_logger);
@@ -148,16 +156,31 @@ namespace Client.Main
 
             ActiveScene?.Update(gameTime);
             base.Update(gameTime);
+            UpdatePassProfiler.EndFrame();
+            FrameProfiler.EndUpdate();
         }
 
         protected override void Draw(GameTime gameTime)
         {
+            FrameProfiler.BeginDraw();
+            RenderPassProfiler.BeginFrame();
+            Objects.ModelObject.ResetFrameCounters();
             FPSCounter.Instance.CalcFPS(gameTime);
+            long sceneStart = System.Diagnostics.Stopwatch.GetTimestamp();
             if (ActiveScene != null)
                 ActiveScene.Draw(gameTime);
             else
                 GraphicsDevice.Clear(Color.Black);
+            RenderPassProfiler.Frame.SceneDrawMs = FrameProfiler.MsSince(sceneStart);
             base.Draw(gameTime);
+            var frame = FrameProfiler.EndDraw();
+            RenderPassProfiler.Frame.FrameworkDrawMs = frame.DrawMs;
+            RenderPassProfiler.EndFrame();
+
+            // The back buffer holds the finished frame here (before Present), so the stress
+            // mode's screenshots take what the window shows.
+            if (StressHarness.Enabled)
+                StressHarness.OnFrame(this, frame);
         }
 
         /// <summary>One top-level object of the settings file; null when the file or the section is missing or unreadable.</summary>

@@ -32,6 +32,20 @@ namespace Client.Main.Controllers
         public Effect SceneWaterEffect => null;
         public Effect DynamicLightingEffect => null;
 
+        private readonly List<(string effect, string error)> _effectLoadErrors = new();
+
+        /// <summary>The effects that could not be loaded, with the reason.</summary>
+        public IReadOnlyList<(string effect, string error)> EffectLoadErrors => _effectLoadErrors;
+
+        /// <summary>
+        /// The render scale in use (<see cref="Constants.RENDER_SCALE"/>, 0.25–2). No scaled render
+        /// target is part of the renderer yet: the scene still draws at the back buffer's size.
+        /// </summary>
+        public float RenderScale { get; private set; } = 1f;
+
+        /// <summary>Takes <see cref="Constants.RENDER_SCALE"/> over after it changed.</summary>
+        public void UpdateRenderScale() => RenderScale = Math.Clamp(Constants.RENDER_SCALE, 0.25f, 2f);
+
         public void Init(GraphicsDevice graphicsDevice, ContentManager content)
         {
             GraphicsDevice = graphicsDevice;
@@ -40,6 +54,10 @@ namespace Client.Main.Controllers
             Pixel.SetData(new[] { Color.White });
             AlphaTestEffect3D = new AlphaTestEffect(graphicsDevice) { VertexColorEnabled = true, ReferenceAlpha = 2 };
             BasicEffect3D = new BasicEffect(graphicsDevice) { TextureEnabled = true, VertexColorEnabled = true };
+            _effectLoadErrors.Clear();
+            foreach (var name in new[] { nameof(SceneBloomEffect), nameof(SceneWaterEffect), nameof(DynamicLightingEffect) })
+                _effectLoadErrors.Add((name, "no compiled shader ships with the program"));
+            UpdateRenderScale();
 
             try
             {

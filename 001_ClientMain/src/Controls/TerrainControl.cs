@@ -36,6 +36,59 @@ namespace Client.Main.Controls
 
         public short WorldIndex { get; }
 
+        /// <summary>The last draw's draw calls (the ground grid: one per effect pass).</summary>
+        public FrameMetricsSnapshot FrameMetrics { get; private set; }
+
+        /// <summary>
+        /// The ground draws with one texture (<c>TileGrass01</c>, base texture 0) and the renderer has
+        /// no grass layer of its own: a grass tile is a walkable tile of base texture 0.
+        /// </summary>
+        public bool IsGrassTile(int x, int y) => GetBaseTextureIndexAt(x, y) == 0 && IsWalkable(x, y);
+
+        /// <summary>The grass tile nearest to <paramref name="around"/> within <paramref name="radius"/> world units.</summary>
+        public bool TryFindGrassTile(Vector3 around, int radius, out Vector2 tile)
+        {
+            tile = default;
+            int cx = (int)(around.X / TerrainScale), cy = (int)(around.Y / TerrainScale);
+            int reach = (int)(radius / TerrainScale);
+            for (int ring = 0; ring <= reach; ring++)
+            {
+                for (int y = cy - ring; y <= cy + ring; y++)
+                {
+                    for (int x = cx - ring; x <= cx + ring; x++)
+                    {
+                        if (Math.Max(Math.Abs(x - cx), Math.Abs(y - cy)) == ring && IsGrassTile(x, y))
+                        {
+                            tile = new Vector2(x, y);
+                            return true;
+                        }
+                    }
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>The grass switch, the ground texture and how many grass tiles the drawn grid covers.</summary>
+        public string DescribeGrassForDiagnostics()
+        {
+            var center = Camera.Instance.Target;
+            int cx = (int)(center.X / TerrainScale), cy = (int)(center.Y / TerrainScale), grass = 0, tiles = 0;
+            for (int y = cy - 48; y < cy + 48; y++)
+            {
+                for (int x = cx - 48; x < cx + 48; x++)
+                {
+                    if (!Inside(x, y))
+                        continue;
+                    tiles++;
+                    if (IsGrassTile(x, y))
+                        grass++;
+                }
+            }
+
+            return $"DRAW_GRASS={Constants.DRAW_GRASS} groundTexture={(_groundTexture != null ? "TileGrass01" : "missing")} grassTiles={grass}/{tiles} grassLayer=none";
+        }
+
         public Task Load() => LoadGroundTexture();
 
         private async Task LoadGroundTexture()
@@ -148,11 +201,16 @@ namespace Client.Main.Controls
             effect.Texture = _groundTexture ?? GraphicsManager.Instance.Pixel;
             effect.LightingEnabled = false;
             effect.Alpha = 1f;
+            int drawCalls = 0;
             foreach (var pass in effect.CurrentTechnique.Passes)
             {
                 pass.Apply();
                 device.DrawUserPrimitives(PrimitiveType.TriangleList, _ground, 0, v / 3);
+                Diagnostics.DrawPathCounter.Add(Diagnostics.DrawPathCounter.Terrain);
+                drawCalls++;
             }
+
+            FrameMetrics = new FrameMetricsSnapshot(drawCalls, 0, 0, 0);
         }
 
         private VertexPositionColorTexture Corner(int x, int y)

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using Client.Main.Controllers;
+using Client.Main.Diagnostics;
 using Client.Main.Graphics;
 using Client.Main.Objects;
 using Client.Main.Objects.Effects;
@@ -35,6 +37,13 @@ namespace Client.Main.Controls
         public TerrainControl Terrain { get; }
         public ChildrenCollection<WorldObject> Objects { get; }
         public Exception InitializationError { get; private set; }
+
+        /// <summary>The last update's object counts and the last draw's draw calls (terrain and models).</summary>
+        public FrameMetricsSnapshot FrameMetrics { get; private set; }
+
+        /// <summary>Whether the object is in this world and was left in view by the last cull.</summary>
+        public bool IsObjectVisibleInSnapshot(WorldObject obj)
+            => obj != null && obj.World == this && obj.Visible;
 
         /// <summary>The point the camera looks at; the walkable world follows its walker.</summary>
         protected virtual Vector3 CameraTarget => new(TerrainControl.Size * TerrainControl.TerrainScale / 2f, TerrainControl.Size * TerrainControl.TerrainScale / 2f, 0);
@@ -77,11 +86,24 @@ namespace Client.Main.Controls
             Camera.Instance.FollowTarget(CameraTarget, viewport?.AspectRatio ?? 16f / 9f);
 
             var frustum = Camera.Instance.Frustum;
-            foreach (var obj in Objects.GetSnapshotArray())
-            {
+            var objects = Objects.GetSnapshotArray();
+            ModelObject.AnimationUpdatesCounter = 0;
+            foreach (var obj in objects)
                 obj.Update(gameTime);
+
+            long cullStart = Stopwatch.GetTimestamp();
+            int models = 0, visible = 0;
+            foreach (var obj in objects)
+            {
                 obj.OutOfView = !obj.RenderPolicy.KeepSceneDraw && !frustum.Intersects(obj.BoundingBoxWorld);
+                if (obj is ModelObject)
+                    models++;
+                if (obj.Visible)
+                    visible++;
             }
+
+            UpdatePassProfiler.Frame.WorldCullMs += FrameProfiler.MsSince(cullStart);
+            FrameMetrics = FrameMetrics with { AnimationUpdates = ModelObject.AnimationUpdatesCounter, ModelObjects = models, VisibleObjects = visible };
         }
 
         public override void Draw(GameTime gameTime)
@@ -89,13 +111,17 @@ namespace Client.Main.Controls
             if (Status != GameControlStatus.Ready || !Visible)
                 return;
 
+            long worldStart = Stopwatch.GetTimestamp();
+            int modelDrawsBefore = ModelObject.LastFrameModelFallbackDrawCalls;
             var device = GraphicsManager.Instance.GraphicsDevice;
             device.DepthStencilState = DepthStencilState.Default;
             device.BlendState = BlendState.Opaque;
             device.RasterizerState = RasterizerState.CullCounterClockwise;
             device.SamplerStates[0] = SamplerState.LinearWrap;
             Terrain.Draw();
+            RenderPassProfiler.Frame.TerrainOpaqueMs += FrameProfiler.MsSince(worldStart);
 
+            long objectsStart = Stopwatch.GetTimestamp();
             var objects = Objects.GetSnapshotArray();
             var transparent = new List<WorldObject>();
             foreach (var obj in objects)
@@ -103,19 +129,21 @@ namespace Client.Main.Controls
                 if (obj.IsTransparent || obj.RenderPolicy.ForceTransparent)
                     transparent.Add(obj);
                 else
-                    obj.Draw(gameTime);
+                    DrawProfiled(obj, gameTime, after: false);
             }
 
             transparent.Sort((a, b) => a.Depth.CompareTo(b.Depth));
             foreach (var obj in transparent)
-                obj.Draw(gameTime);
+                DrawProfiled(obj, gameTime, after: false);
+            RenderPassProfiler.Frame.WorldObjectsMs += FrameProfiler.MsSince(objectsStart);
 
+            long afterStart = Stopwatch.GetTimestamp();
             // Item effects queue their quads during the after-draw pass; the batches are drawn once, after it.
             ItemEffectSystem.BeginDraw();
             try
             {
                 foreach (var obj in objects)
-                    obj.DrawAfter(gameTime);
+                    DrawProfiled(obj, gameTime, after: true);
             }
             finally
             {
@@ -124,10 +152,28 @@ namespace Client.Main.Controls
 
             ItemLinkEffect.EndWorldBatch(device);
             FullSetAuraEffect.EndWorldBatch(device);
+            RenderPassProfiler.Frame.SceneAfterMs += FrameProfiler.MsSince(afterStart);
 
             device.DepthStencilState = DepthStencilState.Default;
             device.BlendState = BlendState.AlphaBlend;
             device.RasterizerState = RasterizerState.CullCounterClockwise;
+            RenderPassProfiler.Frame.WorldBaseMs += FrameProfiler.MsSince(worldStart);
+            FrameMetrics = FrameMetrics with
+            {
+                DrawCalls = Terrain.FrameMetrics.DrawCalls + ModelObject.LastFrameModelFallbackDrawCalls - modelDrawsBefore,
+            };
+        }
+
+        /// <summary>Draws one pass of an object; with <see cref="ObjectTypeProfiler"/> on, its time goes to its class.</summary>
+        private static void DrawProfiled(WorldObject obj, GameTime gameTime, bool after)
+        {
+            long start = ObjectTypeProfiler.Enabled ? Stopwatch.GetTimestamp() : 0;
+            if (after)
+                obj.DrawAfter(gameTime);
+            else
+                obj.Draw(gameTime);
+            if (ObjectTypeProfiler.Enabled)
+                ObjectTypeProfiler.Add(obj.GetType(), Stopwatch.GetTimestamp() - start);
         }
 
         public override void Dispose()

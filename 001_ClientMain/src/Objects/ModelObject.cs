@@ -42,6 +42,56 @@ namespace Client.Main.Objects
         private int _action;
         private readonly List<ItemEffect> _itemEffects = new();
 
+        // Frame counters read by the stress mode (Diagnostics/StressHarness). MuGame zeroes the
+        // LastFrame… ones at the start of each Draw (ResetFrameCounters). The renderer skins every
+        // mesh on the CPU and draws it by itself, so only LastFrameModelFallbackDrawCalls counts:
+        // it has no player composite, no crowd or static-map instancing, no GPU skinning, no
+        // projected or blob shadows and no dynamic-lighting shader, and those counters stay 0.
+        public static int LastFramePlayerComposites;
+        public static int LastFramePlayerCompositeMeshes;
+        public static int LastFrameWalkerCrowdMultiPoseDirtyRows;
+        public static int LastFrameWalkerCrowdMultiPoseUniquePoses;
+        public static int LastFrameWalkerCrowdMultiPosePaletteBytes;
+        public static int LastFrameWalkerCrowdMultiPosePaletteUploads;
+        public static int LastFrameWalkerCrowdMultiPoseObjects;
+        public static int LastFrameWalkerCrowdMultiPoseDrawCalls;
+        public static int LastFrameWalkerCrowdMultiPoseRejectedObject;
+        public static int LastFrameWalkerCrowdMultiPoseRejectedMesh;
+        public static int LastFrameWalkerCrowdMultiPoseMeshInstances;
+        public static string LastFrameWalkerCrowdTopRejections;
+        public static int LastFrameGpuSkinnedMeshesDrawn;
+        public static int LastFrameGpuSkinnedBatchedMeshes;
+        public static int LastFrameGpuSkinnedBatchDrawCalls;
+        public static int LastFrameStaticMapInstancedMeshInstances;
+        public static int LastFrameStaticMapInstancedDrawCalls;
+
+        /// <summary>The draw calls of meshes drawn one by one (every model mesh and item overlay here).</summary>
+        public static int LastFrameModelFallbackDrawCalls;
+
+        // Running totals the stress trace reads and zeroes once a second.
+        public static long DiagProjectedShadowDraws;
+        public static long DiagDynamicLightingPrepares;
+        public static long DiagDynamicLightingPrepareTicks;
+        public static long DiagBlobShadowDraws;
+
+        /// <summary>Poses advanced since the world last read it (<see cref="Controls.WorldControl.FrameMetrics"/>).</summary>
+        internal static int AnimationUpdatesCounter;
+
+        /// <summary>Zeroes the per-frame counters; called at the start of each frame's draw.</summary>
+        public static void ResetFrameCounters()
+        {
+            LastFramePlayerComposites = LastFramePlayerCompositeMeshes = 0;
+            LastFrameWalkerCrowdMultiPoseDirtyRows = LastFrameWalkerCrowdMultiPoseUniquePoses = 0;
+            LastFrameWalkerCrowdMultiPosePaletteBytes = LastFrameWalkerCrowdMultiPosePaletteUploads = 0;
+            LastFrameWalkerCrowdMultiPoseObjects = LastFrameWalkerCrowdMultiPoseDrawCalls = 0;
+            LastFrameWalkerCrowdMultiPoseRejectedObject = LastFrameWalkerCrowdMultiPoseRejectedMesh = 0;
+            LastFrameWalkerCrowdMultiPoseMeshInstances = 0;
+            LastFrameWalkerCrowdTopRejections = string.Empty;
+            LastFrameGpuSkinnedMeshesDrawn = LastFrameGpuSkinnedBatchedMeshes = LastFrameGpuSkinnedBatchDrawCalls = 0;
+            LastFrameStaticMapInstancedMeshInstances = LastFrameStaticMapInstancedDrawCalls = 0;
+            LastFrameModelFallbackDrawCalls = 0;
+        }
+
         public BMD Model
         {
             get => _model;
@@ -159,6 +209,7 @@ namespace Client.Main.Objects
                 _animTime = time;
                 _dirty |= MeshDirtyFlags.Position;
                 UpdateBones();
+                AnimationUpdatesCounter++;
             }
         }
 
@@ -307,6 +358,7 @@ namespace Client.Main.Objects
 
             bool blend = mesh == BlendMesh || BlendMesh == -2;
             var texture = _textureOverrides[mesh] ?? _meshTextures[mesh] ?? GraphicsManager.Instance.Pixel;
+            Diagnostics.DrawPathCounter.Add(Diagnostics.DrawPathCounter.ModelMesh);
             DrawVertices(vertices, texture, blend ? BlendMeshState : BlendState, blend ? BlendMeshLight : 1f);
         }
 
@@ -316,6 +368,7 @@ namespace Client.Main.Objects
             if (_model == null || mesh < 0 || mesh >= _meshVertices.Length || _meshVertices[mesh] is not { Length: > 0 } vertices)
                 return;
 
+            Diagnostics.DrawPathCounter.Add(Diagnostics.DrawPathCounter.ItemOverlay);
             var tint = mode == ItemOverlayMode.BrightPass ? light * 1.5f : light;
             texture ??= _textureOverrides[mesh] ?? _meshTextures[mesh] ?? GraphicsManager.Instance.Pixel;
             if (uvOffset != Vector2.Zero)
@@ -453,6 +506,32 @@ namespace Client.Main.Objects
             return texture;
         }
 
+        /// <summary>One line per mesh: index, texture, triangles, and whether it is hidden, blended or overlay-only.</summary>
+        public string DescribeMeshesForDiagnostics()
+        {
+            if (_model == null)
+                return "no model";
+
+            var parts = new List<string>();
+            for (int mesh = 0; mesh < _model.Meshes.Length; mesh++)
+            {
+                var m = _model.Meshes[mesh];
+                bool hidden = mesh == HiddenMesh || HiddenMesh == -2 || !ShouldRenderMesh(mesh);
+                bool blend = mesh == BlendMesh || BlendMesh == -2;
+                parts.Add($"#{mesh} tex={m.TexturePath} loaded={(_textureOverrides[mesh] ?? _meshTextures[mesh]) != null} tris={m.Triangles.Length}" +
+                          (hidden ? " hidden" : "") + (blend ? " blend" : "") + (IsOverlayOnlyMesh(mesh) ? " overlayOnly" : ""));
+            }
+
+            return string.Join(" | ", parts);
+        }
+
+        /// <summary>What decides how the object draws this frame: visibility, hover, light, alpha and blending.</summary>
+        public string DescribeDrawStateForDiagnostics()
+            => $"{GetType().Name} type={Type} status={Status} visible={Visible} hidden={Hidden} outOfView={OutOfView} hover={IsMouseHover} " +
+               $"interactive={Interactive} light={Light} alpha={Alpha:F2} totalAlpha={TotalAlpha:F2} transparent={IsTransparent} " +
+               $"blend={BlendState?.Name} blendMesh={BlendMesh} blendMeshLight={BlendMeshLight:F2} hiddenMesh={HiddenMesh} " +
+               $"action={CurrentAction} frame={_animTime:F1} itemLevel={ItemLevel} meshes={_model?.Meshes?.Length ?? 0}";
+
         public override void Dispose()
         {
             foreach (var effect in _itemEffects)
@@ -488,6 +567,7 @@ namespace Client.Main.Objects
                 {
                     pass.Apply();
                     device.DrawUserPrimitives(PrimitiveType.TriangleList, vertices, 0, vertices.Length / 3);
+                    LastFrameModelFallbackDrawCalls++;
                 }
             }
             finally

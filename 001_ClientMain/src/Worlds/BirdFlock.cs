@@ -15,6 +15,7 @@ namespace Client.Main.Worlds
         private const float LandedSeconds = 6f;
 
         private readonly List<Bird> _birds = new();
+        private readonly List<(Vector3 Position, BirdState State, bool Visible)> _samples = new();
         private readonly Vector3 _center;
 
         public BirdFlock(Vector3 center, int count)
@@ -45,6 +46,59 @@ namespace Client.Main.Worlds
                         bird.State = BirdState.Landing;
                         break;
                     }
+                }
+            }
+        }
+
+        /// <summary>Keeps each bird's position, state and visibility now, for <see cref="DescribeSamplesForDiagnostics"/>.</summary>
+        public void SampleForDiagnostics()
+        {
+            _samples.Clear();
+            foreach (var bird in _birds)
+                _samples.Add((bird.Position, bird.State, bird.Visible));
+        }
+
+        /// <summary>How many birds fly, land and rest, and where the flock circles.</summary>
+        public string DescribeForDiagnostics()
+            => $"birds={_birds.Count} flying={_birds.Count(b => b.State == BirdState.Flying)} landing={_birds.Count(b => b.State == BirdState.Landing)} " +
+               $"landed={_birds.Count(b => b.State == BirdState.Landed)} center=({_center.X:F0},{_center.Y:F0}) loaded={_birds.Count(b => b.Model != null)}";
+
+        /// <summary>The last sample of each bird: tile, height above the ground, state and visibility.</summary>
+        public string DescribeSamplesForDiagnostics()
+        {
+            var terrain = World?.Terrain;
+            return string.Join(" | ", _samples.Select((s, i) =>
+                $"#{i} tile=({s.Position.X / TerrainControl.TerrainScale:F1},{s.Position.Y / TerrainControl.TerrainScale:F1}) " +
+                $"aboveGround={s.Position.Z - (terrain?.RequestTerrainHeight(s.Position.X, s.Position.Y) ?? 0f):F0} {s.State} visible={s.Visible}"));
+        }
+
+        /// <summary>Birds that stand inside another object's bounds (a landing spot that hit scenery).</summary>
+        public string DescribeInsideForDiagnostics()
+        {
+            var inside = ObstaclesAround().Select(o => $"#{o.Bird} in {o.Obstacle.GetType().Name} type={o.Obstacle.Type}").ToList();
+            return inside.Count == 0 ? "none" : string.Join(" | ", inside);
+        }
+
+        /// <summary>The object types the grounded birds stand inside, with counts.</summary>
+        public string DescribeObstacleTypesForDiagnostics()
+        {
+            var types = ObstaclesAround().GroupBy(o => o.Obstacle.Type).Select(g => $"{g.Key}x{g.Count()}").ToList();
+            return types.Count == 0 ? "none" : string.Join(",", types);
+        }
+
+        private IEnumerable<(int Bird, ModelObject Obstacle)> ObstaclesAround()
+        {
+            var objects = World?.Objects.GetSnapshotArray() ?? Array.Empty<WorldObject>();
+            for (int i = 0; i < _birds.Count; i++)
+            {
+                var bird = _birds[i];
+                if (bird.State == BirdState.Flying)
+                    continue;
+                foreach (var obj in objects)
+                {
+                    if (obj is ModelObject model && obj != this && obj is not WalkerObject &&
+                        model.BoundingBoxWorld.Contains(bird.Position) != ContainmentType.Disjoint)
+                        yield return (i, model);
                 }
             }
         }
