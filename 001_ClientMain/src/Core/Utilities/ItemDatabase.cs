@@ -10,70 +10,14 @@ namespace Client.Main.Core.Utilities
     /// </summary>
     public static class ItemDatabase
     {
-        private sealed class Row
-        {
-            public int Group { get; init; }
-            public int Id { get; init; }
-            public string Name { get; init; }
-            public int Width { get; init; }
-            public int Height { get; init; }
-            public int Durability { get; init; }
-            public int MagicDurability { get; init; }
-            public string Texture { get; init; }
-            public int DropLevel { get; init; }
-            public bool TwoHanded { get; init; }
-            public int AttackSpeed { get; init; }
-            public int DamageMin { get; init; }
-            public int DamageMax { get; init; }
-            public int Blocking { get; init; }
-            public int Defense { get; init; }
-            public int MagicDefense { get; init; }
-            public int WalkSpeed { get; init; }
-            public int MagicPower { get; init; }
-            public int RequiredLevel { get; init; }
-            public int RequiredStrength { get; init; }
-            public int RequiredAgility { get; init; }
-            public int RequiredVitality { get; init; }
-            public int RequiredEnergy { get; init; }
-            public int RequiredLeadership { get; init; }
-            public int SkillIndex { get; init; }
-            public int AttributeType { get; init; }
-            public int[] Classes { get; init; }
-            public int Sockets { get; init; }
-        }
-
         private static readonly Lazy<Dictionary<(int, int), ItemDefinition>> Items = new(Load);
 
         private static Dictionary<(int, int), ItemDefinition> Load()
         {
             using var stream = typeof(ItemDatabase).Assembly.GetManifestResourceStream("Client.Main.Data.items.json");
-            var rows = JsonSerializer.Deserialize<List<Row>>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-            return rows.ToDictionary(r => (r.Group, r.Id), r => new ItemDefinition(r.Id, r.Name, r.Width, r.Height, r.Texture)
-            {
-                Group = r.Group,
-                BaseDurability = r.Durability,
-                MagicDurability = r.MagicDurability,
-                DropLevel = r.DropLevel,
-                TwoHanded = r.TwoHanded,
-                AttackSpeed = r.AttackSpeed,
-                DamageMin = r.DamageMin,
-                DamageMax = r.DamageMax,
-                Blocking = r.Blocking,
-                Defense = r.Defense,
-                MagicDefense = r.MagicDefense,
-                WalkSpeed = r.WalkSpeed,
-                MagicPower = r.MagicPower,
-                RequiredLevel = r.RequiredLevel,
-                RequiredStrength = r.RequiredStrength,
-                RequiredAgility = r.RequiredAgility,
-                RequiredVitality = r.RequiredVitality,
-                RequiredEnergy = r.RequiredEnergy,
-                RequiredLeadership = r.RequiredLeadership,
-                SkillIndex = r.SkillIndex,
-                AttributeType = r.AttributeType,
-                RequiredClasses = r.Classes ?? Array.Empty<int>(),
-                SocketSlots = r.Sockets,
-            });
+            // The rows' keys are ItemDefinition's property (and constructor parameter) names.
+            var rows = JsonSerializer.Deserialize<List<ItemDefinition>>(stream, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            return rows.ToDictionary(d => (d.Group, d.Id));
         }
 
         /// <summary>The item's kind; null for bytes too short or a kind the table does not know.</summary>
