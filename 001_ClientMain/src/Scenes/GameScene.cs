@@ -390,7 +390,7 @@ namespace Client.Main.Scenes
             }
 
             // A click on an NPC talks to it; on a player with an open shop, asks for the shop.
-            if (!IsMouseInputConsumed && !IsPointerOverUi && game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released
+            if (game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released && !IsMouseInputConsumed && !IsPointerOverUi
                 && World.PickWalker((game.UiMouseState.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint()) is { } clicked)
             {
                 if (clicked is MonsterObject && _network.ObjectsInView.TryGetValue(clicked.NetworkId, out var npc) && npc.Type is NpcMerchant or NpcVaultKeeper)

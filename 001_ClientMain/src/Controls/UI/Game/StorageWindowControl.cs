@@ -44,7 +44,9 @@ public abstract class StorageWindowControl : UIControl
     /// <summary>The stored items changed: they are read again on the next update.</summary>
     protected void MarkChanged() => _dirty = true;
 
-    private Rectangle Grid => new(DisplayRectangle.X + GridLocal.X, DisplayRectangle.Y + GridLocal.Y, GridLocal.Width, GridLocal.Height);
+    private Rectangle Grid => Translate(GridLocal);
+
+    private Rectangle Translate(Rectangle local) => new(DisplayRectangle.X + local.X, DisplayRectangle.Y + local.Y, local.Width, local.Height);
 
     public void Show()
     {
@@ -98,15 +100,15 @@ public abstract class StorageWindowControl : UIControl
         }
 
         var mouse = PointerForHitTest(game.UiMouseState.Position);
-        _closeHovered = new Rectangle(DisplayRectangle.X + CloseLocal.X, DisplayRectangle.Y + CloseLocal.Y, CloseLocal.Width, CloseLocal.Height).Contains(mouse);
+        _closeHovered = Translate(CloseLocal).Contains(mouse);
         _hovered = _items.FirstOrDefault(entry => PlayerShopUi.CellRect(Grid, entry.Item.GridPosition, entry.Item.Definition.Width, entry.Item.Definition.Height).Contains(mouse));
         if (_hovered?.Item == null)
             _hovered = null;
 
         // A click that drops a carried item here belongs to the inventory.
-        bool carrying = Parent?.Controls.GetSnapshotArray().OfType<InventoryControl>().FirstOrDefault()?._pickedItemRenderer.Item != null;
         bool click = game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released;
-        if (!click || carrying || Scene?.IsMouseInputConsumed == true || !DisplayRectangle.Contains(mouse))
+        if (!click || Scene?.IsMouseInputConsumed == true || !DisplayRectangle.Contains(mouse)
+            || Parent?.Controls.GetSnapshotArray().OfType<InventoryControl>().FirstOrDefault()?._pickedItemRenderer.Item != null)
             return;
         Scene?.SetMouseInputConsumed();
         if (_closeHovered)
@@ -124,11 +126,11 @@ public abstract class StorageWindowControl : UIControl
         using var uiBatch = PlayerShopUi.BeginUiBatch();
         PlayerShopUi.DrawWindow(sb, DisplayRectangle, Alpha);
         PlayerShopUi.DrawHeader(sb, new Rectangle(DisplayRectangle.X, DisplayRectangle.Y, 300, 48), Title, null, Alpha);
-        PlayerShopUi.DrawCloseButton(sb, new Rectangle(DisplayRectangle.X + CloseLocal.X, DisplayRectangle.Y + CloseLocal.Y, CloseLocal.Width, CloseLocal.Height), _closeHovered, Alpha);
+        PlayerShopUi.DrawCloseButton(sb, Translate(CloseLocal), _closeHovered, Alpha);
         OrnateItemUi.Grid(sb, Grid, Columns, Rows, Cell, Alpha);
         foreach (var (item, _) in _items)
             PlayerShopUi.DrawItem(sb, _textures, item, PlayerShopUi.CellRect(Grid, item.GridPosition, item.Definition.Width, item.Definition.Height), item == _hovered?.Item, false, gameTime, Alpha);
-        OrnateItemUi.ZenField(sb, new Rectangle(DisplayRectangle.X + ZenLocal.X, DisplayRectangle.Y + ZenLocal.Y, ZenLocal.Width, ZenLocal.Height), Zen, Alpha);
+        OrnateItemUi.ZenField(sb, Translate(ZenLocal), Zen, Alpha);
     }
 
     public override void DrawAfter(GameTime gameTime)
