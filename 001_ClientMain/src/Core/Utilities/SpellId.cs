@@ -8,7 +8,7 @@ namespace Client.Main.Core.Utilities
     public static class SpellId
     {
         public const ushort AquaBeam = 12;
-        public const ushort Meteorite = 13;
+        public const ushort Cometfall = 13;
         public const ushort FireStrike = 24;
         public const ushort StarStrike = 25;
         public const ushort DarkScream = 38;
@@ -36,7 +36,7 @@ namespace Client.Main.Core.Utilities
         public const ushort BeastUppercut = 261;
         public const ushort ChainDrive = 262;
         public const ushort DarkSide = 263;
-        public const ushort Combo = 268;
+        public const ushort Combo = 270;
         public const ushort Charge = 269;
     }
 }

@@ -8,7 +8,7 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Client.Main.Objects.Effects;
 
 /// <summary>
-/// Combo (skill 268) finisher flash on the caster: a bright spinning burst at the weapon, a
+/// Combo (skill 270) finisher flash on the caster: a bright spinning burst at the weapon, a
 /// golden shock ring spreading over the ground, eight light streaks shooting up around the caster
 /// and a shower of sparks.
 /// </summary>
@@ -18,7 +18,7 @@ internal sealed class ComboEffect : SourceSkillEffectBase
     private const string RingTexturePath = "Effect/ShockWave.jpg";
     private const string StreakTexturePath = "Effect/Flare.jpg";
     private const string SoundPath = "Sound/sKnightSkill2.wav";
-    private const int SkillId = 268;
+    private const int SkillId = 270;
     private const int WeaponBone = 33;
     private const int StreakCount = 8;
     private const float FlashFrames = 12f;

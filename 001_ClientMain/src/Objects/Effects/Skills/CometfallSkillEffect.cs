@@ -2,7 +2,7 @@ using Client.Main.Core.Utilities;
 
 namespace Client.Main.Objects.Effects.Skills;
 
-[SkillVisualEffect(SpellId.Meteorite)]
+[SkillVisualEffect(SpellId.Cometfall)]
 public sealed class CometfallSkillEffect : ISkillVisualEffect
 {
     public WorldObject CreateEffect(SkillEffectContext context)

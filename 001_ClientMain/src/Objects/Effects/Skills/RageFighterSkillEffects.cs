@@ -26,13 +26,15 @@ public sealed class DragonSlasherSkillEffect : ISkillVisualEffect
 }
 
 [SkillVisualEffect(266)]
+[SkillVisualEffect(267)]
+[SkillVisualEffect(268)]
 public sealed class RageBuffSkillEffect : ISkillVisualEffect
 {
     public WorldObject? CreateEffect(SkillEffectContext context)
         => SupportSkillTargets.IsUsable(context) ? new RageBuffEffect(context.Caster!, context.SkillId) : null;
 }
 
-[SkillVisualEffect(267)]
+[SkillVisualEffect(271)]
 public sealed class DragonRoarHitSkillEffect : ISkillVisualEffect
 {
     /// <summary>The eruption under one walker the roar struck.</summary>

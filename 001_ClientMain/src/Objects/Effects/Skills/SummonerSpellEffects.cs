@@ -61,3 +61,18 @@ public sealed class LightningShockHitSkillEffect : ISkillVisualEffect
     public WorldObject? CreateEffect(SkillEffectContext context)
         => SupportSkillTargets.ResolveTarget(context) is { } target ? new LightningShockHitEffect(target) : null;
 }
+
+[SkillVisualEffect(226)]
+public sealed class SleepSkillEffect : ISkillVisualEffect
+{
+    public WorldObject? CreateEffect(SkillEffectContext context)
+        => SupportSkillTargets.IsUsable(context) ? new AliceBuffEffect(context.Caster!, SummonerSkillContext.ResolveTarget(in context), AliceBuffEffect.Kind.Sleep) : null;
+}
+
+[SkillVisualEffect(227)]
+public sealed class EnervationSkillEffect : ISkillVisualEffect
+{
+    /// <summary>Enervation plays the curse from the caster, as Weakness does.</summary>
+    public WorldObject? CreateEffect(SkillEffectContext context)
+        => SupportSkillTargets.IsUsable(context) ? new SummonerCurseEffect(context.Caster!, weakness: false) : null;
+}
