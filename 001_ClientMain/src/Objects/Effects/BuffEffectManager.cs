@@ -1,5 +1,6 @@
 using Client.Main.Controls;
 using Client.Main.Effects;
+using Microsoft.Extensions.Logging;
 using Microsoft.Xna.Framework;
 
 namespace Client.Main.Objects.Effects;
@@ -14,6 +15,7 @@ public sealed class BuffEffectManager
 
     private readonly Func<WalkableWorldControl> _world;
     private readonly Dictionary<(ushort PlayerId, byte EffectId), WorldObject> _active = new();
+    private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<BuffEffectManager>();
 
     public BuffEffectManager(Func<WalkableWorldControl> world) => _world = world;
 
@@ -55,15 +57,17 @@ public sealed class BuffEffectManager
             return;
         _active[key] = effect;
         world.Objects.Add(effect);
+        _logger.LogInformation("Buff {Effect} starts {Visual} on {Target}.", effectId, effect.GetType().Name, playerId);
     }
 
-    /// <summary>The soul barrier on the player breaks (its skill's release).</summary>
-    public void ReleaseSoulBarrier(ushort playerId) => Stop((playerId, SoulBarrier));
+    /// <summary>The soul barrier's release on the player (its skill's cast): the barrier shows until its buff ends.</summary>
+    public void ReleaseSoulBarrier(ushort playerId) => Apply(playerId, SoulBarrier, true);
 
-    private void Stop((ushort, byte) key)
+    private void Stop((ushort PlayerId, byte EffectId) key)
     {
         if (!_active.Remove(key, out var effect))
             return;
+        _logger.LogInformation("Buff {Effect} stops {Visual} on {Target}.", key.EffectId, effect.GetType().Name, key.PlayerId);
         switch (effect)
         {
             case AttackBuffSparkEffect e: e.Stop(); break;

@@ -77,6 +77,8 @@ public static class SkillVisualEffectRegistry
 
         context.World.Objects.Add(effect);
         _ = effect.Load();
+        MuGame.AppLoggerFactory?.CreateLogger(nameof(SkillVisualEffectRegistry)).LogInformation("Skill {Skill} plays {Effect} of {Caster} on {Target}.",
+            context.SkillId, effect.GetType().Name, context.Caster?.NetworkId, context.TargetId);
         return effect;
     }
 }
