@@ -95,6 +95,7 @@ internal sealed record ItemKind(byte Group, ushort Number, string Name, byte Wid
         new(6, 0, "Small Shield", 2, 2, 22),
         new(7, 1, "Dragon Helm", 2, 2, 68),
         new(8, 1, "Dragon Armor", 2, 3, 68),
+        new(12, 36, "Thunder Wings", 4, 3, 200),
         new(14, 1, "Healing Potion", 1, 1, 0),
         new(14, 4, "Mana Potion", 1, 1, 0),
         new(14, 13, "Jewel of Bless", 1, 1, 0),

@@ -69,7 +69,10 @@ internal sealed class Character
     public ushort MaxMana => (ushort)(20 + Energy);
     public ulong ExperienceForNextLevel => (ulong)(Level + 10) * (ulong)(Level + 1) * (ulong)(Level + 1) * 10;
 
-    /// <summary>A new level-1 character with the stats and skills of its class.</summary>
+    /// <summary>
+    /// A new level-1 character with the stats of its class and every skill the client shows for it (its first
+    /// ten go on F1–F10); a Fairy Elf holds a bow, the others a sword.
+    /// </summary>
     public static Character Create(string name, CharacterClassNumber cls, byte slot)
     {
         Character Make(int str, int agi, int vit, int ene, int lead, params ushort[] skills) => new()
@@ -80,18 +83,19 @@ internal sealed class Character
 
         var c = cls switch
         {
-            CharacterClassNumber.DarkWizard => Make(18, 18, 15, 30, 0, 1, 3, 8, 9, 16, 17),
-            CharacterClassNumber.DarkKnight => Make(28, 20, 25, 10, 0, 41, 42, 43, 47, 48),
-            CharacterClassNumber.FairyElf => Make(22, 25, 20, 15, 0, 24, 26, 27, 28, 77),
+            CharacterClassNumber.DarkWizard => Make(18, 18, 15, 30, 0, 1, 3, 8, 9, 16, 17, 2, 4, 6, 7, 10, 12, 13, 14, 15, 38, 39, 40, 233, 237),
+            CharacterClassNumber.DarkKnight => Make(28, 20, 25, 10, 0, 41, 42, 43, 47, 48, 19, 20, 21, 22, 49, 232),
+            CharacterClassNumber.FairyElf => Make(22, 25, 20, 15, 0, 24, 26, 27, 28, 77, 25, 46, 51, 52, 78, 235),
             CharacterClassNumber.MagicGladiator => Make(26, 26, 26, 26, 0, 55, 56, 57),
-            CharacterClassNumber.DarkLord => Make(26, 20, 20, 15, 25, 61, 63, 65),
-            CharacterClassNumber.Summoner => Make(21, 21, 18, 23, 0, 214, 215, 218, 223),
-            _ => Make(32, 27, 25, 20, 0, 260, 261, 264, 266),
+            CharacterClassNumber.DarkLord => Make(26, 20, 20, 15, 25, 61, 63, 65, 60, 62, 64, 66, 67, 69, 70, 71, 72, 73, 74, 76, 80, 81, 82, 83, 84, 238, 240),
+            CharacterClassNumber.Summoner => Make(21, 21, 18, 23, 0, 214, 215, 218, 223, 216, 217, 219, 220, 221, 222, 224, 225, 226, 227, 230, 231),
+            _ => Make(32, 27, 25, 20, 0, 260, 261, 264, 266, 262, 263, 265, 267, 268, 269, 270, 271),
         };
 
         // The starter items. The sword comes somewhat worn (30 of 36), so a repair has something to do; the jewel
         // sits at 22, clear of the 2x2 shield at 12 (which covers 12, 13, 20 and 21).
-        c.Inventory[0] = Item.Create(0, 1, level: 9, durability: 30, skill: true, luck: true, optionLevel: 2);
+        c.Inventory[0] = cls == CharacterClassNumber.FairyElf ? Item.Create(4, 0)
+            : Item.Create(0, 1, level: 9, durability: 30, skill: true, luck: true, optionLevel: 2);
         c.Inventory[12] = Item.Create(6, 0);
         c.Inventory[14] = Item.Create(14, 1, durability: 3);
         c.Inventory[22] = Item.Create(14, 13);
@@ -111,6 +115,11 @@ internal sealed class Monster(ushort id, ushort type, byte x, byte y, bool wande
     public byte Y { get; set; } = y;
     public byte Direction { get; set; } = 2;
     public bool Wanders { get; } = wanders;
+
+    public const byte MaxHealth = 100;
+
+    /// <summary>The health left, in percent of <see cref="MaxHealth"/>.</summary>
+    public byte Health { get; set; } = MaxHealth;
     public long NextMoveAt { get; set; }
 }
 

@@ -172,6 +172,28 @@ internal static class Packets
         BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(7), target);
     });
 
+    /// <summary>C1 18 (length 8): [3..4] attacker id [5] its attack action [6..7] target id.</summary>
+    public static byte[] AttackAnimation(ushort attacker, byte action, ushort target) => C1(0x18, null, 8, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), attacker);
+        p[5] = action;
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(6), target);
+    });
+
+    /// <summary>C1 11 (length 6): [3..4] the id of the walker hit [5] its health left, in percent.</summary>
+    public static byte[] ObjectHit(ushort id, byte healthPercent) => C1(0x11, null, 6, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), id);
+        p[5] = healthPercent;
+    });
+
+    /// <summary>C1 1A (length 6): [3..4] caster id [5] the stage its Nova's charge reached.</summary>
+    public static byte[] NovaStage(ushort caster, byte stage) => C1(0x1A, null, 6, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), caster);
+        p[5] = stage;
+    });
+
     private static void WriteName(Span<byte> field, string name) => WriteText(field[..10], name);
 
     /// <summary>Text into a fixed, zero-padded field (cut at the field's end).</summary>

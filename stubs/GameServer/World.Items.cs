@@ -17,6 +17,7 @@ internal sealed partial class World
         Item.Create(0, 0), Item.Create(0, 1), Item.Create(4, 0), Item.Create(5, 0), // Kris, Short Sword, Short Bow, Skull Staff
         Item.Create(6, 0), Item.Create(7, 1), Item.Create(8, 1), // Small Shield, Dragon Helm, Dragon Armor
         Item.Create(14, 1), Item.Create(14, 4), Item.Create(14, 13), // Healing Potion, Mana Potion, Jewel of Bless
+        Item.Create(12, 36), // Thunder Wings
     ]);
 
     /// <summary>The one item on the ground: a +9 Kris near the spawn; nobody picks it up.</summary>

@@ -67,6 +67,7 @@ internal sealed partial class World
                 case [0xC1, _, 0xF3, 0x03, ..] when p.Length >= 14: EnterGame(s, p); break;
                 case [0xC1, _, 0xD4, _, _, var n, ..] when p.Length >= 6 + 2 * n: Walk(s, p); break;
                 case [0xC1, _, 0x19, ..] when p.Length >= 7: UseSkill(s, p); break;
+                case [0xC1, _, 0x11, ..] when p.Length >= 6: Hit(s, p); break;
                 case [0xC1, _, 0xF3, 0x30, ..] when p.Length >= 34: SaveKeyConfiguration(s, p); break;
                 case [0xC1, _, 0xC1, ..] when p.Length >= 13: AddFriend(s, p); break;
                 case [0xC1, _, 0xC3, ..] when p.Length >= 13: DeleteFriend(s, p); break;
@@ -359,6 +360,12 @@ internal sealed partial class World
         }
 
         ushort skill = Packets.ReadUInt16(p, 3), target = Packets.ReadUInt16(p, 5);
+        if (skill == Nova)
+        {
+            _ = ChargeNovaAsync(c, s.Id, target);
+            return;
+        }
+
         SendToRange(c, Packets.SkillAnimation(skill, s.Id, target));
 
         // A buff skill puts its effect on the target (or the caster) for a while.
@@ -372,6 +379,55 @@ internal sealed partial class World
                     SendToRange(c, Packets.BuffStatus(false, holder, effect));
             });
         }
+    }
+
+    /// <summary>Nova charges first: everyone in range sees its stages rise, then its release.</summary>
+    private async Task ChargeNovaAsync(Character c, ushort caster, ushort target)
+    {
+        for (byte stage = 1; stage <= NovaStages; stage++)
+        {
+            await Task.Delay(NovaStageDelay);
+            lock (_sync)
+                SendToRange(c, Packets.NovaStage(caster, stage));
+        }
+
+        lock (_sync)
+            SendToRange(c, Packets.SkillAnimation(Nova, caster, target));
+    }
+
+    /// <summary>
+    /// A hit on a monster in view: everyone in range sees the attack (with the action the client chose) and the
+    /// health the monster has left; at none it leaves, and comes back on its spawn tile a while later.
+    /// </summary>
+    private void Hit(ClientSession s, byte[] p)
+    {
+        ushort target = Packets.ReadUInt16(p, 3);
+        if (s.Character is not { } c || _monsters.Find(m => m.Id == target) is not { Type: not (MerchantType or VaultKeeperType) } m || !Sees(c, m.Map, m.X, m.Y))
+        {
+            Ignore(s, $"hit on {target}: outside the game, no monster, or out of view");
+            return;
+        }
+
+        m.Health = (byte)Math.Max(0, m.Health - (10 + c.Strength / 2));
+        SendToRange(c, Packets.AttackAnimation(s.Id, p[5], target));
+        SendToRange(c, Packets.ObjectHit(target, m.Health));
+        _logger.LogInformation("{Name} hits monster {Id}: {Health}% health left.", c.Name, target, m.Health);
+        if (m.Health > 0)
+            return;
+
+        _monsters.Remove(m);
+        foreach (var player in _players.Where(o => Sees(o.Character!, m.Map, m.X, m.Y)))
+            player.Send(Packets.RemoveObjects([m.Id]));
+        _ = Task.Delay(MonsterRespawn).ContinueWith(_ =>
+        {
+            lock (_sync)
+            {
+                (m.Health, m.X, m.Y) = (Monster.MaxHealth, m.SpawnX, m.SpawnY);
+                _monsters.Add(m);
+                foreach (var player in _players.Where(o => Sees(o.Character!, m.Map, m.X, m.Y)))
+                    player.Send(Packets.AddMonsters([m]));
+            }
+        });
     }
 
     private void SaveKeyConfiguration(ClientSession s, byte[] p)
@@ -766,10 +822,23 @@ internal sealed partial class World
         s.Send(Packets.EventScore((byte)Math.Min(rank, 255), top));
     }
 
-    /// <summary>Buff skills and the effect number each puts on its holder.</summary>
-    private static readonly Dictionary<ushort, byte> BuffEffects = new() { [16] = 8, [27] = 2, [28] = 1, [218] = 81, [266] = 82 };
+    /// <summary>
+    /// Buff and debuff skills and the effect number each puts on its holder: the soul barrier, greater damage and
+    /// defense, invisibility, the Summoner's sleep, blind, weakness and enervation, the dots of her summons,
+    /// berserker and the Rage Fighter's three buffs.
+    /// </summary>
+    private static readonly Dictionary<ushort, byte> BuffEffects = new()
+    {
+        [16] = 8, [27] = 2, [28] = 1, [70] = 18, [226] = 55, [220] = 56, [221] = 57, [227] = 58, [223] = 85, [224] = 86,
+        [218] = 81, [266] = 82, [267] = 83, [268] = 84,
+    };
 
     private static readonly TimeSpan BuffDuration = TimeSpan.FromSeconds(10);
+
+    private const ushort Nova = 40;
+    private const byte NovaStages = 12;
+    private static readonly TimeSpan NovaStageDelay = TimeSpan.FromMilliseconds(150);
+    private static readonly TimeSpan MonsterRespawn = TimeSpan.FromSeconds(5);
 
     /// <summary>Sends a packet to every player who sees the character, itself included.</summary>
     private void SendToRange(Character c, byte[] packet)

@@ -80,7 +80,17 @@ namespace Client.Main.Networking
         public event Action<ushort, byte, byte, byte> ObjectWalked;
         public event Action<ushort, ushort, ushort> SkillAnimation;
         public event Action<ushort, byte, ushort> AttackAnimation;
-        public event Action<byte, byte, byte> Fireworks;
+        /// <summary>New fireworks wait in <see cref="PendingFireworks"/>.</summary>
+        public event Action Fireworks;
+
+        /// <summary>
+        /// Fireworks the server set off (tile and kind) that no world has shown yet: those of the
+        /// enter-game answer come before the game scene's world is ready, which shows them then.
+        /// </summary>
+        public ConcurrentQueue<(byte X, byte Y, byte Kind)> PendingFireworks { get; } = new();
+
+        /// <summary>A walker was hit: its id and the share of its health left (0 to 1).</summary>
+        public event Action<ushort, float> ObjectHit;
         public event Action<ushort, byte> NovaStage;
 
         /// <summary>An NPC answered a talk: its id and kind (0 merchant, 1 vault keeper).</summary>
@@ -192,9 +202,13 @@ namespace Client.Main.Networking
                     case (0xF3, 0x11): ReadSkills(data); break;
                     case (0xF3, 0x53): ReadMasterSkills(data); break;
                     case (0xF3, 0x30): KeyConfiguration = KeyConfiguration.Parse(data.AsSpan(4)) ?? KeyConfiguration; break;
-                    case (0xF3, 0x40): Fireworks?.Invoke(data[4], data[5], data[6]); break;
+                    case (0xF3, 0x40):
+                        PendingFireworks.Enqueue((data[4], data[5], data[6]));
+                        Fireworks?.Invoke();
+                        break;
                     case (0x18, _): AttackAnimation?.Invoke(ReadUInt16(data, 3), data[5], ReadUInt16(data, 6)); break;
                     case (0x1A, _): NovaStage?.Invoke(ReadUInt16(data, 3), data[5]); break;
+                    case (0x11, _): ObjectHit?.Invoke(ReadUInt16(data, 3), data[5] / 100f); break;
                     case (0x13, _): ReadObjectsAdded(data); break;
                     case (0x12, _): ReadPlayerAdded(data); break;
                     case (0x14, _): ReadObjectsRemoved(data); break;

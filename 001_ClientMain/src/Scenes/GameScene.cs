@@ -68,6 +68,7 @@ namespace Client.Main.Scenes
             _network.AttackAnimation += OnAttackAnimation;
             _network.Fireworks += OnFireworks;
             _network.NovaStage += OnNovaStage;
+            _network.ObjectHit += OnObjectHit;
             _network.GetBuffManager().BuffChanged += OnBuffChanged;
             BuffEffects = new BuffEffectManager(() => World);
 
@@ -148,6 +149,7 @@ namespace Client.Main.Scenes
             foreach (var player in _network.PlayersInView.Values)
                 OnPlayerAdded(player);
             OnItemsDropped(_network.ItemsOnGround.Values.ToList());
+            MuGame.ScheduleOnMainThread(ShowFireworks);
         }
 
         /// <summary>Moves the hero into a new world of the given type, replacing the current one.</summary>
@@ -316,20 +318,41 @@ namespace Client.Main.Scenes
             if (World != null && World.TryGetWalkerById(attackerId, out var attacker) && attacker is PlayerObject player)
             {
                 player.CurrentAction = (PlayerAction)action;
-                Objects.Effects.ArrowProjectileSpawner.SpawnNormal(player, targetId);
+                if (Objects.Effects.ArrowProjectileSpawner.SpawnNormal(player, targetId))
+                    _logger.LogInformation("Attack {Action} of {Attacker} plays ArrowProjectileEffect on {Target}.", player.CurrentAction, attackerId, targetId);
             }
         });
 
-        private void OnFireworks(byte x, byte y, byte kind) => MuGame.ScheduleOnMainThread(() =>
+        /// <summary>A walker was hit: a monster's health bar shows what it has left.</summary>
+        private void OnObjectHit(ushort id, float healthLeft) => MuGame.ScheduleOnMainThread(() =>
         {
-            if (World != null)
-                FireworksEffect.Spawn(World, x, y, kind);
+            if (World != null && World.TryGetWalkerById(id, out var walker) && walker is MonsterObject monster)
+            {
+                monster.UpdateHealthFractions(healthLeft);
+                _logger.LogInformation("Monster {Id} is hit: {Health:P0} health left.", id, monster.HealthFraction);
+            }
         });
+
+        private void OnFireworks() => MuGame.ScheduleOnMainThread(ShowFireworks);
+
+        /// <summary>Sets off the fireworks the server sent once the world is ready (those of the enter-game answer wait for it).</summary>
+        private void ShowFireworks()
+        {
+            if (World is not { Status: GameControlStatus.Ready } world)
+                return;
+            while (_network.PendingFireworks.TryDequeue(out var fireworks))
+            {
+                FireworksEffect.Spawn(world, fireworks.X, fireworks.Y, fireworks.Kind);
+                _logger.LogInformation("Fireworks {Kind} play FireworksEffect over {X},{Y}.", fireworks.Kind, fireworks.X, fireworks.Y);
+            }
+        }
 
         private void OnNovaStage(ushort casterId, byte stage) => MuGame.ScheduleOnMainThread(() =>
         {
-            if (World != null)
-                NovaChargeEffect.UpdateStage(World, casterId, stage);
+            if (World == null)
+                return;
+            NovaChargeEffect.UpdateStage(World, casterId, stage);
+            _logger.LogInformation("Nova stage {Stage} of {Caster} plays NovaChargeEffect.", stage, casterId);
         });
 
         /// <summary>The marker on the tile the hero was sent to; it goes when the hero arrives.</summary>
@@ -397,6 +420,8 @@ namespace Client.Main.Scenes
                     _ = _network.GetCharacterService().SendTalkToNpcAsync(clicked.NetworkId);
                 else if (clicked is PlayerObject && _network.PlayerShopsInView.ContainsKey(clicked.NetworkId))
                     RequestPlayerShop(clicked.NetworkId);
+                else if (clicked is MonsterObject)
+                    Attack(clicked.NetworkId);
             }
 
             // F1–F10 use the skill on that hotbar slot on the walker under the mouse.
@@ -406,6 +431,14 @@ namespace Client.Main.Scenes
                 if (game.Keyboard.IsKeyDown(key) && game.PrevKeyboard.IsKeyUp(key))
                     ModernHud.UseSlot(i);
             }
+        }
+
+        /// <summary>The hero hits a monster: with a bow in the right hand it shoots, else it swings its weapon.</summary>
+        private void Attack(ushort targetId)
+        {
+            var weapon = _network.GetCharacterState().GetInventoryItems().GetValueOrDefault((byte)0);
+            var action = weapon?[0] >> 4 == BowGroup ? PlayerAction.PlayerAttackBow : PlayerAction.PlayerAttackSwordRight1;
+            _ = _network.GetCharacterService().SendHitRequestAsync(targetId, (byte)action);
         }
 
         /// <summary>
@@ -437,6 +470,7 @@ namespace Client.Main.Scenes
         }
 
         private const ushort NpcMerchant = 253;
+        private const int BowGroup = 4;
         private const ushort NpcVaultKeeper = 250;
 
         private void RequestPlayerShop(ushort ownerId)
@@ -533,6 +567,7 @@ namespace Client.Main.Scenes
             _network.AttackAnimation -= OnAttackAnimation;
             _network.Fireworks -= OnFireworks;
             _network.NovaStage -= OnNovaStage;
+            _network.ObjectHit -= OnObjectHit;
             _network.GetBuffManager().BuffChanged -= OnBuffChanged;
             _network.ObjectsAdded -= OnObjectsAdded;
             _network.PlayerAdded -= OnPlayerAdded;

@@ -83,6 +83,15 @@ namespace Client.Main.Networking.Services
             return SendAsync(packet);
         }
 
+        /// <summary>Hits a walker with the hero's attack action (the server shows it to everyone in range).</summary>
+        public Task SendHitRequestAsync(ushort targetId, byte action)
+        {
+            var packet = NewC1(6, 0x11);
+            WriteUInt16(packet, 3, targetId);
+            packet[5] = action;
+            return SendAsync(packet);
+        }
+
         public Task SendFriendAddRequestAsync(string name) => SendNamed(0xC1, name);
 
         public Task SendFriendDeleteAsync(string name) => SendNamed(0xC3, name);
