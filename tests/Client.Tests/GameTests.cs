@@ -61,10 +61,13 @@ public class GameTests(GameFixture fixture)
     }
 
     [Fact]
-    public void LoginCharacterListAndEnterGameShowTheServersMonsters()
+    public void LoginCharacterListAndEnterGameShowTheServersMonstersAndFireworks()
     {
         var scene = fixture.EnterGame("flow");
         Assert.True(fixture.RunUntil(() => scene.World.Objects.OfType<MonsterObject>().Count() >= 5), "the server's monsters did not appear");
+
+        // The fireworks come with the enter-game answer, before the world is ready: they wait for it.
+        Assert.True(fixture.RunUntil(() => scene.World.Objects.Any(o => o.GetType().Name == "FireworksEffect")), "no fireworks");
     }
 
     [Fact]
@@ -145,6 +148,44 @@ public class GameTests(GameFixture fixture)
         }
 
         Assert.True(fixture.RunUntil(() => world.Objects.Count == before, 2000), "an effect stayed");
+    }
+
+    [Fact]
+    public void TheSoulBarrierShowsUntilItsBuffEnds()
+    {
+        var scene = fixture.EnterGame("barrier");
+        var world = scene.World;
+        byte high = (byte)(scene.Hero.NetworkId >> 8), low = (byte)scene.Hero.NetworkId;
+        bool Shown(string effect) => world.Objects.Any(o => o.GetType().Name == effect);
+
+        // C1 19: the hero casts skill 16 on itself; C1 07: buff 8 starts on the hero. The cast's release, gone
+        // after its start, leaves the barrier on; the buff's end (C1 07 with 0) takes it off.
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 9, 0x19, 0, 16, high, low, high, low });
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 7, 0x07, 1, high, low, 8 });
+        Assert.True(fixture.RunUntil(() => Shown("SpearSkillOrbitEffect") && !Shown("ReleaseEffect")), "the release did not pass");
+        Assert.True(Shown("SpearSkillOrbitEffect"), "the release took the barrier off");
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 7, 0x07, 0, high, low, 8 });
+        Assert.True(fixture.RunUntil(() => !Shown("SpearSkillOrbitEffect")), "the barrier outlived its buff");
+    }
+
+    [Fact]
+    public void AHitLowersTheMonstersHealthAndABowAttackShootsAnArrow()
+    {
+        var scene = fixture.EnterGame("archer");
+        var world = scene.World;
+        Assert.True(fixture.RunUntil(() => world.Objects.OfType<MonsterObject>().Any(m => m.Type < 200)), "no monster");
+        var monster = world.Objects.OfType<MonsterObject>().First(m => m.Type < 200);
+
+        // The hero's sword swing goes through the server, whose answer lowers the monster's health.
+        typeof(GameScene).GetMethod("Attack", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(scene, new object[] { monster.NetworkId });
+        Assert.True(fixture.RunUntil(() => monster.HealthFraction < 1f), "the hit did not lower the health");
+        Assert.DoesNotContain(world.Objects, o => o.GetType().Name == "ArrowProjectileEffect");
+
+        // C1 18: a bow attack of the hero on the monster shoots an arrow.
+        var hero = scene.Hero.NetworkId;
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 8, 0x18, (byte)(hero >> 8), (byte)hero,
+            (byte)Client.Main.Models.PlayerAction.PlayerAttackBow, (byte)(monster.NetworkId >> 8), (byte)monster.NetworkId });
+        Assert.True(fixture.RunUntil(() => world.Objects.Any(o => o.GetType().Name == "ArrowProjectileEffect")), "no arrow");
     }
 
     [Fact]
