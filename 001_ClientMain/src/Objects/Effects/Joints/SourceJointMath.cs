@@ -27,11 +27,14 @@ public static class SourceJointMath
 
     public static float CreateAngle2D(Vector3 from, Vector3 to) => CreateAngle(from.X, from.Y, to.X, to.Y);
 
-    /// <summary>Turns <paramref name="angle"/> toward <paramref name="target"/> the short way round, by at most <paramref name="speed"/> degrees.</summary>
+    /// <summary>
+    /// Turns <paramref name="angle"/> toward <paramref name="target"/> the short way round, by at most the size of
+    /// <paramref name="speed"/> in degrees (the stun's thunder passes a negative one).
+    /// </summary>
     public static float TurnAngle2(float angle, float target, float speed)
     {
         float delta = ((target - angle) % 360f + 540f) % 360f - 180f;
-        float result = angle + Math.Clamp(delta, -speed, speed);
+        float result = angle + Math.Clamp(delta, -MathF.Abs(speed), MathF.Abs(speed));
         return (result % 360f + 360f) % 360f;
     }
 
