@@ -19,7 +19,7 @@ public class ContentTests(GameFixture fixture)
         {
             Constants.DataPath = data;
             Directory.CreateDirectory(Path.Combine(data, "Effect"));
-            var png = Path.Combine(data, "Effect", "Shiny05.png");
+            var png = Path.Combine(data, "Effect", "Sample05.png");
             using (var stream = File.Create(png))
             {
                 using var texture = new Microsoft.Xna.Framework.Graphics.Texture2D(fixture.Game.GraphicsDevice, 2, 2);
@@ -33,7 +33,7 @@ public class ContentTests(GameFixture fixture)
             SoundController.Instance.PlayBuffer("Sound/missing.wav");
             SoundController.Instance.PlayBufferSingleChannel("Sound/missing.wav");
 
-            var found = fixture.Await(TextureLoader.Instance.PrepareAndGetTexture("effect/SHINY05.jpg"));
+            var found = fixture.Await(TextureLoader.Instance.PrepareAndGetTexture("effect/SAMPLE05.jpg"));
             Assert.NotNull(found);
             Assert.Equal(2, found.Width);
         }

@@ -7,6 +7,10 @@ using GameServer;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
+// The game's graphics context belongs to the thread that made it: all tests run on one worker thread, so no
+// test resumes on another.
+[assembly: CollectionBehavior(MaxParallelThreads = 1)]
+
 namespace Client.Tests;
 
 /// <summary>

@@ -189,12 +189,14 @@ public class GameTests(GameFixture fixture)
     }
 
     [Fact]
-    public void EveryRegisteredSkillBuildsItsEffectForACasterAndTarget()
+    public void EveryRegisteredSkillBuildsItsEffectForACasterAndTargetAndRunsInTheWorld()
     {
         var scene = fixture.EnterGame("registry");
         Assert.True(fixture.RunUntil(() => scene.World.Objects.OfType<MonsterObject>().Any()), "no monster to aim at");
         var target = scene.World.Objects.OfType<MonsterObject>().First();
-        var caster = new PlayerObject { NetworkId = 999 };
+        var caster = new PlayerObject { NetworkId = 999, Location = scene.Hero.Location };
+        scene.World.Objects.Add(caster);
+        var effects = new List<WorldObject> { caster };
 
         foreach (var (skillId, visual) in Client.Main.Objects.Effects.Skills.SkillVisualEffectRegistry.Registered)
         {
@@ -203,6 +205,16 @@ public class GameTests(GameFixture fixture)
                 Caster = caster, World = scene.World, SkillId = skillId, TargetId = target.NetworkId, TargetPosition = target.Position,
             });
             Assert.True(effect != null, $"skill {skillId} ({visual.GetType().Name}) built nothing");
+            scene.World.Objects.Add(effect);
+            _ = effect.Load();
+            effects.Add(effect);
+        }
+
+        // Together they play for a few seconds of frames without breaking one; then they and the caster go.
+        fixture.RunUntil(() => false, 240);
+        foreach (var effect in effects)
+        {
+            scene.World.RemoveObject(effect);
             effect.Dispose();
         }
     }
