@@ -25,8 +25,6 @@ namespace Client.Main.Data
             return Task.CompletedTask;
         }
 
-        public GateInfo GetGate(ushort id) => Gates.FirstOrDefault(g => g.Id == id);
-
         private static IReadOnlyList<GateInfo> Read()
         {
             using var stream = typeof(GateDataManager).Assembly.GetManifestResourceStream("Client.Main.Data.gates.json");

@@ -10,7 +10,6 @@ public static class SourceItemValue
 {
     public const int GOLD_BUY = 0;
     public const int GOLD_SELL = 1;
-    public const int GOLD_REPAIR = 2;
 
     /// <summary>
     /// -1 when the item has no value (no type or no item-table row). Pets (6660, 6661) are priced
