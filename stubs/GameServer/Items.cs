@@ -65,14 +65,19 @@ internal sealed class Item
     /// <summary>A repair costs 5% of the price per missing durability point (at least 1 zen).</summary>
     public uint RepairCost => Math.Max(1u, (uint)((ulong)Price * (uint)Math.Max(0, MaxDurability - Durability) / 20));
 
-    /// <summary>A new item; the durability is the full one unless given (for stacks: the count).</summary>
-    public static Item Create(byte group, ushort number, byte level = 0, byte? durability = null, bool skill = false, bool luck = false, byte optionLevel = 0)
+    /// <summary>
+    /// A new item; the durability is the full one unless given (for stacks: the count). The excellent bits, the
+    /// ancient set, the harmony option and the 380 option go into bytes 5 to 8.
+    /// </summary>
+    public static Item Create(byte group, ushort number, byte level = 0, byte? durability = null, bool skill = false, bool luck = false, byte optionLevel = 0,
+        byte excellent = 0, byte ancientSet = 0, byte harmony = 0, byte option380 = 0)
     {
         var data = new byte[Size];
         data[0] = (byte)((group << 4) | ((number >> 8) & 0x0F));
         data[1] = (byte)number;
         data[2] = level;
-        data[4] = (byte)((skill ? 1 : 0) | (luck ? 2 : 0) | ((optionLevel & 7) << 2));
+        data[4] = (byte)((skill ? 1 : 0) | (luck ? 2 : 0) | ((optionLevel & 7) << 2) | (ancientSet != 0 ? 0x20 : 0));
+        (data[5], data[6], data[7], data[8]) = (excellent, ancientSet, harmony, option380);
         var item = new Item(data);
         item.Durability = durability ?? (item.Wears ? item.MaxDurability : (byte)1);
         return item;
@@ -90,8 +95,11 @@ internal sealed record ItemKind(byte Group, ushort Number, string Name, byte Wid
     [
         new(0, 0, "Kris", 1, 2, 20),
         new(0, 1, "Short Sword", 1, 3, 22),
+        new(0, 13, "Knight Blade", 1, 4, 48),
+        new(0, 24, "Dawnsteel Blade", 1, 4, 70),
         new(4, 0, "Short Bow", 2, 3, 20),
         new(5, 0, "Skull Staff", 1, 3, 20),
+        new(5, 2, "Serpent Staff", 1, 4, 50),
         new(6, 0, "Small Shield", 2, 2, 22),
         new(7, 1, "Dragon Helm", 2, 2, 68),
         new(8, 1, "Dragon Armor", 2, 3, 68),

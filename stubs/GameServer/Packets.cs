@@ -38,24 +38,28 @@ internal static class Packets
 
     public static byte[] LoginResult(byte result) => C1(0xF1, 0x01, 5, p => p[4] = result);
 
-    public static byte[] CharacterList(IReadOnlyList<Character> characters) => C2(0xF3, 0x00, 6 + 14 * characters.Count, p =>
+    /// <summary>C2 F3 00: [5] count, then 40 bytes each from 6: slot, name, level, appearance (the class first).</summary>
+    public static byte[] CharacterList(IReadOnlyList<Character> characters) => C2(0xF3, 0x00, 6 + 40 * characters.Count, p =>
     {
         p[5] = (byte)characters.Count;
         for (int i = 0; i < characters.Count; i++)
         {
             var c = characters[i];
-            var e = p.AsSpan(6 + 14 * i, 14);
+            var e = p.AsSpan(6 + 40 * i, 40);
             e[0] = c.Slot;
             WriteName(e[1..11], c.Name);
             BinaryPrimitives.WriteUInt16BigEndian(e[11..], c.Level);
-            e[13] = (byte)c.Class;
+            WriteAppearance(e[13..], c);
         }
     });
 
-    /// <summary>On failure the requested name field is echoed and slot, level and class stay 0.</summary>
+    /// <summary>
+    /// C1 F3 01 (length 45): [4] result [5..14] name [15] slot [16..17] level [18..44] appearance (the class first).
+    /// On failure the requested name field is echoed and the rest stays 0.
+    /// </summary>
     public static byte[] CreateResult(byte result, ReadOnlySpan<byte> requestedName, Character? c)
     {
-        var p = C1(0xF3, 0x01, 19, _ => { });
+        var p = C1(0xF3, 0x01, 45, _ => { });
         p[4] = result;
         if (c is null)
         {
@@ -66,7 +70,7 @@ internal static class Packets
         WriteName(p.AsSpan(5, 10), c.Name);
         p[15] = c.Slot;
         BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(16), c.Level);
-        p[18] = (byte)c.Class;
+        WriteAppearance(p.AsSpan(18), c);
         return p;
     }
 
@@ -148,9 +152,39 @@ internal static class Packets
         (p[4], p[5]) = ((byte)id, (byte)(id >> 8)); // low byte first
         (p[6], p[7], p[8], p[9], p[10]) = (c.X, c.Y, c.X, c.Y, (byte)(c.Direction << 4));
         WriteName(p.AsSpan(16, 10), c.Name);
-        p[26] = (byte)c.Class;
-        p.AsSpan(28, 25).Fill(0xFF); // no items to show
+        WriteAppearance(p.AsSpan(26), c);
     });
+
+    /// <summary>C1 25 (length 32): [3..4] player id [5..31] its appearance after a worn item changed.</summary>
+    public static byte[] AppearanceChanged(ushort id, Character c) => C1(0x25, null, 32, p =>
+    {
+        BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(3), id);
+        WriteAppearance(p.AsSpan(5), c);
+    });
+
+    /// <summary>
+    /// The 27 appearance bytes: the class, a zero, then 3 bytes for each hand, the helm, armor, pants, gloves and
+    /// boots (group &lt;&lt; 4 | number &gt;&gt; 8, the number's low byte, level &lt;&lt; 4 | 8 excellent | 4 ancient)
+    /// and 2 for the wings; FF FF is an empty slot.
+    /// </summary>
+    private static void WriteAppearance(Span<byte> field, Character c)
+    {
+        field[0] = (byte)c.Class;
+        field[1] = 0;
+        field[2..27].Fill(0xFF);
+        for (byte slot = 0; slot <= WingsSlot; slot++)
+        {
+            if (!c.Inventory.TryGetValue(slot, out var item))
+                continue;
+            var at = field[(2 + 3 * slot)..];
+            (at[0], at[1]) = (item.Data[0], item.Data[1]);
+            if (slot < WingsSlot)
+                at[2] = (byte)(item.Level << 4 | (item.Data[5] != 0 ? 0x08 : 0) | ((item.Data[6] & 0x0F) != 0 ? 0x04 : 0));
+        }
+    }
+
+    /// <summary>The worn slots the appearance shows: 0-6 the hands and the armor, 7 the wings.</summary>
+    public const byte WingsSlot = 7;
 
     public static byte[] RemoveObjects(IReadOnlyList<ushort> ids) => C1(0x14, null, 4 + 2 * ids.Count, p =>
     {
@@ -434,14 +468,6 @@ internal static class Packets
 
     /// <summary>C1 34 (length 5): [3] 1 ok / 0 nothing to repair / 2 not enough zen [4] slot.</summary>
     public static byte[] RepairResult(byte result, byte slot) => C1(0x34, null, 5, p => (p[3], p[4]) = (result, slot));
-
-    /// <summary>C1 35 (length 12): [3] 1 ok / 0 refused [4..7] vault zen [8..11] inventory zen.</summary>
-    public static byte[] VaultZen(bool ok, uint vaultZen, uint zen) => C1(0x35, null, 12, p =>
-    {
-        p[3] = ok ? (byte)1 : (byte)0;
-        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(4), vaultZen);
-        BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(8), zen);
-    });
 
     // ---- Personal shops ----
 

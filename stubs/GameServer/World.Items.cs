@@ -18,6 +18,12 @@ internal sealed partial class World
         Item.Create(6, 0), Item.Create(7, 1), Item.Create(8, 1), // Small Shield, Dragon Helm, Dragon Armor
         Item.Create(14, 1), Item.Create(14, 4), Item.Create(14, 13), // Healing Potion, Mana Potion, Jewel of Bless
         Item.Create(12, 36), // Thunder Wings
+        // Items of the client's option tables: an excellent Knight Blade, a Dragon Helm of an ancient set, a Serpent
+        // Staff with a harmony option and a Dawnsteel Blade with its 380 option.
+        Item.Create(0, 13, level: 9, skill: true, luck: true, optionLevel: 2, excellent: 0x3F),
+        Item.Create(7, 1, level: 5, ancientSet: 0x11),
+        Item.Create(5, 2, level: 6, harmony: 0x16),
+        Item.Create(0, 24, option380: 0x80),
     ]);
 
     /// <summary>The one item on the ground: a +9 Kris near the spawn; nobody picks it up.</summary>
@@ -55,6 +61,8 @@ internal sealed partial class World
                 && toStorage == InventoryStorage && ItemGrid.Shop.Contains(toSlot))
                 c.ShopPrices[toSlot] = price;
             _logger.LogInformation("{Name} moves {Item} from {FromStorage}/{FromSlot} to {ToStorage}/{ToSlot}.", c.Name, item, fromStorage, fromSlot, toStorage, toSlot);
+            if (fromStorage == InventoryStorage && fromSlot <= Packets.WingsSlot || toStorage == InventoryStorage && toSlot <= Packets.WingsSlot)
+                SendToRange(c, Packets.AppearanceChanged(s.Id, c));
         }
         else
             _logger.LogInformation("{Name} moves an item from {FromStorage}/{FromSlot} to {ToStorage}/{ToSlot}: refused, {Reason}.", c.Name, fromStorage, fromSlot, toStorage, toSlot, refusal);
@@ -155,20 +163,24 @@ internal sealed partial class World
         c.Zen += item!.SellPrice;
         s.Send(Packets.ItemRemoved(slot));
         s.Send(Packets.Zen(c.Zen));
+        if (slot <= Packets.WingsSlot)
+            SendToRange(c, Packets.AppearanceChanged(s.Id, c));
     }
 
+    /// <summary>A repair at the merchant's, or ([4] 1) the character's own repair, which costs twice as much.</summary>
     private void Repair(ClientSession s, byte[] p)
     {
         byte slot = p[3];
-        if (s.Character is not { } c || !IsTalkingTo(s, MerchantType))
+        bool selfRepair = p.Length >= 5 && p[4] == 1;
+        if (s.Character is not { } c || !selfRepair && !IsTalkingTo(s, MerchantType))
         {
-            Ignore(s, $"repair of slot {slot} outside the merchant's dialog");
+            Ignore(s, $"repair of slot {slot} outside the game or the merchant's dialog");
             return;
         }
 
         c.Inventory.TryGetValue(slot, out var item);
         bool worn = item is { Wears: true } && item.Durability < item.MaxDurability;
-        uint cost = worn ? item!.RepairCost : 0;
+        uint cost = worn ? item!.RepairCost * (selfRepair ? 2u : 1u) : 0;
         byte result = !worn ? (byte)0 : c.Zen < cost ? (byte)2 : (byte)1;
         _logger.LogInformation("{Name} repairs slot {Slot} ({Item}) for {Cost} zen: result {Result}.", c.Name, slot, item?.ToString() ?? "empty", cost, result);
         s.Send(Packets.RepairResult(result, slot));
@@ -179,31 +191,6 @@ internal sealed partial class World
         c.Zen -= cost;
         s.Send(Packets.ItemAdded(slot, item));
         s.Send(Packets.Zen(c.Zen));
-    }
-
-    private void MoveVaultZen(ClientSession s, byte[] p)
-    {
-        byte direction = p[3];
-        uint amount = Packets.ReadUInt32(p, 4);
-        if (s.Character is not { } c || !IsTalkingTo(s, VaultKeeperType) || direction > 1)
-        {
-            Ignore(s, $"vault zen {direction}/{amount}: outside the vault's dialog or neither deposit nor withdrawal");
-            return;
-        }
-
-        var account = s.Account!;
-        bool deposit = direction == 0;
-        bool ok = amount > 0 && (deposit
-            ? amount <= c.Zen && (ulong)account.VaultZen + amount <= uint.MaxValue
-            : amount <= account.VaultZen && (ulong)c.Zen + amount <= uint.MaxValue);
-        if (ok)
-        {
-            c.Zen = deposit ? c.Zen - amount : c.Zen + amount;
-            account.VaultZen = deposit ? account.VaultZen + amount : account.VaultZen - amount;
-        }
-
-        _logger.LogInformation("{Name} {Direction} {Amount} zen: {Result}.", c.Name, deposit ? "deposits" : "withdraws", amount, ok ? "done" : "refused");
-        s.Send(Packets.VaultZen(ok, account.VaultZen, c.Zen));
     }
 
     // ---- Personal shops ----

@@ -85,7 +85,6 @@ internal sealed partial class World
                 case [0xC1, _, 0x32, ..] when p.Length >= 4: BuyFromMerchant(s, p); break;
                 case [0xC1, _, 0x33, ..] when p.Length >= 4: SellToMerchant(s, p); break;
                 case [0xC1, _, 0x34, ..] when p.Length >= 4: Repair(s, p); break;
-                case [0xC1, _, 0x35, ..] when p.Length >= 8: MoveVaultZen(s, p); break;
                 case [0xC1, _, 0x3F, 0x01, ..] when p.Length >= 9: SetShopPrice(s, p); break;
                 case [0xC1, _, 0x3F, 0x02, ..] when p.Length >= 40: OpenShop(s, p); break;
                 case [0xC1, _, 0x3F, 0x03, ..]: CloseShop(s); break;

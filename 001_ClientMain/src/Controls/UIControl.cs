@@ -170,7 +170,7 @@ namespace Client.Main.Controls
                 Scene?.Controls.MoveToEnd(this);
         }
 
-        /// <summary>Whether a window drawn over this control's top window lies under the mouse.</summary>
+        /// <summary>Whether a window drawn over this control's top window lies under the mouse, or a modal one (a notice, a question) is open over it.</summary>
         protected bool IsCoveredByOtherUi()
         {
             var top = this;
@@ -182,7 +182,7 @@ namespace Client.Main.Controls
 
             var mouse = MuGame.Instance.UiMouseState.Position;
             return controls.SkipWhile(c => c != top).Skip(1)
-                .Any(c => c.Visible && c.Interactive && c != Scene.World && c.DisplayRectangle.Contains(mouse));
+                .Any(c => c.Visible && c.Interactive && c != Scene.World && (c.DisplayRectangle.Contains(mouse) || c is UI.Ornate.OrnateWindowControl { ModalDim: > 0f }));
         }
 
         /// <summary>The pointer position hit tests use: the diagnostics override when one is set.</summary>

@@ -53,7 +53,9 @@ namespace Client.Main.Controls
 
             var game = MuGame.Instance;
             bool clicked = game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released;
-            if (clicked && Scene is { IsMouseInputConsumed: false, IsPointerOverUi: false } && TryGetTileUnderMouse((game.UiMouseState.Position.ToVector2() * UI.UiScaler.Scale).ToPoint(), out var tile))
+            // A press on a walker (an NPC to talk to, a monster to hit) is the scene's, not a walk.
+            var pointer = (game.UiMouseState.Position.ToVector2() * UI.UiScaler.Scale).ToPoint();
+            if (clicked && Scene is { IsMouseInputConsumed: false, IsPointerOverUi: false } && PickWalker(pointer) == null && TryGetTileUnderMouse(pointer, out var tile))
                 Walker.MoveTo(tile, sendToServer: true, usePathfinding: true);
         }
 

@@ -89,6 +89,9 @@ namespace Client.Main.Networking
         /// </summary>
         public ConcurrentQueue<(byte X, byte Y, byte Kind)> PendingFireworks { get; } = new();
 
+        /// <summary>A player's worn items changed: its id and its new appearance (the class, a zero, the item bytes).</summary>
+        public event Action<ushort, byte[]> AppearanceChanged;
+
         /// <summary>A walker was hit: its id and the share of its health left (0 to 1).</summary>
         public event Action<ushort, float> ObjectHit;
         public event Action<ushort, byte> NovaStage;
@@ -209,6 +212,7 @@ namespace Client.Main.Networking
                     case (0x18, _): AttackAnimation?.Invoke(ReadUInt16(data, 3), data[5], ReadUInt16(data, 6)); break;
                     case (0x1A, _): NovaStage?.Invoke(ReadUInt16(data, 3), data[5]); break;
                     case (0x11, _): ObjectHit?.Invoke(ReadUInt16(data, 3), data[5] / 100f); break;
+                    case (0x25, _): ReadAppearanceChanged(data); break;
                     case (0x13, _): ReadObjectsAdded(data); break;
                     case (0x12, _): ReadPlayerAdded(data); break;
                     case (0x14, _): ReadObjectsRemoved(data); break;
@@ -272,8 +276,9 @@ namespace Client.Main.Networking
             lock (Characters)
             {
                 Characters.Clear();
-                for (int i = 0, at = 6; i < data[5] && at + 14 <= data.Length; i++, at += 14)
-                    Characters.Add((ReadName(data, at + 1), (CharacterClassNumber)data[at + 13], ReadUInt16(data, at + 11), Array.Empty<byte>()));
+                // 40 bytes a character: slot, name, level and its appearance, whose first byte is the class.
+                for (int i = 0, at = 6; i < data[5] && at + 40 <= data.Length; i++, at += 40)
+                    Characters.Add((ReadName(data, at + 1), (CharacterClassNumber)data[at + 13], ReadUInt16(data, at + 11), data.AsSpan(at + 13, 27).ToArray()));
             }
 
             CharacterListReceived?.Invoke();
@@ -285,7 +290,7 @@ namespace Client.Main.Networking
             if (data[4] == 1)
             {
                 lock (Characters)
-                    Characters.Add((name, (CharacterClassNumber)data[18], ReadUInt16(data, 16), Array.Empty<byte>()));
+                    Characters.Add((name, (CharacterClassNumber)data[18], ReadUInt16(data, 16), data.AsSpan(18, 27).ToArray()));
             }
 
             CharacterCreated?.Invoke(data[4], name);
@@ -450,6 +455,15 @@ namespace Client.Main.Networking
                 ReadName(data, 16), (CharacterClassNumber)data[26], data.AsSpan(26, data.Length - 26).ToArray());
             PlayersInView[id] = spawn;
             PlayerAdded?.Invoke(spawn);
+        }
+
+        private void ReadAppearanceChanged(byte[] data)
+        {
+            ushort id = ReadUInt16(data, 3);
+            var appearance = data.AsSpan(5, 27).ToArray();
+            if (PlayersInView.TryGetValue(id, out var player))
+                PlayersInView[id] = player with { Appearance = appearance };
+            AppearanceChanged?.Invoke(id, appearance);
         }
 
         private void ReadObjectsRemoved(byte[] data)

@@ -34,10 +34,11 @@ namespace Client.Main.Scenes
 
         public void SetMouseInputConsumed() => IsMouseInputConsumed = true;
 
-        /// <summary>Whether the pointer is over a shown window, so a press there is not meant for the world.</summary>
-        public bool IsPointerOverUi => Controls.GetSnapshotArray().Where(c => c != World && c.Visible)
-            .SelectMany(c => c.Controls.GetSnapshotArray().Prepend(c))
-            .Any(c => c.Visible && c.Interactive && c.DisplayRectangle.Contains(MuGame.Instance.UiMouseState.Position));
+        /// <summary>
+        /// Whether the pointer was over a shown window when the frame's update began, so a press there (even one
+        /// that closes the window) is not meant for the world.
+        /// </summary>
+        public bool IsPointerOverUi { get; private set; }
 
         /// <summary>Whether a window has used this frame's Esc, so nothing behind it does.</summary>
         public bool IsKeyboardEscapeConsumed { get; private set; }
@@ -72,6 +73,9 @@ namespace Client.Main.Scenes
             IsMouseInputConsumed = false;
             IsKeyboardEscapeConsumed = false;
             var controls = Controls.GetSnapshotArray();
+            IsPointerOverUi = controls.Where(c => c != World && c.Visible)
+                .SelectMany(c => c.Controls.GetSnapshotArray().Prepend(c))
+                .Any(c => c.Visible && c.Interactive && c.DisplayRectangle.Contains(MuGame.Instance.UiMouseState.Position));
             for (int i = controls.Length - 1; i >= 0; i--)
             {
                 if (controls[i] != World)

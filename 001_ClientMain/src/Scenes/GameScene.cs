@@ -19,6 +19,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using Client.Main.Core.Client;
+using Client.Main.Core.Utilities;
 using MUnique.OpenMU.Network.Packets;
 
 namespace Client.Main.Scenes
@@ -69,6 +70,8 @@ namespace Client.Main.Scenes
             _network.Fireworks += OnFireworks;
             _network.NovaStage += OnNovaStage;
             _network.ObjectHit += OnObjectHit;
+            _network.AppearanceChanged += OnAppearanceChanged;
+            LogDressed(Hero);
             _network.GetBuffManager().BuffChanged += OnBuffChanged;
             BuffEffects = new BuffEffectManager(() => World);
 
@@ -223,9 +226,30 @@ namespace Client.Main.Scenes
 
         private void OnPlayerAdded(PlayerSpawn spawn) => MuGame.ScheduleOnMainThread(() =>
         {
-            if (spawn.Id != Hero.NetworkId)
-                Place(new PlayerObject(spawn.Class, spawn.Appearance) { Name = spawn.Name }, spawn.Id, spawn.X, spawn.Y, spawn.TargetX, spawn.TargetY, spawn.Direction);
+            if (spawn.Id == Hero.NetworkId)
+                return;
+            var player = new PlayerObject(spawn.Class, spawn.Appearance) { Name = spawn.Name };
+            Place(player, spawn.Id, spawn.X, spawn.Y, spawn.TargetX, spawn.TargetY, spawn.Direction);
+            LogDressed(player);
         });
+
+        /// <summary>A player put an item on or took one off: the hero or the player in view wears the new look.</summary>
+        private void OnAppearanceChanged(ushort id, byte[] appearance) => MuGame.ScheduleOnMainThread(() =>
+        {
+            var player = id == Hero.NetworkId ? Hero : World != null && World.TryGetWalkerById(id, out var walker) ? walker as PlayerObject : null;
+            if (player == null)
+                return;
+            player.SetAppearance(appearance);
+            LogDressed(player);
+        });
+
+        private void LogDressed(PlayerObject player)
+        {
+            static string Worn(ModelObject part) => part is { MaterialItemGroup: >= 0 }
+                ? $"{ItemDatabase.GetItemDefinition(part.MaterialItemGroup, part.MaterialItemIndex)?.Name ?? part.ItemModelPath} +{part.ItemLevel}"
+                : "nothing";
+            _logger.LogInformation("{Name} is dressed: right hand {Right}, left hand {Left}, wings {Wings}.", player.Name, Worn(player.Weapon1), Worn(player.Weapon2), Worn(player.Wings));
+        }
 
         /// <summary>Puts a walker the server reports into the world (replacing one with its id) and walks it to its target.</summary>
         private void Place(WalkerObject walker, ushort id, byte x, byte y, byte targetX, byte targetY, byte direction)
@@ -568,6 +592,7 @@ namespace Client.Main.Scenes
             _network.Fireworks -= OnFireworks;
             _network.NovaStage -= OnNovaStage;
             _network.ObjectHit -= OnObjectHit;
+            _network.AppearanceChanged -= OnAppearanceChanged;
             _network.GetBuffManager().BuffChanged -= OnBuffChanged;
             _network.ObjectsAdded -= OnObjectsAdded;
             _network.PlayerAdded -= OnPlayerAdded;

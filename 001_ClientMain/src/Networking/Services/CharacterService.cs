@@ -192,7 +192,14 @@ namespace Client.Main.Networking.Services
 
         public Task SendNpcSellAsync(byte inventorySlot) => SendSlot(0x33, inventorySlot);
 
-        public Task SendRepairAsync(byte inventorySlot) => SendSlot(0x34, inventorySlot);
+        /// <summary>Repairs an item at the merchant's, or (<paramref name="selfRepair"/>) by the hero himself at the self-repair price.</summary>
+        public Task SendRepairAsync(byte inventorySlot, bool selfRepair)
+        {
+            var packet = NewC1(5, 0x34);
+            packet[3] = inventorySlot;
+            packet[4] = selfRepair ? (byte)1 : (byte)0;
+            return SendAsync(packet);
+        }
 
         /// <summary>A personal-shop move is an inventory move into or out of the shop slots 204–235.</summary>
         public Task<bool> SendPlayerShopMoveAsync(byte fromSlot, byte toSlot) => SendItemMoveAsync(0, fromSlot, 0, toSlot);

@@ -101,7 +101,8 @@ public abstract class StorageWindowControl : UIControl
 
         var mouse = PointerForHitTest(game.UiMouseState.Position);
         _closeHovered = Translate(CloseLocal).Contains(mouse);
-        _hovered = _items.FirstOrDefault(entry => PlayerShopUi.CellRect(Grid, entry.Item.GridPosition, entry.Item.Definition.Width, entry.Item.Definition.Height).Contains(mouse));
+        _hovered = IsCoveredByOtherUi() ? null
+            : _items.FirstOrDefault(entry => PlayerShopUi.CellRect(Grid, entry.Item.GridPosition, entry.Item.Definition.Width, entry.Item.Definition.Height).Contains(mouse));
         if (_hovered?.Item == null)
             _hovered = null;
 
@@ -184,7 +185,6 @@ public class NpcShopControl : StorageWindowControl
 public class VaultControl : StorageWindowControl
 {
     private readonly Core.Client.CharacterState _state;
-    private long _zen;
 
     public VaultControl(Core.Client.CharacterState state)
     {
@@ -195,17 +195,18 @@ public class VaultControl : StorageWindowControl
 
     public static VaultControl Instance { get; private set; }
 
-    public void SetVaultZen(int zen) => _zen = zen;
+    public void SetVaultZen(int zen) => _state.VaultZen = (uint)zen;
 
     protected override string Title => "Vault";
     protected override ItemTooltipType TooltipType => ItemTooltipType.Inventory;
     protected override IReadOnlyDictionary<byte, byte[]> StoredItems => _state.GetVaultItems();
-    protected override long Zen => _zen;
+    protected override long Zen => _state.VaultZen;
 
+    /// <summary>The vault's items arrived (or moved): the window shows them.</summary>
     private void OnVaultChanged()
     {
-        _zen = _state.VaultZen;
         MarkChanged();
+        MuGame.ScheduleOnMainThread(Show);
     }
 
     /// <summary>Stores an inventory item at the cell under <paramref name="position"/>, or in the first free cell.</summary>

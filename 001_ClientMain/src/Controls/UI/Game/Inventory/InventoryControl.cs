@@ -14,7 +14,8 @@ namespace Client.Main.Controls.UI.Game.Inventory;
 /// The hero's inventory (I or V): the worn items (slots 0–11), the 8×8 bag (slots 12–75) and the
 /// zen. A click picks an item up and a second click puts it down — in the bag, on a worn slot, in
 /// the own shop, the vault or, to sell it, the NPC shop; the server answers every move. In repair
-/// mode (at a merchant who repairs) a click repairs the item instead.
+/// mode a click repairs the item instead: at a merchant who repairs for his price, elsewhere at the
+/// self-repair price. The worn slots stand around the figure as on a paper doll.
 /// </summary>
 public class InventoryControl : UIControl
 {
@@ -22,15 +23,26 @@ public class InventoryControl : UIControl
     public const int Rows = 8;
     private const int FirstBagSlot = 12;
     private const int Cell = PlayerShopUi.Cell;
-    private const int WindowWidth = 300;
+    private const int WindowWidth = 396;
     private const int HeaderHeight = 48;
-    private const int EquipCell = 40;
-    private static readonly Rectangle GridLocal = new(14, 160, Columns * Cell, Rows * Cell);
-    private static readonly Rectangle ZenLocal = new(14, GridLocal.Bottom + 10, 272, 26);
-    private static readonly Rectangle ShopLocal = new(14, ZenLocal.Bottom + 10, 130, 30);
-    private static readonly Rectangle RepairLocal = new(156, ZenLocal.Bottom + 10, 130, 30);
-    private static readonly Rectangle CloseLocal = new(260, 10, 28, 28);
+    private static readonly Rectangle GridLocal = new((WindowWidth - Columns * Cell) / 2, 290, Columns * Cell, Rows * Cell);
+    private static readonly Rectangle ZenLocal = new(14, GridLocal.Bottom + 12, WindowWidth - 28, 26);
+    private static readonly Rectangle ShopLocal = new(126, ZenLocal.Bottom + 46, 120, 34);
+    private static readonly Rectangle RepairLocal = new(262, ZenLocal.Bottom + 46, 120, 34);
+    private static readonly Rectangle CloseLocal = new(WindowWidth - 40, 10, 28, 28);
     private static readonly int WindowHeight = ShopLocal.Bottom + 14;
+
+    /// <summary>
+    /// The worn slots by slot number: the right hand, the left hand, helm, armor, pants, gloves, boots,
+    /// wings, pet, pendant and the two rings; pet, pendant, helm and wings on top, the hands, rings and
+    /// armor in the middle, gloves, pants and boots below.
+    /// </summary>
+    private static readonly Rectangle[] EquipLocal =
+    {
+        new(42, 140, 60, 96), new(294, 140, 60, 96), new(168, 80, 60, 52), new(168, 140, 60, 96),
+        new(168, 244, 60, 40), new(42, 244, 60, 40), new(294, 244, 60, 40), new(264, 80, 100, 52),
+        new(42, 80, 60, 52), new(112, 90, 40, 40), new(112, 172, 40, 40), new(244, 172, 40, 40),
+    };
 
     private readonly CharacterState _state;
     private readonly List<InventoryItem> _items = new();
@@ -56,7 +68,7 @@ public class InventoryControl : UIControl
     /// <summary>The zen shown under the bag; it follows the hero's zen whenever the inventory changes.</summary>
     public long ZenAmount { get; set; }
 
-    private bool CanRepair => NpcShopControl.Instance is { Visible: true } shop && shop.IsRepairShop;
+    private bool AtRepairShop => NpcShopControl.Instance is { Visible: true } shop && shop.IsRepairShop;
 
     public void Show()
     {
@@ -80,8 +92,7 @@ public class InventoryControl : UIControl
 
     private Rectangle Translate(Rectangle local) => new(DisplayRectangle.X + local.X, DisplayRectangle.Y + local.Y, local.Width, local.Height);
 
-    /// <summary>Worn slot <paramref name="slot"/> sits in one of two rows of six cells.</summary>
-    private Rectangle EquipRect(int slot) => Translate(new Rectangle(20 + slot % 6 * (EquipCell + 4), 60 + slot / 6 * (EquipCell + 6), EquipCell, EquipCell));
+    private Rectangle EquipRect(int slot) => Translate(EquipLocal[slot]);
 
     private Rectangle ItemRect(InventoryItem item, byte slot) => slot < FirstBagSlot
         ? EquipRect(slot)
@@ -159,8 +170,6 @@ public class InventoryControl : UIControl
             return;
         if (_dirty)
             Refresh();
-        if (_isRepairMode && !CanRepair)
-            _isRepairMode = false;
 
         var game = MuGame.Instance;
         if (game.Keyboard.IsKeyDown(Keys.Escape) && game.PrevKeyboard.IsKeyUp(Keys.Escape) && Scene?.IsKeyboardEscapeConsumed == false)
@@ -197,9 +206,9 @@ public class InventoryControl : UIControl
         var service = MuGame.Network?.GetCharacterService();
         if (click && _closeHovered) Hide();
         else if (click && _shopHovered) FindSibling<OwnPlayerShopControl>()?.Toggle();
-        else if (click && _repairHovered && CanRepair) _isRepairMode = !_isRepairMode;
+        else if (click && _repairHovered) _isRepairMode = !_isRepairMode;
         else if (hit is not { } target) return;
-        else if (_isRepairMode) _ = service?.SendRepairAsync(target.Slot);
+        else if (_isRepairMode) _ = service?.SendRepairAsync(target.Slot, selfRepair: !AtRepairShop);
         else if (click)
             _pickedItemRenderer.PickUpItem(target.Item);
         else if (FindSibling<OwnPlayerShopControl>() is { Visible: true } ownShop) ownShop.QuickAdd(target.Item, target.Slot);
@@ -255,7 +264,7 @@ public class InventoryControl : UIControl
         OrnateItemUi.ZenField(sb, Translate(ZenLocal), ZenAmount, Alpha);
         bool shopOpen = FindSibling<OwnPlayerShopControl>()?.Visible == true;
         OrnateItemUi.ActionButton(sb, Translate(ShopLocal), "shop", "Shop", new WidgetState(_shopHovered, Selected: shopOpen), Alpha);
-        OrnateItemUi.ActionButton(sb, Translate(RepairLocal), "repair", "Repair", new WidgetState(_repairHovered, Selected: _isRepairMode, Disabled: !CanRepair), Alpha);
+        OrnateItemUi.ActionButton(sb, Translate(RepairLocal), "repair", "Repair", new WidgetState(_repairHovered, Selected: _isRepairMode), Alpha);
     }
 
     public override void DrawAfter(GameTime gameTime)
@@ -272,13 +281,16 @@ public class InventoryControl : UIControl
             return;
         }
 
+        if (_shopHovered || _repairHovered)
+            OrnateItemUi.Hint(sb, Translate(_shopHovered ? ShopLocal : RepairLocal), _shopHovered ? "Open or close your personal shop" : "Repair items (away from a merchant at the self-repair price)", Alpha);
+
         if (_hovered == null || !_slots.TryGetValue(_hovered, out byte slot))
             return;
         var lines = ItemUiHelper.BuildTooltipLines(_hovered, new ItemTooltipContext
         {
             Type = _isRepairMode ? ItemTooltipType.Repair : ItemTooltipType.Inventory,
             NpcShopOpen = NpcShopControl.Instance?.Visible == true,
-            NpcRepairShop = CanRepair,
+            NpcRepairShop = AtRepairShop,
             IsEquipped = slot < FirstBagSlot,
         });
         PlayerShopUi.DrawTooltip(sb, lines, _hovered, ItemRect(_hovered, slot));

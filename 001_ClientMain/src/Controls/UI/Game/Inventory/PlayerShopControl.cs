@@ -284,7 +284,7 @@ namespace Client.Main.Controls.UI.Game.Inventory
             // Hovering is worked out again every frame and is off while dragging, which also hides
             // the tooltip.
             this._hovered = null;
-            if (!this._isDragging && this.Grid.Contains(hitTestPointer))
+            if (!this._isDragging && this.Grid.Contains(hitTestPointer) && !this.IsCoveredByOtherUi())
             {
                 foreach (var entry in this._items)
                 {
