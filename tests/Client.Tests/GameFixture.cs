@@ -7,9 +7,9 @@ using GameServer;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 
-// The game's graphics context belongs to the thread that made it: all tests run on one worker thread, so no
-// test resumes on another.
-[assembly: CollectionBehavior(MaxParallelThreads = 1)]
+// The game's graphics context belongs to the thread that made it. Collections run one after another, so no other
+// collection takes the test thread's turn and a game test never resumes on another thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Client.Tests;
 

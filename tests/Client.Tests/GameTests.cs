@@ -220,6 +220,24 @@ public class GameTests(GameFixture fixture)
     }
 
     [Fact]
+    public void WornItemsDressTheHeroAndThePlayersInView()
+    {
+        var scene = fixture.EnterGame("dresser");
+
+        // The character list's appearance: the hero holds the +9 Short Sword the stand-in gives him.
+        Assert.Equal((0, 1, 9), (scene.Hero.Weapon1.MaterialItemGroup, scene.Hero.Weapon1.MaterialItemIndex, scene.Hero.Weapon1.ItemLevel));
+
+        // The add-player packet dresses another player, an elf with her bow; when she takes it off, her hand is empty.
+        var elf = fixture.SecondPlayer("Archer");
+        var id = elf.GetCharacterState().Id;
+        PlayerObject Elf() => scene.World.TryGetWalkerById(id, out var walker) ? walker as PlayerObject : null;
+        Assert.True(fixture.RunUntil(() => Elf() is { Weapon1.MaterialItemGroup: 4 }), "the elf's bow is not shown");
+        Assert.True(fixture.Await(elf.GetCharacterService().SendItemMoveAsync(0, 0, 0, 40)));
+        Assert.True(fixture.RunUntil(() => Elf() is { Weapon1.Hidden: true }), "the bow stayed in the elf's hand");
+        fixture.Await(elf.DisposeAsync().AsTask().ContinueWith(_ => true));
+    }
+
+    [Fact]
     public void FriendsSeeEachOtherAndExchangeLetters()
     {
         var scene = fixture.EnterGame("mailer");
@@ -351,6 +369,26 @@ public class GameTests(GameFixture fixture)
         Assert.True(fixture.RunUntil(() => state.GetVaultItems().Values.Any(v => v.AsSpan().SequenceEqual(bought.Value))
             && !state.GetInventoryItems().ContainsKey(bought.Key)), "the vault did not take the item");
         VaultControl.Instance.Visible = NpcShopControl.Instance.Visible = false;
+    }
+
+    [Fact]
+    public void TheVaultOpensWhenItsItemsArriveWithTheirZen()
+    {
+        fixture.EnterGame("mailer");
+        var vault = VaultControl.Instance;
+        int Zen() => (int)(long)typeof(VaultControl).GetProperty("Zen", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(vault)!;
+
+        // C2 31: the vault (storage 1) with 123,456 zen and a Jewel of Bless in slot 3.
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC2, 0, 23, 0x31, 1, 0x00, 0x01, 0xE2, 0x40, 1, 3, 0xE0, 13, 0, 1, 0, 0, 0, 0, 0, 0, 0, 0 });
+        Assert.True(fixture.RunUntil(() => vault.Visible), "the vault did not open");
+        Assert.Equal(123456, Zen());
+
+        // Zen set on the window stays when the items change (the stress mode's stocked vault).
+        vault.SetVaultZen(123456789);
+        MuGame.Network.GetCharacterState().RaiseVaultItemsChanged();
+        fixture.RunUntil(() => false, 2);
+        Assert.Equal(123456789, Zen());
+        vault.Visible = false;
     }
 
     [Fact]
