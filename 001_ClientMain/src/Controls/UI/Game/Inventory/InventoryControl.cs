@@ -282,7 +282,7 @@ public class InventoryControl : UIControl
         }
 
         if (_shopHovered || _repairHovered)
-            OrnateItemUi.Hint(sb, Translate(_shopHovered ? ShopLocal : RepairLocal), _shopHovered ? "Open or close your personal shop" : "Repair items (away from a merchant at the self-repair price)", Alpha);
+            OrnateItemUi.Hint(sb, Translate(_shopHovered ? ShopLocal : RepairLocal), _shopHovered ? "Open or close your personal shop" : "Repair items", Alpha);
 
         if (_hovered == null || !_slots.TryGetValue(_hovered, out byte slot))
             return;
