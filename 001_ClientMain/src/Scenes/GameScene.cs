@@ -46,6 +46,7 @@ namespace Client.Main.Scenes
         private readonly Dictionary<ushort, DroppedItemModel> _droppedItems = new();
         private readonly ILogger _logger = MuGame.AppLoggerFactory.CreateLogger<GameScene>();
         private readonly CharacterInfoWindowControl _characterInfoWindow;
+        private readonly (Keys[] Keys, string Label, string Hint, Action Toggle)[] _windowKeys;
         private static readonly TimeSpan LoadingScreenMinimum = TimeSpan.FromSeconds(0.5);
         private readonly LoadingScreenView _loadingScreen = new() { Visible = false, ViewSize = Main.Controls.UI.UiScaler.VirtualSize };
 
@@ -75,9 +76,6 @@ namespace Client.Main.Scenes
             _network.GetBuffManager().BuffChanged += OnBuffChanged;
             BuffEffects = new BuffEffectManager(() => World);
 
-            ModernHud = new ModernBottomHud(_network);
-            Controls.Add(ModernHud);
-
             var friends = _network.GetFriendManager();
             FriendList = new FriendListWindow(friends);
             GuildWindow = new GuildInfoWindow(_network.GetGuildManager(), state);
@@ -88,6 +86,18 @@ namespace Client.Main.Scenes
             InventoryControl = new InventoryControl(state);
             MoveCommandWindow = new MoveCommandWindowControl(state);
             _characterInfoWindow = new CharacterInfoWindowControl(state);
+
+            // The windows a key opens and closes, which the HUD's buttons open and close too.
+            _windowKeys = new (Keys[], string, string, Action)[]
+            {
+                (new[] { Keys.C }, "C", "Character (C)", () => { if (_characterInfoWindow.Visible) _characterInfoWindow.Visible = false; else _characterInfoWindow.ShowWindow(); }),
+                (new[] { Keys.I, Keys.V }, "I", "Inventory (I)", InventoryControl.Toggle),
+                (new[] { Keys.F }, "F", "Friends (F)", () => { if (FriendList.Visible) FriendList.Hide(); else FriendList.Show(); }),
+                (new[] { Keys.G }, "G", "Guild (G)", GuildWindow.Toggle),
+                (new[] { Keys.M }, "M", "Move (M)", MoveCommandWindow.ToggleVisibility),
+            };
+            ModernHud = new ModernBottomHud(_network, _windowKeys.Select(w => (w.Label, w.Hint, w.Toggle)).ToArray());
+            Controls.Add(ModernHud);
             foreach (var window in new UIControl[] { FriendList, GuildWindow, LetterCompose, LetterRead, _scores, MoveCommandWindow, _characterInfoWindow })
                 Controls.Add(window);
 
@@ -408,24 +418,10 @@ namespace Client.Main.Scenes
             var game = MuGame.Instance;
             if (FocusControl == null)
             {
-                if (game.Keyboard.IsKeyDown(Keys.F) && game.PrevKeyboard.IsKeyUp(Keys.F))
+                foreach (var window in _windowKeys)
                 {
-                    if (FriendList.Visible) FriendList.Hide(); else FriendList.Show();
-                }
-
-                if (game.Keyboard.IsKeyDown(Keys.G) && game.PrevKeyboard.IsKeyUp(Keys.G))
-                    GuildWindow.Toggle();
-
-                if (game.Keyboard.IsKeyDown(Keys.I) && game.PrevKeyboard.IsKeyUp(Keys.I)
-                    || game.Keyboard.IsKeyDown(Keys.V) && game.PrevKeyboard.IsKeyUp(Keys.V))
-                    InventoryControl.Toggle();
-
-                if (game.Keyboard.IsKeyDown(Keys.M) && game.PrevKeyboard.IsKeyUp(Keys.M))
-                    MoveCommandWindow.ToggleVisibility();
-
-                if (game.Keyboard.IsKeyDown(Keys.C) && game.PrevKeyboard.IsKeyUp(Keys.C))
-                {
-                    if (_characterInfoWindow.Visible) _characterInfoWindow.Visible = false; else _characterInfoWindow.ShowWindow();
+                    if (window.Keys.Any(key => game.Keyboard.IsKeyDown(key) && game.PrevKeyboard.IsKeyUp(key)))
+                        window.Toggle();
                 }
 
                 // Esc no window has used (an open menu uses its own) opens the pause menu.

@@ -9,8 +9,9 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Client.Main.Controls.UI.Game.Character;
 
 /// <summary>
-/// The character window (C): the hero's name, class and level, experience, the five stats,
-/// health, mana and zen, read from the character state each frame.
+/// The character window (C): the hero's name, class and level, experience, the five stats with the
+/// part added to each, the free level-up points, health, mana and zen, read from the character state
+/// each frame.
 /// </summary>
 public class CharacterInfoWindowControl : OrnateWindowControl
 {
@@ -20,7 +21,7 @@ public class CharacterInfoWindowControl : OrnateWindowControl
     private readonly CharacterState _state;
 
     public CharacterInfoWindowControl(CharacterState state)
-        : base(new Point(Width, 460))
+        : base(new Point(Width, 486))
     {
         _state = state;
         Title = "CHARACTER";
@@ -62,11 +63,13 @@ public class CharacterInfoWindowControl : OrnateWindowControl
         y += 8;
         OrnateWidgets.SectionHeader(sb, At(30, y, Width - 60, 26), "Stats", alpha);
         y += 30;
-        Row("Strength", s.TotalStrength.ToString());
-        Row("Agility", s.TotalAgility.ToString());
-        Row("Vitality", s.TotalVitality.ToString());
-        Row("Energy", s.TotalEnergy.ToString());
-        Row("Leadership", s.TotalLeadership.ToString());
+        static string Stat(int total, int added) => added != 0 ? $"{total} ({added:+#;-#})" : total.ToString();
+        Row("Strength", Stat(s.TotalStrength, s.AddedStrength));
+        Row("Agility", Stat(s.TotalAgility, s.AddedAgility));
+        Row("Vitality", Stat(s.TotalVitality, s.AddedVitality));
+        Row("Energy", Stat(s.TotalEnergy, s.AddedEnergy));
+        Row("Leadership", Stat(s.TotalLeadership, s.AddedLeadership));
+        Row("Free points", s.LevelUpPoints.ToString());
         y += 8;
         OrnateWidgets.SectionHeader(sb, At(30, y, Width - 60, 26), "Status", alpha);
         y += 30;
