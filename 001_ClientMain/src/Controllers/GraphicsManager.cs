@@ -38,13 +38,31 @@ namespace Client.Main.Controllers
         public IReadOnlyList<(string effect, string error)> EffectLoadErrors => _effectLoadErrors;
 
         /// <summary>
-        /// The render scale in use (<see cref="Constants.RENDER_SCALE"/>, 0.25–2). No scaled render
-        /// target is part of the renderer yet: the scene still draws at the back buffer's size.
+        /// The render scale in use (<see cref="Constants.RENDER_SCALE"/>, 0.25–2): the world is drawn at
+        /// that share of the back buffer's size (<see cref="GetWorldTarget"/>) and stretched over it.
         /// </summary>
         public float RenderScale { get; private set; } = 1f;
 
+        private RenderTarget2D _worldTarget;
+
         /// <summary>Takes <see cref="Constants.RENDER_SCALE"/> over after it changed.</summary>
         public void UpdateRenderScale() => RenderScale = Math.Clamp(Constants.RENDER_SCALE, 0.25f, 2f);
+
+        /// <summary>The target the world is drawn into at <see cref="RenderScale"/>; null at scale 1, where it draws straight to the back buffer.</summary>
+        public RenderTarget2D GetWorldTarget()
+        {
+            if (MathF.Abs(RenderScale - 1f) < 0.001f)
+                return null;
+            var back = GraphicsDevice.PresentationParameters;
+            int width = Math.Max(1, (int)(back.BackBufferWidth * RenderScale)), height = Math.Max(1, (int)(back.BackBufferHeight * RenderScale));
+            if (_worldTarget == null || _worldTarget.Width != width || _worldTarget.Height != height)
+            {
+                _worldTarget?.Dispose();
+                _worldTarget = new RenderTarget2D(GraphicsDevice, width, height, false, SurfaceFormat.Color, DepthFormat.Depth24);
+            }
+
+            return _worldTarget;
+        }
 
         public void Init(GraphicsDevice graphicsDevice, ContentManager content)
         {
@@ -80,6 +98,7 @@ namespace Client.Main.Controllers
         public void Dispose()
         {
             Sprite?.Dispose();
+            _worldTarget?.Dispose();
             AlphaTestEffect3D?.Dispose();
             BasicEffect3D?.Dispose();
             Pixel?.Dispose();

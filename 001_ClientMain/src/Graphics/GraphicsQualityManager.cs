@@ -37,6 +37,7 @@ public static class GraphicsQualityManager
         Constants.ENABLE_DYNAMIC_LIGHTS = bundle.DynamicLights;
         Constants.HIGH_QUALITY_TEXTURES = bundle.HighQualityTextures;
         CurrentPreset = preset;
+        Controllers.GraphicsManager.Instance.UpdateRenderScale();
     }
 
     /// <summary>Whether the current options are still those of <see cref="CurrentPreset"/>.</summary>

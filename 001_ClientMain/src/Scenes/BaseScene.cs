@@ -89,7 +89,7 @@ namespace Client.Main.Scenes
         {
             var graphics = GraphicsManager.Instance;
             graphics.GraphicsDevice.Clear(BackgroundColor);
-            World?.Draw(gameTime);
+            DrawWorld(gameTime);
 
             var controls = Controls.GetSnapshotArray().Where(c => c != World).ToArray();
             using var scope = new SpriteBatchScope(graphics.Sprite, SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp,
@@ -98,6 +98,26 @@ namespace Client.Main.Scenes
                 control.Draw(gameTime);
             foreach (var control in controls)
                 control.DrawAfter(gameTime);
+        }
+
+        /// <summary>The world at the render scale: drawn into a target of that size, then stretched over the back buffer (the UI stays sharp).</summary>
+        private void DrawWorld(GameTime gameTime)
+        {
+            var graphics = GraphicsManager.Instance;
+            if (World == null || graphics.GetWorldTarget() is not { } target)
+            {
+                World?.Draw(gameTime);
+                return;
+            }
+
+            var device = graphics.GraphicsDevice;
+            device.SetRenderTarget(target);
+            device.Clear(BackgroundColor);
+            World.Draw(gameTime);
+            device.SetRenderTarget(null);
+            graphics.Sprite.Begin(SpriteSortMode.Immediate, BlendState.Opaque, SamplerState.LinearClamp);
+            graphics.Sprite.Draw(target, device.Viewport.Bounds, Color.White);
+            graphics.Sprite.End();
         }
 
         public virtual void Dispose()

@@ -18,7 +18,11 @@ internal static class SettingsActions
 
     public static void SetWeaponTrail(bool enabled) => Constants.ENABLE_WEAPON_TRAIL = enabled;
 
-    public static void SetRenderScale(float scale) => Constants.RENDER_SCALE = scale;
+    public static void SetRenderScale(float scale)
+    {
+        Constants.RENDER_SCALE = scale;
+        Controllers.GraphicsManager.Instance.UpdateRenderScale();
+    }
 
     public static void SetVSync(bool enabled)
     {
