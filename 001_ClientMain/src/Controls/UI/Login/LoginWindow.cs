@@ -11,10 +11,10 @@ public sealed class LoginWindow : OrnateWindowControl
     private const int WindowHeight = 330;
     private const int FieldX = 28;
     private const int FieldHeight = 38;
-    private const int HitConnect = FirstHitId;
 
     private readonly TextFieldControl _account;
     private readonly TextFieldControl _password;
+    private readonly OrnateButtonControl _connect = new("CONNECT", OrnateButtonStyle.Primary, new Point(182, 46)) { X = (WindowWidth - 182) / 2, Y = 262 };
 
     public LoginWindow()
         : base(new Point(WindowWidth, WindowHeight))
@@ -24,6 +24,8 @@ public sealed class LoginWindow : OrnateWindowControl
         _password = AddField(176, masked: true);
         _account.EnterKeyPressed += (_, _) => _password.Focus();
         _password.EnterKeyPressed += (_, _) => RequestLogin();
+        _connect.Clicked += (_, _) => RequestLogin();
+        Controls.Add(_connect);
     }
 
     /// <summary>Raised with the account and password when CONNECT is chosen.</summary>
@@ -34,7 +36,11 @@ public sealed class LoginWindow : OrnateWindowControl
     public bool IsError { get; set; }
 
     /// <summary>While busy, CONNECT is disabled.</summary>
-    public bool Busy { get; set; }
+    public bool Busy
+    {
+        get => !_connect.Enabled;
+        set => _connect.Enabled = !value;
+    }
 
     public void FocusAccount() => _account.Focus();
 
@@ -54,20 +60,16 @@ public sealed class LoginWindow : OrnateWindowControl
 
     private Rectangle FieldBounds(TextFieldControl field) => At(FieldX, field.Y - 1, WindowWidth - FieldX * 2, FieldHeight);
 
-    private Rectangle ConnectBounds => At((WindowWidth - 182) / 2, 262, 182, 46);
-
     private void RequestLogin()
     {
         if (!Busy)
             LoginRequested?.Invoke(this, (_account.Value.Trim(), _password.Value));
     }
 
-    protected override int HitTest(Point position) => ConnectBounds.Contains(position) ? HitConnect : HitNone;
+    protected override int HitTest(Point position) => HitNone;
 
     protected override void OnActivate(int hit)
     {
-        PlayClickSound();
-        RequestLogin();
     }
 
     protected override void DrawContent(SpriteBatch sb, float alpha)
@@ -79,8 +81,5 @@ public sealed class LoginWindow : OrnateWindowControl
 
         if (!string.IsNullOrEmpty(Status))
             OrnateDraw.TextCentered(sb, Status, At(20, 224, WindowWidth - 40, 30), 13f, IsError ? OrnateStyle.Danger : OrnateStyle.TextMuted, alpha);
-
-        OrnateWidgets.PrimaryButton(sb, ConnectBounds, "CONNECT",
-            new WidgetState(Clicks.IsHover(HitConnect), Clicks.IsPressed(HitConnect), false, Busy), alpha);
     }
 }

@@ -15,10 +15,13 @@ public sealed class CharacterSelectPanel : OrnateWindowControl
     private const int WindowHeight = 560;
     private const int CardTop = 70;
     private const int CardStep = 68;
-    private const int HitCreate = FirstHitId, HitDelete = FirstHitId + 1, HitEnter = FirstHitId + 2, HitCard = FirstHitId + 10;
+    private const int HitCard = FirstHitId + 10;
     private const double DoubleClickSeconds = 0.4;
 
     private readonly Func<IReadOnlyList<(string Name, CharacterClassNumber Class, ushort Level, byte[] Appearance)>> _characters;
+    private readonly OrnateButtonControl _create = new("Create", OrnateButtonStyle.Neutral, new Point(130, 40)) { X = 24, Y = 430 };
+    private readonly OrnateButtonControl _delete = new("Delete", OrnateButtonStyle.Neutral, new Point(130, 40)) { X = WindowWidth - 154, Y = 430 };
+    private readonly OrnateButtonControl _enter = new("ENTER", OrnateButtonStyle.Primary, new Point(182, 46)) { X = (WindowWidth - 182) / 2, Y = 488 };
     private int _lastClicked = -1;
     private DateTime _lastClickTime;
 
@@ -29,6 +32,11 @@ public sealed class CharacterSelectPanel : OrnateWindowControl
         Title = "CHARACTERS";
         Align = ControlAlign.Right | ControlAlign.VerticalCenter;
         Margin = new Margin { Right = 34 };
+        _create.Clicked += (_, _) => CreateRequested?.Invoke(this, EventArgs.Empty);
+        _delete.Clicked += (_, _) => DeleteRequested?.Invoke(this, EventArgs.Empty);
+        _enter.Clicked += (_, _) => EnterRequested?.Invoke(this, EventArgs.Empty);
+        foreach (var button in new[] { _create, _delete, _enter })
+            Controls.Add(button);
     }
 
     public int Selected { get; set; }
@@ -39,15 +47,15 @@ public sealed class CharacterSelectPanel : OrnateWindowControl
     public event EventHandler DeleteRequested;
 
     private Rectangle CardBounds(int index) => At(24, CardTop + index * CardStep, WindowWidth - 48, 60);
-    private Rectangle CreateBounds => At(24, 430, 130, 40);
-    private Rectangle DeleteBounds => At(WindowWidth - 154, 430, 130, 40);
-    private Rectangle EnterBounds => At((WindowWidth - 182) / 2, 488, 182, 46);
+    /// <summary>DELETE and ENTER need a character.</summary>
+    public override void Update(GameTime gameTime)
+    {
+        _delete.Enabled = _enter.Enabled = _characters().Count > 0;
+        base.Update(gameTime);
+    }
 
     protected override int HitTest(Point position)
     {
-        if (CreateBounds.Contains(position)) return HitCreate;
-        if (DeleteBounds.Contains(position)) return HitDelete;
-        if (EnterBounds.Contains(position)) return HitEnter;
         for (int i = 0; i < _characters().Count; i++)
         {
             if (CardBounds(i).Contains(position))
@@ -60,21 +68,13 @@ public sealed class CharacterSelectPanel : OrnateWindowControl
     protected override void OnActivate(int hit)
     {
         PlayClickSound();
-        switch (hit)
-        {
-            case HitCreate: CreateRequested?.Invoke(this, EventArgs.Empty); break;
-            case HitDelete: DeleteRequested?.Invoke(this, EventArgs.Empty); break;
-            case HitEnter: EnterRequested?.Invoke(this, EventArgs.Empty); break;
-            default:
-                int index = hit - HitCard;
-                bool second = index == _lastClicked && (DateTime.UtcNow - _lastClickTime).TotalSeconds < DoubleClickSeconds;
-                _lastClicked = index;
-                _lastClickTime = DateTime.UtcNow;
-                SelectRequested?.Invoke(this, index);
-                if (second)
-                    EnterRequested?.Invoke(this, EventArgs.Empty);
-                break;
-        }
+        int index = hit - HitCard;
+        bool second = index == _lastClicked && (DateTime.UtcNow - _lastClickTime).TotalSeconds < DoubleClickSeconds;
+        _lastClicked = index;
+        _lastClickTime = DateTime.UtcNow;
+        SelectRequested?.Invoke(this, index);
+        if (second)
+            EnterRequested?.Invoke(this, EventArgs.Empty);
     }
 
     protected override void DrawContent(SpriteBatch sb, float alpha)
@@ -94,9 +94,5 @@ public sealed class CharacterSelectPanel : OrnateWindowControl
 
         if (characters.Count == 0)
             OrnateDraw.TextCentered(sb, "No characters yet", At(0, CardTop, WindowWidth, 30), 13f, OrnateStyle.TextMuted, alpha);
-
-        OrnateWidgets.Button(sb, CreateBounds, "Create", new WidgetState(Clicks.IsHover(HitCreate), Clicks.IsPressed(HitCreate)), alpha);
-        OrnateWidgets.Button(sb, DeleteBounds, "Delete", new WidgetState(Clicks.IsHover(HitDelete), Clicks.IsPressed(HitDelete), false, characters.Count == 0), alpha);
-        OrnateWidgets.PrimaryButton(sb, EnterBounds, "ENTER", new WidgetState(Clicks.IsHover(HitEnter), Clicks.IsPressed(HitEnter), false, characters.Count == 0), alpha);
     }
 }
