@@ -84,7 +84,6 @@ namespace Client.Main.Core.Client
 
         /// <summary>A shop price was answered: from slot, intended slot, price, success.</summary>
         public event Action<byte, byte, uint, bool> PlayerShopPriceResult;
-        public event Action SkillsChanged;
 
         public IReadOnlyDictionary<byte, byte[]> GetInventoryItems()
         {
@@ -229,7 +228,6 @@ namespace Client.Main.Core.Client
         {
             lock (_lock)
                 _skills[skill.SkillId] = skill;
-            SkillsChanged?.Invoke();
         }
 
         public bool HasActiveBuff(byte effectId, ushort playerId)

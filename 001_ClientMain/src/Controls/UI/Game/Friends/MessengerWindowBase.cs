@@ -78,18 +78,21 @@ public abstract class MessengerWindowBase : UIControl
 
     protected bool IsFocused(TextFieldControl field) => field.IsFocused;
 
-    /// <summary>Grey hint text in an empty field that is not being typed in.</summary>
+    /// <summary>Grey hint text in a shown, empty field that is not being typed in.</summary>
     protected void DrawPlaceholder(SpriteBatch sb, TextFieldControl field, string text)
     {
-        if (string.IsNullOrEmpty(field.Value) && !field.IsFocused)
+        if (field.Visible && string.IsNullOrEmpty(field.Value) && !field.IsFocused)
         {
             var rect = field.DisplayRectangle;
             PlayerShopUi.DrawText(sb, text, new Vector2(rect.X + 4, rect.Y + 5), Common.ModernHudTheme.TextGray, 11f, Alpha * 0.8f);
         }
     }
 
-    protected void DrawScrollBar(SpriteBatch sb, Rectangle track, int first, int visible, int total)
-        => OrnateWidgets.Scrollbar(sb, track, first, visible, total, Alpha);
+    /// <summary>A thin scrollbar at the right edge of a list's <paramref name="area"/>.</summary>
+    protected void DrawScrollBar(SpriteBatch sb, Rectangle area, int first, int visible, int total)
+        => OrnateWidgets.Scrollbar(sb, new Rectangle(area.Right - ScrollBarWidth, area.Y, ScrollBarWidth, area.Height), first, visible, total, Alpha);
+
+    private const int ScrollBarWidth = 5;
 
     /// <summary>Breaks text into lines no wider than <paramref name="maxWidth"/> at spaces (a longer word is cut).</summary>
     protected IEnumerable<string> WrapText(string text, float textSize, int maxWidth)

@@ -554,7 +554,7 @@ public sealed class GuildInfoWindow : UIControl
 
         // Column headers sit above the scrollbar so a full list does not cover them.
         const int nameX = 10;
-        const int roleX = 130;
+        const int roleX = 108;
 
         var header = new Rectangle(body.X + 1, body.Y + 1, body.Width - 2, ListHeaderHeight - 1);
         sb.Draw(dot, header, ModernHudTheme.BgMid * Alpha);
@@ -602,7 +602,7 @@ public sealed class GuildInfoWindow : UIControl
                 ? (isSelf ? new Color(200, 255, 0) : ModernHudTheme.TextWhite)
                 : ModernHudTheme.TextGray * 0.8f;
 
-            // The name column is 130 - 10 - 6 = 114 px wide.
+            // The name column is 108 - 10 - 6 = 92 px wide, so the position ends before the server column.
             PlayerShopUi.DrawText(sb, PlayerShopUi.Ellipsize(member.Name, 12f, roleX - nameX - 6),
                 new Vector2(body.X + nameX, row.Y + 3), nameColor, 12f, Alpha);
 
@@ -646,8 +646,11 @@ public sealed class GuildInfoWindow : UIControl
         PlayerShopUi.DrawTextCentered(sb, message,
             new Rectangle(body.X, body.Y + body.Height / 2 - 20, body.Width, 18),
             ModernHudTheme.TextWhite, 12f, Alpha);
-        PlayerShopUi.DrawTextCentered(sb, "Alliances are not supported by this server yet.",
+        PlayerShopUi.DrawTextCentered(sb, "Alliances are not supported",
             new Rectangle(body.X, body.Y + body.Height / 2 + 4, body.Width, 16),
+            ModernHudTheme.TextGray, 11f, Alpha);
+        PlayerShopUi.DrawTextCentered(sb, "by this server yet.",
+            new Rectangle(body.X, body.Y + body.Height / 2 + 22, body.Width, 16),
             ModernHudTheme.TextGray, 11f, Alpha);
     }
 

@@ -52,9 +52,6 @@ public sealed class PauseMenuControl : UIControl
 
     public int SettingsCategoryCount => _settings.CategoryCount;
 
-    /// <summary>Whether the settings window (rather than the System pane) is shown.</summary>
-    public bool SettingsShown => Visible && _settings.Visible;
-
     /// <summary>Opens the menu on the System pane.</summary>
     public void Show()
     {
