@@ -305,21 +305,21 @@ public class GameTests(GameFixture fixture)
     {
         var scene = fixture.EnterGame("guildie");
         var guilds = MuGame.Network.GetGuildManager();
-        string notice = null;
-        MuGame.Network.Notice += message => notice = message;
 
         scene.GuildWindow.Show();
         Assert.True(fixture.RunUntil(() => guilds.HasGuild && guilds.OwnGuild != null && guilds.GetMembers().Count > 0), "no guild shown");
         Assert.Contains(guilds.OwnGuild.Mark, index => index != 0);
 
-        if (!guilds.IsGuildMaster)
-        {
-            var someone = guilds.GetMembers().First(m => m.Name != scene.Hero.Name).Name;
-            _ = MuGame.Network.GetCharacterService().SendGuildKickPlayerAsync(someone, "");
-            Assert.True(fixture.RunUntil(() => notice != null), "no refusal");
-            Assert.Contains(guilds.GetMembers(), m => m.Name == someone);
-        }
-
+        // A member who joined after the hero is not the master: the kick of the hero is refused and he stays.
+        var member = fixture.SecondPlayer("Member");
+        string notice = null;
+        member.Notice += message => notice = message;
+        _ = member.GetCharacterService().SendGuildKickPlayerAsync(scene.Hero.Name, "");
+        Assert.True(fixture.RunUntil(() => notice != null), "no refusal");
+        Assert.Equal("Only the guild master may remove members.", notice);
+        fixture.RunUntil(() => false, 10);
+        Assert.True(guilds.HasGuild, "the hero was kicked");
+        fixture.Await(member.DisposeAsync().AsTask().ContinueWith(_ => true));
         scene.GuildWindow.Hide();
     }
 
@@ -527,6 +527,38 @@ public class GameTests(GameFixture fixture)
 
         // Poison asks for level 30 and 140 energy, which a new wizard lacks: its icon is drawn locked.
         Assert.False(Client.Main.Core.Client.SkillManager.MeetsDemandConditions(1));
+    }
+
+    [Fact]
+    public void TheHudShowsAHealthChange()
+    {
+        var scene = fixture.EnterGame("hud");
+        var state = MuGame.Network.GetCharacterState();
+        var device = fixture.Game.GraphicsDevice;
+
+        // The HUD drawn alone into a target: the red of the health orb (96 x 96 at 252,602).
+        int RedOfTheHealthOrb()
+        {
+            using var target = new Microsoft.Xna.Framework.Graphics.RenderTarget2D(device, 1280, 720);
+            device.SetRenderTarget(target);
+            device.Clear(Color.Black);
+            GraphicsManager.Instance.Sprite.Begin();
+            scene.ModernHud.Draw(new GameTime());
+            GraphicsManager.Instance.Sprite.End();
+            device.SetRenderTarget(null);
+            var pixels = new Color[96 * 96];
+            target.GetData(0, new Rectangle(252, 602, 96, 96), pixels, 0, pixels.Length);
+            return pixels.Count(p => p.R > 150 && p.G < 80);
+        }
+
+        var (current, maximum) = (state.CurrentHealth, state.MaximumHealth);
+        (state.CurrentHealth, state.MaximumHealth) = (2400, 2400);
+        int full = RedOfTheHealthOrb();
+        state.CurrentHealth = 600;
+        int quarter = RedOfTheHealthOrb();
+        (state.CurrentHealth, state.MaximumHealth) = (current, maximum);
+        Assert.True(full > 5000, $"the full orb shows {full} red pixels");
+        Assert.InRange(quarter * 4, full * 9 / 10, full * 11 / 10);
     }
 
     [Fact]
