@@ -415,16 +415,14 @@ internal sealed partial class World
             return;
 
         _monsters.Remove(m);
-        foreach (var player in _players.Where(o => Sees(o.Character!, m.Map, m.X, m.Y)))
-            player.Send(Packets.RemoveObjects([m.Id]));
+        SendToViewers(m.Map, m.X, m.Y, Packets.RemoveObjects([m.Id]));
         _ = Task.Delay(MonsterRespawn).ContinueWith(_ =>
         {
             lock (_sync)
             {
                 (m.Health, m.X, m.Y) = (Monster.MaxHealth, m.SpawnX, m.SpawnY);
                 _monsters.Add(m);
-                foreach (var player in _players.Where(o => Sees(o.Character!, m.Map, m.X, m.Y)))
-                    player.Send(Packets.AddMonsters([m]));
+                SendToViewers(m.Map, m.X, m.Y, Packets.AddMonsters([m]));
             }
         });
     }
@@ -840,9 +838,12 @@ internal sealed partial class World
     private static readonly TimeSpan MonsterRespawn = TimeSpan.FromSeconds(5);
 
     /// <summary>Sends a packet to every player who sees the character, itself included.</summary>
-    private void SendToRange(Character c, byte[] packet)
+    private void SendToRange(Character c, byte[] packet) => SendToViewers(c.Map, c.X, c.Y, packet);
+
+    /// <summary>Sends a packet to every player who sees the tile.</summary>
+    private void SendToViewers(byte map, int x, int y, byte[] packet)
     {
-        foreach (var player in _players.Where(o => Sees(o.Character!, c.Map, c.X, c.Y)))
+        foreach (var player in _players.Where(o => Sees(o.Character!, map, x, y)))
             player.Send(packet);
     }
 
