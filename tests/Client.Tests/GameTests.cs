@@ -12,6 +12,7 @@ using Client.Main.Core.Utilities;
 using System.Reflection;
 using Client.Main.Controls;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 
 namespace Client.Tests;
 
@@ -389,6 +390,42 @@ public class GameTests(GameFixture fixture)
         fixture.RunUntil(() => false, 2);
         Assert.Equal(123456789, Zen());
         vault.Visible = false;
+    }
+
+    [Fact]
+    public void AClickThroughANoticeOnAnInventoryItemSendsNoRequest()
+    {
+        var scene = fixture.EnterGame("mender");
+        var inventory = scene.InventoryControl;
+        foreach (var window in scene.Controls.OfType<OrnateMenuWindow>().ToList())
+            scene.Controls.Remove(window);
+        inventory.Show();
+        typeof(InventoryControl).GetField("_isRepairMode", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(inventory, true);
+        fixture.RunUntil(() => false, 2);
+        var slots = (Dictionary<InventoryItem, byte>)typeof(InventoryControl).GetField("_slots", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(inventory)!;
+        var (item, slot) = slots.First(entry => entry.Value >= 12);
+        var at = ((Rectangle)typeof(InventoryControl).GetMethod("ItemRect", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(inventory, new object[] { item, slot })!).Center;
+        int Notices() => scene.Controls.OfType<OrnateMenuWindow>().Count(window => window.Title == "NOTICE");
+
+        // In repair mode a click on an item of the bag, which needs no repair, is answered with a notice.
+        ClickAt(scene, at);
+        Assert.True(fixture.RunUntil(() => Notices() == 1), "the repair was not answered");
+
+        // With the notice open, the same click reaches neither the inventory nor the server.
+        ClickAt(scene, at);
+        Assert.False(fixture.RunUntil(() => Notices() > 1, 60), "the click went through the notice");
+        foreach (var window in scene.Controls.OfType<OrnateMenuWindow>().ToList())
+            scene.Controls.Remove(window);
+        inventory.Hide();
+    }
+
+    /// <summary>A left press at a point of the screen, handed to the scene's update as the mouse's new state.</summary>
+    private void ClickAt(GameScene scene, Point point)
+    {
+        MouseState Mouse(ButtonState left) => new(point.X, point.Y, 0, left, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
+        typeof(MuGame).GetProperty(nameof(MuGame.PrevUiMouseState))!.SetValue(fixture.Game, Mouse(ButtonState.Released));
+        typeof(MuGame).GetProperty(nameof(MuGame.UiMouseState))!.SetValue(fixture.Game, Mouse(ButtonState.Pressed));
+        scene.Update(new GameTime());
     }
 
     [Fact]

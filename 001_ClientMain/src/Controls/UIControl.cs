@@ -170,7 +170,7 @@ namespace Client.Main.Controls
                 Scene?.Controls.MoveToEnd(this);
         }
 
-        /// <summary>Whether a window drawn over this control's top window lies under the mouse, or a modal one (a notice, a question) is open over it.</summary>
+        /// <summary>Whether a window drawn over this control's top window (or one of its windows) lies under the mouse, or a modal one (a notice, a question) is open over it.</summary>
         protected bool IsCoveredByOtherUi()
         {
             var top = this;
@@ -180,10 +180,13 @@ namespace Client.Main.Controls
             if (controls == null)
                 return false;
 
-            var mouse = MuGame.Instance.UiMouseState.Position;
-            return controls.SkipWhile(c => c != top).Skip(1)
-                .Any(c => c.Visible && c.Interactive && c != Scene.World && (c.DisplayRectangle.Contains(mouse) || c is UI.Ornate.OrnateWindowControl { ModalDim: > 0f }));
+            var mouse = PointerForHitTest(MuGame.Instance.UiMouseState.Position);
+            return Scene.InteractiveControls(controls.SkipWhile(c => c != top).Skip(1))
+                .Any(c => c.TakesPointer(mouse) || c is UI.Ornate.OrnateWindowControl { ModalDim: > 0f });
         }
+
+        /// <summary>Whether the control takes the pointer at a position: anywhere in its rectangle, unless it says which parts.</summary>
+        public virtual bool TakesPointer(Point position) => DisplayRectangle.Contains(position);
 
         /// <summary>The pointer position hit tests use: the diagnostics override when one is set.</summary>
         protected Point PointerForHitTest(Point point) => UI.Ornate.OrnatePointer.DiagnosticPosition ?? point;

@@ -73,9 +73,7 @@ namespace Client.Main.Scenes
             IsMouseInputConsumed = false;
             IsKeyboardEscapeConsumed = false;
             var controls = Controls.GetSnapshotArray();
-            IsPointerOverUi = controls.Where(c => c != World && c.Visible)
-                .SelectMany(c => c.Controls.GetSnapshotArray().Prepend(c))
-                .Any(c => c.Visible && c.Interactive && c.DisplayRectangle.Contains(MuGame.Instance.UiMouseState.Position));
+            IsPointerOverUi = InteractiveControls(controls).Any(c => c.TakesPointer(MuGame.Instance.UiMouseState.Position));
             for (int i = controls.Length - 1; i >= 0; i--)
             {
                 if (controls[i] != World)
@@ -84,6 +82,10 @@ namespace Client.Main.Scenes
 
             World?.Update(gameTime);
         }
+
+        /// <summary>The shown, interactive ones of these top controls and of their children, the world aside.</summary>
+        public IEnumerable<UIControl> InteractiveControls(IEnumerable<UIControl> controls)
+            => controls.Where(c => c != World && c.Visible).SelectMany(c => c.Controls.GetSnapshotArray().Prepend(c)).Where(c => c.Visible && c.Interactive);
 
         public virtual void Draw(GameTime gameTime)
         {

@@ -100,15 +100,16 @@ public abstract class StorageWindowControl : UIControl
         }
 
         var mouse = PointerForHitTest(game.UiMouseState.Position);
-        _closeHovered = Translate(CloseLocal).Contains(mouse);
-        _hovered = IsCoveredByOtherUi() ? null
+        bool covered = IsCoveredByOtherUi();
+        _closeHovered = !covered && Translate(CloseLocal).Contains(mouse);
+        _hovered = covered ? null
             : _items.FirstOrDefault(entry => PlayerShopUi.CellRect(Grid, entry.Item.GridPosition, entry.Item.Definition.Width, entry.Item.Definition.Height).Contains(mouse));
         if (_hovered?.Item == null)
             _hovered = null;
 
         // A click that drops a carried item here belongs to the inventory.
         bool click = game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released;
-        if (!click || Scene?.IsMouseInputConsumed == true || !DisplayRectangle.Contains(mouse)
+        if (!click || covered || Scene?.IsMouseInputConsumed == true || !DisplayRectangle.Contains(mouse)
             || Parent?.Controls.GetSnapshotArray().OfType<InventoryControl>().FirstOrDefault()?._pickedItemRenderer.Item != null)
             return;
         Scene?.SetMouseInputConsumed();

@@ -124,8 +124,10 @@ public abstract class OrnateWindowControl : UIControl
         if (UpdateDrag(in pointer))
             return;
 
-        // The close button takes precedence over the rows behind it.
-        int hit = ShowCloseButton && CloseButtonBounds.Contains(pointer.Position)
+        // The close button takes precedence over the rows behind it; a window over this one
+        // under the pointer, or an open notice or question, leaves nothing hit.
+        int hit = IsCoveredByOtherUi() ? HitNone
+            : ShowCloseButton && CloseButtonBounds.Contains(pointer.Position)
             ? HitClose
             : HitTest(pointer.Position);
 

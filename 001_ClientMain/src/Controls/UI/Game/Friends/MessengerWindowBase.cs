@@ -132,7 +132,7 @@ public abstract class MessengerWindowBase : UIControl
         base.Update(gameTime);
         var game = MuGame.Instance;
         var rect = DisplayRectangle;
-        bool inside = rect.Contains(MousePosition);
+        bool inside = rect.Contains(MousePosition) && !IsCoveredByOtherUi();
         int wheel = Math.Sign(game.UiMouseState.ScrollWheelValue - game.PrevUiMouseState.ScrollWheelValue);
         bool pressed = game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released;
         bool down = game.UiMouseState.LeftButton == ButtonState.Pressed;

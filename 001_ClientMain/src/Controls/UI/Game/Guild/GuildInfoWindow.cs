@@ -337,9 +337,9 @@ public sealed class GuildInfoWindow : UIControl
             if (Translate(ButtonLocal(i, buttons.Count)).Contains(mouse)) _hoveredButton = i;
         }
 
-        // The hover states above are updated even outside the window. Only a fresh press inside it
-        // acts, and that press is consumed.
-        if (!DisplayRectangle.Contains(mouse) || !isClick) return;
+        // The hover states above are updated even outside the window. Only a fresh press inside it,
+        // not under a window over it, acts, and that press is consumed.
+        if (!DisplayRectangle.Contains(mouse) || !isClick || IsCoveredByOtherUi()) return;
 
         Scene?.SetMouseInputConsumed();
 

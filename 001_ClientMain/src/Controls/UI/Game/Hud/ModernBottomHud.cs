@@ -95,7 +95,8 @@ public class ModernBottomHud : UIControl
         if (skill == KeyConfiguration.EmptySkill || Scene?.World is not { } world)
             return;
 
-        var target = world.PickWalker((MuGame.Instance.UiMouseState.Position.ToVector2() * UiScaler.Scale).ToPoint());
+        // A walker hidden by a window or the HUD (a slot's own click) is not under the mouse.
+        var target = Scene.IsPointerOverUi ? null : world.PickWalker((MuGame.Instance.UiMouseState.Position.ToVector2() * UiScaler.Scale).ToPoint());
         _ = _network.GetCharacterService().SendSkillUseAsync(skill, target?.NetworkId ?? 0);
     }
 
@@ -114,6 +115,11 @@ public class ModernBottomHud : UIControl
     }
 
     private Rectangle ButtonRect(int index) => Translate(new Rectangle(1032 + index * 48, 64, 44, 30));
+
+    /// <summary>Only the drawn parts take the pointer (the hotbar, orbs, gauges, experience and buttons): a press on the bare strip walks.</summary>
+    public override bool TakesPointer(Point position)
+        => new[] { PanelLocal, HealthLocal, ShieldLocal, AbilityLocal, ManaLocal, ExperienceLocal }.Any(local => Translate(local).Contains(position))
+           || Enumerable.Range(0, _windowButtons.Length).Any(i => ButtonRect(i).Contains(position));
 
     /// <summary>The part under the pointer and its hint: an orb, a gauge, the experience or a window button.</summary>
     private (Rectangle Anchor, string Text)? HintAt(Point mouse)

@@ -182,13 +182,15 @@ public class InventoryControl : UIControl
         var mouse = PointerForHitTest(game.UiMouseState.Position);
         bool click = game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released;
         bool rightClick = game.UiMouseState.RightButton == ButtonState.Pressed && game.PrevUiMouseState.RightButton == ButtonState.Released;
-        _closeHovered = Translate(CloseLocal).Contains(mouse);
-        _shopHovered = Translate(ShopLocal).Contains(mouse);
-        _repairHovered = Translate(RepairLocal).Contains(mouse);
-        var hit = DisplayRectangle.Contains(mouse) ? ItemAt(mouse) : null;
+        // A window over this one under the pointer, or an open notice or question, takes the pointer.
+        bool covered = IsCoveredByOtherUi();
+        _closeHovered = !covered && Translate(CloseLocal).Contains(mouse);
+        _shopHovered = !covered && Translate(ShopLocal).Contains(mouse);
+        _repairHovered = !covered && Translate(RepairLocal).Contains(mouse);
+        var hit = !covered && DisplayRectangle.Contains(mouse) ? ItemAt(mouse) : null;
         _hovered = hit?.Item;
 
-        if (!click && !rightClick)
+        if (covered || !click && !rightClick)
             return;
         if (_pickedItemRenderer.Item is { } carried)
         {

@@ -674,9 +674,9 @@ public sealed class OwnPlayerShopControl : UIControl
         _cancelHovered = _pricing != null && Translate(CancelLocal).Contains(mouse);
         _hoveredSlot = FindShopSlotAt(mouse);
 
-        // Clicks outside the window, and frames without a new press, change nothing here. A click
-        // while an inventory item is carried is left unconsumed.
-        if (!DisplayRectangle.Contains(mouse) || (!click && !rightClick)) return;
+        // Clicks outside the window or under a window over it, and frames without a new press, change
+        // nothing here. A click while an inventory item is carried is left unconsumed.
+        if (!DisplayRectangle.Contains(mouse) || (!click && !rightClick) || IsCoveredByOtherUi()) return;
         // Our own window is modal inside its rectangle. Otherwise backpack or
         // other game UI below it could receive the same click.
         if (CarriedInventoryItem != null) return;

@@ -314,9 +314,9 @@ namespace Client.Main.Controls.UI.Game.Inventory
                 return;
             }
 
-            // Only a new press inside the window is handled; clicks outside stay available to
-            // other controls.
-            if (leftDown is false || this.DisplayRectangle.Contains(hitTestPointer) is false)
+            // Only a new press inside the window, not under a window over it, is handled; clicks
+            // outside stay available to other controls.
+            if (leftDown is false || this.DisplayRectangle.Contains(hitTestPointer) is false || this.IsCoveredByOtherUi())
             {
                 return;
             }
