@@ -55,7 +55,9 @@ public class CharacterInfoWindowControl : OrnateWindowControl
         {
             var row = At(36, y, Width - 72, RowHeight);
             OrnateDraw.TextLeft(sb, label, row, 13f, OrnateStyle.TextMuted, alpha);
-            OrnateDraw.TextRight(sb, value, row, 13f, OrnateStyle.TextLight, alpha, bold: true);
+            // A long value (a high level's experience) shrinks to stay clear of its label.
+            float size = OrnateDraw.FitSize(value, 13f, row.Width - OrnateDraw.Measure(label, 13f).X - 10);
+            OrnateDraw.TextRight(sb, value, row, size, OrnateStyle.TextLight, alpha, bold: true);
             y += RowHeight;
         }
 

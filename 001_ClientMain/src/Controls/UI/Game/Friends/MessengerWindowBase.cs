@@ -84,7 +84,8 @@ public abstract class MessengerWindowBase : UIControl
         if (field.Visible && string.IsNullOrEmpty(field.Value) && !field.IsFocused)
         {
             var rect = field.DisplayRectangle;
-            PlayerShopUi.DrawText(sb, text, new Vector2(rect.X + 4, rect.Y + 5), Common.ModernHudTheme.TextGray, 11f, Alpha * 0.8f);
+            // A long placeholder shrinks to stay inside its field.
+            PlayerShopUi.DrawText(sb, text, new Vector2(rect.X + 4, rect.Y + 5), Common.ModernHudTheme.TextGray, OrnateDraw.FitSize(text, 11f, rect.Width - 8, 9f), Alpha * 0.8f);
         }
     }
 
@@ -95,7 +96,7 @@ public abstract class MessengerWindowBase : UIControl
     private const int ScrollBarWidth = 5;
 
     /// <summary>Breaks text into lines no wider than <paramref name="maxWidth"/> at spaces (a longer word is cut).</summary>
-    protected IEnumerable<string> WrapText(string text, float textSize, int maxWidth)
+    internal static IEnumerable<string> WrapText(string text, float textSize, int maxWidth)
     {
         var line = string.Empty;
         foreach (var word in (text ?? string.Empty).Split(' '))

@@ -643,9 +643,12 @@ public sealed class GuildInfoWindow : UIControl
             ? "Your guild is not part of an alliance."
             : "Alliance: " + guild.AllianceName;
 
-        PlayerShopUi.DrawTextCentered(sb, message,
-            new Rectangle(body.X, body.Y + body.Height / 2 - 20, body.Width, 18),
-            ModernHudTheme.TextWhite, 12f, Alpha);
+        // The line wraps inside the body, its last part where a single line stands.
+        var lines = Friends.MessengerWindowBase.WrapText(message, 12f, body.Width - 16).ToList();
+        for (var i = 0; i < lines.Count; i++)
+            PlayerShopUi.DrawTextCentered(sb, lines[i],
+                new Rectangle(body.X, body.Y + body.Height / 2 - 20 - (lines.Count - 1 - i) * 18, body.Width, 18),
+                ModernHudTheme.TextWhite, 12f, Alpha);
         PlayerShopUi.DrawTextCentered(sb, "Alliances are not supported",
             new Rectangle(body.X, body.Y + body.Height / 2 + 4, body.Width, 16),
             ModernHudTheme.TextGray, 11f, Alpha);
