@@ -19,9 +19,11 @@ internal sealed partial class World
         Item.Create(14, 1), Item.Create(14, 4), Item.Create(14, 13), // Healing Potion, Mana Potion, Jewel of Bless
         Item.Create(12, 36), // Thunder Wings
         // Items of the client's option tables: an excellent Knight Blade, a Dragon Helm of an ancient set, a Serpent
-        // Staff with a harmony option and a Dawnsteel Blade with its 380 option.
+        // Staff with a harmony option and a Dawnsteel Blade with its 380 option; a Leather Helm and Leather Boots of
+        // the second ancient set, light enough for a new Dark Knight, Magic Gladiator or Dark Lord to wear both.
         Item.Create(0, 13, level: 9, skill: true, luck: true, optionLevel: 2, excellent: 0x3F),
         Item.Create(7, 1, level: 5, ancientSet: 0x11),
+        Item.Create(7, 5, ancientSet: 0x02), Item.Create(11, 5, ancientSet: 0x02),
         Item.Create(5, 2, level: 6, harmony: 0x16),
         Item.Create(0, 24, option380: 0x80),
     ]);
