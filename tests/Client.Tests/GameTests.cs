@@ -164,7 +164,6 @@ public class GameTests(GameFixture fixture)
         _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 9, 0x19, 0, 16, high, low, high, low });
         _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 7, 0x07, 1, high, low, 8 });
         Assert.True(fixture.RunUntil(() => Shown("SpearSkillOrbitEffect") && !Shown("ReleaseEffect")), "the release did not pass");
-        Assert.True(Shown("SpearSkillOrbitEffect"), "the release took the barrier off");
         _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 7, 0x07, 0, high, low, 8 });
         Assert.True(fixture.RunUntil(() => !Shown("SpearSkillOrbitEffect")), "the barrier outlived its buff");
     }

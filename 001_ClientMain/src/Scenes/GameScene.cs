@@ -128,7 +128,7 @@ namespace Client.Main.Scenes
             Controls.Add(PauseMenu);
         }
 
-        /// <summary>The bar at the bottom of the screen with the skill hotbar.</summary>
+        /// <summary>The bar at the bottom of the screen: the skill hotbar, the orbs and gauges, the experience and the window buttons.</summary>
         public ModernBottomHud ModernHud { get; }
 
         public FriendListWindow FriendList { get; }
@@ -432,7 +432,7 @@ namespace Client.Main.Scenes
                 }
             }
 
-            // A click on an NPC talks to it; on a player with an open shop, asks for the shop.
+            // A click on an NPC talks to it; on a player with an open shop, asks for the shop; on a monster, hits it.
             if (game.UiMouseState.LeftButton == ButtonState.Pressed && game.PrevUiMouseState.LeftButton == ButtonState.Released && !IsMouseInputConsumed && !IsPointerOverUi
                 && World.PickWalker((game.UiMouseState.Position.ToVector2() * Main.Controls.UI.UiScaler.Scale).ToPoint()) is { } clicked)
             {
