@@ -279,7 +279,7 @@ namespace Client.Main.Controls.UI.Game.Friends
             {
                 string line = sender.Length > 0 ? $"{sender}: {text}" : text;
                 // Lines wrap at 292 - 20 = 272 pixels.
-                foreach (string wrapped in WrapText(line, TextSize, LogLocal.Width - PickerRowHeight))
+                foreach (string wrapped in PlayerShopUi.WrapText(line, TextSize, LogLocal.Width - PickerRowHeight))
                 {
                     _lines.Add((wrapped, color));
                 }

@@ -170,7 +170,7 @@ public sealed class LetterReadWindow : MessengerWindowBase
         PlayerShopUi.DrawPanel(sb, body, ModernHudTheme.BgDarkest, Alpha);
         var text = _letter?.Message ?? "Loading...";
         int y = body.Y + 8;
-        foreach (var line in WrapText(text, 12f, body.Width - 16))
+        foreach (var line in PlayerShopUi.WrapText(text, 12f, body.Width - 16))
         {
             if (y > body.Bottom - 16)
                 break;

@@ -95,36 +95,6 @@ public abstract class MessengerWindowBase : UIControl
 
     private const int ScrollBarWidth = 5;
 
-    /// <summary>Breaks text into lines no wider than <paramref name="maxWidth"/> at spaces (a longer word is cut).</summary>
-    internal static IEnumerable<string> WrapText(string text, float textSize, int maxWidth)
-    {
-        var line = string.Empty;
-        foreach (var word in (text ?? string.Empty).Split(' '))
-        {
-            var candidate = line.Length == 0 ? word : line + " " + word;
-            if (PlayerShopUi.Measure(candidate, textSize).X <= maxWidth)
-            {
-                line = candidate;
-                continue;
-            }
-
-            if (line.Length > 0)
-                yield return line;
-            line = word;
-            while (line.Length > 1 && PlayerShopUi.Measure(line, textSize).X > maxWidth)
-            {
-                int cut = line.Length - 1;
-                while (cut > 1 && PlayerShopUi.Measure(line[..cut], textSize).X > maxWidth)
-                    cut--;
-                yield return line[..cut];
-                line = line[cut..];
-            }
-        }
-
-        if (line.Length > 0)
-            yield return line;
-    }
-
     public override void Update(GameTime gameTime)
     {
         if (!Visible || Status != GameControlStatus.Ready)

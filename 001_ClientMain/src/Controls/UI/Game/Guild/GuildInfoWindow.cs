@@ -644,7 +644,7 @@ public sealed class GuildInfoWindow : UIControl
             : "Alliance: " + guild.AllianceName;
 
         // The line wraps inside the body, its last part where a single line stands.
-        var lines = Friends.MessengerWindowBase.WrapText(message, 12f, body.Width - 16).ToList();
+        var lines = PlayerShopUi.WrapText(message, 12f, body.Width - 16).ToList();
         for (var i = 0; i < lines.Count; i++)
             PlayerShopUi.DrawTextCentered(sb, lines[i],
                 new Rectangle(body.X, body.Y + body.Height / 2 - 20 - (lines.Count - 1 - i) * 18, body.Width, 18),

@@ -295,6 +295,36 @@ internal static class PlayerShopUi
         return "...";
     }
 
+    /// <summary>Breaks text into lines no wider than <paramref name="maxWidth"/> at spaces (a longer word is cut).</summary>
+    public static IEnumerable<string> WrapText(string text, float textSize, int maxWidth)
+    {
+        var line = string.Empty;
+        foreach (var word in (text ?? string.Empty).Split(' '))
+        {
+            var candidate = line.Length == 0 ? word : line + " " + word;
+            if (Measure(candidate, textSize).X <= maxWidth)
+            {
+                line = candidate;
+                continue;
+            }
+
+            if (line.Length > 0)
+                yield return line;
+            line = word;
+            while (line.Length > 1 && Measure(line, textSize).X > maxWidth)
+            {
+                int cut = line.Length - 1;
+                while (cut > 1 && Measure(line[..cut], textSize).X > maxWidth)
+                    cut--;
+                yield return line[..cut];
+                line = line[cut..];
+            }
+        }
+
+        if (line.Length > 0)
+            yield return line;
+    }
+
     /// <summary>Ornate window frame.</summary>
     public static void DrawWindow(SpriteBatch sb, Rectangle rect, float alpha) =>
         OrnateDraw.Window(sb, rect, alpha);
