@@ -46,18 +46,24 @@ public abstract class PipelinedStage
 public abstract class PipelinedEncryptorBase : PipelinedStage, IPipelinedEncryptor
 {
     private readonly Pipe _pipe = new();
+    private readonly Lazy<PipeWriter> _writer;
 
-    protected PipelinedEncryptorBase(PipeWriter target) => _ = PumpAsync(_pipe.Reader, target);
+    /// <summary>The pump starts at the first use of <see cref="Writer"/>, once the subclass is fully built.</summary>
+    protected PipelinedEncryptorBase(PipeWriter target)
+        => _writer = new(() => { _ = PumpAsync(_pipe.Reader, target); return _pipe.Writer; });
 
-    public PipeWriter Writer => _pipe.Writer;
+    public PipeWriter Writer => _writer.Value;
 }
 
 /// <summary>A decrypting stage behind <c>source</c>.</summary>
 public abstract class PipelinedDecryptorBase : PipelinedStage, IPipelinedDecryptor
 {
     private readonly Pipe _pipe = new();
+    private readonly Lazy<PipeReader> _reader;
 
-    protected PipelinedDecryptorBase(PipeReader source) => _ = PumpAsync(source, _pipe.Writer);
+    /// <summary>The pump starts at the first use of <see cref="Reader"/>, once the subclass is fully built.</summary>
+    protected PipelinedDecryptorBase(PipeReader source)
+        => _reader = new(() => { _ = PumpAsync(source, _pipe.Writer); return _pipe.Reader; });
 
-    public PipeReader Reader => _pipe.Reader;
+    public PipeReader Reader => _reader.Value;
 }
