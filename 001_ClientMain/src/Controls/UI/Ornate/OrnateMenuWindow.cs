@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Client.Main.Controllers;
+using Client.Main.Controls.UI.Game.Inventory;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
@@ -81,7 +82,12 @@ public sealed class OrnateMenuWindow : OrnateWindowControl
         var info = InfoLine?.Invoke();
         if (!string.IsNullOrEmpty(info))
         {
-            OrnateDraw.TextCentered(sb, info, At(0, 42, frame.Width, 24), 13f, OrnateStyle.TextMuted, alpha);
+            // The line wraps inside the window, its lines centred where a single line stands.
+            var lines = PlayerShopUi.WrapText(info, 13f, frame.Width - 48).ToList();
+            for (var i = 0; i < lines.Count; i++)
+            {
+                OrnateDraw.TextCentered(sb, lines[i], At(0, 42 + (2 * i - lines.Count + 1) * 8, frame.Width, 24), 13f, OrnateStyle.TextMuted, alpha);
+            }
         }
 
         // The hovered entry is drawn last so its highlight paints over its neighbours. While busy,
