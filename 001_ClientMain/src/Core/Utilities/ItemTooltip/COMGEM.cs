@@ -181,7 +181,7 @@ public static class COMGEM
     {
         var result = CheckOneItem(p);
         // An even code marks a single jewel, which counts as 0.
-        if ((result % 2) == 0)
+        if (result == NOGEM || (result % 2) == 0)
         {
             return 0;
         }
