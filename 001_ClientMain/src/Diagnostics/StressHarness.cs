@@ -768,12 +768,12 @@ public static class StressHarness
                 // 1024.
                 if (_typeIndex >= 0 && _count > 0)
                 {
-                    Inject(BuildDespawnPacket(_count));
+                    InjectDespawn(_count, FirstMonsterId);
                 }
 
                 if (_typeIndex >= 0 && PlayerCount > 0)
                 {
-                    Inject(BuildDespawnPacket(PlayerCount, FirstPlayerId));
+                    InjectDespawn(PlayerCount, FirstPlayerId);
                 }
 
                 // Spawn, Warmup, Measure and Despawn repeat once per type. The same id ranges are
@@ -2600,6 +2600,15 @@ public static class StressHarness
         target[0] = (byte)((group << 4) | (number >> 8 & 0x0F));
         target[1] = (byte)number;
         target[2] = (byte)((glow << 4) | (excellent ? 0x08 : 0) | (ancient ? 0x04 : 0));
+    }
+
+    // Removes a run of consecutive ids in packets of at most 125 ids each.
+    private static void InjectDespawn(int count, ushort firstId)
+    {
+        for (var start = 0; start < count; start += 125)
+        {
+            Inject(BuildDespawnPacket(Math.Min(125, count - start), (ushort)(firstId + start)));
+        }
     }
 
     // Object removal packet for a run of consecutive ids.
