@@ -172,7 +172,7 @@ internal sealed class RageBuffAuraEffect : SourceSkillEffectBase
                 else if (smoke.Alpha < 0.7f) smoke.Alpha += factor * (MuGame.Random.Next(5) + 2) * 0.1f;
                 else smoke.Alpha = 0.7f;
 
-                if (smoke.Alpha < 0.1f) dead = true;
+                if (smoke.LifeTime < 10 && smoke.Alpha < 0.1f) dead = true;
                 smoke.Scale += (MuGame.Random.Next(3) + 6) * 0.01f * factor;
                 smoke.Position.Z += smoke.Gravity * factor;
                 // Shifts the smoke by how far the caster moved since the last tick, then rebases,
