@@ -40,6 +40,7 @@ internal sealed class ExpansionOfWizardryEffect : SourceSkillEffectBase
         public float Scale;
         public float AngleZ;
         public int PKKey;
+        public float KeyLevel;  // unrounded PKKey, so fractional steps accumulate
         public float LifeTime;
     }
 
@@ -202,12 +203,14 @@ internal sealed class ExpansionOfWizardryEffect : SourceSkillEffectBase
             {
                 // At factor 1, PKKey climbs to 11 over LifeTime 30..20, holds, then drops to 1
                 // over LifeTime 10..1. The drawn light is RingLight times PKKey * 0.1.
-                r.PKKey = (int)(r.PKKey + factor);
+                r.KeyLevel += factor;
             }
             else if (r.LifeTime <= 10f)
             {
-                r.PKKey = (int)(r.PKKey - factor);
+                r.KeyLevel -= factor;
             }
+
+            r.PKKey = (int)r.KeyLevel;
 
             r.LifeTime -= factor;
             if (r.LifeTime <= 0f)
