@@ -145,14 +145,11 @@ internal sealed class FireBallEffect : SourceSkillEffectBase
                     // and the explosion come only from here.
                     _ballPosition.Z = floorZ;
                     for (int i = 0; i < 6; i++)
-                        if (FpsCheck(1, factor)) SpawnStone(_ballPosition, _ballAngle);
-                    if (FpsCheck(1, factor))
-                    {
-                        _explosionLive = true;
-                        _explosionLifeTime = 20f;
-                        _explosionPosition = _ballPosition + new Vector3(0f, 0f, 80f);
-                        SoundController.Instance.PlayBuffer(ExplosionSound);
-                    }
+                        SpawnStone(_ballPosition, _ballAngle);
+                    _explosionLive = true;
+                    _explosionLifeTime = 20f;
+                    _explosionPosition = _ballPosition + new Vector3(0f, 0f, 80f);
+                    SoundController.Instance.PlayBuffer(ExplosionSound);
                     _ballLive = false;
                 }
                 else
