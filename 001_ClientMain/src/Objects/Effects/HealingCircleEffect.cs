@@ -80,7 +80,7 @@ internal sealed class HealingCircleEffect : SourceSkillEffectBase
         }
 
         // Elements home on the owner while it is alive, otherwise on the centre captured at start.
-        var target = (OwnerAlive ? _owner.WorldPosition.Translation : _center) + new Vector3(0f, 0f, 120f * factor);
+        var target = (OwnerAlive ? _owner.WorldPosition.Translation : _center) + new Vector3(0f, 0f, 120f);
         for (var i = 0; i < _healings.Length; i++)
         {
             ref var healing = ref _healings[i];
