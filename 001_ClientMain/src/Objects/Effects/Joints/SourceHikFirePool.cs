@@ -107,9 +107,9 @@ namespace Client.Main.Objects.Effects.Joints
                         fire.Alpha = 1.0f;
                     }
 
-                    // Checked after the alpha update. The first Move must lift alpha from 0 to at
-                    // least 0.1, or the fire is dropped.
-                    if (fire.Alpha < 0.1f)
+                    // Checked after the alpha update. Only a fading fire is dropped once alpha is
+                    // under 0.1.
+                    if (fire.Alpha < 0.1f && fire.LifeTime < (fire.Kind == Hik1 ? 15.0f : 10.0f))
                     {
                         drop = true;
                     }
