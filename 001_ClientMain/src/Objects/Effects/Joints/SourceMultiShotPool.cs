@@ -143,7 +143,7 @@ internal sealed class SourceMultiShotPool
                 r.Live = false;
                 _live--;
             }
-            else if (r.Animating && totalFrames > 1)
+            else if (!r.Animating && totalFrames > 1)
             {
                 // Wrapping keeps the fraction; with 12 keys, frame 12.4 becomes 0.4.
                 r.Frame += factor / 6f; // 4 render fps (RenderFrame 0.25)
