@@ -14,15 +14,16 @@ internal sealed class SourceTerrainLights
     private readonly DynamicLight[] _lights;
     private readonly bool[] _registered;
     /// <summary>
-    /// One terrain is kept for every slot.
+    /// The terrain each slot's light is registered with.
     /// </summary>
-    private TerrainControl _terrain;
+    private readonly TerrainControl[] _terrains;
 
     public SourceTerrainLights(WorldObject owner, int slots)
     {
         _owner = owner;
         _lights = new DynamicLight[slots];
         _registered = new bool[slots];
+        _terrains = new TerrainControl[slots];
     }
 
     /// <summary>
@@ -41,11 +42,11 @@ internal sealed class SourceTerrainLights
         light8.Intensity = 1f;
         // The light is re-added only when it is unregistered or the terrain changed, so calling
         // Set every frame adds no duplicate entries.
-        if (!_registered[slot] || !ReferenceEquals(_terrain, terrain))
+        if (!_registered[slot] || !ReferenceEquals(_terrains[slot], terrain))
         {
             // The light is taken off the old terrain before it moves to the new one.
-            if (_registered[slot]) _terrain?.RemoveDynamicLight(light8);
-            _terrain = terrain;
+            if (_registered[slot]) _terrains[slot]?.RemoveDynamicLight(light8);
+            _terrains[slot] = terrain;
             terrain.AddDynamicLight(light8);
             _registered[slot] = true;
         }
@@ -56,7 +57,7 @@ internal sealed class SourceTerrainLights
     {
         // The DynamicLight object is kept so the next Set can reuse it.
         if ((uint)slot >= (uint)_lights.Length || !_registered[slot]) return;
-        _terrain?.RemoveDynamicLight(_lights[slot]);
+        _terrains[slot]?.RemoveDynamicLight(_lights[slot]);
         _registered[slot] = false;
     }
 
