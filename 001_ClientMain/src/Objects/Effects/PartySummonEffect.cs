@@ -162,7 +162,7 @@ internal sealed class PartySummonEffect : SourceSkillEffectBase
 
     private void MoveFlares(float factor)
     {
-        var decay = 0.98f + (0.02f - factor);
+        var decay = MathF.Pow(0.98f, factor);
         for (var i = 0; i < this._flares.Length; i++)
         {
             ref var flare = ref this._flares[i];
