@@ -325,7 +325,7 @@ namespace Client.Main.Objects.Effects.RageFighter
             }
             else
             {
-                _delayLife -= factor;
+                _delayLife = MathF.Max(_delayLife - factor, 2f);
             }
         }
 
