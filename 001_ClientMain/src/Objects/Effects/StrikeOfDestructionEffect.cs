@@ -145,7 +145,7 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
             Live = true,
             LifeTime = 40f,
             Light = new Vector3(1.2f, 1.2f, 1.2f),
-            Position = new Vector3(_startPosition.X, _startPosition.Y, 150f),
+            Position = new Vector3(_startPosition.X, _startPosition.Y, _startPosition.Z + 150f),
         };
     }
 
