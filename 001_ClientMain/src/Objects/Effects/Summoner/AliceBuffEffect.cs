@@ -160,8 +160,7 @@ namespace Client.Main.Objects.Effects.Summoner
 
             if (this.TargetAlive)
             {
-                var speedFactor = FPSCounter.Instance.FPS_ANIMATION_FACTOR;
-                var zPosition = new Vector3(0, 0, 100 * speedFactor);
+                var zPosition = new Vector3(0, 0, 100);
                 var center = this._target.WorldPosition.Translation + zPosition;
                 this._rings[0] = new Ring
                 {
@@ -210,7 +209,7 @@ namespace Client.Main.Objects.Effects.Summoner
                     continue;
                 }
 
-                ring.Position = this._target.WorldPosition.Translation + new Vector3(0, 0, 100 * factor);
+                ring.Position = this._target.WorldPosition.Translation + new Vector3(0, 0, 100);
                 // With 0.05 per tick, ring 0 fades in over its first 14 ticks (LifeTime 34 to 21)
                 // to about 0.7. It then fades out and is killed by Alpha < 0 around LifeTime 6,
                 // before LifeTime runs out.
