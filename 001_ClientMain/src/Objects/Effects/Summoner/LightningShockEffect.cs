@@ -159,7 +159,7 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
         if (_orb.Z < TerrainHeight(_orb))
         {
             _orbAlive = false;
-            if (FPSCounter.Instance.RandFPSCheck(1)) StartImpact(factor);
+            StartImpact(factor);
         }
         else
         {
