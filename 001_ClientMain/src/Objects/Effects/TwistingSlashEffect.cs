@@ -302,7 +302,7 @@ internal sealed class TwistingSlashEffect : SourceSkillEffectBase
                     MathHelper.ToRadians(wheel.Angle.X),
                     MathHelper.ToRadians(90f),
                     MathHelper.ToRadians(wheel.Angle.Z + wheel.Direction2));
-                var drawPosition = wheel.Position + new Vector3(0, 0, 100f * frameFactor);
+                var drawPosition = wheel.Position + new Vector3(0, 0, 100f);
                 // Terrain light is added to 1, so the copies never go darker than unlit; without
                 // terrain they draw at 1.
                 var light = (World?.Terrain?.EvaluateTerrainLight(drawPosition.X, drawPosition.Y) ?? Vector3.Zero) + Vector3.One;
