@@ -91,23 +91,13 @@ internal sealed class CometfallEffect : SourceSkillEffectBase
                 // The bomb lands: stones, a ring and a burst spawn where it fell.
                 blast.Position.Z = ground;
                 for (int j = 0; j < 6; j++)
-                {
-                    // A stone needs both checks to pass, so each impact yields at most six stones.
-                    if (FpsCheck(1, factor) && FpsCheck(1, factor))
-                        _stones.Spawn(blast.Position, BlastAngle, Vector3.One);
-                }
+                    _stones.Spawn(blast.Position, BlastAngle, Vector3.One);
                 // The ring and burst sit 80 units above the impact point.
                 var at = blast.Position + new Vector3(0f, 0f, 80f);
-                // Rings and explosions use the slot of the bomb that spawned them. A failed check
-                // leaves that slot empty for this impact, because the bomb is retired below either
-                // way.
-                if (FpsCheck(1, factor))
-                    _rings[i] = new Burst { Live = true, Position = at, LifeTime = 20f };
-                if (FpsCheck(1, factor))
-                {
-                    _explosions[i] = new Burst { Live = true, Position = at, LifeTime = 20f };
-                    SoundController.Instance.PlayBuffer(ExplosionSound);
-                }
+                // Rings and explosions use the slot of the bomb that spawned them.
+                _rings[i] = new Burst { Live = true, Position = at, LifeTime = 20f };
+                _explosions[i] = new Burst { Live = true, Position = at, LifeTime = 20f };
+                SoundController.Instance.PlayBuffer(ExplosionSound);
                 // Retiring the bomb here makes its impact spawn run only once.
                 blast.Live = false;
                 continue;

@@ -333,8 +333,8 @@ namespace Client.Main.Objects.Effects
                     {
                         positions[i].Z = TerrainHeight(positions[i]) + 3f;
                         var tailAngle = new Vector3(0, 0, angle + 270);
-                        if (FpsCheck(1, factor)) SpawnModel(Kind.Quake7, positions[i], tailAngle, 1f);
-                        if (FpsCheck(1, factor)) SpawnModel(Kind.Quake8, positions[i], tailAngle, 1f);
+                        SpawnModel(Kind.Quake7, positions[i], tailAngle, 1f);
+                        SpawnModel(Kind.Quake8, positions[i], tailAngle, 1f);
                     }
                 }
 
@@ -389,7 +389,7 @@ namespace Client.Main.Objects.Effects
                         m.BlendMeshLight = 1.5f;
                         m.Scale = 0.5f;
                         m.LifeTime = 15;
-                        m.Position.Z -= 15 * SourceJointMath.FrameFactor;
+                        m.Position.Z -= 15;
                         break;
                     case Kind.Tail:
                         m.LifeTime = 6;

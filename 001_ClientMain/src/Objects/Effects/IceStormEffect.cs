@@ -145,31 +145,24 @@ internal sealed class IceStormEffect : SourceSkillEffectBase
                 // Impact effects are raised 50 units above the point where the flake crossed the
                 // ground.
                 var impact = flake.Position + new Vector3(0f, 0f, 50f);
-                if (FpsCheck(1, factor))
-                {
-                    // Scale ranges from 2.0 to 2.775.
-                    Spawn(Kind.Smoke11, impact, new Vector3(0.24f, 0.28f, 0.8f), ((MuGame.Random.Next(32) + 80) * 0.025f));
-                }
+                // Scale ranges from 2.0 to 2.775.
+                Spawn(Kind.Smoke11, impact, new Vector3(0.24f, 0.28f, 0.8f), ((MuGame.Random.Next(32) + 80) * 0.025f));
 
-                if (FpsCheck(5, factor) && FpsCheck(1, factor))
+                if (MuGame.Random.Next(5) == 0)
                 {
                     SpawnShard(impact);
                 }
 
-                if (FpsCheck(1, factor))
+                // The crystal reuses slot i, so each flake owns at most one crystal.
+                _crystals[i] = new Crystal
                 {
-                    // The crystal reuses slot i, so each flake owns at most one crystal. If this
-                    // check fails, the flake still dies below and leaves no crystal.
-                    _crystals[i] = new Crystal
-                    {
-                        Live = true,
-                        Position = impact,
-                        Light = flake.Light,
-                        BlendMeshLight = 1f,
-                        LifeTime = 20f,
-                        PlaySound = flake.PKKey == 1,
-                    };
-                }
+                    Live = true,
+                    Position = impact,
+                    Light = flake.Light,
+                    BlendMeshLight = 1f,
+                    LifeTime = 20f,
+                    PlaySound = flake.PKKey == 1,
+                };
 
                 flake.Live = false;
             }

@@ -136,10 +136,7 @@ internal sealed class StunCastEffect : SourceSkillEffectBase
                 // This is copied before the clamp. Only its Z is replaced, set 30 above the
                 // clamped bolt, to serve as the smoke origin.
                 var thunderEnd = bolt.Position;
-                if (FpsCheck(1, factor))
-                {
-                    _thunders.Spawn(bolt.Position, bolt.Position, bolt.Angle, 4, 60f, 20f, 60f, 10, new Vector3(0.5f, 0.5f, 1.0f));
-                }
+                _thunders.Spawn(bolt.Position, bolt.Position, bolt.Angle, 4, 60f, 20f, 60f, 10, new Vector3(0.5f, 0.5f, 1.0f));
 
                 if (bolt.Direction.Z <= 0f)
                 {
@@ -148,10 +145,7 @@ internal sealed class StunCastEffect : SourceSkillEffectBase
 
                 bolt.Position.Z = terrainHeight + 5f;
                 thunderEnd.Z = bolt.Position.Z + 30f;
-                if (FpsCheck(1, factor))
-                {
-                    SpawnSmoke(thunderEnd, bolt.Angle);
-                }
+                SpawnSmoke(thunderEnd, bolt.Angle);
             }
 
             bolt.Trail.PushAxisY(bolt.Position, bolt.Angle, bolt.Scale);

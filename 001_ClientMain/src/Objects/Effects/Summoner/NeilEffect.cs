@@ -158,10 +158,7 @@ internal sealed class NeilEffect : SummonBookEffectBase
             _skill = 1;
             // Level indexes the three-entry model arrays, so SummonLevel must stay within 0..2.
             for (var level = 0; level <= SummonLevel; level++)
-            {
-                if (FPSCounter.Instance.RandFPSCheck(1))
-                    AddPart(false, level, target, 1);
-            }
+                AddPart(false, level, target, 1);
         }
 
         if (_frame > 10 && _skill == 1)
@@ -170,13 +167,9 @@ internal sealed class NeilEffect : SummonBookEffectBase
             // This adds one extra ground mark near the creature: 60 units along local -Y, turned
             // by the current yaw, always using model 0.
             var spot = _position + SourceJointMath.Rotate(new Vector3(0, -60, 0), new Vector3(0, 0, _yaw));
-            if (FPSCounter.Instance.RandFPSCheck(1))
-                AddPart(true, 0, spot, 0);
+            AddPart(true, 0, spot, 0);
             for (var level = 0; level <= SummonLevel; level++)
-            {
-                if (FPSCounter.Instance.RandFPSCheck(1))
-                    AddPart(true, level, target, 0);
-            }
+                AddPart(true, level, target, 0);
 
             SoundController.Instance.PlayBuffer(RequiemSound);
         }
