@@ -59,7 +59,7 @@ internal sealed class DeathStabEffect : SourceSkillEffectBase
     /// A value of -1 means the sound has not played yet.
     /// </summary>
     private int _lastAttackEffectTime = -1;
-    private int _hurt;
+    private float _hurt;
 
     public DeathStabEffect(WalkerObject caster, WalkerObject target)
         : base(caster, 0, 0, 2048)
@@ -223,9 +223,7 @@ internal sealed class DeathStabEffect : SourceSkillEffectBase
             }
         }
 
-        // The cast truncates, so the counter drops by at least 1 whenever factor has a fraction.
-        // For example, 35 - 0.5 gives 34.
-        _hurt = Math.Max(0, (int)(_hurt - factor));
+        _hurt = Math.Max(0f, _hurt - factor);
         if (_hurt == 0)
         {
             ReleaseHurt();
