@@ -216,9 +216,8 @@ internal sealed class AliceDebuffEffect(WalkerObject target, AliceDebuffEffect.K
         // after about 38 units, before its life ends.
         particle.LifeTime = 60 + MuGame.Random.Next(10);
         particle.Scale = (MuGame.Random.Next(32) + 50) * 0.02f;
-        // The horizontal offset is -20 to 19 and the height offset is 0 to 39, each scaled by
-        // factor.
-        particle.Position = position + new Vector3((MuGame.Random.Next(40) - 20) * factor, (MuGame.Random.Next(40) - 20) * factor, MuGame.Random.Next(40) * factor);
+        // The horizontal offset is -20 to 19 and the height offset is 0 to 39.
+        particle.Position = position + new Vector3(MuGame.Random.Next(40) - 20, MuGame.Random.Next(40) - 20, MuGame.Random.Next(40));
         particle.Gravity = (MuGame.Random.Next(10) + 20) * 0.1f;
         particle.Light = _light;
     }

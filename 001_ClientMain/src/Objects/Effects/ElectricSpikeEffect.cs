@@ -60,7 +60,7 @@ internal sealed class ElectricSpikeEffect : SourceSkillEffectBase
             }
         }
 
-        start.Z += 150f * SourceJointMath.FrameFactor;
+        start.Z += 150f;
         for (int i = 0; i < JointCount; i++)
         {
             Joint joint = this._joints[i];

@@ -51,7 +51,7 @@ internal sealed class EnergyBallEffect : SourceSkillEffectBase
         // The ball moves 60 units per unit of factor along the rotated −Y axis, so a full 20-unit
         // flight covers about 1200 units.
         _ballStep = SourceJointMath.Rotate(new Vector3(0f, -60f, 0f), _ballAngle);
-        _ballPosition = casterPosition + new Vector3(0f, 0f, 100f * SourceJointMath.FrameFactor);
+        _ballPosition = casterPosition + new Vector3(0f, 0f, 100f);
         _ballLifeTime = 20f;
 
         PlayUnmappedSound(SkillId, SoundPath);

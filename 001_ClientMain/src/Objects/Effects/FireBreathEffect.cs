@@ -52,10 +52,7 @@ internal sealed class FireBreathEffect : SourceSkillEffectBase
         _shotAngle = new Vector3(0f, 0f, CasterYawDegrees);
         _shotLive = true;
         _shotLifeTime = 10f;
-        // Only this offset is scaled by SourceJointMath.FrameFactor; the fan offsets below are
-        // not.
-        _shotPosition = start + SourceJointMath.Rotate(new Vector3(0f, -20f, 50f), _shotAngle)
-            * SourceJointMath.FrameFactor;
+        _shotPosition = start + SourceJointMath.Rotate(new Vector3(0f, -20f, 50f), _shotAngle);
         // Two fans, placed left and right of the caster, 60 up.
         SpawnSparkFan(start + SourceJointMath.Rotate(new Vector3(-20f, -20f, 60f), _shotAngle));
         SpawnSparkFan(start + SourceJointMath.Rotate(new Vector3(30f, -20f, 60f), _shotAngle));

@@ -110,7 +110,7 @@ internal sealed class ForceJointSkillEffect : SourceSkillEffectBase
 
             this._pierLive = true;
             this._pierPosition = this.CasterPosition;
-            this._pierPosition.Z -= 20f * SourceJointMath.FrameFactor;
+            this._pierPosition.Z -= 20f;
             this._pierAngle = new Vector3(0f, 0f, this.CasterYawDegrees);
             this._pierVelocity = 50f;
             this._pierLife = 20f;

@@ -127,7 +127,7 @@ internal sealed class LanceEffect : SourceSkillEffectBase
         if (TargetAlive)
         {
             _startPosition = _target.WorldPosition.Translation;
-            _startPosition.Z += 150f * factor;
+            _startPosition.Z += 150f;
         }
 
         for (int i = 0; i < _javelins.Length; i++)

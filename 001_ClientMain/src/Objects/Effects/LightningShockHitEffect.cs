@@ -50,7 +50,7 @@ namespace Client.Main.Objects.Effects
 
         protected override void OnStart()
         {
-            _position = _positionAtInsertion + Vector3.UnitZ * (10f * FPSCounter.Instance.FPS_ANIMATION_FACTOR);
+            _position = _positionAtInsertion + Vector3.UnitZ * 10f;
             for (var i = 0; i < _cracks.Length; i++)
             {
                 var crackScale = 0.5f + MuGame.Random.Next(4) * 0.1f;
@@ -104,9 +104,8 @@ namespace Client.Main.Objects.Effects
             if (FPSCounter.Instance.RandFPSCheck() && TryAllocate(out var smokeIndex))
             {
                 var scale = (MuGame.Random.Next(32) + 80) * 0.01f;
-                // The offset scales with factor: X and Y fall in -32..31 and Z in 32..95, each
-                // multiplied by factor.
-                var position = _positionAtInsertion + new Vector3((MuGame.Random.Next(64) - 32) * factor, (MuGame.Random.Next(64) - 32) * factor, (MuGame.Random.Next(64) + 32) * factor);
+                // X and Y fall in -32..31 and Z in 32..95.
+                var position = _positionAtInsertion + new Vector3(MuGame.Random.Next(64) - 32, MuGame.Random.Next(64) - 32, MuGame.Random.Next(64) + 32);
                 var angle = new Vector3(MuGame.Random.Next(90) - 45, MathHelper.ToDegrees(_angleAtInsertion.Y), MuGame.Random.Next(360));
                 _particles[smokeIndex] = new Particle { Kind = ParticleKind.Smoke58, Position = position, Angle = angle, Velocity = new Vector3(0f, -(MuGame.Random.Next(8) + 40), 0f), Scale = scale, Life = 50f, Light = Vector3.UnitX };
             }

@@ -183,7 +183,7 @@ internal sealed class PlasmaStormEffect : SourceSkillEffectBase
             12 => new Vector3(1F, 0.6F, 0.6F),
             _ => new Vector3(0.7F, 0.7F, 1F),
         };
-        joint.Start = start + (Vector3.UnitZ * (150F * SourceJointMath.FrameFactor));
+        joint.Start = start + (Vector3.UnitZ * 150F);
         joint.TargetPosition = new Vector3(80F, -180F, 0F);
         joint.Position = joint.Start + SourceJointMath.Rotate(new Vector3(0F, 0F, 80F), joint.TargetPosition);
         joint.Velocity = -3F;

@@ -283,7 +283,7 @@ namespace Client.Main.Objects.Effects
             // with the caster's yaw.
             var position = _casterForImpact.WorldPosition.Translation
                            + SourceJointMath.Rotate(new Vector3(-10f, -30f, 0f), angleVec);
-            position.Z += 130f * SourceJointMath.FrameFactor;
+            position.Z += 130f;
 
             // Shiny / Orora use worldTime * 0.08 as angle.
             float baseAngleDeg = (float)(FPSCounter.Instance.WorldTime * 0.08);

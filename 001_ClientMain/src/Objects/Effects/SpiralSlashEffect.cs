@@ -199,9 +199,9 @@ internal sealed class SpiralSlashEffect : SourceSkillEffectBase
                     }
 
                     joint.TurnSpeed = MathF.Min(15f, joint.TurnSpeed);
-                    // Rebuilt from the start point at distance 200 * factor, so the head sweeps
-                    // around the start instead of drifting.
-                    joint.Position = joint.StartPosition + SourceJointMath.Rotate(new Vector3(0f, -joint.Velocity * factor, 0f), joint.HeadAngle);
+                    // Rebuilt from the start point at distance 200, so the head sweeps around the
+                    // start instead of drifting.
+                    joint.Position = joint.StartPosition + SourceJointMath.Rotate(new Vector3(0f, -joint.Velocity, 0f), joint.HeadAngle);
                     joint.Trail.Push(joint.Position, joint.HeadAngle, JointScale);
                     // When the trail is full, the remaining steps stop; velocity returns to 200 on
                     // the next tick.

@@ -101,8 +101,8 @@ internal sealed class SourceThunderPool
                 // a sub-4 thunder jumps right onto its target
                 thunder.Position = thunder.TargetPosition;
                 thunder.HasSprite = true;
-                // The spark sits 30*factor above the target at scale (8..15)*0.2 = 1.6..3.0.
-                thunder.SpritePosition = thunder.TargetPosition + Vector3.UnitZ * (30f * factor);
+                // The spark sits 30 above the target at scale (8..15)*0.2 = 1.6..3.0.
+                thunder.SpritePosition = thunder.TargetPosition + Vector3.UnitZ * 30f;
                 thunder.SpriteScale = (MuGame.Random.Next(8) + 8) * 0.2f;
                 thunder.SpriteRotation = MuGame.Random.Next(360);
             }

@@ -295,7 +295,7 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
         _shockStart = drawDirection * 30f;
         // The wave starts five steps ahead of the ghost point. TickShock then moves it back by
         // _shockStart each tick.
-        _shockPosition = ghostPos + (_shockStart * 5f * factor);
+        _shockPosition = ghostPos + (_shockStart * 5f);
 
         // Only one shard is spawned per strike, in the first free slot.
         for (var i = 0; i < _damages.Length; i++)

@@ -336,9 +336,9 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
                     _windPositions[sub] = _dummyPosition;
                 }
 
-                // The position is rebuilt from the bone every tick, so this is a lift of 20 ×
-                // factor above the bone, not a climb that builds up.
-                _windPositions[sub].Z += 20f * factor;
+                // The position is rebuilt from the bone every tick, so this is a lift of 20 above
+                // the bone, not a climb that builds up.
+                _windPositions[sub].Z += 20f;
                 _windValid[sub] = true;
             }
 

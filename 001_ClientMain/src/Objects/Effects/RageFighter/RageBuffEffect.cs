@@ -538,7 +538,6 @@ internal sealed class RageBuffEffect : SourceSkillEffectBase
     {
         var terrain = this.World?.Terrain;
         var time = FPSCounter.Instance.WorldTime;
-        var frameFactor = SourceJointMath.FrameFactor;
 
         // The glyphs and the cloud ring, both on the ground.
         if (this._magicLife > 0f &&
@@ -621,8 +620,8 @@ internal sealed class RageBuffEffect : SourceSkillEffectBase
                 }
 
                 var position = this._origin;
-                // The raise grows with the wisp's scale and is scaled by the frame factor.
-                position.Z += MonoFrameRaise * mono.Scale * frameFactor;
+                // The raise grows with the wisp's scale.
+                position.Z += MonoFrameRaise * mono.Scale;
 
                 // The full texture, stretched 0.9 wide and 1.1 tall per unit of scale.
                 this.Batch.AddSpriteRegion(

@@ -167,9 +167,8 @@ protected override void OnTick(float factor)
             if (IsPresent(this._target))
             {
                 var position = this.CasterPosition;
-                // The start height scales with factor, for example 100 units above the caster at
-                // factor 1.
-                position.Z += 100f * factor;
+                // The orb starts 100 units above the caster.
+                position.Z += 100f;
                 // The caster angle is converted to degrees. Angles set later from Random.Next(360)
                 // are degrees too, so orb and particle angles stay in one unit.
                 this.SpawnOrb(0, position, ToDegrees(this.Caster.Angle), Vector3.One);

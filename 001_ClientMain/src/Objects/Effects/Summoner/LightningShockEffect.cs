@@ -71,9 +71,8 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
     protected override void OnStart()
     {
         _yaw = MathHelper.ToDegrees(_initialAngle.Z);
-        // Start height is 280 units above the caster, scaled by the animation factor.
-        _orb = _initialPosition + Vector3.UnitZ * 280f *
-            FPSCounter.Instance.FPS_ANIMATION_FACTOR;
+        // Start height is 280 units above the caster.
+        _orb = _initialPosition + Vector3.UnitZ * 280f;
         PlayUnmappedSound(230, "Sound/lightning_shock.wav");
     }
 
@@ -177,8 +176,8 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
         _impactLife = 12f;
         _flashLife = 10f;
         _markLife = _crackLife = 20f;
-        // Crack models sit 10 units above the terrain plus a further 10 * factor.
-        _crackPosition = new Vector3(_orb.X, _orb.Y, TerrainHeight(_orb) + 10f + 10f * factor);
+        // Crack models sit 20 units above the terrain.
+        _crackPosition = new Vector3(_orb.X, _orb.Y, TerrainHeight(_orb) + 20f);
         for (int i = 0; i < _marks.Length; i++)
             _marks[i] = _orb + SourceJointMath.Rotate(new Vector3(0f, 150f, 0f), new Vector3(0f, 0f, _yaw + i * 72f));
         for (int i = 0; i < _cracks.Length; i++)
