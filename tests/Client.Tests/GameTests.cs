@@ -220,6 +220,33 @@ public class GameTests(GameFixture fixture)
     }
 
     [Fact]
+    public void MeteorsExplodeWhereTheyLandAndTheWizardryRingsLightUpAtTheGamesFrameRate()
+    {
+        // The game draws 60 frames a second, so each tick is under one of the 25 reference frames the effects count in.
+        var scene = fixture.EnterGame("meteor");
+        var world = scene.World;
+        Assert.True(fixture.RunUntil(() => world.Objects.OfType<MonsterObject>().Any()), "no monster");
+        var monster = world.Objects.OfType<MonsterObject>().First();
+        byte high = (byte)(scene.Hero.NetworkId >> 8), low = (byte)scene.Hero.NetworkId;
+        object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
+        List<WorldObject> Effects(string name) => world.Objects.Where(o => o.GetType().Name == name).ToList();
+
+        // C1 19: six meteors (skill 2) of the hero on the monster; each one explodes where it lands.
+        for (int i = 0; i < 6; i++)
+            _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 9, 0x19, 0, 2, high, low, (byte)(monster.NetworkId >> 8), (byte)monster.NetworkId });
+        Assert.True(fixture.RunUntil(() => Effects("FireBallEffect").Count == 6), "no meteors");
+        var meteors = Effects("FireBallEffect");
+        var exploded = new HashSet<WorldObject>();
+        fixture.RunUntil(() => { exploded.UnionWith(meteors.Where(m => (bool)Field(m, "_explosionLive"))); return exploded.Count == 6; });
+        Assert.Equal(6, exploded.Count);
+
+        // Skill 233, Expansion of Wizardry: a ring's light key climbs towards 11 in its first ten reference frames.
+        _ = MuGame.Network.InjectPacketForDiagnosticsAsync(new byte[] { 0xC1, 9, 0x19, 0, 233, high, low, 0, 0 });
+        Assert.True(fixture.RunUntil(() => Effects("ExpansionOfWizardryEffect").Any(e => ((Array)Field(e, "_rings")).Cast<object>()
+            .Any(r => (int)r.GetType().GetField("PKKey")!.GetValue(r)! >= 5))), "the rings stayed dark");
+    }
+
+    [Fact]
     public void WornItemsDressTheHeroAndThePlayersInView()
     {
         var scene = fixture.EnterGame("dresser");
