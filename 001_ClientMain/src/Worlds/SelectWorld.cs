@@ -1,6 +1,6 @@
 using Client.Main.Controls;
 using Client.Main.Objects;
-using Client.Main.Objects.Worlds.SelectWrold;
+using Client.Main.Objects.Worlds.SelectWorld;
 using Microsoft.Xna.Framework;
 
 namespace Client.Main.Worlds

@@ -6,7 +6,7 @@ using Client.Main.Models;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-namespace Client.Main.Objects.Worlds.SelectWrold;
+namespace Client.Main.Objects.Worlds.SelectWorld;
 
 /// <summary>
 /// The pool's water: every terrain water tile inside the given area, drawn with the scene water effect's

@@ -2,7 +2,7 @@ using Client.Main.Content;
 using Client.Main.Graphics;
 using Client.Main.Models;
 
-namespace Client.Main.Objects.Worlds.SelectWrold;
+namespace Client.Main.Objects.Worlds.SelectWorld;
 
 public class SkyObject : ModelObject
 {

@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Client.Data;
 
-namespace Client.Main.Objects.Worlds.SelectWrold;
+namespace Client.Main.Objects.Worlds.SelectWorld;
 
 /// <summary>
 /// What a waterfall leaves behind: spray along its lip and mist rising along its edge.

@@ -4,7 +4,7 @@ using Client.Main.Objects.Effects.Scene;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-namespace Client.Main.Objects.Worlds.SelectWrold;
+namespace Client.Main.Objects.Worlds.SelectWorld;
 
 /// <summary>
 /// Fireflies and sparks share one pool of 230 particles. SubType tells them apart.

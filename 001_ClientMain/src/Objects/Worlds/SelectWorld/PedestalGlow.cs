@@ -3,7 +3,7 @@ using Client.Main.Graphics;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
-namespace Client.Main.Objects.Worlds.SelectWrold;
+namespace Client.Main.Objects.Worlds.SelectWorld;
 
 /// <summary>
 /// A pulsing pedestal made of three textured discs and one camera-facing beam, added over the scene
