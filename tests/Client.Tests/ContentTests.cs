@@ -27,7 +27,7 @@ public class ContentTests(GameFixture fixture)
             }
 
             Assert.Null(fixture.Await(BMDLoader.Instance.Prepare("Skill/Missing01.bmd")));
-            Assert.False(fixture.Await(BMDLoader.Instance.AssestExist("Skill/Missing01.bmd")));
+            Assert.False(fixture.Await(BMDLoader.Instance.AssetExist("Skill/Missing01.bmd")));
             Assert.Null(fixture.Await(TextureLoader.Instance.PrepareAndGetTexture("Effect/missing.jpg")));
             fixture.Await(SoundController.Instance.PreloadSoundAsync("Sound/missing.wav").ContinueWith(_ => true));
             SoundController.Instance.PlayBuffer("Sound/missing.wav");

@@ -17,7 +17,7 @@ namespace Client.Main.Content
         public static BMDLoader Instance { get; } = new();
 
         /// <summary>Whether the model file exists (the name keeps its original spelling).</summary>
-        public Task<bool> AssestExist(string path) => Task.FromResult(DataFiles.Resolve(path) != null);
+        public Task<bool> AssetExist(string path) => Task.FromResult(DataFiles.Resolve(path) != null);
 
         public Task<BMD> Prepare(string path, string texturePath = null)
         {

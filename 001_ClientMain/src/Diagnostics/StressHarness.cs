@@ -660,7 +660,7 @@ public static class StressHarness
                     // first pass get it too.
                     foreach (var monster in shotMatchWorld.Objects.GetSnapshotArray().OfType<Client.Main.Objects.MonsterObject>())
                     {
-                        monster.UpdateHealthFractions(0.65f);
+                        monster.UpdateHealthFraction(0.65f);
                     }
                 }
 

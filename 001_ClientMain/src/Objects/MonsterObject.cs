@@ -26,7 +26,7 @@ namespace Client.Main.Objects
         protected override int IdleAction => IsDead ? (int)MonsterActionType.Die : (int)MonsterActionType.Stop1;
         protected override int WalkAction => (int)MonsterActionType.Walk;
 
-        public void UpdateHealthFractions(float healthFraction) => HealthFraction = Math.Clamp(healthFraction, 0f, 1f);
+        public void UpdateHealthFraction(float healthFraction) => HealthFraction = Math.Clamp(healthFraction, 0f, 1f);
 
         public override async Task LoadContent()
         {

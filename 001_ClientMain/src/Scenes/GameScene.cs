@@ -362,7 +362,7 @@ namespace Client.Main.Scenes
         {
             if (World != null && World.TryGetWalkerById(id, out var walker) && walker is MonsterObject monster)
             {
-                monster.UpdateHealthFractions(healthLeft);
+                monster.UpdateHealthFraction(healthLeft);
                 _logger.LogInformation("Monster {Id} is hit: {Health:P0} health left.", id, monster.HealthFraction);
             }
         });

@@ -95,7 +95,7 @@ internal sealed class ChaoticDiseierEffect : SourceSkillEffectBase
                 continue;
             }
 
-            var remaining = SourceJointMath.MoveHumming(ref streak.Position, ref streak.Angle, destination, 14f, factor);
+            var remaining = SourceJointMath.MoveHoming(ref streak.Position, ref streak.Angle, destination, 14f, factor);
             streak.Position += SourceJointMath.Rotate(new Vector3(0f, -streak.Velocity * factor, 0f), streak.Angle);
             streak.Velocity += 2.5f * factor;
             // A little wobble keeps the streaks chaotic.

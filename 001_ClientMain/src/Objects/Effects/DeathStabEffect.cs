@@ -451,7 +451,7 @@ internal sealed class DeathStabEffect : SourceSkillEffectBase
             thunder.LifeTime = 1f;
             thunder.Trail = PrepareTrail(thunder.Trail, SourceJointMath.ScaledMaxTails(3));
             thunder.Trail.Push(from, angle, 20f);
-            SourceJointMath.MoveHumming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, 360f, SourceJointMath.FrameFactor);
+            SourceJointMath.MoveHoming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, 360f, SourceJointMath.FrameFactor);
             return true;
         }
 
@@ -475,7 +475,7 @@ internal sealed class DeathStabEffect : SourceSkillEffectBase
             var tails = thunder.Trail.MaxTails;
             for (var tail = 0; tail < tails; tail++)
             {
-                SourceJointMath.MoveHumming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, MuGame.Random.Next(100) + 50, factor);
+                SourceJointMath.MoveHoming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, MuGame.Random.Next(100) + 50, factor);
                 SourceJointMath.AngleBasis(
                     new Vector3(
                         thunder.Angle.X + ((MuGame.Random.Next(100) + 20) * factor),

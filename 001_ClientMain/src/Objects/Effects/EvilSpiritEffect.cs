@@ -149,7 +149,7 @@ internal sealed class EvilSpiritEffect : SourceSkillEffectBase
             // Horizontal tracking target: 80 above the caster.
             s.TargetPosition = casterPosition + new Vector3(0f, 0f, 80f);
 
-            SourceJointMath.MoveHumming(
+            SourceJointMath.MoveHoming(
                 ref s.Position,
                 ref s.Angle,
                 s.TargetPosition,

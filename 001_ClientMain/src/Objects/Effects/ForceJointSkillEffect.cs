@@ -205,7 +205,7 @@ internal sealed class ForceJointSkillEffect : SourceSkillEffectBase
         if (this.TargetAlive)
         {
             // TargetAlive has just confirmed _target is non-null.
-            SourceJointMath.MoveHumming(ref this._pierPosition, ref this._pierAngle, this._target!.WorldPosition.Translation, this._pierVelocity, factor);
+            SourceJointMath.MoveHoming(ref this._pierPosition, ref this._pierAngle, this._target!.WorldPosition.Translation, this._pierVelocity, factor);
             this._pierVelocity += 2.4f * factor;
             this._pierPosition += SourceJointMath.Rotate(new Vector3(0f, -40f, 0f), this._pierAngle) * factor;
             // Forces are spawned only while the whole part of the remaining life is a multiple of

@@ -164,7 +164,7 @@ internal sealed class GiganticStormEffect : SourceSkillEffectBase
             // 43.5 units for velocities 20 to 29.
             for (var t = thunder.Trail.MaxTails; t > 0; t--)
             {
-                var distance = SourceJointMath.MoveHumming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, 50f, factor);
+                var distance = SourceJointMath.MoveHoming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, 50f, factor);
                 // Roll jitter is (-512..511) / Scale × factor, so larger bolts wobble less. At
                 // scale 10 it is up to ±51.2° per unit factor; at 49.9 it is about ±10.3°.
                 var roll = new Vector3(

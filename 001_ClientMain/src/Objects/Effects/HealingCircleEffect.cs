@@ -92,7 +92,7 @@ internal sealed class HealingCircleEffect : SourceSkillEffectBase
             SourceJointMath.AngleBasis(healing.Angle, out var right, out var up, out var dir);
             healing.Position += -up * (healing.Velocity * factor);
             healing.Velocity += factor * 4f;
-            SourceJointMath.MoveHumming(ref healing.Position, ref healing.Angle, target, 10f, factor);
+            SourceJointMath.MoveHoming(ref healing.Position, ref healing.Angle, target, 10f, factor);
 
             // Light ramps up as life runs out: 0 at spawn (life 12) and 1.2 at life 0.
             var value = (12f - healing.LifeTime) * 0.1f;

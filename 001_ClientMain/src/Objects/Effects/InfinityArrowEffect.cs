@@ -216,7 +216,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
             {
                 flare.Velocity = MathF.Min(flare.Velocity + (factor * 5f), 30f);
                 float previousZ = flare.Angle.Z;
-                float distance = SourceJointMath.MoveHumming(ref flare.Position, ref flare.Angle, chestPosition, flare.Velocity, factor);
+                float distance = SourceJointMath.MoveHoming(ref flare.Position, ref flare.Angle, chestPosition, flare.Velocity, factor);
                 // Brakes a fast flare that is within 70 units of the chest and turned more than 20
                 // degrees this tick.
                 if (distance <= 70f && MathF.Abs(previousZ - flare.Angle.Z) > 20f && flare.Velocity >= 20f)

@@ -146,7 +146,7 @@ internal sealed class LanceEffect : SourceSkillEffectBase
                 {
                     // Homing starts only below 20 life units; within 100 units the javelin snaps
                     // onto the target point and swells, so the spear sticks there.
-                    if (SourceJointMath.MoveHumming(ref j.Position, ref j.HeadAngle, _startPosition, j.Velocity, factor) < 100f)
+                    if (SourceJointMath.MoveHoming(ref j.Position, ref j.HeadAngle, _startPosition, j.Velocity, factor) < 100f)
                     {
                         j.Position = _startPosition;
                         j.Scale += 0.04f * factor;

@@ -322,7 +322,7 @@ internal sealed class NovaChargeEffect : SourceSkillEffectBase
             // and 6, and fades below 6.
             if (healing.LifeTime > 10.0f)
             {
-                SourceJointMath.MoveHumming(
+                SourceJointMath.MoveHoming(
                     ref healing.Position,
                     ref healing.Angle,
                     healing.TargetPosition,

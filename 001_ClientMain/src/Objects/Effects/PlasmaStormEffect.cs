@@ -236,7 +236,7 @@ internal sealed class PlasmaStormEffect : SourceSkillEffectBase
             }
 
             var distance = Vector3.Distance(joint.Position, joint.TargetPosition);
-            SourceJointMath.MoveHumming(ref joint.Position, ref joint.Angle, joint.TargetPosition, 50F, factor);
+            SourceJointMath.MoveHoming(ref joint.Position, ref joint.Angle, joint.TargetPosition, 50F, factor);
             // Jitter is ±512/scale degrees: ±5.12 at scale 100 and ±6.4 at scale 80.
             var random = new Vector3((MuGame.Random.Next(1024) - 512) / joint.Scale, 0F, (MuGame.Random.Next(1024) - 512) / joint.Scale);
             angle = joint.Angle + random;

@@ -246,14 +246,14 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
             int count = thunder.Trail.MaxTails;
             for (int j = 0; j < count; j++)
             {
-                float remaining = SourceJointMath.MoveHumming(ref thunder.Position, ref thunder.Angle, stormHead, ThunderVelocity, factor);
+                float remaining = SourceJointMath.MoveHoming(ref thunder.Position, ref thunder.Angle, stormHead, ThunderVelocity, factor);
                 // Adds random jitter of up to ±51.2 degrees times factor on pitch and yaw.
                 SourceJointMath.AngleBasis(new Vector3(
                     thunder.Angle.X + (MuGame.Random.Next(1024) - 512) / 10f * factor,
                     thunder.Angle.Y,
                     thunder.Angle.Z + (MuGame.Random.Next(1024) - 512) / 10f * factor), out Vector3 wanderX, out Vector3 wanderY, out Vector3 wanderZ);
                 thunder.Trail.Push(thunder.Position, wanderX, wanderZ, 10f);
-                // The sub-steps end early once MoveHumming returns less than 75.
+                // The sub-steps end early once MoveHoming returns less than 75.
                 if (remaining < 75f)
                 {
                     break;

@@ -63,7 +63,7 @@ public sealed class ItemAddOptionInfo
     /// </summary>
     /// <param name="type">The type.</param>
     /// <returns>ItemAddOption.</returns>
-    public ItemAddOption GetItemAddOtioninfo(int type)
+    public ItemAddOption GetItemAddOptionInfo(int type)
     {
         // Type numbers outside 0..8191 return the default value instead of throwing.
         if (type is < 0 or >= 8192)
@@ -79,9 +79,9 @@ public sealed class ItemAddOptionInfo
     /// </summary>
     /// <param name="outtextlist">The outtextlist.</param>
     /// <param name="type">Item type.</param>
-    public void GetItemAddOtioninfoText(List<string> outtextlist, int type)
+    public void GetItemAddOptionInfoText(List<string> outtextlist, int type)
     {
-        var iteminfo = this.GetItemAddOtioninfo(type);
+        var iteminfo = this.GetItemAddOptionInfo(type);
 
         // Exactly two entries are always added, one per option slot, so list positions stay paired
         // with the slots.

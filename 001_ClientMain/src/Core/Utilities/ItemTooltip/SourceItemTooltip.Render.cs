@@ -380,7 +380,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
             if (!ip.option_380)
                 return;
             var texts = new List<string>();
-            g_pItemAddOptioninfo.GetItemAddOtioninfoText(texts, ip.Type);
+            g_pItemAddOptioninfo.GetItemAddOptionInfoText(texts, ip.Type);
             bool first = true;
             foreach (string text in texts)
             {
@@ -391,7 +391,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                 first = false;
                 AddText(text, SourceConstants.TEXT_COLOR_PURPLE, false);
             }
-            uint time = g_pItemAddOptioninfo.GetItemAddOtioninfo(ip.Type).m_Time;
+            uint time = g_pItemAddOptioninfo.GetItemAddOptionInfo(ip.Type).m_Time;
             if (!first && time > 0)
                 AddLine(SourceConstants.TEXT_COLOR_PURPLE, false, GlobalText[3042], g_StringTime(time, true));
         }

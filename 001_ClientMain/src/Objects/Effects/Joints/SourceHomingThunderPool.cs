@@ -202,7 +202,7 @@ namespace Client.Main.Objects.Effects.Joints
                 // up to MaxTails points.
                 for (var step = 0; step < tails; step++)
                 {
-                    var remaining = SourceJointMath.MoveHumming(
+                    var remaining = SourceJointMath.MoveHoming(
                         ref thunder.Position,
                         ref thunder.Angle,
                         thunder.TargetPosition,

@@ -43,7 +43,7 @@ public static class SourceJointMath
     /// most <paramref name="speed"/> × <paramref name="factor"/> degrees and returns the distance
     /// left. Callers move the position along the new angle themselves.
     /// </summary>
-    public static float MoveHumming(ref Vector3 position, ref Vector3 angle, Vector3 target, float speed, float factor)
+    public static float MoveHoming(ref Vector3 position, ref Vector3 angle, Vector3 target, float speed, float factor)
     {
         var delta = target - position;
         float flat = new Vector2(delta.X, delta.Y).Length();

@@ -64,7 +64,7 @@ internal sealed class SourceMultiShotPool
         {
             // A missing asset leaves that renderer null; its rings still take slots and age but
             // are never drawn.
-            if (!await Client.Main.Content.BMDLoader.Instance.AssestExist(Paths[t]))
+            if (!await Client.Main.Content.BMDLoader.Instance.AssetExist(Paths[t]))
                 continue;
             var renderer = new SourceModelRenderer(Paths[t])
             {

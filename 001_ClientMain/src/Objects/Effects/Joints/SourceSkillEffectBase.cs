@@ -153,7 +153,7 @@ internal abstract class SourceSkillEffectBase : EffectObject
     protected async Task<SourceModelRenderer?> LoadModel(string path, int blendMesh = -2, int hiddenMesh = -1)
     {
         // Returns null both when the asset is absent and when loading into the world fails.
-        if (!await BMDLoader.Instance.AssestExist(path))
+        if (!await BMDLoader.Instance.AssetExist(path))
         {
             return null;
         }

@@ -117,12 +117,12 @@ internal sealed class SourceThunderPool
                 {
                     // Sub 4 homes on a point 300 units below its target.
                     var point = new Vector3(thunder.TargetPosition.X, thunder.TargetPosition.Y, thunder.TargetPosition.Z - 300f);
-                    distance = SourceJointMath.MoveHumming(ref thunder.Position, ref thunder.Angle, point, -10f, factor);
+                    distance = SourceJointMath.MoveHoming(ref thunder.Position, ref thunder.Angle, point, -10f, factor);
                     steerAngle = new Vector3(thunder.Angle.X + (MuGame.Random.Next(64) - 32) * factor, thunder.Angle.Y, thunder.Angle.Z);
                 }
                 else
                 {
-                    distance = SourceJointMath.MoveHumming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, 50f, factor);
+                    distance = SourceJointMath.MoveHoming(ref thunder.Position, ref thunder.Angle, thunder.TargetPosition, 50f, factor);
                     // Jitter is (-512..511)/Scale degrees, so larger strikes wiggle less; Scale 64
                     // gives about ±8.
                     steerAngle = new Vector3(

@@ -137,7 +137,7 @@ internal sealed class DragonRoarEffect : SourceSkillEffectBase
 
     private async Task<SourceModelRenderer?> LoadMasked(string path, int mask)
     {
-        if (!await BMDLoader.Instance.AssestExist(path))
+        if (!await BMDLoader.Instance.AssetExist(path))
         {
             return null;
         }

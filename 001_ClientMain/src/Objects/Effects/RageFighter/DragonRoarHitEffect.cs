@@ -130,7 +130,7 @@ namespace Client.Main.Objects.Effects.RageFighter
             }
 
             // Core swirl mesh drawn with the volcano_core texture.
-            if (await BMDLoader.Instance.AssestExist(VolcanoPath))
+            if (await BMDLoader.Instance.AssetExist(VolcanoPath))
             {
                 var core = new SourceModelRenderer(VolcanoPath, -2, -1, true)
                 {

@@ -69,7 +69,7 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
 
     protected override async Task LoadEffectContent()
     {
-        if (await BMDLoader.Instance.AssestExist(DummyPath))
+        if (await BMDLoader.Instance.AssetExist(DummyPath))
         {
             var dummy = new SourceModelRenderer(DummyPath, -2, -1, true) { AnimationSpeed = 0f };
             if (await dummy.LoadInto(this.World))

@@ -84,7 +84,7 @@ public abstract class LegacySkillEffect : EffectObject
     protected async Task<SkillFxModelRenderer?> LoadModel(string path, bool bright, int blendMesh = -1)
     {
         // Returns null when there is no world or the asset is missing; callers must handle null.
-        if (World == null || !await BMDLoader.Instance.AssestExist(path))
+        if (World == null || !await BMDLoader.Instance.AssetExist(path))
         {
             return null;
         }

@@ -11,7 +11,7 @@ namespace Client.Main.Objects.Effects.Summoner
     /// Alice support buff (sleep/blind/thorns/berserker).
     ///
     /// Release: a magic ground ring at the caster's feet plus two elshildring rings
-    /// over the target that grow and spin, spawning healing joints that hum toward
+    /// over the target that grow and spin, spawning healing joints that home toward
     /// the rings. Berserker also plays a shout sound.
     /// </summary>
     internal sealed class AliceBuffEffect : AliceSkillEffectBase
@@ -41,7 +41,7 @@ namespace Client.Main.Objects.Effects.Summoner
 
         /// <summary>
         /// Joint slot in the shared pool. A null Owner marks the slot free. Ring indexes the
-        /// owner's _rings, and the joint hums toward that ring's position.
+        /// owner's _rings, and the joint homes toward that ring's position.
         /// </summary>
         private struct Healing
         {
@@ -314,11 +314,11 @@ namespace Client.Main.Objects.Effects.Summoner
                 }
 
                 SourceJointMath.AngleBasis(joint.Angle, out var right, out var forward, out var up);
-                // Speed along -forward grows by 4 per tick, while MoveHumming turns the joint
+                // Speed along -forward grows by 4 per tick, while MoveHoming turns the joint
                 // toward its ring.
                 joint.Position += -forward * (joint.Velocity * factor);
                 joint.Velocity += factor * 4;
-                SourceJointMath.MoveHumming(ref joint.Position, ref joint.Angle, this._rings[joint.Ring].Position, 10, factor);
+                SourceJointMath.MoveHoming(ref joint.Position, ref joint.Angle, this._rings[joint.Ring].Position, 10, factor);
                 joint.Light *= fadeRate;
                 joint.Trail.Push(joint.Position, right, up, 5);
 

@@ -414,7 +414,7 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
             {
                 var translation = _target.WorldPosition.Translation;
                 translation.Z = joint.TargetZ;
-                SourceJointMath.MoveHumming(ref joint.Position, ref joint.Angle, translation, joint.Velocity, factor);
+                SourceJointMath.MoveHoming(ref joint.Position, ref joint.Angle, translation, joint.Velocity, factor);
                 joint.Velocity += 2f * factor;
                 if (joint.Life < 10f)
                 {
@@ -435,7 +435,7 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
                 {
                     joint.Velocity = Math.Min(30f, joint.Velocity + (5f * factor));
                     var before = joint.Angle.Z;
-                    var remaining = SourceJointMath.MoveHumming(ref joint.Position, ref joint.Angle, Caster.WorldPosition.Translation + Vector3.UnitZ * 120f, joint.Velocity, factor);
+                    var remaining = SourceJointMath.MoveHoming(ref joint.Position, ref joint.Angle, Caster.WorldPosition.Translation + Vector3.UnitZ * 120f, joint.Velocity, factor);
 
                     // Arrival within 35 units plays the sound, leaves a flare for this tick, and
                     // frees the slot.

@@ -222,11 +222,11 @@ internal sealed class LagulEffect : SummonBookEffectBase
             else
             {
                 SourceJointMath.AngleBasis(s.Angle, out _, out var forward, out _);
-                // Steps 10 units per tick along the negative forward axis. MoveHumming then turns
+                // Steps 10 units per tick along the negative forward axis. MoveHoming then turns
                 // the spirit toward a point raised above the target.
                 s.Position += -forward * (10f * factor);
                 var target = TargetCorner + new Vector3(0f, 0f, 80f);
-                SourceJointMath.MoveHumming(ref s.Position, ref s.Angle, target, 5f, factor);
+                SourceJointMath.MoveHoming(ref s.Position, ref s.Angle, target, 5f, factor);
 
                 s.Direction.X += (MuGame.Random.Next(32) - 16) * 0.2f * factor;
                 s.Direction.Z += (MuGame.Random.Next(32) - 16) * 0.8f * factor;
