@@ -93,7 +93,7 @@ public sealed class MiniGameScoreWindow : MessengerWindowBase
         var name = listRect.X + 34;
         var score = listRect.X + 140;
         var experience = listRect.X + 210;
-        var money = listRect.X + ButtonY;
+        var money = listRect.X + 290;
         PlayerShopUi.DrawText(sb, "#", new Vector2(rank, headerRect.Y + 3), ModernHudTheme.TextGold, 11f, Alpha, true);
         PlayerShopUi.DrawText(sb, "Name", new Vector2(name, headerRect.Y + 3), ModernHudTheme.TextGold, 11f, Alpha, true);
         PlayerShopUi.DrawText(sb, "Score", new Vector2(score, headerRect.Y + 3), ModernHudTheme.TextGold, 11f, Alpha, true);

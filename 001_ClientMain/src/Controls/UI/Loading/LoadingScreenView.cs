@@ -331,7 +331,7 @@ public sealed class LoadingScreenView : UIControl
             float plateScale = OrnateDraw.Measure(pipes, OrnateStyle.ProgressFrame, frame, scale).Scale;
             // The inset scales with the plate, so the fill keeps clear of the end caps at any bar
             // width. The extra pixel adds a margin past the rounded cap edge.
-            int inset = (int)MathF.Round(0.0605f * pipes.Width * plateScale) + 1;
+            int inset = (int)MathF.Round(OrnateStyle.ProgressChannelInset * pipes.Width * plateScale) + 1;
             content = new Rectangle(frame.X + inset, frame.Y + 1, frame.Width - (inset * 2), frame.Height - 2);
             OrnateDraw.Plate(sb, pipes, OrnateStyle.ProgressFrame, frame, false, Color.White * a, 1f);
         }

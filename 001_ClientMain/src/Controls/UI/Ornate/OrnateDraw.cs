@@ -112,7 +112,7 @@ public static class OrnateDraw
         // Draw order matters: each later layer paints over the earlier ones.
         SoftShadow(sb, rect, alpha);
 
-        Tiled(sb, OrnateAssets.Background, rect, 192, alpha, new Color(14, 16, 22));
+        Tiled(sb, OrnateAssets.Background, rect, OrnateStyle.BackgroundTile, alpha, new Color(14, 16, 22));
 
         UiDrawHelper.DrawVerticalGradient(sb,
 
@@ -128,7 +128,7 @@ public static class OrnateDraw
 
         Border(sb, rect, alpha);
 
-        Corners(sb, rect, 76, alpha);
+        Corners(sb, rect, OrnateStyle.CornerSize, alpha);
     }
 
     public static void SoftShadow(SpriteBatch sb, Rectangle rect, float alpha, int spread = 18, int offsetY = 6)
@@ -231,8 +231,8 @@ public static class OrnateDraw
 
         // Offset by the PNG's transparent margins so the artwork lands in the corners.
 
-        var left = (int)System.MathF.Round(rect.X + 3.5f - 0.15625f * size);
-        var top = (int)System.MathF.Round(rect.Y + 3.5f - 0.20253165f * height);
+        var left = (int)System.MathF.Round(rect.X + 3.5f - OrnateStyle.CornerBarX * size);
+        var top = (int)System.MathF.Round(rect.Y + 3.5f - OrnateStyle.CornerBarY * height);
         var right = (int)System.MathF.Round(rect.Right - 3.5f - 0.84375f * size);
         var bottom = (int)System.MathF.Round(rect.Bottom - 3.5f - 0.79746836f * height);
 
@@ -272,7 +272,7 @@ public static class OrnateDraw
 
             // Worked example: with a drawn width of 400 the band allows 224; a 250-pixel title
             // needs 290, so the stretch is 66 and the plate is 466 wide.
-            var stretch = System.Math.Max(0f, titleWidth + 40f - drawn * 0.56f);
+            var stretch = System.Math.Max(0f, titleWidth + 40f - drawn * OrnateStyle.TitleTextWidth);
 
             var width = (int)System.MathF.Round(drawn + stretch);
 
@@ -314,7 +314,7 @@ public static class OrnateDraw
 
         var srcWidth = tex.Width;
 
-        var keepSrc = (int)(srcWidth * 0.36f);
+        var keepSrc = (int)(srcWidth * OrnateStyle.DividerCenterFrom);
 
         var jewelSrc = (int)(srcWidth * 0.27999997f);
 

@@ -91,7 +91,7 @@ public static class OrnateItemUi
         if (frame != null)
         {
             // NineSlice further caps this corner size at half the slot's short side.
-            NineSlice(sb, frame, rect, 0.2f, Math.Min(rect.Width, rect.Height) < 50 ? 10 : 14, edge * alpha);
+            NineSlice(sb, frame, rect, OrnateStyle.EquipFrameMargin, Math.Min(rect.Width, rect.Height) < 50 ? 10 : 14, edge * alpha);
         }
         else
         {

@@ -63,7 +63,7 @@ public sealed class OrnateMenuWindow : OrnateWindowControl
             {
                 // Ids start at 10 so no entry ever equals ClickTracker.None (0). OnActivate
                 // subtracts the same offset.
-                return 10 + i;
+                return FirstHitId + i;
             }
         }
 
@@ -73,7 +73,7 @@ public sealed class OrnateMenuWindow : OrnateWindowControl
     protected override void OnActivate(int hit)
     {
         PlayClickSound();
-        _entries[hit - 10].OnClick?.Invoke();
+        _entries[hit - FirstHitId].OnClick?.Invoke();
     }
 
     protected override void DrawContent(SpriteBatch sb, float alpha)
@@ -95,7 +95,7 @@ public sealed class OrnateMenuWindow : OrnateWindowControl
         var hoverIndex = -1;
         for (var i = 0; i < _entries.Count; i++)
         {
-            if (!Busy && Clicks.IsHover(10 + i))
+            if (!Busy && Clicks.IsHover(FirstHitId + i))
             {
                 hoverIndex = i;
             }
@@ -120,7 +120,7 @@ public sealed class OrnateMenuWindow : OrnateWindowControl
     private void DrawEntry(SpriteBatch sb, int index, float alpha)
     {
         var entry = _entries[index];
-        var id = 10 + index;
+        var id = FirstHitId + index;
         var state = new WidgetState(Clicks.IsHover(id), Clicks.IsPressed(id), Disabled: Busy);
         OrnateWidgets.MenuButton(sb, ButtonBounds(index), entry.Label, entry.Icon, state, alpha, entry.Danger);
     }

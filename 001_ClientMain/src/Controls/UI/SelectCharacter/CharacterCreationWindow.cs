@@ -156,7 +156,7 @@ public sealed class CharacterCreationWindow : OrnateWindowControl
             }
         }
 
-        return 0;
+        return HitNone;
     }
 
     protected override void OnActivate(int hit)

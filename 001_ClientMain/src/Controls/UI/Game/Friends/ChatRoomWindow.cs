@@ -219,8 +219,8 @@ namespace Client.Main.Controls.UI.Game.Friends
         private void Invite(string name)
         {
             _pickerOpen = false;
-            CharacterService? chars = MuGame.Network?.GetCharacterService();
-            if (chars == null)
+            CharacterService? service = MuGame.Network?.GetCharacterService();
+            if (service == null)
             {
                 return;
             }
@@ -229,7 +229,7 @@ namespace Client.Main.Controls.UI.Game.Friends
             // windows.
             uint requestId = (uint)InviteIds.Next(1, int.MaxValue);
             _pendingInvites[requestId] = name;
-            chars.SendChatRoomInvitationAsync(name, _session.RoomId, requestId);
+            service.SendChatRoomInvitationAsync(name, _session.RoomId, requestId);
             AddLine(string.Empty, $"Inviting {name}...", ModernHudTheme.TextGray);
         }
 
@@ -279,7 +279,7 @@ namespace Client.Main.Controls.UI.Game.Friends
             {
                 string line = sender.Length > 0 ? $"{sender}: {text}" : text;
                 // Lines wrap at 292 - 20 = 272 pixels.
-                foreach (string wrapped in PlayerShopUi.WrapText(line, TextSize, LogLocal.Width - PickerRowHeight))
+                foreach (string wrapped in PlayerShopUi.WrapText(line, TextSize, LogLocal.Width - 20))
                 {
                     _lines.Add((wrapped, color));
                 }

@@ -558,7 +558,7 @@ public sealed class FriendListWindow : MessengerWindowBase
 
             PlayerShopUi.DrawText(
                 sb,
-                PlayerShopUi.Ellipsize(letter.Sender, 12f, subjectX - left - VisibleRows),
+                PlayerShopUi.Ellipsize(letter.Sender, 12f, subjectX - left - 12),
                 new Vector2(left + 6, row.Y + 3),
                 color,
                 12f,

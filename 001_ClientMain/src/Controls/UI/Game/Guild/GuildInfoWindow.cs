@@ -394,8 +394,8 @@ public sealed class GuildInfoWindow : UIControl
         if (!Visible || Status != GameControlStatus.Ready) return;
 
         var sb = GraphicsManager.Instance.Sprite;
-        var dot = GraphicsManager.Instance.Pixel;
-        if (sb is null || dot is null) return;
+        var pixel = GraphicsManager.Instance.Pixel;
+        if (sb is null || pixel is null) return;
 
         var guild = _guilds.OwnGuild;
 
@@ -500,10 +500,10 @@ public sealed class GuildInfoWindow : UIControl
         PlayerShopUi.DrawText(sb, PlayerShopUi.Ellipsize(guild?.Name ?? "Loading...", 16f, textWidth),
             new Vector2(infoX, mark.Y),
             ModernHudTheme.TextGold, 16f, Alpha);
-        // TabHeight is reused here as the 24-px gap below the name.
+        // The role line sits 24 px below the name.
         PlayerShopUi.DrawText(sb,
             GuildManager.GetRoleName(_guilds.OwnRole),
-            new Vector2(infoX, mark.Y + TabHeight),
+            new Vector2(infoX, mark.Y + 24),
             new Color(200, 255, 100), 12f, Alpha);
 
         var members = _guilds.GetMembers();
@@ -534,8 +534,8 @@ public sealed class GuildInfoWindow : UIControl
 
     private void DrawInfoLine(SpriteBatch sb, Rectangle body, ref int y, string label, string value, Color valueColor)
     {
-        var dot = GraphicsManager.Instance.Pixel;
-        sb.Draw(dot, new Rectangle(body.X + 10, y + 20, body.Width - 20, 1),
+        var pixel = GraphicsManager.Instance.Pixel;
+        sb.Draw(pixel, new Rectangle(body.X + 10, y + 20, body.Width - 20, 1),
             ModernHudTheme.BorderInner * 0.35f * Alpha);
         PlayerShopUi.DrawText(sb, label, new Vector2(body.X + 12, y), ModernHudTheme.TextGray, 12f, Alpha);
 
@@ -550,14 +550,14 @@ public sealed class GuildInfoWindow : UIControl
 
     private void DrawMembersTab(SpriteBatch sb, Rectangle body)
     {
-        var dot = GraphicsManager.Instance.Pixel;
+        var pixel = GraphicsManager.Instance.Pixel;
 
         // Column headers sit above the scrollbar so a full list does not cover them.
         const int nameX = 10;
         const int roleX = 108;
 
         var header = new Rectangle(body.X + 1, body.Y + 1, body.Width - 2, ListHeaderHeight - 1);
-        sb.Draw(dot, header, ModernHudTheme.BgMid * Alpha);
+        sb.Draw(pixel, header, ModernHudTheme.BgMid * Alpha);
         PlayerShopUi.DrawText(sb, "Name", new Vector2(body.X + nameX, header.Y + 3), ModernHudTheme.TextGold,
             11f, Alpha);
         PlayerShopUi.DrawText(sb, "Position", new Vector2(body.X + roleX, header.Y + 3), ModernHudTheme.TextGold,
@@ -585,15 +585,15 @@ public sealed class GuildInfoWindow : UIControl
             // row, so they stay put while scrolling.
             if (member.Name == _selectedMember)
             {
-                sb.Draw(dot, row, ModernHudTheme.Accent * 0.35f * Alpha);
+                sb.Draw(pixel, row, ModernHudTheme.Accent * 0.35f * Alpha);
             }
             else if (_hoveredRow == _scroll + i)
             {
-                sb.Draw(dot, row, Color.White * 0.06f * Alpha);
+                sb.Draw(pixel, row, Color.White * 0.06f * Alpha);
             }
             else if (i % 2 == 1)
             {
-                sb.Draw(dot, row, Color.White * 0.025f * Alpha);
+                sb.Draw(pixel, row, Color.White * 0.025f * Alpha);
             }
 
             var isSelf = member.Name == OwnName;
@@ -628,9 +628,9 @@ public sealed class GuildInfoWindow : UIControl
             var maxScroll = members.Count - VisibleRows;
             var thumbY = body.Y + ListHeaderHeight + (track - thumbHeight) * _scroll / Math.Max(1, maxScroll);
 
-            sb.Draw(dot, new Rectangle(body.Right - 4, body.Y + ListHeaderHeight, 2, track),
+            sb.Draw(pixel, new Rectangle(body.Right - 4, body.Y + ListHeaderHeight, 2, track),
                 ModernHudTheme.BorderInner * 0.4f * Alpha);
-            sb.Draw(dot, new Rectangle(body.Right - 5, thumbY, 4, thumbHeight),
+            sb.Draw(pixel, new Rectangle(body.Right - 5, thumbY, 4, thumbHeight),
                 ModernHudTheme.AccentBright * Alpha);
         }
 

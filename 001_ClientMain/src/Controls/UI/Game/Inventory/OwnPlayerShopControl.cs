@@ -42,14 +42,14 @@ public sealed class OwnPlayerShopControl : UIControl
     /// 272 wide by 4 × 34 tall: 8 columns and 4 rows of 34 px cells, matching the 8×4 search in
     /// TryFindFreeCell.
     /// </summary>
-    private static readonly Rectangle GridLocal = new(14, 108, 272, 4 * 34);
+    private static readonly Rectangle GridLocal = new(Pad, 108, 272, 4 * 34);
     /// <summary>
     /// The layout chains down from the grid: SummaryY = 244 + 10 = 254, EditorY = 284, ActionY =
     /// 346, WindowHeight = 390.
     /// </summary>
     private static readonly int SummaryY = GridLocal.Bottom + 10, EditorY = SummaryY + 30, ActionY = EditorY + 62, WindowHeight = ActionY + 44;
     private static readonly Rectangle CloseLocal = new(260, 10, 28, 28);
-    private static readonly Rectangle ActionLocal = new(14, ActionY, 272, 32);
+    private static readonly Rectangle ActionLocal = new(Pad, ActionY, 272, 32);
     private static readonly Rectangle ConfirmLocal = new(164, EditorY + 26, 54, 24);
     private static readonly Rectangle CancelLocal = new(224, EditorY + 26, 62, 24);
 
@@ -928,7 +928,7 @@ public sealed class OwnPlayerShopControl : UIControl
 
     private void DrawEditor(SpriteBatch spriteBatch, bool shopOpen)
     {
-        var panel = Translate(new Rectangle(10, EditorY, 280, TitleLabelY));
+        var panel = Translate(new Rectangle(10, EditorY, 280, 56));
         PlayerShopUi.DrawPanel(spriteBatch, panel, ModernHudTheme.BgDark, Alpha);
 
         bool statusVisible = _status != null && _gameTime != null && _gameTime.TotalGameTime.TotalSeconds < _statusUntil;

@@ -192,7 +192,7 @@ public class SkillSelectionPanel : UIControl, IUiTexturePreloadable
     private Rectangle At(Rectangle local) => new(
         DisplayRectangle.X + local.X, DisplayRectangle.Y + local.Y, local.Width, local.Height);
 
-    private Rectangle CloseRect => At(new Rectangle(ViewSize.X - 52, ContentGap, 32, 32));
+    private Rectangle CloseRect => At(new Rectangle(ViewSize.X - 52, 14, 32, 32));
 
     public override void Update(GameTime gameTime)
     {

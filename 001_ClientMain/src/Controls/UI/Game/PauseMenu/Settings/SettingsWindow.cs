@@ -166,7 +166,7 @@ internal sealed class SettingsWindow : OrnateWindowControl
             }
         }
 
-        return 0;
+        return HitNone;
     }
 
     private static bool IsRow(int hit) => hit >= HitRow;
@@ -327,7 +327,7 @@ internal sealed class SettingsWindow : OrnateWindowControl
         OrnateDraw.TextCentered(
             sb,
             "ESC  -  Back",
-            At(18, WindowHeight - 60, ContentX - 36, TabX),
+            At(18, WindowHeight - 60, ContentX - 36, 30),
             12f,
             OrnateStyle.TextMuted,
             a,
