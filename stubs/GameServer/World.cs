@@ -29,8 +29,8 @@ internal sealed partial class World
     private readonly List<ClientSession> _players = new();
     private readonly List<Monster> _monsters =
     [
-        new(100, 253, 133, 125, wanders: false),
-        new(101, 250, 137, 125, wanders: false),
+        new(100, MerchantType, 133, 125, wanders: false),
+        new(101, VaultKeeperType, 137, 125, wanders: false),
         new(102, 2, 140, 130, wanders: true),
         new(103, 3, 131, 133, wanders: true),
         new(104, 2, 142, 126, wanders: true),

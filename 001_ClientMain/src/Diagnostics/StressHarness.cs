@@ -840,9 +840,9 @@ public static class StressHarness
                 for (var i = 0; i < BackItemSets.Length; i++)
                 {
                     var set = BackItemSets[i];
-                    var x2 = (byte)(grassTile.X + (i % 3) - 1);
-                    var y2 = (byte)(grassTile.Y + (i / 3) + 1);
-                    Inject(BuildPlayerPacket((ushort)(FirstPlayerId + i), x2, y2, $"Grass{i}", set.Class, i, set.Slot0, set.Slot1, BackDirection));
+                    var x = (byte)(grassTile.X + (i % 3) - 1);
+                    var y = (byte)(grassTile.Y + (i / 3) + 1);
+                    Inject(BuildPlayerPacket((ushort)(FirstPlayerId + i), x, y, $"Grass{i}", set.Class, i, set.Slot0, set.Slot1, BackDirection));
                 }
             }
         }
@@ -1623,11 +1623,11 @@ public static class StressHarness
     private static readonly bool HudScene = Environment.GetEnvironmentVariable("MU_STRESS_HUD") == "1";
     private static int _hudShot;
     private static int _inventoryShot;
-    private static readonly int MU_TYPES_TOP = int.TryParse(Environment.GetEnvironmentVariable("MU_STRESS_TYPES_TOP"), out var bt) ? bt : 8;
+    private static readonly int MU_TYPES_TOP = int.TryParse(Environment.GetEnvironmentVariable("MU_STRESS_TYPES_TOP"), out var typesTop) ? typesTop : 8;
     /// <summary>
     /// The default 0 disables the spin.
     /// </summary>
-    private static readonly long SpinMicroseconds = long.TryParse(Environment.GetEnvironmentVariable("MU_STRESS_SPIN_US"), out var sp) ? sp : 0;
+    private static readonly long SpinMicroseconds = long.TryParse(Environment.GetEnvironmentVariable("MU_STRESS_SPIN_US"), out var spinMicroseconds) ? spinMicroseconds : 0;
 
     private static void UpdateHudShots(MuGame game, double elapsed)
     {
@@ -2034,8 +2034,8 @@ public static class StressHarness
     /// Both arrays must have as many entries as the loop below reads RenderDrawCounter.Step values
     /// (8).
     /// </summary>
-    private static readonly long[] _traceStepDraws = new long[8];
-    private static readonly long[] _traceStepTextures = new long[8];
+    private static readonly long[] _traceStepDraws = new long[(int)RenderDrawCounter.Step.Count];
+    private static readonly long[] _traceStepTextures = new long[(int)RenderDrawCounter.Step.Count];
 
     private static void Trace(double elapsed, FrameProfiler.Snapshot frame)
     {
@@ -2115,7 +2115,7 @@ public static class StressHarness
         // Attribute any draws since the last mark to "other" (UI etc).
         RenderDrawCounter.Mark(RenderDrawCounter.Step.Other);
         // The cast assumes Step values 0 to 7 are contiguous.
-        for (var step = 0; step < 8; step++)
+        for (var step = 0; step < (int)RenderDrawCounter.Step.Count; step++)
         {
             _traceStepDraws[step] += RenderDrawCounter.GetDraws((RenderDrawCounter.Step)step);
             _traceStepTextures[step] += RenderDrawCounter.GetTextures((RenderDrawCounter.Step)step);
@@ -2235,8 +2235,8 @@ public static class StressHarness
                     draw(i);
                 }
 
-                var ticksPerUs = 1_000_000.0 / Stopwatch.Frequency;
-                var us = (Stopwatch.GetTimestamp() - start) * ticksPerUs;
+                var microsecondsPerTick = 1_000_000.0 / Stopwatch.Frequency;
+                var us = (Stopwatch.GetTimestamp() - start) * microsecondsPerTick;
                 Console.WriteLine($"[bench] {name} {us / iterations:F1} us/draw");
             }
         }
@@ -2535,7 +2535,7 @@ public static class StressHarness
         var ancient = variant % 5 == 2;
         // This is (variant * 7) % 30 plus 1; for example, variant 5 gives 6. The value is used as
         // the item number of each armor part.
-        var itemLevel = 1 + variant * 7 % 30;
+        var armorNumber = 1 + variant * 7 % 30;
         // First hand: a weapon chosen by character class; second hand: a shield.
         var (g0, n0) = slot0 ?? (classValue switch
         {
@@ -2570,7 +2570,7 @@ public static class StressHarness
             }
 
             // Armor groups 7 to 11 fill the five part slots in order.
-            WriteShiny(app.Slice(6 + part * 3, 3), (byte)(7 + part), (short)itemLevel, glow, excellent, ancient);
+            WriteShiny(app.Slice(6 + part * 3, 3), (byte)(7 + part), (short)armorNumber, glow, excellent, ancient);
         }
 
         if (PlayerWings)

@@ -299,7 +299,7 @@ public sealed class ChatRoomSession : IAsyncDisposable
                     break;
                 }
 
-                string name2 = ReadString(data.AsSpan(5, 10));
+                string memberName = ReadString(data.AsSpan(5, 10));
                 // A zero in byte 3 adds the member. Any other value removes the member at index
                 // byte 4.
                 bool addClient = data[3] == 0x00;
@@ -307,7 +307,7 @@ public sealed class ChatRoomSession : IAsyncDisposable
                 {
                     if (addClient)
                     {
-                        this._clients[data[4]] = name2;
+                        this._clients[data[4]] = memberName;
                     }
                     else
                     {
@@ -315,7 +315,7 @@ public sealed class ChatRoomSession : IAsyncDisposable
                     }
                 }
 
-                this.ClientChanged?.Invoke(name2, addClient);
+                this.ClientChanged?.Invoke(memberName, addClient);
                 break;
 
             case (0xC2, 0x02):

@@ -35,7 +35,7 @@ namespace Client.Main.Core.Client
         public const byte SlideHelpOff = 0x04;
 
         /// <summary>Gets the skill hotkeys (F1-F10) (0xFFFF = none).</summary>
-        public ushort[] SkillHotkeys { get; } = new ushort[10];
+        public ushort[] SkillHotkeys { get; } = new ushort[SkillHotkeyCount];
 
         /// <summary>Gets or sets the game options bitmask (bit 0: Auto target/attack, bit 1: Whisper sound, bit 2: Slide help window).</summary>
         public byte GameOptions { get; set; } = 1;

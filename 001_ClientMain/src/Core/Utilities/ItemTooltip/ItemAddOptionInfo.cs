@@ -35,13 +35,13 @@ public sealed class ItemAddOptionInfo
 
         SourceBmd.BuxConvert(buf, 0, 131072);
 
-        for (var v2 = 0; v2 < 8192; ++v2)
+        for (var record = 0; record < 8192; ++record)
         {
             // Record layout: option 1 at byte 0, value 1 as a 16-bit value at 2, option 2 at 4,
             // value 2 at 6, type at 8, and a 32-bit time at 12; bytes 1, 3, 5 and 9 to 11 are
             // skipped.
-            var p = v2 * 16;
-            this.m_ItemAddOption[v2] = new ItemAddOption
+            var p = record * 16;
+            this.m_ItemAddOption[record] = new ItemAddOption
             {
                 m_byOption1 = buf[p + 0],
                 m_byValue1 = BitConverter.ToUInt16(buf, p + 2),

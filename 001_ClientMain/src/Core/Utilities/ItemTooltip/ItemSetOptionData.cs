@@ -59,51 +59,51 @@ public sealed class ItemSetOptionData
         for (int i = 0; i < MAX_SET_OPTION; i++)
             m_ItemSetOption[i] = new SetOption();
 
-        byte[] ghType = SourceBmd.ReadAll("itemsettype.bmd");
+        byte[] setTypeBytes = SourceBmd.ReadAll("itemsettype.bmd");
         // The file holds 8192 records of 4 bytes; a shorter file is skipped whole.
-        if (ghType.Length >= 32768)
+        if (setTypeBytes.Length >= 32768)
         {
             for (int i = 0; i < 8192; i++)
             {
                 int o = i * 4;
                 // Each record is decoded on its own, so the key restarts at every 4-byte boundary.
-                SourceBmd.BuxConvert(ghType, o, 4);
-                m_ItemSetType[i].byOption[0] = ghType[o];
-                m_ItemSetType[i].byOption[1] = ghType[o + 1];
-                m_ItemSetType[i].byMixItemLevel[0] = ghType[o + 2];
-                m_ItemSetType[i].byMixItemLevel[1] = ghType[o + 3];
+                SourceBmd.BuxConvert(setTypeBytes, o, 4);
+                m_ItemSetType[i].byOption[0] = setTypeBytes[o];
+                m_ItemSetType[i].byOption[1] = setTypeBytes[o + 1];
+                m_ItemSetType[i].byMixItemLevel[0] = setTypeBytes[o + 2];
+                m_ItemSetType[i].byMixItemLevel[1] = setTypeBytes[o + 3];
             }
         }
 
-        byte[] ghEng = SourceBmd.ReadAll("itemsetoption_eng.bmd");
+        byte[] setOptionBytes = SourceBmd.ReadAll("itemsetoption_eng.bmd");
         // The file holds 64 records of 110 bytes: 64 name bytes, 12 standard options, 12 values, 2
         // + 2 extra, 1 count, 5 + 5 full, and 7 class bytes.
-        if (ghEng.Length >= 7040)
+        if (setOptionBytes.Length >= 7040)
         {
             for (int i = 0; i < MAX_SET_OPTION; i++)
             {
                 int o = i * 110;
-                SourceBmd.BuxConvert(ghEng, o, 110);
+                SourceBmd.BuxConvert(setOptionBytes, o, 110);
                 var so = m_ItemSetOption[i];
-                so.strSetName = SourceBmd.Utf8Z(ghEng, o, MAX_SET_OPTION);
+                so.strSetName = SourceBmd.Utf8Z(setOptionBytes, o, MAX_SET_OPTION);
                 int j = o + MAX_SET_OPTION;
                 for (int a = 0; a < MAX_ITEM_SET_STANDARD_OPTION_COUNT; a++)
                 for (int b = 0; b < MAX_ITEM_SET_STANDARD_OPTION_PER_ITEM_COUNT; b++)
-                    so.byStandardOption[a, b] = ghEng[j++];
+                    so.byStandardOption[a, b] = setOptionBytes[j++];
                 for (int a = 0; a < MAX_ITEM_SET_STANDARD_OPTION_COUNT; a++)
                 for (int b = 0; b < MAX_ITEM_SET_STANDARD_OPTION_PER_ITEM_COUNT; b++)
-                    so.byStandardOptionValue[a, b] = ghEng[j++];
+                    so.byStandardOptionValue[a, b] = setOptionBytes[j++];
                 for (int a = 0; a < MAX_ITEM_SET_EXT_OPTION_COUNT; a++)
-                    so.byExtOption[a] = ghEng[j++];
+                    so.byExtOption[a] = setOptionBytes[j++];
                 for (int a = 0; a < MAX_ITEM_SET_EXT_OPTION_COUNT; a++)
-                    so.byExtOptionValue[a] = ghEng[j++];
-                so.byOptionCount = ghEng[j++];
+                    so.byExtOptionValue[a] = setOptionBytes[j++];
+                so.byOptionCount = setOptionBytes[j++];
                 for (int a = 0; a < MAX_ITEM_SET_FULL_OPTION_COUNT; a++)
-                    so.byFullOption[a] = ghEng[j++];
+                    so.byFullOption[a] = setOptionBytes[j++];
                 for (int a = 0; a < MAX_ITEM_SET_FULL_OPTION_COUNT; a++)
-                    so.byFullOptionValue[a] = ghEng[j++];
+                    so.byFullOptionValue[a] = setOptionBytes[j++];
                 for (int a = 0; a < 7; a++)
-                    so.byRequireClass[a] = ghEng[j++];
+                    so.byRequireClass[a] = setOptionBytes[j++];
                 so.bySetItemCount = 0;
             }
 

@@ -306,7 +306,7 @@ public static class SourceItemAttributes
         // Type 6155 takes its energy from a fixed table; levels above 7 need none.
         if (ip.Type == 6155)
         {
-            int e = ip.Level switch
+            ip.RequireEnergy = ip.Level switch
             {
                 0 => 30,
                 1 => 60,
@@ -318,7 +318,6 @@ public static class SourceItemAttributes
                 7 => 500,
                 _ => 0
             };
-            ip.RequireEnergy = e;
         }
 
         // Runs after the scaled value above and replaces it whenever the row's charisma is

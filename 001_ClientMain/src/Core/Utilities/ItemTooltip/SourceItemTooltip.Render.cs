@@ -89,7 +89,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
         /// <summary>Wings whose excellent bits are wing options, so their names take no "Excellent".</summary>
         private static bool IsOptionWing(int type)
         {
-            return (type >= 6147 && type <= 6150) || type == 6686 || (type >= 6180 && type <= 6184)
+            return (type >= 6147 && type <= 6150) || type == SourceConstants.ITEM_CAPE_OF_LORD || (type >= 6180 && type <= 6184)
                    || (type >= 6186 && type <= 6187) || (type >= 6193 && type <= 6194);
         }
 
@@ -125,7 +125,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                 return SourceConstants.TEXT_COLOR_YELLOW;
             if (ip.AncientDiscriminator > 0)
                 return SourceConstants.TEXT_COLOR_GREEN_BLUE;
-            if (ip.Type == 2570 || ip.Type == 19 || ip.Type == 2066 || ip.Type == 1037)
+            if (ip.Type == SourceConstants.ITEM_DIVINE_STAFF_OF_ARCHANGEL || ip.Type == SourceConstants.ITEM_DIVINE_SWORD_OF_ARCHANGEL || ip.Type == SourceConstants.ITEM_DIVINE_CB_OF_ARCHANGEL || ip.Type == SourceConstants.ITEM_DIVINE_SCEPTER_OF_ARCHANGEL)
                 return SourceConstants.TEXT_COLOR_PURPLE;
             if (ip.ExcellentFlags > 0 && !IsOptionWing(ip.Type))
                 return SourceConstants.TEXT_COLOR_GREEN;
@@ -217,12 +217,12 @@ namespace Client.Main.Core.Utilities.ItemTooltip
         private static bool GetWingBonus(SourceItem ip, out int damage, out int absorb)
         {
             int level = ip.Level;
-            if (ip.Type is >= 6144 and <= 6146 || ip.Type == 6185)
+            if (ip.Type is >= 6144 and <= 6146 || ip.Type == SourceConstants.ITEM_WING_OF_CURSE)
             {
                 damage = 12 + level * 2;
                 absorb = 12 + level * 2;
             }
-            else if (ip.Type is >= 6147 and <= 6150 || ip.Type == 6186)
+            else if (ip.Type is >= 6147 and <= 6150 || ip.Type == SourceConstants.ITEM_WINGS_OF_DESPAIR)
             {
                 damage = 32 + level;
                 absorb = 25 + level;
@@ -232,7 +232,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                 damage = 20 + level * 2;
                 absorb = 10 + level * 2;
             }
-            else if (ip.Type is >= 6180 and <= 6184 || ip.Type == 6187 || ip.Type == 6194)
+            else if (ip.Type is >= 6180 and <= 6184 || ip.Type == SourceConstants.ITEM_WING_OF_DIMENSION || ip.Type == SourceConstants.ITEM_CAPE_OF_OVERRULE)
             {
                 damage = 39 + level * 2;
                 absorb = 39 + level * 2;

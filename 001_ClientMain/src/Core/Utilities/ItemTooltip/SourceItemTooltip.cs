@@ -282,23 +282,23 @@ public sealed partial class SourceItemTooltip
 		uint num = (uint)goldValue;
 		// NpcTaxRate is a percentage added on top, so 1000 at 3 gives 1030, shown as "1,030".
 		num += (uint)((long)(ulong)num * (long)Context.NpcTaxRate / 100L);
-		uint val = num % 1000;
-		uint val2 = num % 1000000 / 1000;
-		uint val3 = num % 1000000000 / 1000000;
-		uint num2 = num / 1000000000;
+		uint ones = num % 1000;
+		uint thousands = num % 1000000 / 1000;
+		uint millions = num % 1000000000 / 1000000;
+		uint billions = num / 1000000000;
 		if (num >= 1000000000)
 		{
-			return Fmt("%d,%03d,%03d,%03d", num2, val3, val2, val);
+			return Fmt("%d,%03d,%03d,%03d", billions, millions, thousands, ones);
 		}
 		if (num >= 1000000)
 		{
-			return Fmt("%d,%03d,%03d", val3, val2, val);
+			return Fmt("%d,%03d,%03d", millions, thousands, ones);
 		}
 		if (num >= 1000)
 		{
-			return Fmt("%d,%03d", val2, val);
+			return Fmt("%d,%03d", thousands, ones);
 		}
-		return Fmt("%d", val);
+		return Fmt("%d", ones);
 	}
 
 	private bool GetPersonalItemPrice(int index, ref int price, int shopType)
@@ -306,12 +306,12 @@ public sealed partial class SourceItemTooltip
 		long? personalShopPrice = Context.PersonalShopPrice;
 		if (personalShopPrice.HasValue)
 		{
-			long valueOrDefault = personalShopPrice.GetValueOrDefault();
-			if (valueOrDefault > 0)
+			long shopPrice = personalShopPrice.GetValueOrDefault();
+			if (shopPrice > 0)
 			{
 				// Prices above int.MaxValue are clamped. Zero or negative prices count as no
 				// price.
-				price = (int)Math.Min(valueOrDefault, 2147483647L);
+				price = (int)Math.Min(shopPrice, 2147483647L);
 				return true;
 			}
 		}
@@ -387,20 +387,20 @@ public sealed partial class SourceItemTooltip
 	/// </summary>
 	private static int getSkillIndexByBook(int Type)
 	{
-		int num = Type - 7681;
-		switch (num)
+		int skillIndex = Type - 7681;
+		switch (skillIndex)
 		{
 		case 17:
-			num = 38;
+			skillIndex = 38;
 			break;
 		case 18:
-			num = 39;
+			skillIndex = 39;
 			break;
 		case 19:
-			num = 40;
+			skillIndex = 40;
 			break;
 		}
-		return (byte)num;
+		return (byte)skillIndex;
 	}
 
 	private static bool IsCepterItem(int iType)
@@ -424,34 +424,34 @@ public sealed partial class SourceItemTooltip
 	/// </summary>
 	private static bool Check_ItemAction(SourceItem item, int action)
 	{
-		int[][] array = new int[2][]
+		int[][] actionFlags = new int[2][]
 		{
 			new int[6] { 0, 1, 1, 0, 0, 0 },
 			new int[6] { 0, 0, 0, 0, 1, 0 }
 		};
-		int num = -1;
+		int row = -1;
 		if (item.Type >= 6791 && item.Type < 6803)
 		{
-			num = 0;
+			row = 0;
 		}
 		else if (item.Type >= 7328 && item.Type < 7330)
 		{
-			num = 0;
+			row = 0;
 		}
 		else
 		{
-			int num2 = item.Type % 512;
-			int num3 = item.Type / 512;
-			if (num2 >= 62 && num2 < 74 && (num3 == 8 || num3 == 7 || num3 == 11 || num3 == 10 || num3 == 9))
+			int index = item.Type % 512;
+			int group = item.Type / 512;
+			if (index >= 62 && index < 74 && (group == 8 || group == 7 || group == 11 || group == 10 || group == 9))
 			{
-				num = 1;
+				row = 1;
 			}
 		}
-		if (num < 0)
+		if (row < 0)
 		{
 			return false;
 		}
-		return (array[num][action] ^ 1) != 0;
+		return (actionFlags[row][action] ^ 1) != 0;
 	}
 
 	/// <summary>
@@ -460,21 +460,21 @@ public sealed partial class SourceItemTooltip
 	/// </summary>
 	private static string g_StringTime(uint time, bool isSecond)
 	{
-		uint num = time / 86400;
-		uint num2 = (time - num * 86400) / 3600;
-		uint num3 = (time - (num2 * 3600 + num * 86400)) / 60;
-		uint num4 = time % 60;
-		if (num != 0)
+		uint days = time / 86400;
+		uint hours = (time - days * 86400) / 3600;
+		uint minutes = (time - (hours * 3600 + days * 86400)) / 60;
+		uint seconds = time % 60;
+		if (days != 0)
 		{
-			return Fmt("%d %s %d %s %d %s %d %s", num, GlobalText[2298], num2, GlobalText[2299], num3, GlobalText[2300], num4, GlobalText[2301]);
+			return Fmt("%d %s %d %s %d %s %d %s", days, GlobalText[2298], hours, GlobalText[2299], minutes, GlobalText[2300], seconds, GlobalText[2301]);
 		}
-		if (num2 != 0)
+		if (hours != 0)
 		{
-			return Fmt("%d %s %d %s %d %s", num2, GlobalText[2299], num3, GlobalText[2300], num4, GlobalText[2301]);
+			return Fmt("%d %s %d %s %d %s", hours, GlobalText[2299], minutes, GlobalText[2300], seconds, GlobalText[2301]);
 		}
-		if (num3 != 0)
+		if (minutes != 0)
 		{
-			return Fmt("%d %s %d %s", num3, GlobalText[2300], num4, GlobalText[2301]);
+			return Fmt("%d %s %d %s", minutes, GlobalText[2300], seconds, GlobalText[2301]);
 		}
 		return Fmt("%s", GlobalText[2308]);
 	}

@@ -247,8 +247,8 @@ namespace Client.Main.Core.Utilities.ItemTooltip
             if (pItem.Type == 6660)
                 SetPetItemConvert(pItem, pPet);
 
-            var line1 = 0;
-            var line2 = 0;
+            var requiredLevel = 0;
+            var requiredCharisma = 0;
 
             if (IsNpcShopVisible)
             {
@@ -268,7 +268,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                 TextNum++;
                 SkipNum++;
             }
-            else if (iInvenType is 4 or 5)
+            else if (iInvenType is TOOLTIP_TYPE_MY_SHOP or TOOLTIP_TYPE_PURCHASE_SHOP)
             {
                 int ePrice = 0;
                 if (GetPersonalItemPrice(0, ref ePrice, g_IsPurchaseShop))
@@ -287,7 +287,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                     SkipNum++;
 
                     // The insufficient-gold warning is shown only when g_IsPurchaseShop is 2.
-                    if (Hero.Gold < ePrice && g_IsPurchaseShop == 2)
+                    if (Hero.Gold < ePrice && g_IsPurchaseShop == PSHOPWNDTYPE_PURCHASE)
                     {
                         TextListColor[TextNum] = 2;
                         TextBold[TextNum] = true;
@@ -298,7 +298,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                         SkipNum++;
                     }
                 }
-                else if (g_IsPurchaseShop == 1)
+                else if (g_IsPurchaseShop == PSHOPWNDTYPE_SALE)
                 {
                     TextListColor[TextNum] = 2;
                     TextBold[TextNum] = true;
@@ -318,17 +318,17 @@ namespace Client.Main.Core.Utilities.ItemTooltip
             if (pItem.Type == 6660)
             {
                 // Required hero level. For example, a level 10 pet needs 218 + 20 = 238.
-                line1 = 218 + pPet.m_wLevel * 2;
-                line2 = 0;
+                requiredLevel = 218 + pPet.m_wLevel * 2;
+                requiredCharisma = 0;
                 swprintf(TextNum, GlobalText[1187]);
                 TextNum++;
                 SkipNum++;
             }
             else if (pItem.Type == 6661)
             {
-                line1 = 0;
+                requiredLevel = 0;
                 // Required charisma. For example, a level 10 pet needs 185 + 150 = 335.
-                line2 = 185 + pPet.m_wLevel * 15;
+                requiredCharisma = 185 + pPet.m_wLevel * 15;
                 swprintf(TextNum, GlobalText[1214]);
                 TextNum++;
                 SkipNum++;
@@ -365,14 +365,14 @@ namespace Client.Main.Core.Utilities.ItemTooltip
 
             if (pItem.Type == 6660)
             {
-                swprintf(TextNum, GlobalText[76], line1);
+                swprintf(TextNum, GlobalText[76], requiredLevel);
                 // If the requirement is not met, a second red line shows the shortfall.
-                if (Hero.Level < line1)
+                if (Hero.Level < requiredLevel)
                 {
                     TextListColor[TextNum] = 2;
                     TextBold[TextNum] = false;
                     TextNum++;
-                    swprintf(TextNum, GlobalText[74], line1 - Hero.Level);
+                    swprintf(TextNum, GlobalText[74], requiredLevel - Hero.Level);
                     TextListColor[TextNum] = 2;
                     TextBold[TextNum] = false;
                     TextNum++;
@@ -386,15 +386,15 @@ namespace Client.Main.Core.Utilities.ItemTooltip
             }
             else if (pItem.Type == 6661)
             {
-                swprintf(TextNum, GlobalText[698], line2);
+                swprintf(TextNum, GlobalText[698], requiredCharisma);
                 // Charisma bonuses count toward the requirement.
                 var iCha = Hero.Charisma + Hero.AddCharisma;
-                if (iCha < line2)
+                if (iCha < requiredCharisma)
                 {
                     TextListColor[TextNum] = 2;
                     TextBold[TextNum] = false;
                     TextNum++;
-                    swprintf(TextNum, GlobalText[74], line2 - iCha);
+                    swprintf(TextNum, GlobalText[74], requiredCharisma - iCha);
                     TextListColor[TextNum] = 2;
                     TextBold[TextNum] = false;
                     TextNum++;
@@ -489,7 +489,7 @@ namespace Client.Main.Core.Utilities.ItemTooltip
                 || itemType == 6727 || itemType == 6728 || itemType == 6729 || itemType == 6730
                 || itemType == 6731)
                 return true;
-            return Check_ItemAction(pItem, 5);
+            return Check_ItemAction(pItem, eITEM_REPAIR);
         }
 
         /// <summary>SourceItemValue.ItemValue / SourceItemValue.CalcRepairCost.</summary>
@@ -746,8 +746,8 @@ namespace Client.Main.Core.Utilities.ItemTooltip
 
                     // Extended options use tier index 0, so they are active whenever at least two
                     // items of the set are worn.
-                    for (int FullNum = 0; FullNum < 2; FullNum++)
-                        TryAddSetOption(setOptions.byExtOption[FullNum], setOptions.byExtOptionValue[FullNum],
+                    for (int extIndex = 0; extIndex < 2; extIndex++)
+                        TryAddSetOption(setOptions.byExtOption[extIndex], setOptions.byExtOptionValue[extIndex],
                             0, iter, setOptions, isThisSetComplete, false, true,
                             fulfillsClassRequirement, firstClass, secondClass);
 
