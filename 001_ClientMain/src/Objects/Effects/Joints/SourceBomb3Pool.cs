@@ -51,8 +51,8 @@ namespace Client.Main.Objects.Effects.Joints
         {
             // Launch vector shared by this spawn's stones and sparks: X is 150..209 and Z is
             // 0..29.
-            var random = new Vector3(150 + MuGame.Random.Next(60), 0, MuGame.Random.Next(30));
-            var position2 = s_lastBombPosition;
+            var launchAngle = new Vector3(150 + MuGame.Random.Next(60), 0, MuGame.Random.Next(30));
+            var bombPosition = s_lastBombPosition;
             // Places up to two explosion sprites. Subtype 3 always gets two, subtype 2 gets up to
             // two subject to the FPS check, and subtype 1 gets at most one. Any other subtype gets
             // one with a 1-in-3 chance.
@@ -65,7 +65,7 @@ namespace Client.Main.Objects.Effects.Joints
                         break;
                     }
 
-                    position2 = position + new Vector3(
+                    bombPosition = position + new Vector3(
                         MuGame.Random.Next(150) - 75,
                         MuGame.Random.Next(150) - 75,
                         MuGame.Random.Next(130) + 30);
@@ -77,14 +77,14 @@ namespace Client.Main.Objects.Effects.Joints
                         break;
                     }
 
-                    position2 = position + new Vector3(
+                    bombPosition = position + new Vector3(
                         MuGame.Random.Next(80) - 40,
                         MuGame.Random.Next(80) - 40,
                         MuGame.Random.Next(120) + 30);
                 }
                 else if (subType == 3)
                 {
-                    position2 = position + new Vector3(
+                    bombPosition = position + new Vector3(
                         MuGame.Random.Next(90) - 40,
                         MuGame.Random.Next(90) - 40,
                         MuGame.Random.Next(100) + 70);
@@ -96,7 +96,7 @@ namespace Client.Main.Objects.Effects.Joints
                         break;
                     }
 
-                    position2 = position + new Vector3(
+                    bombPosition = position + new Vector3(
                         MuGame.Random.Next(30) - 15,
                         MuGame.Random.Next(30) - 15,
                         MuGame.Random.Next(80) + 30);
@@ -104,27 +104,27 @@ namespace Client.Main.Objects.Effects.Joints
 
                 // A non-default scale is used as is. At scale 1 the size is random: 0, 0.15, ...
                 // 1.35.
-                var blur = scale != 1.0f ? scale : 0.15f * MuGame.Random.Next(10);
+                var explosionScale = scale != 1.0f ? scale : 0.15f * MuGame.Random.Next(10);
                 Add(
                     explosion: true,
-                    position2,
+                    bombPosition,
                     Vector3.One,
-                    blur,
+                    explosionScale,
                     rotation: 0,
                     lifeTime: 16);
             }
 
-            // Stored even when the loop broke on its first pass. position2 is then still the
+            // Stored even when the loop broke on its first pass. bombPosition is then still the
             // previous bomb's point, and the glow, stones and sparks land there.
-            s_lastBombPosition = position2;
+            s_lastBombPosition = bombPosition;
             // Example at factor 1: scale 1 gives 1.0 + 0.048..0.079, and scale 0.5 gives 1.1 plus
             // the same random term.
-            var scale2 = (scale != 1.0f ? 2.2f * scale : 1.0f) + ((MuGame.Random.Next(32) + 48) * 0.001f * factor);
+            var glowScale = (scale != 1.0f ? 2.2f * scale : 1.0f) + ((MuGame.Random.Next(32) + 48) * 0.001f * factor);
             Add(
                 explosion: false,
-                position2,
+                bombPosition,
                 new Vector3(1.0f, 0.5f, 0.2f),
-                scale2,
+                glowScale,
                 rotation: (long)FPSCounter.Instance.WorldTime % 360L,
                 lifeTime: 10.0f);
 
@@ -134,8 +134,8 @@ namespace Client.Main.Objects.Effects.Joints
                 for (var j = 0; j < 3; j++)
                 {
                     Stones.SpawnSub14(
-                        position2,
-                        random,
+                        bombPosition,
+                        launchAngle,
                         new Vector3(1.0f, 0.6f, 0.2f),
                         2.2f * scale,
                         factor);
@@ -146,7 +146,7 @@ namespace Client.Main.Objects.Effects.Joints
             var num = subType == 3 ? 20 : 5;
             for (var k = 0; k < num; k++)
             {
-                _sparks.SpawnSpark(position2, random, 2, 0);
+                _sparks.SpawnSpark(bombPosition, launchAngle, 2, 0);
             }
         }
 
@@ -158,10 +158,10 @@ namespace Client.Main.Objects.Effects.Joints
         {
             for (var i = 0; i < _particles.Length; i++)
             {
-                ref var reference = ref _particles[i];
-                if (!reference.Live)
+                ref var particle = ref _particles[i];
+                if (!particle.Live)
                 {
-                    reference = new Particle
+                    particle = new Particle
                     {
                         Live = true,
                         IsExplosion = explosion,

@@ -48,11 +48,11 @@ namespace Client.Main.Objects.Effects.Joints
 
                 // Scatter is ±80 for subtype 3 and ±20 otherwise, times factor. Example: Next(160)
                 // - 80 gives -80..79.
-                var blur = subType == 3 ? 160 : 40;
-                var half = blur / 2;
-                position.X += (MuGame.Random.Next(blur) - half) * factor;
-                position.Y += (MuGame.Random.Next(blur) - half) * factor;
-                position.Z += (MuGame.Random.Next(blur) - half) * factor;
+                var spread = subType == 3 ? 160 : 40;
+                var half = spread / 2;
+                position.X += (MuGame.Random.Next(spread) - half) * factor;
+                position.Y += (MuGame.Random.Next(spread) - half) * factor;
+                position.Z += (MuGame.Random.Next(spread) - half) * factor;
                 bolt.Position = position;
                 // Fresh marks a bolt spawned since the last Move. Only fresh bolts get a flare, so
                 // the flare lasts one frame.

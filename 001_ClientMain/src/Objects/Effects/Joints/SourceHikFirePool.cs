@@ -58,7 +58,7 @@ namespace Client.Main.Objects.Effects.Joints
                 fire.Rising = rising;
                 fire.Kind = kind;
                 fire.Position = position;
-                fire.TurningForce = light;
+                fire.Light = light;
                 // Life span: Hik1 27..31, CursedLich 12..16, Hik3 17..21.
                 fire.LifeTime = MuGame.Random.Next(5) + (kind == Hik1 ? 27 : kind == CursedLich ? 12 : 17);
                 // 0.72..1.43 times the given scale.
@@ -184,7 +184,7 @@ namespace Client.Main.Objects.Effects.Joints
                 if (fire.Live && fire.Kind == kind)
                 {
                     // Light scaled by alpha fades the sprite under additive blending.
-                    batch.AddSprite(fire.Position, fire.Scale, fire.TurningForce * fire.Alpha, fire.Rotation);
+                    batch.AddSprite(fire.Position, fire.Scale, fire.Light * fire.Alpha, fire.Rotation);
                 }
             }
 
@@ -205,7 +205,7 @@ namespace Client.Main.Objects.Effects.Joints
 
             public Vector3 Position;
 
-            public Vector3 TurningForce;
+            public Vector3 Light;
 
             public float Alpha;
 

@@ -190,7 +190,7 @@ namespace Client.Main.Objects.Effects.Joints
 
                 SourceJointMath.AngleBasis(
                     thunder.Angle,
-                    out var surfaceTurn,
+                    out var rightAxis,
                     out var forwardAxis,
                     out var upAxis);
                 // At factor 1 this advances 50 units.
@@ -216,13 +216,13 @@ namespace Client.Main.Objects.Effects.Joints
                     // ±64.
                     if (thunder.SubType == 28)
                     {
-                        yaw = MuGame.Random.Next(MaxThunders) - 128;
-                        pitch = MuGame.Random.Next(MaxThunders) - 128;
+                        yaw = MuGame.Random.Next(256) - 128;
+                        pitch = MuGame.Random.Next(256) - 128;
                     }
                     else
                     {
-                        yaw = (MuGame.Random.Next(1024) - MaxParticles) / thunder.Scale;
-                        pitch = (MuGame.Random.Next(1024) - MaxParticles) / thunder.Scale;
+                        yaw = (MuGame.Random.Next(1024) - 512) / thunder.Scale;
+                        pitch = (MuGame.Random.Next(1024) - 512) / thunder.Scale;
                     }
 
                     SourceJointMath.AngleBasis(
@@ -230,14 +230,14 @@ namespace Client.Main.Objects.Effects.Joints
                             thunder.Angle.X + (yaw * factor),
                             thunder.Angle.Y,
                             thunder.Angle.Z + (pitch * factor)),
-                        out var tailTurn,
+                        out var tailRightAxis,
                         out var tailForwardAxis,
                         out var tailUpAxis);
-                    trail.Push(thunder.Position, tailTurn, tailUpAxis, thunder.Scale);
+                    trail.Push(thunder.Position, tailRightAxis, tailUpAxis, thunder.Scale);
 
                     if (remaining < 75.0f)
                     {
-                        if (thunder.Scale != Velocity)
+                        if (thunder.Scale != 50.0f)
                         {
                             break;
                         }
@@ -292,7 +292,7 @@ namespace Client.Main.Objects.Effects.Joints
                 }
 
                 // The closing point uses the unjittered basis from the start of this Move.
-                trail.Push(thunder.Position, surfaceTurn, upAxis, thunder.Scale);
+                trail.Push(thunder.Position, rightAxis, upAxis, thunder.Scale);
 
                 thunder.LifeTime -= factor;
                 // A bolt whose life reaches exactly 0 survives this Move.

@@ -5,8 +5,8 @@ using Microsoft.Xna.Framework.Graphics;
 namespace Client.Main.Objects.Effects.Joints;
 
 /// <summary>Retail TObject::Blur model-object trail: two sampled primitive
-/// points, 600 history capacity, 599 rendered points, 30-frame life. Redirected
-/// from req060 Give/Restore Power for NPCs, whose ids sit outside source-120.</summary>
+/// points, 600 history capacity, 599 rendered points, 30-frame life. Used for
+/// Give/Restore Power on NPCs.</summary>
 internal sealed class SourceObjectBlur
 {
     private const int Capacity = 600;
@@ -60,10 +60,10 @@ internal sealed class SourceObjectBlur
         {
             // With count reduced by one and the head moved back one, the newest point is repeated
             // at the front and the two oldest leave the window.
-            int z = _head;
+            int newest = _head;
             _head = (_head + Capacity - 1) % Capacity;
-            _first[_head] = _first[z];
-            _second[_head] = _second[z];
+            _first[_head] = _first[newest];
+            _second[_head] = _second[newest];
         }
     }
 

@@ -555,7 +555,7 @@ internal sealed class SourceQuadBatch : IDisposable
 
         side.Normalize();
         // Second perpendicular, jittered half as far.
-        var also = Vector3.Cross(axis / length, side);
+        var binormal = Vector3.Cross(axis / length, side);
 
         unchecked
         {
@@ -572,7 +572,7 @@ internal sealed class SourceQuadBatch : IDisposable
                 if (step < segments)
                 {
                     point += side * (NextSigned(ref state) * jitter);
-                    point += also * (NextSigned(ref state) * jitter * 0.5f);
+                    point += binormal * (NextSigned(ref state) * jitter * 0.5f);
                 }
 
                 // Each segment is widened across its own direction and the view. Side is the

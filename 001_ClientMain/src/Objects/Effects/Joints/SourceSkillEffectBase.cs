@@ -361,11 +361,11 @@ internal sealed class SourceSparkPool
             spark.LifeTime = MuGame.Random.Next(16) + 24;
             spark.Angle = new Vector3(angleDeg.X, angleDeg.Y, MuGame.Random.Next(360));
             spark.Gravity = MuGame.Random.Next(16) + 6;
-            var random = new Vector3(0f, ((MuGame.Random.Next(20) + 20) * 0.1f), 0f);
+            var velocity = new Vector3(0f, ((MuGame.Random.Next(20) + 20) * 0.1f), 0f);
             if (subType == 2)
             {
                 spark.Scale *= 2f;
-                random *= 3f;
+                velocity *= 3f;
             }
             else if (subType == 12)
             {
@@ -374,10 +374,10 @@ internal sealed class SourceSparkPool
             else if (subType == 13)
             {
                 spark.Scale *= 1.6f;
-                random *= 1.5f;
+                velocity *= 1.5f;
             }
 
-            spark.Velocity = SourceJointMath.Rotate(random, spark.Angle);
+            spark.Velocity = SourceJointMath.Rotate(velocity, spark.Angle);
             return;
         }
     }

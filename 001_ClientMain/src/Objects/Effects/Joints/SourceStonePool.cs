@@ -28,7 +28,7 @@ internal sealed class SourceStonePool
 
     /// <summary>
     /// Angle is in degrees and is turned into radians only when drawn. Direction is the push for
-    /// subs 0, 1 and 10, while sub 14 keeps its velocity in HeadAngle. Gravity is vertical speed,
+    /// subs 0, 1 and 10, while sub 14 moves by Velocity. Gravity is vertical speed,
     /// with positive values lifting the stone.
     /// </summary>
     private struct Stone
@@ -40,7 +40,7 @@ internal sealed class SourceStonePool
         public Vector3 Angle;
         public Vector3 Direction;
         public Vector3 Light;
-        public Vector3 HeadAngle;
+        public Vector3 Velocity;
         public float Alpha;
         public float Scale;
         public float Gravity;
@@ -133,7 +133,7 @@ internal sealed class SourceStonePool
             stone.Light = light;
             stone.Angle = angleDeg;
             stone.Alpha = 1f;
-            stone.HeadAngle = Vector3.Zero;
+            stone.Velocity = Vector3.Zero;
             // This gives 32..47 frames of life.
             stone.LifeTime = MuGame.Random.Next(16) + 32;
             stone.Angle.Z = MuGame.Random.Next(360);
@@ -183,8 +183,8 @@ internal sealed class SourceStonePool
             stone.Gravity = MuGame.Random.Next(3) + 3;
             stone.Angle.Z = MuGame.Random.Next(360);
             // The horizontal push is 6.4..19.1 units per frame, turned by the spawn angle.
-            stone.HeadAngle = SourceJointMath.Rotate(new Vector3(0f, (MuGame.Random.Next(128) + 64) * 0.1f, 0f), stone.Angle);
-            stone.HeadAngle.Z += 15f * factor;
+            stone.Velocity = SourceJointMath.Rotate(new Vector3(0f, (MuGame.Random.Next(128) + 64) * 0.1f, 0f), stone.Angle);
+            stone.Velocity.Z += 15f * factor;
             return;
         }
     }
@@ -211,9 +211,9 @@ internal sealed class SourceStonePool
 
             if (stone.SubType == 14)
             {
-                // For sub 14, HeadAngle is the velocity and Gravity pulls its Z down every frame.
-                stone.HeadAngle.Z -= stone.Gravity * factor;
-                stone.Position += stone.HeadAngle * factor;
+                // For sub 14, Velocity moves the stone and Gravity pulls its Z down every frame.
+                stone.Velocity.Z -= stone.Gravity * factor;
+                stone.Position += stone.Velocity * factor;
                 // With no terrain, the ground height equals the stone's own height, so it counts
                 // as grounded every frame.
                 var terrainZ = terrain?.RequestTerrainHeight(stone.Position.X, stone.Position.Y) ?? stone.Position.Z;
@@ -224,14 +224,14 @@ internal sealed class SourceStonePool
                 {
                     // 0.6^factor damps the same amount per unit of time: factor 1 gives 0.6, and
                     // factor 2 gives 0.36, which equals two steps of 0.6.
-                    var pitch = MathF.Pow(0.6f, factor);
+                    var bounce = MathF.Pow(0.6f, factor);
                     stone.Position.Z = terrainZ;
-                    stone.HeadAngle.X *= pitch;
-                    stone.HeadAngle.Y *= pitch;
+                    stone.Velocity.X *= bounce;
+                    stone.Velocity.Y *= bounce;
                     // Adding the remaining lifetime to the vertical speed makes the stone hop.
                     // Speeds under 0.5 are zeroed so it settles.
-                    stone.HeadAngle.Z += stone.LifeTime * factor;
-                    if (stone.HeadAngle.Z < 0.5f) stone.HeadAngle.Z = 0f;
+                    stone.Velocity.Z += stone.LifeTime * factor;
+                    if (stone.Velocity.Z < 0.5f) stone.Velocity.Z = 0f;
                     stone.Alpha -= 0.1f * factor;
                 }
 
@@ -374,7 +374,7 @@ internal sealed class SourceStonePool
                 var terrainLight = terrain?.EvaluateTerrainLight(stone.Position.X, stone.Position.Y) ?? Vector3.One;
                 // Sub 14 adds its light to the terrain light to brighten itself. Other subs
                 // multiply by it to tint.
-                var red = stone.SubType == 14 ? terrainLight + stone.Light : terrainLight * stone.Light;
+                var light = stone.SubType == 14 ? terrainLight + stone.Light : terrainLight * stone.Light;
                 renderer.DrawInstance(
                     stone.Position,
                     new Vector3(
@@ -382,7 +382,7 @@ internal sealed class SourceStonePool
                         MathHelper.ToRadians(stone.Angle.Y),
                         MathHelper.ToRadians(stone.Angle.Z)),
                     stone.Scale,
-                    red,
+                    light,
                     1f,
                     stone.Alpha);
             }

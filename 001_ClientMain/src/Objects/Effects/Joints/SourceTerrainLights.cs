@@ -34,20 +34,20 @@ internal sealed class SourceTerrainLights
     {
         // The uint cast also rejects negative slots. A null terrain is ignored.
         if (terrain == null || (uint)slot >= (uint)_lights.Length) return;
-        var light8 = _lights[slot] ??= new DynamicLight { Owner = _owner };
-        light8.Position = position;
-        light8.Color = light;
+        var dynamicLight = _lights[slot] ??= new DynamicLight { Owner = _owner };
+        dynamicLight.Position = position;
+        dynamicLight.Color = light;
         // For example, range 3 gives a radius of 300.
-        light8.Radius = range * 100f;
-        light8.Intensity = 1f;
+        dynamicLight.Radius = range * 100f;
+        dynamicLight.Intensity = 1f;
         // The light is re-added only when it is unregistered or the terrain changed, so calling
         // Set every frame adds no duplicate entries.
         if (!_registered[slot] || !ReferenceEquals(_terrains[slot], terrain))
         {
             // The light is taken off the old terrain before it moves to the new one.
-            if (_registered[slot]) _terrains[slot]?.RemoveDynamicLight(light8);
+            if (_registered[slot]) _terrains[slot]?.RemoveDynamicLight(dynamicLight);
             _terrains[slot] = terrain;
-            terrain.AddDynamicLight(light8);
+            terrain.AddDynamicLight(dynamicLight);
             _registered[slot] = true;
         }
     }

@@ -36,7 +36,7 @@ namespace Client.Main.Objects.Effects.RageFighter
 
         // ---- Shared sub-effects ------------------------------------------------------
         private struct Ribbon { public bool Live; public Vector3 Right; public Vector3 Up; public float LifeTime; public int MaxTails; }
-        private struct Wave { public bool Live; public int Kind; public Vector3 Position; public Vector3 Angle; public Vector3 Light; public Vector3 StartPosition; public float Scale, LifeTime; }
+        private struct Wave { public bool Live; public int Kind; public Vector3 Position; public Vector3 Angle; public Vector3 Light; public Vector3 Drift; public float Scale, LifeTime; }
         private struct Wolf { public bool Live; public int SubType; public Vector3 Position; public Vector3 Angle; public Vector3 Step; public float Scale, LifeTime; }
         private struct Particle { public bool Live; public Vector3 Position; public Vector3 Light; public float Scale, LifeTime; }
         private struct TargetFx { public bool Live; public bool Ring; public Vector3 Position; public float LifeTime; }
@@ -201,18 +201,18 @@ namespace Client.Main.Objects.Effects.RageFighter
             if (casterFrame > 6f && _life > 50f)
             {
                 // ---- Stage 1: shockwave + blade wolves ----
-                var target = TargetAlive;
+                var targetAlive = TargetAlive;
                 // The pitch is 60 degrees and the yaw faces opposite the caster.
                 var flat = new Vector3(60f, 0f, angle.Z - 180f);
                 // With a live target, this spawns on every tick that passes the stage checks.
                 // Without one, spawning is left to FpsCheck.
-                if (target || FpsCheck(1, factor))
+                if (targetAlive || FpsCheck(1, factor))
                     SpawnWave(WaveShock1, OwnerBone(0, new Vector3(-180f, 100f, 0f)), flat,
                         new Vector3(0.4f, 0.5f, 1f), 1f);
-                if (target || FpsCheck(1, factor))
+                if (targetAlive || FpsCheck(1, factor))
                     SpawnWolf(3, GetCasterBonePosition(5), angle, 1f, 4f / _playSpeed);
 
-                if (!target)
+                if (!targetAlive)
                 {
                     // Without a target the second stage is skipped and no hit burst follows.
                     releaseLag = true;
@@ -230,21 +230,21 @@ namespace Client.Main.Objects.Effects.RageFighter
             // ---- Stage 2: shockwave, wolves, two spin waves and the ring burst on the target ----
             if (!releaseLag && casterFrame > 11f && _life > 20f)
             {
-                var target = TargetAlive;
+                var targetAlive = TargetAlive;
                 var flat = new Vector3(90f, 0f, angle.Z - 180f);
-                if (target || FpsCheck(1, factor))
+                if (targetAlive || FpsCheck(1, factor))
                     SpawnWave(WaveShock2, OwnerBone(4, new Vector3(-80f, 120f, 0f)), flat,
                         new Vector3(0.5f, 0.5f, 1f), 0.5f);
-                if (target || FpsCheck(1, factor))
+                if (targetAlive || FpsCheck(1, factor))
                     SpawnWolf(5, GetCasterBonePosition(5), angle, 1.5f, 4f / _playSpeed);
 
                 var spinPosition = OwnerBone(4, new Vector3(-80f, 20f, 0f));
-                if (target || FpsCheck(1, factor))
+                if (targetAlive || FpsCheck(1, factor))
                     SpawnWave(WaveSpin0, spinPosition, flat, Vector3.One, 0.5f);
-                if (target || FpsCheck(1, factor))
+                if (targetAlive || FpsCheck(1, factor))
                     SpawnWave(WaveSpin1, spinPosition, flat, Vector3.One, 0.9f);
 
-                if (target)
+                if (targetAlive)
                 {
                     SpawnTargetFx(true, _target.WorldPosition.Translation, 16f);
                     SoundController.Instance.PlayBuffer(AttackSoundPath);
@@ -306,7 +306,7 @@ namespace Client.Main.Objects.Effects.RageFighter
                 wave.Angle = angleDeg;
                 wave.Light = light;
                 wave.Scale = scale;
-                wave.StartPosition = Vector3.Zero;
+                wave.Drift = Vector3.Zero;
                 if (kind == WaveShock1 || kind == WaveShock2)
                 {
                     // With the default play speed of 0.4, this is 5 / 0.8 = 6.25 for the first
@@ -321,7 +321,7 @@ namespace Client.Main.Objects.Effects.RageFighter
                     // A wave spawned exactly at the caster gives a zero vector. Skipping Normalize
                     // avoids NaN, and the wave then does not drift.
                     if (fall.LengthSquared() > 0f) fall.Normalize();
-                    wave.StartPosition = fall * (kind == WaveShock1 ? 30f : 25f);
+                    wave.Drift = fall * (kind == WaveShock1 ? 30f : 25f);
                 }
                 else
                 {
@@ -347,11 +347,11 @@ namespace Client.Main.Objects.Effects.RageFighter
                 {
                     case WaveShock1:
                         wave.Scale += 0.2f * factor;
-                        wave.StartPosition *= 0.99f;
+                        wave.Drift *= 0.99f;
                         // fall points from the caster to the spawn point, so subtracting it moves
                         // the wave back toward the caster. The step shrinks by 1% per tick and is
                         // not scaled by factor.
-                        wave.Position -= wave.StartPosition;
+                        wave.Position -= wave.Drift;
                         wave.Light *= 0.65f;
                         // Z is overwritten every tick, so the Z part of the drift has no effect on
                         // this kind. Height follows scale: a scale of 1 gives 300, and 2 gives
@@ -361,8 +361,8 @@ namespace Client.Main.Objects.Effects.RageFighter
                     case WaveShock2:
                         wave.Light *= 0.8f;
                         wave.Scale += 0.1f * factor;
-                        wave.StartPosition *= 0.95f;
-                        wave.Position -= wave.StartPosition;
+                        wave.Drift *= 0.95f;
+                        wave.Position -= wave.Drift;
                         break;
                     default:
                         wave.Scale *= growFactor;
@@ -422,21 +422,21 @@ namespace Client.Main.Objects.Effects.RageFighter
                         // base 3 gives 3 × 3 = 9. select / 3 picks the sign of the yaw offset:
                         // 0..2 give negative, 3..5 give positive.
                         float spread = (2f + MuGame.Random.Next(3)) * (select % 3 * 2 + 1);
-                        var random = owner;
-                        random.Z += select / 3 != 0 ? spread : -spread;
+                        var headAngle = owner;
+                        headAngle.Z += select / 3 != 0 ? spread : -spread;
                         switch (MuGame.Random.Next(3))
                         {
-                            case 1: random.X += spread; break;
-                            case 2: random.X -= spread; break;
+                            case 1: headAngle.X += spread; break;
+                            case 2: headAngle.X -= spread; break;
                         }
 
                         wolf.Position = GetCasterBonePosition(4);
                         var bladeOrigin = GetCasterBonePosition(27);
                         if (FpsCheck(1, factor))
-                            SpawnWolf(4, bladeOrigin, random, 0.7f + MuGame.Random.Next(3) * 0.1f,
+                            SpawnWolf(4, bladeOrigin, headAngle, 0.7f + MuGame.Random.Next(3) * 0.1f,
                                 5 + MuGame.Random.Next(2));
                         if (FpsCheck(1, factor))
-                            SpawnWolf(6, bladeOrigin, random, 1.2f + MuGame.Random.Next(5) * 0.1f,
+                            SpawnWolf(6, bladeOrigin, headAngle, 1.2f + MuGame.Random.Next(5) * 0.1f,
                                 2 + MuGame.Random.Next(2));
                     }
                 }

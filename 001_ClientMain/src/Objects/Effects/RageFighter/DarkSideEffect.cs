@@ -48,7 +48,7 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
     private int _shockSubType;
     private Vector3 _shockPosition;
     private Vector3 _shockAngle;
-    private Vector3 _shockStart;
+    private Vector3 _shockStep;
     private Vector3 _shockLight;
     private float _shockScale;
     private float _shockLife;
@@ -275,11 +275,11 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
         }
 
         var ghostPos = casterPos + (direction * GhostDistance);
-        var clonePosition = SourceJointMath.CreateAngle2D(casterPos, targetPos);
+        var targetYaw = SourceJointMath.CreateAngle2D(casterPos, targetPos);
         _shockLive = true;
         _shockSubType = 3;
         // Angles are kept in degrees, like _ownerAngle, and converted to radians only in OnDraw.
-        _shockAngle = new Vector3(90f, 0f, clonePosition - 180f);
+        _shockAngle = new Vector3(90f, 0f, targetYaw - 180f);
         _shockLight = Vector3.One;
         _shockScale = 0.8f;
         // With the default play speed this gives 5 / 0.6 ≈ 8.3 ticks.
@@ -292,10 +292,10 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
             drawDirection.Normalize();
         }
 
-        _shockStart = drawDirection * 30f;
+        _shockStep = drawDirection * 30f;
         // The wave starts five steps ahead of the ghost point. TickShock then moves it back by
-        // _shockStart each tick.
-        _shockPosition = ghostPos + (_shockStart * 5f);
+        // _shockStep each tick.
+        _shockPosition = ghostPos + (_shockStep * 5f);
 
         // Only one shard is spawned per strike, in the first free slot.
         for (var i = 0; i < _damages.Length; i++)
@@ -330,8 +330,8 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
         // always leaves sub type 3 after its first tick.
         if (_shockSubType == 3)
         {
-            _shockStart *= 0.99f;
-            _shockPosition -= _shockStart;
+            _shockStep *= 0.99f;
+            _shockPosition -= _shockStep;
             _shockLight *= 0.7f;
             if (_shockLight.X > 0.6f)
             {
@@ -343,8 +343,8 @@ internal sealed class DarkSideEffect : SourceSkillEffectBase
         }
         else
         {
-            _shockStart *= 1.04f;
-            _shockPosition -= _shockStart;
+            _shockStep *= 1.04f;
+            _shockPosition -= _shockStep;
             _shockLight *= 0.5f;
             _shockPosition.Z = 160f + (_shockScale * 10f);
         }

@@ -308,13 +308,13 @@ internal sealed class DragonRoarEffect : SourceSkillEffectBase
         if (frame > 5)
         {
             // The fire bursts around the origin.
-            float velocity = (MuGame.Random.Next(5) + 18) * 0.1f;
+            float fireScale = (MuGame.Random.Next(5) + 18) * 0.1f;
             var position = this._origin;
             // Bursts rise 7 units per tick of countdown: life 80 gives Z+0, life 70 gives Z+70.
             position.Z += ((80 - this._lavaLife) * 10) - ((80 - this._lavaLife) * 3);
-            this._fires.SpawnRandom(position, Vector3.One, velocity, false, factor);
+            this._fires.SpawnRandom(position, Vector3.One, fireScale, false, factor);
             float startZ = position.Z;
-            var scale = new Vector3(0.5f);
+            var fireLight = new Vector3(0.5f);
             // i = 1, 3, 5, 7 gives Z rotations 45°, 135°, 225° and 315°.
             for (int i = 1; i < 8; i += 2)
             {
@@ -326,7 +326,7 @@ internal sealed class DragonRoarEffect : SourceSkillEffectBase
                 position.Z = startZ;
                 if (FpsCheck(1, factor))
                 {
-                    this._fires.Spawn(0, position, scale, velocity, false);
+                    this._fires.Spawn(0, position, fireLight, fireScale, false);
                 }
 
                 if (FpsCheck(1, factor))

@@ -240,9 +240,9 @@ namespace Client.Main.Objects.Effects.RageFighter
                 stone.Angle = new Vector3(_hitAngle.X, _hitAngle.Y, MuGame.Random.Next(360));
                 // The forward speed of 6.4–19.1 is turned by the random yaw into a random
                 // horizontal direction. An upward kick is then added.
-                stone.HeadAngle = SourceJointMath.Rotate(
+                stone.Velocity = SourceJointMath.Rotate(
                     new Vector3(0f, (MuGame.Random.Next(128) + 64) * 0.1f, 0f), stone.Angle);
-                stone.HeadAngle.Z += 25f * SourceJointMath.FrameFactor;
+                stone.Velocity.Z += 25f * SourceJointMath.FrameFactor;
                 return;
             }
         }
@@ -409,8 +409,8 @@ namespace Client.Main.Objects.Effects.RageFighter
                     continue;
                 }
 
-                stone.HeadAngle.Z -= stone.Gravity * factor;
-                stone.Position += stone.HeadAngle;
+                stone.Velocity.Z -= stone.Gravity * factor;
+                stone.Position += stone.Velocity;
 
                 // Without terrain the stone's own height counts as ground, so it is treated as
                 // grounded every tick.
@@ -423,14 +423,14 @@ namespace Client.Main.Objects.Effects.RageFighter
                 if (stone.Position.Z <= ground)
                 {
                     stone.Position.Z = ground;
-                    stone.HeadAngle.X *= bounce;
-                    stone.HeadAngle.Y *= bounce;
+                    stone.Velocity.X *= bounce;
+                    stone.Velocity.Y *= bounce;
                     // The bounce impulse shrinks with remaining life. Below 0.5 it is zeroed and
                     // the stone comes to rest.
-                    stone.HeadAngle.Z += stone.LifeTime * factor;
-                    if (stone.HeadAngle.Z < 0.5f)
+                    stone.Velocity.Z += stone.LifeTime * factor;
+                    if (stone.Velocity.Z < 0.5f)
                     {
-                        stone.HeadAngle.Z = 0f;
+                        stone.Velocity.Z = 0f;
                     }
 
                     // Stones fade only while touching the ground.
@@ -479,8 +479,7 @@ namespace Client.Main.Objects.Effects.RageFighter
                 Batch.End();
             }
 
-            var degrees = _hitAngle;
-            var radians = ToRadians(degrees);
+            var radians = ToRadians(_hitAngle);
 
             if (_volcanoLive)
             {
@@ -540,7 +539,7 @@ namespace Client.Main.Objects.Effects.RageFighter
             public bool Live;
             public Vector3 Position;
             public Vector3 Angle;
-            public Vector3 HeadAngle;
+            public Vector3 Velocity;
             public float Scale;
             public float Gravity;
             public float Alpha;

@@ -41,7 +41,7 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
     private float _waitTicks;
     private float _dummyVelocity;
     private float _dummyFrame;
-    private float _alphaTarget;
+    private float _subTypeFrameStep;
     private float _playSpeed = 0.4f;
     private int _actionKeys = int.MaxValue;
     private bool _dummyLive = true;
@@ -112,10 +112,10 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
         _dummyVelocity = _playSpeed * 2f;
         _dummyPosition = this.CasterPosition;
         _dummyAngle = this.OwnerAngleDegrees;
-        // Clamped so a zero frame factor cannot divide by zero. At scale 1 the cap is 11 + 4 = 15
-        // tails, or less if ScaledMaxTails(8) is smaller.
-        var scale = Math.Max(SourceJointMath.FrameFactor, 0.001f);
-        var maxTails = Math.Min(SourceJointMath.ScaledMaxTails(8), (int)(11f / scale) + 4);
+        // Clamped so a zero frame factor cannot divide by zero. At frameFactor 1 the cap
+        // is 11 + 4 = 15 tails, or less if ScaledMaxTails(8) is smaller.
+        var frameFactor = Math.Max(SourceJointMath.FrameFactor, 0.001f);
+        var maxTails = Math.Min(SourceJointMath.ScaledMaxTails(8), (int)(11f / frameFactor) + 4);
         for (var i = 0; i < _windTrails.Length; i++)
         {
             _windTrails[i] = new SourceTrail(maxTails);
@@ -195,15 +195,15 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
             // The number of trail samples is playSpeed × 20: at 0.4 that is 8 samples, walking
             // from frame − step up to frame in increments of step / 8. Each sample index becomes a
             // wind subtype, so any sample past 16 is dropped in SpawnWind.
-            var dot = _dummyVelocity * 10f;
+            var sampleCount = _dummyVelocity * 10f;
             var step = _playSpeed * factor;
-            var increment = step / dot;
+            var increment = step / sampleCount;
             var sampleFrame = frame - step;
             // This equals increment × 2, the frame offset between neighbouring subtypes when they
             // later sample the dummy, so each trail lags the one before it.
-            _alphaTarget = increment * (_dummyVelocity / _playSpeed);
+            _subTypeFrameStep = increment * (_dummyVelocity / _playSpeed);
             var local = Matrix.CreateTranslation(_dummyPosition - player.WorldPosition.Translation);
-            for (var i = 0; i < dot; i++)
+            for (var i = 0; i < sampleCount; i++)
             {
                 if (player.TryComputeBoneAt((int)player.CurrentAction, sampleFrame, 1, out var bone) && FpsCheck(1, factor))
                 {
@@ -327,7 +327,7 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
             {
                 // Capped at 17.99 because the dummy's own frame is parked at 19 once it passes 18,
                 // and sampling must stay below the last key.
-                var frame = MathF.Min(_dummyFrame + (sub * _alphaTarget), DummyFrozenFrame);
+                var frame = MathF.Min(_dummyFrame + (sub * _subTypeFrameStep), DummyFrozenFrame);
                 if (_dummyRenderer is null
                     || !_dummyRenderer.TryGetInstanceBoneAt(frame, 2, _dummyPosition, angle, 1f, out _windPositions[sub]))
                 {
@@ -358,7 +358,7 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
         for (var tap = 0; tap < 2; tap++)
         {
             // Stays within ±0.2, so kinds 2 and 3 start at a scale between 0.99 and 1.01.
-            var count = MathF.Sin((float)(FPSCounter.Instance.WorldTime * 0.002)) * 0.2f;
+            var pulse = MathF.Sin((float)(FPSCounter.Instance.WorldTime * 0.002)) * 0.2f;
             var position = target;
             position.Z += 30f;
             // Next(40) gives 0–39, so this scale lies between 1.35 and about 2.40; kind 0
@@ -378,12 +378,12 @@ internal sealed class DragonSlasherEffect : SourceSkillEffectBase
 
                 if (FpsCheck(1, factor))
                 {
-                    this.SpawnBurst(2, position, 1f + (count * 0.05f));
+                    this.SpawnBurst(2, position, 1f + (pulse * 0.05f));
                 }
 
                 if (FpsCheck(1, factor))
                 {
-                    this.SpawnBurst(3, position, 1f + (count * 0.05f));
+                    this.SpawnBurst(3, position, 1f + (pulse * 0.05f));
                 }
 
                 // Successive bursts zigzag: odd steps move along +X and even steps along −X, while

@@ -146,8 +146,8 @@ internal sealed class KillingBlowEffect : SourceSkillEffectBase
         }
 
         // New poses and spawns happen only while at least 3 frames remain. The head itself is
-        // always drawn with _angle, which never changes; the random yaw below steers only the pins
-        // and copies.
+        // always drawn with _angle, which never changes; the random spawnAngle below steers only the
+        // pins and copies.
         if (this._headLife >= 3f)
         {
             // mode runs 0 to 5. mode % 3 picks a multiplier of 1, 3 or 5, and mode / 3 picks the
@@ -156,17 +156,17 @@ internal sealed class KillingBlowEffect : SourceSkillEffectBase
             int mode = MuGame.Random.Next(6);
             var shift = (7f + MuGame.Random.Next(3)) * ((mode % 3 * 2) + 1);
 
-            var yaw = this._angle;
-            yaw.Z += mode / 3 != 0 ? shift : -shift;
+            var spawnAngle = this._angle;
+            spawnAngle.Z += mode / 3 != 0 ? shift : -shift;
 
             // A roll of 0 leaves the pitch unchanged.
             switch (MuGame.Random.Next(3))
             {
                 case 1:
-                    yaw.X += shift;
+                    spawnAngle.X += shift;
                     break;
                 case 2:
-                    yaw.X -= shift;
+                    spawnAngle.X -= shift;
                     break;
             }
 
@@ -186,7 +186,7 @@ internal sealed class KillingBlowEffect : SourceSkillEffectBase
 
                 if (FpsCheck(1, factor))
                 {
-                    this.SpawnPin(pinPosition, yaw);
+                    this.SpawnPin(pinPosition, spawnAngle);
                 }
             }
 
@@ -195,12 +195,12 @@ internal sealed class KillingBlowEffect : SourceSkillEffectBase
             {
                 // Steps 50 units a frame along the rotated negative Y axis, with a scale of 1.2 to
                 // 1.6 and a life of 2 to 3 frames.
-                this.SpawnCopy(origin, yaw, -50f, 1.2f + (MuGame.Random.Next(5) * 0.1f), 2 + MuGame.Random.Next(2));
+                this.SpawnCopy(origin, spawnAngle, -50f, 1.2f + (MuGame.Random.Next(5) * 0.1f), 2 + MuGame.Random.Next(2));
             }
 
             if (FpsCheck(1, factor))
             {
-                var copyAngle = yaw;
+                var copyAngle = spawnAngle;
                 // This extra yaw jitter, -5 to 4 degrees, is scaled by the frame factor.
                 copyAngle.Z += (MuGame.Random.Next(10) - 5f) * factor;
                 // Scale 0.8 to 1.0, life 3 to 5 frames.

@@ -102,7 +102,7 @@ internal sealed class RageBuffEffect : SourceSkillEffectBase
     private const float TerrainDecalDepthOffset = 5f;
 
     // The original wind column fades slower than its copies.
-    private const float OwnWindLight = 0.9f;
+    private const float OwnWindBurnFactor = 0.9f;
 
     /// <summary>This buff's tints.</summary>
     private readonly Vector3 _monoLight;
@@ -431,7 +431,7 @@ internal sealed class RageBuffEffect : SourceSkillEffectBase
 
             if (!wind.Copy)
             {
-                wind.Light *= OwnWindLight;
+                wind.Light *= OwnWindBurnFactor;
 
                 // The truncated life is compared to the 40 and 30 marks.
                 int mark = (int)wind.LifeTime;
@@ -593,9 +593,9 @@ internal sealed class RageBuffEffect : SourceSkillEffectBase
                 // copy turns -900 % 360 = -180 degrees and the original -300. Only the yaw spins;
                 // pitch and roll follow the caster.
                 var spin = (float)(-(long)time * (wind.Copy ? 0.9 : 0.3) % 360.0);
-                var copyRadians = new Vector3(radians.X, radians.Y, MathHelper.ToRadians(spin));
+                var windRadians = new Vector3(radians.X, radians.Y, MathHelper.ToRadians(spin));
 
-                this._windRenderer.DrawInstance(this._origin, copyRadians, wind.Scale, wind.Light * WindLight);
+                this._windRenderer.DrawInstance(this._origin, windRadians, wind.Scale, wind.Light * WindLight);
             }
         }
 

@@ -70,9 +70,9 @@ internal sealed class SeaGlitter : SourceParticleSystem
     protected override void OnParticleCreated(ref SourceParticle p)
     {
         p.LifeTime = p.MaxLifeTime = RandomRange(0.18f, 0.6f);
-        var nearness = p.Angle.X; // stored progress along the beam
+        var progress = p.Angle.X; // stored progress along the beam
         // Scale grows from 1x at the near end to 8x at the far end.
-        p.Scale = RandomRange(0.1f, 0.24f) * (1f + (nearness * 7f));
+        p.Scale = RandomRange(0.1f, 0.24f) * (1f + (progress * 7f));
         p.Alpha = RandomRange(0.45f, 1f);
         p.EnableMove = false; // Move() would drag every glint with Position
     }

@@ -122,13 +122,13 @@ public static class SkillFxQuadBatch
         if (!_active || halfSize <= 0)
             return;
 
-        // half and half2 are perpendicular in XY. At rotation 0 with halfSize 2 they are (2,0,0)
+        // xAxis and yAxis are perpendicular in XY. At rotation 0 with halfSize 2 they are (2,0,0)
         // and (0,2,0), which gives a 4x4 square around the center.
         var cos = MathF.Cos(rotation) * halfSize;
         var sin = MathF.Sin(rotation) * halfSize;
-        var half = new Vector3(cos, sin, 0);
-        var half2 = new Vector3(-sin, cos, 0);
-        Quad(center - half - half2, center + half - half2, center + half + half2, center - half + half2, color, color, 0, 0, 1, 1);
+        var xAxis = new Vector3(cos, sin, 0);
+        var yAxis = new Vector3(-sin, cos, 0);
+        Quad(center - xAxis - yAxis, center + xAxis - yAxis, center + xAxis + yAxis, center - xAxis + yAxis, color, color, 0, 0, 1, 1);
     }
 
     /// <summary>Camera-facing trail segment between two world points; <paramref name="u"/> coordinates tile a strip texture along its length.</summary>

@@ -160,8 +160,7 @@ namespace Client.Main.Objects.Effects.Summoner
 
             if (this.TargetAlive)
             {
-                var zPosition = new Vector3(0, 0, 100);
-                var center = this._target.WorldPosition.Translation + zPosition;
+                var center = this._target.WorldPosition.Translation + new Vector3(0, 0, 100);
                 this._rings[0] = new Ring
                 {
                     Live = true,

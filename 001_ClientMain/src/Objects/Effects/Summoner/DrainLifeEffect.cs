@@ -127,10 +127,10 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
 
     private void Emit(float factor)
     {
-        var beta = MuGame.Random.Next(10);
+        var roll = MuGame.Random.Next(10);
         // Next(10) gives 0 for no mote (1 in 10), 1 to 7 for one (7 in 10), and 8 or 9 for two.
         // The same count is reused for the target's motes.
-        var count = beta == 0 ? 0 : (beta <= 7 ? 1 : 2);
+        var count = roll == 0 ? 0 : (roll <= 7 ? 1 : 2);
         for (var index = 0; index < count; index++)
         {
             this.SpawnMote(Caster.WorldPosition.Translation, Caster.Angle, factor);
@@ -147,9 +147,9 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
         // Emit runs before the decrement, so the first tick at exactly 70 spawns spirits.
         if (_life <= 70f && _life >= 66f)
         {
-            beta = MuGame.Random.Next(10);
+            roll = MuGame.Random.Next(10);
             // 0 gives none, 1 to 3 give one, 4 to 8 give three, and 9 gives four.
-            count = beta == 0 ? 0 : (beta <= 3 ? 1 : (beta <= 8 ? 3 : 4));
+            count = roll == 0 ? 0 : (roll <= 3 ? 1 : (roll <= 8 ? 3 : 4));
             for (var index = 0; index < count; index++)
             {
                 this.SpawnGhost();
@@ -171,8 +171,8 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
         }
 
         var world = _target.WorldPosition;
-        var count2 = System.Math.Min(transforms.Length, model.Bones.Length);
-        for (var index = 0; index < count2; index++)
+        var boneCount = System.Math.Min(transforms.Length, model.Bones.Length);
+        for (var index = 0; index < boneCount; index++)
         {
             var position = Vector3.Transform(transforms[index].Translation, world);
             // Both gates must pass, so fewer bones emit than with a single check.
@@ -210,11 +210,11 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
             var scale = 1.8f + ((MuGame.Random.Next(4) + 8) * 0.01f);
             MuGame.Random.Next(1);
 
-            var lift = ToDegrees(angle);
-            lift.Z = MuGame.Random.Next(360);
+            var pushAngle = ToDegrees(angle);
+            pushAngle.Z = MuGame.Random.Next(360);
             // The push is 6.0 or 6.1 units along the facing, turned to a random yaw from 0 to 359
             // degrees, plus an upward 2 times factor.
-            var force = SourceJointMath.Rotate(new Vector3(0f, (MuGame.Random.Next(2) + 60) * 0.1f, 0f), lift);
+            var force = SourceJointMath.Rotate(new Vector3(0f, (MuGame.Random.Next(2) + 60) * 0.1f, 0f), pushAngle);
             force.Z += 2f * factor;
 
             _particles[index] = new Particle
@@ -365,9 +365,9 @@ internal sealed class DrainLifeEffect : SourceSkillEffectBase
             // Motes start at a Life of 18, so this sideways damping applies on every tick.
             if (mote.Life < 20f)
             {
-                var scale = MathF.Pow(0.6f, factor);
-                mote.Force.X *= scale;
-                mote.Force.Y *= scale;
+                var damping = MathF.Pow(0.6f, factor);
+                mote.Force.X *= damping;
+                mote.Force.Y *= damping;
             }
 
             // The light is scaled by alpha on every tick, so the darkening compounds. The add-back

@@ -561,11 +561,11 @@ internal sealed class LagulEffect : SummonBookEffectBase
             {
                 var bones = _lagul.Model?.Bones;
                 if (bones is { Length: > 0 }
-                    && _lagul.TryComputeBoneAt(0, frame, MuGame.Random.Next(bones.Length), out Matrix matrix2))
+                    && _lagul.TryComputeBoneAt(0, frame, MuGame.Random.Next(bones.Length), out Matrix boneMatrix))
                 {
-                    var world2 = Vector3.Transform(matrix2.Translation, world);
-                    SpawnSmoke57(world2, 2f);
-                    SpawnWater(world2, new Vector3(0.7f, 0.7f, 1f), SourceJointMath.FrameFactor);
+                    var bonePosition = Vector3.Transform(boneMatrix.Translation, world);
+                    SpawnSmoke57(bonePosition, 2f);
+                    SpawnWater(bonePosition, new Vector3(0.7f, 0.7f, 1f), SourceJointMath.FrameFactor);
                 }
             }
 

@@ -263,7 +263,7 @@ private void MoveBurst(ref Orb o, float rot, float factor)
         this.AddSprite(Tex.Energy, o.Position, 4f, o.Light, rot);
     }
 
-    if (o.LifeTime >= LimitAttackTime)
+    if (o.LifeTime >= 15f)
     {
         for (var i = 0; i < 5; i++)
         {
@@ -418,9 +418,9 @@ private void SpawnSmoke40(Vector3 position, Vector3 angle, Vector3 light, float 
     p.LifeTime = 50f;
     p.Scale = (MuGame.Random.Next(32) + 80) * 0.01f;
     // The offset is -32 to 31 per factor in X and Y, and 32 to 95 per factor upward in Z.
-    p.Position.X += (MuGame.Random.Next(MaxSprites) - 32) * factor;
-    p.Position.Y += (MuGame.Random.Next(MaxSprites) - 32) * factor;
-    p.Position.Z += ((MuGame.Random.Next(MaxSprites) + 32) * factor) + 0f;
+    p.Position.X += (MuGame.Random.Next(64) - 32) * factor;
+    p.Position.Y += (MuGame.Random.Next(64) - 32) * factor;
+    p.Position.Z += ((MuGame.Random.Next(64) + 32) * factor) + 0f;
     angle.X = MuGame.Random.Next(90) - 45;
     angle.Z = MuGame.Random.Next(360);
     p.SmokeAngle = angle;

@@ -111,14 +111,14 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
 
     private void TickOrb(float factor)
     {
-        Vector3 vector = Vector3.Zero;
+        Vector3 localStep = Vector3.Zero;
         // The orb hangs in place until the caster's animation passes frame 6, or until 5 ticks of
         // its 20-tick life have passed.
         if (Caster.CurrentFrame > 6f || _orbLife < 15f)
         {
             // Local offset: a steady drift along -Y plus a fall that speeds up as _velocity
             // accumulates the growing _gravity. It is rotated by the cast angles below.
-            vector = new Vector3(0f, -20f, -75f - _velocity);
+            localStep = new Vector3(0f, -20f, -75f - _velocity);
             _gravity += 0.1f * factor;
             _velocity += _gravity * factor;
         }
@@ -162,7 +162,7 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
         }
         else
         {
-            _orb += SourceJointMath.Rotate(vector, new Vector3(MathHelper.ToDegrees(_initialAngle.X),
+            _orb += SourceJointMath.Rotate(localStep, new Vector3(MathHelper.ToDegrees(_initialAngle.X),
                 MathHelper.ToDegrees(_initialAngle.Y), _yaw)) * factor;
             _orbLife -= factor;
             // If life runs out in the air, the orb ends without StartImpact.
@@ -336,7 +336,7 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
                 Batch.AddSprite(_spriteOrb, 0.8f, new Vector3(1f, 0.2f, 0.2f), _rotation);
                 Batch.AddSprite(_spriteOrb, 0.4f, new Vector3(1f, 0.2f, 0.2f), -_rotation);
             }
-            AddParticles(Kind.Magic);
+            DrawParticles(Kind.Magic);
             Batch.End();
         }
         if (Batch.Begin(_shiny, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))
@@ -366,19 +366,19 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
         }
         if (Batch.Begin(_smoke, Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearClamp))
         {
-            AddParticles(Kind.Smoke58); AddParticles(Kind.Smoke54); Batch.End();
+            DrawParticles(Kind.Smoke58); DrawParticles(Kind.Smoke54); Batch.End();
         }
         for (int i = 0; i < _mega.Length; i++)
         {
             if (!Batch.Begin(_mega[i], Blendings.OneOneAdditive, DepthStencilState.DepthRead, SamplerState.LinearWrap)) continue;
             // Kind values 1 to 3 are Mega1 to Mega3, so texture _mega[i] draws Kind 1 + i.
             // Reordering the enum breaks this mapping.
-            AddParticles((Kind)(byte)(1 + i));
+            DrawParticles((Kind)(byte)(1 + i));
             Batch.End();
         }
     }
 
-    private void AddParticles(Kind kind)
+    private void DrawParticles(Kind kind)
     {
         for (int i = 0; i < _count; i++)
         {

@@ -53,7 +53,7 @@ internal sealed class NeilEffect : SummonBookEffectBase
     private float _yaw, _alpha, _lifeTime, _frame;
     /// <summary>Phase flag: 0 idle, 1 once the knives are dropped, 2 once the ground marks
     /// are placed.</summary>
-    private int _skill;
+    private int _phase;
     private readonly SourceObjectBlur _blur = new();
     private readonly SourceModelRenderer?[] _knifeBody = new SourceModelRenderer?[3];
     private readonly SourceModelRenderer?[] _knifeGlow = new SourceModelRenderer?[3];
@@ -115,7 +115,7 @@ internal sealed class NeilEffect : SummonBookEffectBase
         _lifeTime = 80;
         _alpha = 0;
         _frame = 0;
-        _skill = 0;
+        _phase = 0;
         SoundController.Instance.PlayBuffer(SummonSound);
     }
 
@@ -132,11 +132,11 @@ internal sealed class NeilEffect : SummonBookEffectBase
                 continue;
             // Parts fade out once under 20 of their 50 lifetime. Ground marks start at alpha 0 and
             // step 0, 0.3, 0.6, 0.9, 1.2, reaching full in four ticks. Knives start at 1. Alpha
-            // may drop below zero; Q and the 0.01 draw check absorb that.
+            // may drop below zero; Quantize and the 0.01 draw check absorb that.
             if (part.LifeTime < 20)
                 part.Alpha -= 0.05f;
             else if (part.Alpha < 1)
-                part.Alpha += part.Ground ? PartVelocity : 0.05f;
+                part.Alpha += part.Ground ? 0.3f : 0.05f;
             part.Frame += PartVelocity * factor;
             part.LifeTime -= factor;
             if (part.LifeTime <= 0)
@@ -151,19 +151,19 @@ internal sealed class NeilEffect : SummonBookEffectBase
             _alpha += 0.04f;
 
         var target = TargetCorner;
-        // The _skill check makes each phase fire once. At 0.35 frames per unit, frame 8 is passed
+        // The _phase check makes each phase fire once. At 0.35 frames per unit, frame 8 is passed
         // after about 23 units and frame 10 after about 29, well inside the 80-unit life.
-        if (_frame > 8 && _skill == 0)
+        if (_frame > 8 && _phase == 0)
         {
-            _skill = 1;
+            _phase = 1;
             // Level indexes the three-entry model arrays, so SummonLevel must stay within 0..2.
             for (var level = 0; level <= SummonLevel; level++)
                 AddPart(false, level, target, 1);
         }
 
-        if (_frame > 10 && _skill == 1)
+        if (_frame > 10 && _phase == 1)
         {
-            _skill = 2;
+            _phase = 2;
             // This adds one extra ground mark near the creature: 60 units along local -Y, turned
             // by the current yaw, always using model 0.
             var spot = _position + SourceJointMath.Rotate(new Vector3(0, -60, 0), new Vector3(0, 0, _yaw));
@@ -221,7 +221,7 @@ internal sealed class NeilEffect : SummonBookEffectBase
         MathF.Min(frame, MathF.Max(0, keys - 1));
 
     /// <summary>Quantizes a non-negative value to steps of 1/50.</summary>
-    private static float Q(float value) => MathF.Round(MathF.Max(value, 0) * 50) / 50;
+    private static float Quantize(float value) => MathF.Round(MathF.Max(value, 0) * 50) / 50;
 
     protected override void DrawCreature()
     {
@@ -240,10 +240,10 @@ internal sealed class NeilEffect : SummonBookEffectBase
             // the normal-blended body draws with the alpha as transparency. Rising by 0.04, the
             // alpha crosses 0.7 on its 18th tick (0.72).
             if (_alpha < 0.7f)
-                DrawAnimated(_neilBright, neilFrame, _position, rotation, 1, neilLight, Q(_alpha), 1);
+                DrawAnimated(_neilBright, neilFrame, _position, rotation, 1, neilLight, Quantize(_alpha), 1);
             else
-                DrawAnimated(_neilBody, neilFrame, _position, rotation, 1, neilLight, 1, Q(_alpha));
-            DrawAnimated(_neilGlow, neilFrame, _position, rotation, 1, Red, Q(_alpha), 1);
+                DrawAnimated(_neilBody, neilFrame, _position, rotation, 1, neilLight, 1, Quantize(_alpha));
+            DrawAnimated(_neilGlow, neilFrame, _position, rotation, 1, Red, Quantize(_alpha), 1);
             // Draw scale is 1, so bone positions only need rotating and translating to reach world
             // space.
             var attachment = Matrix.CreateFromQuaternion(MathUtils.AngleQuaternion(rotation))
@@ -290,22 +290,22 @@ internal sealed class NeilEffect : SummonBookEffectBase
             if (part.Ground)
             {
                 // Parts take the creature's current yaw, not a yaw stored when they were spawned.
-                _ground[part.Model]?.DrawInstance(part.Position, rotation, 1, light, Q(part.Alpha), 1);
+                _ground[part.Model]?.DrawInstance(part.Position, rotation, 1, light, Quantize(part.Alpha), 1);
                 var scroll = _groundScroll[part.Model];
                 if (scroll != null)
                 {
                     // UV scroll stays in (-1, 0] and wraps once every 1000 units of WorldTime.
                     scroll.ScrollU = -(float)(FPSCounter.Instance.WorldTime * 0.001 % 1);
-                    scroll.DrawInstance(part.Position, rotation, 1, light, Q(part.Alpha), 1);
+                    scroll.DrawInstance(part.Position, rotation, 1, light, Quantize(part.Alpha), 1);
                 }
             }
             else
             {
                 var knifeFrame = HeldFrame(part.Frame, _knifeKeys[part.Model]);
                 DrawAnimated(_knifeBody[part.Model], knifeFrame, part.Position, rotation, 1, light,
-                             1, Q(part.Alpha));
+                             1, Quantize(part.Alpha));
                 DrawAnimated(_knifeGlow[part.Model], knifeFrame, part.Position, rotation, 1, Red,
-                             Q(part.Alpha), 1);
+                             Quantize(part.Alpha), 1);
             }
         }
 

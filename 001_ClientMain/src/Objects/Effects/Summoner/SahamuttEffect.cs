@@ -137,9 +137,9 @@ internal sealed class SahamuttEffect : SummonBookEffectBase
                 // four of distance/45 (10..11.5). Together these cover about 0.93 of the measured
                 // distance.
                 var distance = _frame < 10 ? _distance / -13f : _distance / -45f;
-                var rotation = SourceJointMath.Rotate(new Vector3(0, distance, 0),
-                                                      new Vector3(0, 0, _yaw));
-                _position += rotation * factor;
+                var step = SourceJointMath.Rotate(new Vector3(0, distance, 0),
+                                                  new Vector3(0, 0, _yaw));
+                _position += step * factor;
             }
 
             // Facing stops after frame 4, so the heading and _distance used for the leap are

@@ -88,8 +88,7 @@ internal sealed class SummonerCurseEffect : AliceSkillEffectBase
         _modelLife = 40f;
         _modelBlendLight = 0f;
         // All three models start at the caster's facing, in degrees.
-        float yaw = CasterYawDegrees;
-        _modelYaw[0] = _modelYaw[1] = _modelYaw[2] = yaw;
+        _modelYaw[0] = _modelYaw[1] = _modelYaw[2] = CasterYawDegrees;
         _emitterLight = _weakness ? new Vector3(1.4f, 0.2f, 0.2f) : ascension;
         _shinyLife = 24f;
         _pinLife = 40f;

@@ -8,12 +8,12 @@ namespace Client.Main.Objects.Effects.Support;
 internal static class SourceFxBatch
 {
     private const int MaxQuads = 4096;
-    private static readonly VertexPositionColorTexture[] Vertices = new VertexPositionColorTexture[4096 * 4];
+    private static readonly VertexPositionColorTexture[] Vertices = new VertexPositionColorTexture[MaxQuads * 4];
     /// <summary>
     /// Indices are shorts, so vertex numbers must stay under 32768. 4096 quads use 16384 vertices,
     /// which fits.
     /// </summary>
-    private static readonly short[] Indices = QuadIndexCache.Get(4096);
+    private static readonly short[] Indices = QuadIndexCache.Get(MaxQuads);
     private static int _quadCount;
     private static Texture2D? _texture;
     private static BasicEffect? _effect;

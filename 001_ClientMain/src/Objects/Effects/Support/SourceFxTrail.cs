@@ -178,8 +178,8 @@ public sealed class SourceFxTrail
         }
 
         // Integer division keeps MaxTails 2 from producing 0. MaxTails 11 gives 10 and 5.
-        var oneOver = Math.Max(MaxTails - 1, 1);
-        var oneOverHalf = Math.Max((MaxTails - 1) / 2, 1);
+        var uSpan = Math.Max(MaxTails - 1, 1);
+        var halfUSpan = Math.Max((MaxTails - 1) / 2, 1);
 
         for (var i = 0; i < NumTails; i++)
         {
@@ -190,8 +190,8 @@ public sealed class SourceFxTrail
                     // Anchors u = 1 at the newest sample regardless of length. The default path
                     // instead anchors u = 0 at the oldest sample, so a growing trail stretches
                     // from there.
-                    u0 = 1f - i / (float)oneOver;
-                    u1 = 1f - (i + 1) / (float)oneOver;
+                    u0 = 1f - i / (float)uSpan;
+                    u1 = 1f - (i + 1) / (float)uSpan;
                     break;
                 case TrailUvMode.Tiled:
                     // Each segment covers 0.125 of u, so the texture repeats every 8 segments and
@@ -201,12 +201,12 @@ public sealed class SourceFxTrail
                     u1 = (NumTails - i - 1) / 16f * 2f - scroll * 2f;
                     break;
                 case TrailUvMode.FlareForce:
-                    u0 = (NumTails - i) / (float)oneOverHalf - scroll;
-                    u1 = (NumTails - i - 1) / (float)oneOverHalf - scroll;
+                    u0 = (NumTails - i) / (float)halfUSpan - scroll;
+                    u1 = (NumTails - i - 1) / (float)halfUSpan - scroll;
                     break;
                 default:
-                    u0 = (NumTails - i) / (float)oneOver;
-                    u1 = (NumTails - i - 1) / (float)oneOver;
+                    u0 = (NumTails - i) / (float)uSpan;
+                    u1 = (NumTails - i - 1) / (float)uSpan;
                     break;
             }
 
