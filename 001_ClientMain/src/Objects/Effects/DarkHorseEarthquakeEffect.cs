@@ -144,14 +144,14 @@ internal sealed class DarkHorseEarthquakeEffect : SourceSkillEffectBase
 
                 // Ring radius grows in steps of 150 for every two whole ticks, e.g. 5.7 ticks
                 // gives 5 / 2 = 2, a radius of 300.
-                var randomPos = new Vector3(0, 150 * (weaponLevelTime / 2), 0);
-                var radianAngle = MuGame.Random.Next(360);
+                var ringOffset = new Vector3(0, 150 * (weaponLevelTime / 2), 0);
+                var yawDegrees = MuGame.Random.Next(360);
                 // Six steps of 60 cover one full turn, so the stones are evenly spaced from a
                 // random start.
                 for (var index = 0; index < 6; index++)
                 {
-                    radianAngle += 60;
-                    this.SpawnGroundStone(position + SourceJointMath.Rotate(randomPos, new Vector3(0, 0, radianAngle)));
+                    yawDegrees += 60;
+                    this.SpawnGroundStone(position + SourceJointMath.Rotate(ringOffset, new Vector3(0, 0, yawDegrees)));
                 }
             }
 

@@ -27,13 +27,13 @@ internal sealed class DarkLordExplosionEffect : SourceSkillEffectBase
 
     protected override void OnStart()
     {
-        for (int pk = 0; pk < 3; pk++)
+        for (int i = 0; i < 3; i++)
         {
             // Offsets run from 0 to 159, so all three bombs land at or past the target on X and Y,
             // at the target's height.
-            var rand = (float)MuGame.Random.Next(160);
-            var rand2 = (float)MuGame.Random.Next(160);
-            _bombs.Spawn(new Vector3(_target.X + rand, _target.Y + rand2, _target.Z));
+            var offsetX = (float)MuGame.Random.Next(160);
+            var offsetY = (float)MuGame.Random.Next(160);
+            _bombs.Spawn(new Vector3(_target.X + offsetX, _target.Y + offsetY, _target.Z));
         }
     }
 

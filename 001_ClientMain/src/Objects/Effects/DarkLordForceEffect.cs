@@ -91,9 +91,9 @@ internal sealed class DarkLordForceEffect : SourceSkillEffectBase
         ref Beam b = ref _beams[index];
         // The trail is rebuilt only when the scaled tail count changes; otherwise the buffer is
         // cleared and reused.
-        int ts = SourceJointMath.ScaledMaxTails(BeamMaxTails);
-        if (b.Trail == null || b.Trail.MaxTails != ts)
-            b.Trail = new SourceTrail(ts);
+        int maxTails = SourceJointMath.ScaledMaxTails(BeamMaxTails);
+        if (b.Trail == null || b.Trail.MaxTails != maxTails)
+            b.Trail = new SourceTrail(maxTails);
         else
             b.Trail.Clear();
         b.Live = true;

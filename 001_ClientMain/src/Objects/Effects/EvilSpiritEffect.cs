@@ -136,8 +136,8 @@ internal sealed class EvilSpiritEffect : SourceSkillEffectBase
             }
 
             // Fly along the own -Y axis.
-            SourceJointMath.AngleBasis(s.Angle, out var basisX, out var up, out var basisZ);
-            s.Position += -up * (Velocity * factor);
+            SourceJointMath.AngleBasis(s.Angle, out var right, out var forward, out var up);
+            s.Position += -forward * (Velocity * factor);
 
             // The large sprites leave a spark particle behind.
             if (s.Scale == 80f && FpsCheck(1, factor))
@@ -187,7 +187,7 @@ internal sealed class EvilSpiritEffect : SourceSkillEffectBase
             // Taken before the decrement, so it is 4.9 on the first tick, 1.0 at LifeTime 10, and
             // never negative.
             s.Light = s.LifeTime * 0.1f;
-            s.Trail.Push(s.Position, basisX, basisZ, s.Scale);
+            s.Trail.Push(s.Position, right, up, s.Scale);
 
             s.LifeTime -= factor;
             // Strict compare, so a spirit at exactly 0 lives one more tick, while sparks die at 0.

@@ -354,10 +354,10 @@ internal sealed class ExpansionOfWizardryEffect : SourceSkillEffectBase
                 continue;
             }
 
-            SourceJointMath.AngleBasis(g.Angle, out var basisX, out var up, out var basisZ);
+            SourceJointMath.AngleBasis(g.Angle, out var right, out var forward, out var up);
             // Flies along its own -Y axis; the basis comes from the angle before this tick's
             // steering.
-            g.Position += -up * (g.Velocity * factor);
+            g.Position += -forward * (g.Velocity * factor);
 
             var yaw = SourceJointMath.CreateAngle2D(g.Position, g.TargetPosition);
             // Heading 65 degrees off the bearing to the caster makes the ghost curve around
@@ -379,7 +379,7 @@ internal sealed class ExpansionOfWizardryEffect : SourceSkillEffectBase
                 g.Angle.Z = yaw - 90f;
             }
 
-            g.Trail.Push(g.Position, basisX, basisZ, g.Scale);
+            g.Trail.Push(g.Position, right, up, g.Scale);
             g.LifeTime -= factor;
             if (g.LifeTime < 0f)
             {

@@ -171,7 +171,7 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
                     // Sparks fly from a point on a 120-unit sphere toward the hand, covering a
                     // tenth of the gap per factor unit. Their scale ranges from 0.10 to 0.59.
                     SpawnParticle(_sparks, start, (_handPosition - start) / 10f,
-                        (MuGame.Random.Next(50) + 10) / 100f, Vector3.One, joint21LifeTime: 15f);
+                        (MuGame.Random.Next(50) + 10) / 100f, Vector3.One, lifeTime: 15f);
                 }
             }
         }
@@ -238,7 +238,7 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
                     _slashAngle);
                 SpawnParticle(_fires, _slashPosition, velocity,
                     scale: (MuGame.Random.Next(64) + 128) * 0.01f,
-                    new Vector3(_slashLight), joint21LifeTime: 24f);
+                    new Vector3(_slashLight), lifeTime: 24f);
             }
 
             // FireSlash src: CreateJoint (BITMAP_JOINT_THUNDER, Position, Start, Angle, 3,
@@ -271,7 +271,7 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
 
     private static void SpawnParticle(
         Particle[] pool, Vector3 position, Vector3 velocity, float scale,
-        Vector3 light, float joint21LifeTime)
+        Vector3 light, float lifeTime)
     {
         // Takes the first free slot. When every slot is live, the new particle is dropped and
         // nothing is replaced.
@@ -286,7 +286,7 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
                     Velocity = velocity,
                     Scale = scale,
                     Light = light,
-                    LifeTime = joint21LifeTime,
+                    LifeTime = lifeTime,
                     Rotation = MuGame.Random.Next(360),
                 };
                 return;
@@ -348,10 +348,9 @@ internal sealed class FireSlashEffect : SourceSkillEffectBase
             }
 
             {
-                float lifetime = p.LifeTime;
                 // Light equals lifetime / 5, so a fresh spark with lifetime 15 is at 3 and it only
                 // drops below 1 in its last 5 units.
-                p.Light = new Vector3(lifetime / 5f);
+                p.Light = new Vector3(p.LifeTime / 5f);
                 p.Scale += factor * 0.05f;
             }
             p.Position += p.Velocity * factor;

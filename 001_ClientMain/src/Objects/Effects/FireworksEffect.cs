@@ -80,8 +80,8 @@ internal sealed class FireworksEffect : SourceSkillEffectBase
         var center = new Vector3((x + 0.5f) * 100f, (y + 0.5f) * 100f, 0f);
         // The terrain height at that center becomes the origin's Z, so rockets start at ground
         // level.
-        var skyY = world.Terrain.RequestTerrainHeight(center.X, center.Y);
-        var effect = new FireworksEffect(world.Walker, new Vector3(center.X, center.Y, skyY), subType);
+        var groundZ = world.Terrain.RequestTerrainHeight(center.X, center.Y);
+        var effect = new FireworksEffect(world.Walker, new Vector3(center.X, center.Y, groundZ), subType);
         world.Objects.Add(effect);
         effect.Load();
     }
@@ -489,19 +489,19 @@ internal sealed class FireworksEffect : SourceSkillEffectBase
             // Both checks must pass in the same tick for a star to appear.
             if (FpsCheck(5, factor) && FpsCheck(1, factor))
             {
-                var star = new Vector3(
+                var starLight = new Vector3(
                     0.3f + (MuGame.Random.Next(700) * 0.001f),
                     0.3f + (MuGame.Random.Next(700) * 0.001f),
                     0.3f + (MuGame.Random.Next(700) * 0.001f));
                 // Next(300) − 150 gives −150..149 around the burst point.
-                var offset = new Vector3(
+                var starPosition = new Vector3(
                     burst.Position.X
                     + (MuGame.Random.Next(300) - 150),
                     burst.Position.Y
                     + (MuGame.Random.Next(300) - 150),
                     burst.Position.Z);
                 // Scale is 0.5..0.9.
-                SpawnStar(offset, star,
+                SpawnStar(starPosition, starLight,
                     0.5f
                     + (MuGame.Random.Next(5) * 0.1f));
             }

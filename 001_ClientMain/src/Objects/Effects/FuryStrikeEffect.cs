@@ -99,7 +99,7 @@ namespace Client.Main.Objects.Effects
         private Vector3 _furyAngle;
         private Vector3 _furyHeadAngle;
         private float _furyGravity;
-        private int _furySubType;
+        private int _spokeRotation;
         private bool _gravityFlipped;
         private bool _sound2Played;
 
@@ -161,7 +161,7 @@ namespace Client.Main.Objects.Effects
             _furyAngle = angle + new Vector3(0, 0, 330);
             _furyLifeTime = 20f;
             // Random 0–99, used as the rotation of the impact spokes.
-            _furySubType = MuGame.Random.Next(100);
+            _spokeRotation = MuGame.Random.Next(100);
             _furyGravity = 50f;
             if (_kind == 0)
             {
@@ -223,7 +223,7 @@ namespace Client.Main.Objects.Effects
                 for (var i = 0; i < 5; i++)
                 {
                     var axis = SourceJointMath.Rotate(new Vector3(0, MuGame.Random.Next(150) + 100, 0),
-                        new Vector3(0, 0, _furySubType + i * 72f)) + _furyStart;
+                        new Vector3(0, 0, _spokeRotation + i * 72f)) + _furyStart;
                     axis.Z += 3f;
                     var lifeScale = (MuGame.Random.Next(50) + 40) / 100f;
                     var tailAngle = new Vector3(0, 0, 45 + (MuGame.Random.Next(30) - 15));
@@ -245,12 +245,12 @@ namespace Client.Main.Objects.Effects
             }
             else
             {
-                var factor2 = _furyLifeTime;
-                var factor3 = 15f;
+                var rampLife = _furyLifeTime;
+                var degreesPerLife = 15f;
                 if (_furyLifeTime is > 9 and < 16)
                 {
-                    factor2 = 12.5f;
-                    factor3 = 18;
+                    rampLife = 12.5f;
+                    degreesPerLife = 18;
                     // The guard makes the vertical speed reverse only once, although phase 15 can
                     // span several ticks.
                     if (phase == 15 && !_gravityFlipped)
@@ -283,14 +283,14 @@ namespace Client.Main.Objects.Effects
                 // giving sin*260 = 130 units of reach. Between 9 and 16 it is pinned at
                 // (20-12.5)*18 = 135°, giving about 184 units, so the weapon holds its reach until
                 // impact.
-                var factor4 = (20f - factor2) * factor3;
+                var swingDegrees = (20f - rampLife) * degreesPerLife;
                 _furyAngle.X += 80f * factor;
-                var factor1 = MathF.Sin(MathHelper.ToRadians(factor4)) * 260f;
+                var reach = MathF.Sin(MathHelper.ToRadians(swingDegrees)) * 260f;
                 // Inside the pinned window the vertical term falls, and outside it rises. Together
                 // with the single flip, this drops the weapon toward the ground.
-                if (factor2 != 12.5f) _furyGravity += 8f * factor;
+                if (rampLife != 12.5f) _furyGravity += 8f * factor;
                 else _furyGravity -= 8f * factor;
-                _furyPosition = _furyStart + SourceJointMath.Rotate(new Vector3(0, factor1, 0), _furyHeadAngle);
+                _furyPosition = _furyStart + SourceJointMath.Rotate(new Vector3(0, reach, 0), _furyHeadAngle);
                 _furyPosition.Z += _furyGravity + 200f;
             }
 
@@ -646,10 +646,10 @@ namespace Client.Main.Objects.Effects
                     if (!m.Live || (int)m.Kind != kind) continue;
                     renderer.ScrollU = m.TexCoordU;
                     // Blend light is quantised to steps of 1/50 and kept at .003 or more.
-                    var bmd = MathF.Round(m.BlendMeshLight * 50f) / 50f;
+                    var meshLight = MathF.Round(m.BlendMeshLight * 50f) / 50f;
                     var light = TerrainLight(m.Position) * m.Light;
                     renderer.DrawInstance(m.Position, ToRadians(m.Angle), m.Scale, light,
-                        ModelBlendMesh[kind] == -1 ? 1f : MathF.Max(bmd, .003f), 1f);
+                        ModelBlendMesh[kind] == -1 ? 1f : MathF.Max(meshLight, .003f), 1f);
                 }
             }
         }

@@ -76,14 +76,14 @@ internal sealed class GiganticStormEffect : SourceSkillEffectBase
             {
                 ref var storm = ref this._storms[i];
                 // Bolt scale ranges from 10.0 to 49.9.
-                var height = ((MuGame.Random.Next(400) + 100) / 10.0f);
+                var scale = ((MuGame.Random.Next(400) + 100) / 10.0f);
                 // Both ends are jittered by -50..49 on X and Y, so each bolt lands at a slightly
                 // different spot.
                 var from = storm.Start + new Vector3(MuGame.Random.Next(100) - 50.0f, MuGame.Random.Next(100) - 50.0f, 0f);
                 var to = storm.Position + new Vector3(MuGame.Random.Next(100) - 50.0f, MuGame.Random.Next(100) - 50.0f, 0f);
                 if (FpsCheck(2, factor) && FpsCheck(1, factor))
                 {
-                    this.SpawnThunder(from, to, height);
+                    this.SpawnThunder(from, to, scale);
                 }
 
                 if (this._lifeTime > 10f && FpsCheck(2, factor) && FpsCheck(1, factor))
@@ -157,8 +157,8 @@ internal sealed class GiganticStormEffect : SourceSkillEffectBase
                 continue;
             }
 
-            SourceJointMath.AngleBasis(thunder.Angle, out var forward, out var left, out var up);
-            thunder.Position += -left * (thunder.Velocity * factor);
+            SourceJointMath.AngleBasis(thunder.Angle, out var right, out var forward, out var up);
+            thunder.Position += -forward * (thunder.Velocity * factor);
             // Sub-steps the bolt up to MaxTails times per tick so one tick can lay down a whole
             // jagged trail. It stops early once within 1.5 × Velocity of the target, i.e. 30 to
             // 43.5 units for velocities 20 to 29.
@@ -171,20 +171,20 @@ internal sealed class GiganticStormEffect : SourceSkillEffectBase
                     thunder.Angle.X + ((MuGame.Random.Next(1024) - 512) / thunder.Scale * factor),
                     thunder.Angle.Y,
                     thunder.Angle.Z + ((MuGame.Random.Next(1024) - 512) / thunder.Scale * factor));
-                SourceJointMath.AngleBasis(roll, out var rollForward, out var rollLeft, out var rollUp);
-                thunder.Trail.Push(thunder.Position, rollForward, rollUp, thunder.Scale);
+                SourceJointMath.AngleBasis(roll, out var rollRight, out var rollForward, out var rollUp);
+                thunder.Trail.Push(thunder.Position, rollRight, rollUp, thunder.Scale);
 
                 if (distance < thunder.Velocity * 1.5f)
                 {
                     break;
                 }
 
-                thunder.Position += -rollLeft * (thunder.Velocity * factor * factor);
+                thunder.Position += -rollForward * (thunder.Velocity * factor * factor);
             }
 
             // The last trail point uses the unrolled basis, so the trail ends aligned with the
             // bolt's own heading.
-            thunder.Trail.Push(thunder.Position, forward, up, thunder.Scale);
+            thunder.Trail.Push(thunder.Position, right, up, thunder.Scale);
             thunder.LifeTime -= factor;
             // Strict < 0 means a LifeTime of 2 at factor 1 lives three ticks (2 → 1 → 0 → -1).
             if (thunder.LifeTime < 0f)
@@ -352,9 +352,9 @@ internal sealed class GiganticStormEffect : SourceSkillEffectBase
                 {
                     // Plain marks fade linearly over their last 5 units, e.g. LifeTime 2.5 gives
                     // 0.5. They grow from size 0 at spawn to 3 at expiry.
-                    var sizeFactor = decal.LifeTime < 5f ? 1f - ((5f - decal.LifeTime) * 0.2f) : 1f;
+                    var fade = decal.LifeTime < 5f ? 1f - ((5f - decal.LifeTime) * 0.2f) : 1f;
                     var size = (20f - decal.LifeTime) * 0.15f;
-                    this.Batch.AddTerrainDecal(terrain, decal.Position.X, decal.Position.Y, size, size, decal.Light * sizeFactor, -decal.AngleZ, 1f, 5f);
+                    this.Batch.AddTerrainDecal(terrain, decal.Position.X, decal.Position.Y, size, size, decal.Light * fade, -decal.AngleZ, 1f, 5f);
                 }
             }
 
@@ -379,14 +379,14 @@ internal sealed class GiganticStormEffect : SourceSkillEffectBase
         {
             // Texture offset is WorldTime modulo 1000, scaled to 0..0.999. The wrapping sampler
             // lets the scrolled coordinates repeat.
-            var texture = ((long)FPSCounter.Instance.WorldTime % 1000L) * 0.001f;
+            var textureOffset = ((long)FPSCounter.Instance.WorldTime % 1000L) * 0.001f;
             var frameStep = MathF.Pow(2f, SourceJointMath.FrameFactor);
             for (var i = 0; i < this._thunders.Length; i++)
             {
                 ref var thunder = ref this._thunders[i];
                 if (thunder.Live)
                 {
-                    this.Batch.AddTrail(thunder.Trail, SourceQuadBatch.TrailFaces.Both, Vector3.One, SourceQuadBatch.TrailShade.Flat, (thunder.Trail.MaxTails - 1) / frameStep, texture, false, 2f * texture);
+                    this.Batch.AddTrail(thunder.Trail, SourceQuadBatch.TrailFaces.Both, Vector3.One, SourceQuadBatch.TrailShade.Flat, (thunder.Trail.MaxTails - 1) / frameStep, textureOffset, false, 2f * textureOffset);
                 }
             }
 

@@ -89,19 +89,18 @@ internal sealed class HealingCircleEffect : SourceSkillEffectBase
                 continue;
             }
 
-            SourceJointMath.AngleBasis(healing.Angle, out var right, out var up, out var dir);
-            healing.Position += -up * (healing.Velocity * factor);
+            SourceJointMath.AngleBasis(healing.Angle, out var right, out var forward, out var up);
+            healing.Position += -forward * (healing.Velocity * factor);
             healing.Velocity += factor * 4f;
             SourceJointMath.MoveHoming(ref healing.Position, ref healing.Angle, target, 10f, factor);
 
             // Light ramps up as life runs out: 0 at spawn (life 12) and 1.2 at life 0.
-            var value = (12f - healing.LifeTime) * 0.1f;
-            healing.Light = _tint * value;
+            healing.Light = _tint * ((12f - healing.LifeTime) * 0.1f);
             // The flash is on only while the truncated life equals 1, so only for life in [1, 2)
             // before expiry.
             healing.Flash = (int)healing.LifeTime == 1;
             healing.FlashPosition = target;
-            healing.Trail.Push(healing.Position, right, dir, 5f);
+            healing.Trail.Push(healing.Position, right, up, 5f);
             healing.LifeTime -= factor;
             if (healing.LifeTime < 0f)
             {

@@ -158,9 +158,9 @@ internal sealed class HellFireEffect : SourceSkillEffectBase
 
         var worldPosition = player.WorldPosition;
         var boneCount = Math.Min(model.Bones.Length, boneTransforms.Length);
-        // The loop bound reuses SkillId, so each call tries to emit ten fires, each at a randomly
-        // chosen bone. Once all 256 slots are live, the rest of that call's fires are dropped.
-        for (var i = 0; i < SkillId; i++)
+        // Each call tries to emit ten fires, each at a randomly chosen bone. Once all 256 slots
+        // are live, the rest of that call's fires are dropped.
+        for (var i = 0; i < 10; i++)
         {
             var worldBone = Vector3.Transform(boneTransforms[MuGame.Random.Next(boneCount)].Translation, worldPosition);
             for (var fireIndex = 0; fireIndex < _fires.Length; fireIndex++)

@@ -337,15 +337,15 @@ internal sealed class ImpaleEffect : SourceSkillEffectBase
             }
 
             var yawRadians = MathHelper.ToRadians(yaw);
-            // These are the sine and cosine of 90 - yaw, so SinYaw ends up holding cos(yaw) and
-            // CosYaw holds sin(yaw).
+            // SideX = sin(90 - yaw) = cos(yaw) and SideY = cos(90 - yaw) = sin(yaw): the horizontal
+            // side axis that the spiral offset runs along.
             var complementRadians = MathHelper.ToRadians(90f - yaw);
             SourceJointMath.AngleBasis(new Vector3(0, 0, yaw), out flare.Right, out var forward, out flare.Up);
             flare.Live = true;
             flare.Position = position;
             flare.TargetPosition = position;
-            flare.SinYaw = MathF.Sin(complementRadians);
-            flare.CosYaw = MathF.Cos(complementRadians);
+            flare.SideX = MathF.Sin(complementRadians);
+            flare.SideY = MathF.Cos(complementRadians);
             flare.LifeTime = 110f;
             flare.Direction0 = MuGame.Random.Next(360);
             // This equals (2 sin yaw, -2 cos yaw), a drift of 2 units per tick along the caster's
@@ -386,12 +386,12 @@ internal sealed class ImpaleEffect : SourceSkillEffectBase
                 // death. dh runs along (cos yaw, sin yaw), which is perpendicular to the drift, so
                 // the flare circles across its own path around the moving TargetPosition.
                 var angle = (flare.Direction0 + flare.LifeTime) * 0.1f;
-                var horizontalDirection = MathF.Max(flare.LifeTime + 40f, 10f) * 0.65f;
-                var dh = -MathF.Cos(angle) * horizontalDirection;
-                var dz = MathF.Sin(angle) * horizontalDirection;
+                var radius = MathF.Max(flare.LifeTime + 40f, 10f) * 0.65f;
+                var dh = -MathF.Cos(angle) * radius;
+                var dz = MathF.Sin(angle) * radius;
                 flare.TargetPosition.X += flare.Direction1 * factor;
                 flare.TargetPosition.Y += flare.Direction2 * factor;
-                flare.Position = new Vector3(dh * flare.SinYaw + flare.TargetPosition.X, dh * flare.CosYaw + flare.TargetPosition.Y, dz + flare.TargetPosition.Z);
+                flare.Position = new Vector3(dh * flare.SideX + flare.TargetPosition.X, dh * flare.SideY + flare.TargetPosition.Y, dz + flare.TargetPosition.Z);
                 flare.Trail!.Push(flare.Position, flare.Right, flare.Up, 50f);
                 flare.LifeTime -= factor;
                 if (flare.LifeTime < 0f)
@@ -512,10 +512,10 @@ internal sealed class ImpaleEffect : SourceSkillEffectBase
                     updatedSpear = true;
                 }
 
-                // The scale equals 0.015 * LifeTime: 0.3 at spawn, shrinking linearly to 0 at
+                // The light equals 0.015 * LifeTime: 0.3 at spawn, shrinking linearly to 0 at
                 // death.
-                var scale = new Vector3(ModelVelocity * spear.LifeTime * 0.05f);
-                _spearModel.DrawInstance(spear.Position, new Vector3(0, 0, MathHelper.ToRadians(spear.Yaw)), 1.5f, scale, 1f, 1f);
+                var light = new Vector3(0.3f * spear.LifeTime * 0.05f);
+                _spearModel.DrawInstance(spear.Position, new Vector3(0, 0, MathHelper.ToRadians(spear.Yaw)), 1.5f, light, 1f, 1f);
             }
         }
 
@@ -577,8 +577,8 @@ internal sealed class ImpaleEffect : SourceSkillEffectBase
         public Vector3 TargetPosition;
         public Vector3 Right;
         public Vector3 Up;
-        public float SinYaw;
-        public float CosYaw;
+        public float SideX;
+        public float SideY;
         public float Direction0;
         public float Direction1;
         public float Direction2;

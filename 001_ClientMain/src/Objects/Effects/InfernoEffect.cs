@@ -343,14 +343,14 @@ internal sealed class InfernoEffect : SourceSkillEffectBase
 
     protected override void OnDraw()
     {
-        var world = World?.Terrain;
+        var terrain = World?.Terrain;
 
         if (_modelLifeTime > 0f && _model != null)
         {
             _model.SetAnimationTime(_modelFrame);
             _model.Update(LastGameTime);
             // Without terrain the light falls back to white, then it is scaled to 80%.
-            var terrainLight = (world?.EvaluateTerrainLight(_position.X, _position.Y) ?? Vector3.One) * 0.8f;
+            var terrainLight = (terrain?.EvaluateTerrainLight(_position.X, _position.Y) ?? Vector3.One) * 0.8f;
             _model.DrawInstance(_position, new Vector3(0, 0, MathHelper.ToRadians(_modelAngle)), 0.9f, terrainLight, 1f, 1f);
         }
 
@@ -381,7 +381,7 @@ internal sealed class InfernoEffect : SourceSkillEffectBase
                 }
 
                 // Both stone kinds are lit by the terrain light.
-                var terrainLight = world?.EvaluateTerrainLight(stone.Position.X, stone.Position.Y) ?? Vector3.One;
+                var terrainLight = terrain?.EvaluateTerrainLight(stone.Position.X, stone.Position.Y) ?? Vector3.One;
                 renderer.DrawInstance(stone.Position, new Vector3(MathHelper.ToRadians(stone.Angle.X), MathHelper.ToRadians(stone.Angle.Y), MathHelper.ToRadians(stone.Angle.Z)), stone.Scale, terrainLight, 1f, 1f);
             }
         }

@@ -60,8 +60,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
             _arrows[i] = arrow;
         }
 
-        var carrier = await LoadModel(CarrierPath, -2, -1);
-        _carrier = carrier;
+        _carrier = await LoadModel(CarrierPath, -2, -1);
         if (_carrier != null)
         {
             _carrier.AnimationSpeed = 0f;
@@ -167,7 +166,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
             flare.Live = true;
             flare.Position = position;
             flare.Angle = new Vector3(0f, 0f, CasterYawDegrees);
-            flare.Light = new Vector3(1f, 0.5f, ModelVelocity);
+            flare.Light = new Vector3(1f, 0.5f, 0.3f);
             flare.Velocity = 7f;
             flare.LifeTime = 35f;
             int maxTails = SourceJointMath.ScaledMaxTails(8);
@@ -201,8 +200,8 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
                 continue;
             }
 
-            SourceJointMath.AngleBasis(flare.Angle, out var right, out var up, out var forward);
-            flare.Position += -up * (flare.Velocity * factor);
+            SourceJointMath.AngleBasis(flare.Angle, out var right, out var forward, out var up);
+            flare.Position += -forward * (flare.Velocity * factor);
 
             // LifeTime runs from 35 down to 25 first: ten units of spinning 10 per unit and rising
             // 2.5 per unit. After that the flare homes on the chest, speeding up 5 per unit,
@@ -232,7 +231,7 @@ internal sealed class InfinityArrowEffect : SourceSkillEffectBase
                 }
             }
 
-            flare.Trail.Push(flare.Position, right, forward, 20f);
+            flare.Trail.Push(flare.Position, right, up, 20f);
             flare.LifeTime -= factor;
             // A flare is freed only once LifeTime goes negative, about 36 units after spawning.
             if (flare.LifeTime < 0f)

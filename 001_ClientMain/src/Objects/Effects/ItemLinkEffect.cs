@@ -456,7 +456,7 @@ namespace Client.Main.Objects.Effects
         /// <summary>
         /// Soft additive energy glow riding an item head, rotating and decaying the way the
         /// legacy weapon glow (<c>BITMAP_ENERGY</c>) does: spin 5°/tick from a random angle,
-        /// shrink <c>TickSeconds</c>/tick, fade over 8 ticks.
+        /// shrink 0.04/tick, fade over 8 ticks.
         /// </summary>
         public void EnergyParticle(Vector3 position, Vector3 color, float scale)
         {
@@ -471,7 +471,7 @@ namespace Client.Main.Objects.Effects
             // At 0.04 shrink per tick the glow dies at zero scale or after 8 ticks, whichever
             // comes first.
             particle.Scale = scale * (_random.Next(64) + 128) * 0.01f;
-            particle.ScaleDecay = TickSeconds;
+            particle.ScaleDecay = 0.04f;
             particle.LifeTicks = 8f;
             particle.Rotation = _random.Next(360);
         }
@@ -592,7 +592,7 @@ namespace Client.Main.Objects.Effects
                 // Scale 1.0 to 1.4 at 0.04 per tick would last 25 to 35 ticks, so LifeTicks 30
                 // retires the larger ones first.
                 particle.Scale = _random.Next(5) / 10f + 1f;
-                particle.ScaleDecay = TickSeconds;
+                particle.ScaleDecay = 0.04f;
             }
 
             // 0.952381 is about 1/1.05 per tick; after 30 ticks the colour is about 0.23 of its
@@ -698,7 +698,7 @@ namespace Client.Main.Objects.Effects
                 if (particle.Kind == EnergyGlowKind)
                 {
                     // Legacy weapon-glow decay model: shrink per tick, spin, retire at zero.
-                    particle.Scale -= TickSeconds;
+                    particle.Scale -= 0.04f;
                     particle.Rotation += 5f;
                     // The glow dies at zero scale even with LifeTicks left.
                     if (particle.Scale <= 0f)
@@ -759,9 +759,7 @@ namespace Client.Main.Objects.Effects
             {
                 try
                 {
-                    var index = i;
-                    var texture = await Client.Main.Content.TextureLoader.Instance.PrepareAndGetTexture(TexturePaths[i]);
-                    s_textures[index] = texture;
+                    s_textures[i] = await Client.Main.Content.TextureLoader.Instance.PrepareAndGetTexture(TexturePaths[i]);
                 }
                 catch
                 {
@@ -843,11 +841,10 @@ namespace Client.Main.Objects.Effects
                 for (int i = 0; i < _particles.Length; i++)
                 {
                     ref var p = ref _particles[i];
-                    // StarShineKind is 100; the literal in the test below must change with it.
                     if (!p.Live || (int)p.Texture != t) continue;
                     // Star shine flashes are drawn only in their holding ticks, between
                     // the swell and the fade.
-                    if (p.Kind == 100 && (p.LifeTicks > 20f || p.LifeTicks <= 10f))
+                    if (p.Kind == StarShineKind && (p.LifeTicks > 20f || p.LifeTicks <= 10f))
                         continue;
                     WriteQuad(quad++, texture, p.Position, p.Scale,
                         p.Color * baseAlpha, p.Rotation, cameraRight, cameraUp);
@@ -906,7 +903,7 @@ namespace Client.Main.Objects.Effects
             {
                 // Grows to the largest of what is needed, 256 vertices, or double the old size.
                 // Array.Resize keeps the quads other wearers already appended this frame.
-                Array.Resize(ref buffer, Math.Max(vertexStart, Math.Max(MaxSprites, (buffer?.Length ?? 0) * 2)));
+                Array.Resize(ref buffer, Math.Max(vertexStart, Math.Max(256, (buffer?.Length ?? 0) * 2)));
                 s_batchVertices[bucket] = buffer;
             }
 
@@ -1027,7 +1024,7 @@ namespace Client.Main.Objects.Effects
             // Fixed colour of about 0.091, 0.045 and 0.091 before alpha.
             var rgb = new Color(new Vector3(1f / 11f, 0.5f / 11f, 1f / 11f) * alpha);
             // 10 units wide, each run drawn as a crossed pair.
-            var up = Vector3.UnitX * 5f;
+            var side = Vector3.UnitX * 5f;
             var vertical = Vector3.UnitZ * 5f;
             var budget = _vertices.Length / 4;
             for (var t = 0; t < helix.TailCount - 1 && quad + 2 <= budget; t++)
@@ -1037,7 +1034,7 @@ namespace Client.Main.Objects.Effects
                 // u runs from 0 to 1 across the 20 tail points.
                 var ta = t / 19f;
                 var tb = (t + 1) / 19f;
-                foreach (var axis in new[] { up, vertical })
+                foreach (var axis in new[] { side, vertical })
                 {
                     var v = quad * 4;
                     _vertices[v] = new VertexPositionColorTexture(a - axis, rgb, new Vector2(ta, 0));

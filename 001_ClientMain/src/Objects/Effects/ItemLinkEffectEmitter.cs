@@ -55,11 +55,11 @@ public static class ItemLinkEffectEmitter
                     // v swings between 0.3 and 1.0, so red reaches 2.0, above full intensity, at
                     // the peak.
                     float v = Sin(t * 0.002) * 0.35f + 0.65f;
-                    Vector3 c = V(v * 2f, v * 0.32f, v * 0.32f);
+                    Vector3 color = V(v * 2f, v * 0.32f, v * 0.32f);
                     // Index 18 glows on bones 1 and 2, and index 19 on bones 9 and 10.
                     int bone1 = index == 18 ? 1 : 9;
-                    e.Sprite(ItemLinkEffect.Fx.Spark1, e.Bone(bone1, 0, 0, 0), v * 0.8f, c);
-                    e.Sprite(ItemLinkEffect.Fx.Spark1, e.Bone(bone1 + 1, 0, 0, 0), v * 0.8f, c);
+                    e.Sprite(ItemLinkEffect.Fx.Spark1, e.Bone(bone1, 0, 0, 0), v * 0.8f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Spark1, e.Bone(bone1 + 1, 0, 0, 0), v * 0.8f, color);
                 }
                 break;
             case 21:
@@ -81,13 +81,13 @@ public static class ItemLinkEffectEmitter
                     // The scale swings between 20 and 26, which gives the centre flare a size of
                     // about 0.71 to 0.93 at scale/28.
                     float scale = (Sin(t * 0.004) * 0.3f + 0.3f) * 10f + 20f;
-                    Vector3 c = V(0.6f, 0.3f, 0.8f);
+                    Vector3 light = V(0.6f, 0.3f, 0.8f);
                     for (int i = 0; i < 5; i++)
                     {
                         // Each pass pairs bone 22-i with 30-i and bone 7-i with 11+i. For i = 0..4
                         // that covers 22–18 against 30–26 and 7–3 against 11–15.
-                        DarknessArc(e, e.Bone(22 - i, 0, 0, 0), e.Bone(30 - i, 0, 0, 0), scale, c);
-                        DarknessArc(e, e.Bone(7 - i, 0, 0, 0), e.Bone(11 + i, 0, 0, 0), scale, c);
+                        DarknessArc(e, e.Bone(22 - i, 0, 0, 0), e.Bone(30 - i, 0, 0, 0), scale, light);
+                        DarknessArc(e, e.Bone(7 - i, 0, 0, 0), e.Bone(11 + i, 0, 0, 0), scale, light);
                     }
                 }
                 break;
@@ -159,8 +159,8 @@ public static class ItemLinkEffectEmitter
                         e.Sprite(ItemLinkEffect.Fx.Light, pos, 1.3f, V(yellow, 0.5f + yellow, yellow));
                     }
 
-                    float c = (Sin(t * 0.004) + 1f) * 0.05f;
-                    Vector3 shiny = V(0.8f + c, 0.8f + c, 0.3f + c);
+                    float shimmer = (Sin(t * 0.004) + 1f) * 0.05f;
+                    Vector3 shiny = V(0.8f + shimmer, 0.8f + shimmer, 0.3f + shimmer);
                     // pos still holds the last bone of the loop above (33), so reordering that
                     // array moves this sprite.
                     e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.4f, shiny, 0.5f);
@@ -234,49 +234,49 @@ public static class ItemLinkEffectEmitter
             case 4:
             case 5:
                 {
-                    Vector3 c = V(lum * 1f, lum * 0.6f, lum * 0.2f);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(2, 0, 0, 0), 1f, c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(6, 0, 0, 0), 1f, c);
+                    Vector3 color = V(lum * 1f, lum * 0.6f, lum * 0.2f);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(2, 0, 0, 0), 1f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(6, 0, 0, 0), 1f, color);
                 }
                 break;
 
             case 6:
                 {
-                    Vector3 c = V(lum * 0.6f, lum * 1f, lum * 0.8f);
+                    Vector3 color = V(lum * 0.6f, lum * 1f, lum * 0.8f);
                     for (int b = 13; b <= 18; b++)
-                        e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(b, 0, 0, 0), 1f, c);
+                        e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(b, 0, 0, 0), 1f, color);
                 }
                 break;
 
             case 17:
                 {
-                    Vector3 c = V(lum * 0.5f, lum * 0.5f, lum * 0.8f);
+                    Vector3 color = V(lum * 0.5f, lum * 0.5f, lum * 0.8f);
                     for (int b = 13; b <= 18; b++)
-                        e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(b, 0, 0, 0), 1f, c);
+                        e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(b, 0, 0, 0), 1f, color);
                     for (int b = 5; b <= 8; b++)
-                        e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(b, 0, 0, 0), 1f, c);
+                        e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(b, 0, 0, 0), 1f, color);
                 }
                 break;
 
             case 21:
                 {
-                    Vector3 c = V(0.8f, 0.8f, 0.2f);
+                    Vector3 color = V(0.8f, 0.8f, 0.2f);
                     if (e.Chance(2))
                     {
-                        e.SparkParticle(e.Bone(4, 0, 0, 0), c, 11, 0.8f);
-                        e.SparkParticle(e.Bone(12, 0, 0, 0), c, 11, 0.8f);
+                        e.SparkParticle(e.Bone(4, 0, 0, 0), color, 11, 0.8f);
+                        e.SparkParticle(e.Bone(12, 0, 0, 0), color, 11, 0.8f);
                     }
-                    c = V(0.5f, 0.5f, 0.1f);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(7, 0, 0, 0), 2f, c);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(15, 0, 0, 0), 2f, c);
+                    color = V(0.5f, 0.5f, 0.1f);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(7, 0, 0, 0), 2f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(15, 0, 0, 0), 2f, color);
 
                     // Three sprites of growing size stacked on one point give a layered glow at
                     // the tip.
                     Vector3 tip = e.Bone(0, 20f, 0, 0);
-                    c = V(1f, 1f, 0.4f);
-                    e.Sprite(ItemLinkEffect.Fx.Light, tip, 0.8f, c);
-                    e.Sprite(ItemLinkEffect.Fx.Light, tip, 1.3f, c);
-                    e.Sprite(ItemLinkEffect.Fx.Light, tip, 2f, c);
+                    color = V(1f, 1f, 0.4f);
+                    e.Sprite(ItemLinkEffect.Fx.Light, tip, 0.8f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, tip, 1.3f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, tip, 2f, color);
                 }
                 break;
 
@@ -298,37 +298,37 @@ public static class ItemLinkEffectEmitter
             case 19:
                 for (int b = 1; b < 6; b++)
                 {
-                    Vector3 c = e.Bone(b, 0, 0, 10);
-                    Vector3 c2 = V(lum * 0.5f, lum * 0.5f, lum * 0.8f);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c, 1f, c2);
+                    Vector3 pos = e.Bone(b, 0, 0, 10);
+                    Vector3 color = V(lum * 0.5f, lum * 0.5f, lum * 0.8f);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 1f, color);
                     // Bone 5 gets a white light; the other bones reuse the tint.
-                    e.Sprite(ItemLinkEffect.Fx.Light, c, 2f, b == 5 ? Vector3.One : c2);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 2f, b == 5 ? Vector3.One : color);
                 }
                 break;
 
             case 20:
                 {
-                    float c = Sin(t * 0.001) + 1;
-                    Vector3 c2 = V(lum * 3f, lum, lum);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(6, 0, 0, 0), c * 0.8f, c2);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(2, 0, 0, 0), c * 0.8f, c2);
+                    float size = Sin(t * 0.001) + 1;
+                    Vector3 color = V(lum * 3f, lum, lum);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(6, 0, 0, 0), size * 0.8f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(2, 0, 0, 0), size * 0.8f, color);
 
-                    // c3 spans -360 to 360, and the two sprites at c3 and 360-c3 turn against each
-                    // other.
-                    float c3 = Sin(t * 0.01) * 360;
-                    float c4 = Sin(t * 0.001) * 0.3f + 0.3f;
-                    Vector3 c5 = e.Bone(9, 10f, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c5, c * 0.8f, V(c4, c4, c4));
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c5, 0.8f, V(c4 * 3, c4, c4), 360 - c3);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c5, 0.8f, V(c4 * 3, c4, c4), c3);
+                    // rotation spans -360 to 360, and the two sprites at rotation and 360-rotation
+                    // turn against each other.
+                    float rotation = Sin(t * 0.01) * 360;
+                    float brightness = Sin(t * 0.001) * 0.3f + 0.3f;
+                    Vector3 pos = e.Bone(9, 10f, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, size * 0.8f, V(brightness, brightness, brightness));
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.8f, V(brightness * 3, brightness, brightness), 360 - rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.8f, V(brightness * 3, brightness, brightness), rotation);
                 }
                 break;
 
             case 23:
                 {
-                    Vector3 c = V(0.2f, 0.25f, 0.3f);
+                    Vector3 color = V(0.2f, 0.25f, 0.3f);
                     for (int b = 0; b <= 43; b++)
-                        if (b != 1) e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(b, 0, 0, 0), 0.8f, c);
+                        if (b != 1) e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(b, 0, 0, 0), 0.8f, color);
                 }
                 break;
 
@@ -379,7 +379,7 @@ public static class ItemLinkEffectEmitter
         {
             case 10:
                 {
-                    Vector3 c = V(lum * 1f, lum * 0.3f, lum * 0.1f);
+                    Vector3 color = V(lum * 1f, lum * 0.3f, lum * 0.1f);
                     for (int i = 0; i < 10; i++)
                     {
                         // Ten lights run along bone 0 at X = -180, -150 … 90, 40 units off the
@@ -387,7 +387,7 @@ public static class ItemLinkEffectEmitter
                         Vector3 ring = e.Bone(0, i * 30 - 180, -40, 0);
                         if (e.Chance(3))
                             e.Sprite(ItemLinkEffect.Fx.Shiny1, ring, 0.6f, V(0.4f, 0.4f, 0.4f), e.Rand(360));
-                        e.Sprite(ItemLinkEffect.Fx.Light, ring, 2, c);
+                        e.Sprite(ItemLinkEffect.Fx.Light, ring, 2, color);
                     }
                 }
                 break;
@@ -396,85 +396,85 @@ public static class ItemLinkEffectEmitter
                 {
                     // Jitter of -1.5 to 1.45 is added to both Y and Z, so the spark shivers
                     // diagonally.
-                    float c = e.Rand(60) / 20f - 1.5f;
-                    float c2 = e.Rand(15) / 20f + 1.8f;
-                    Vector3 c3 = e.Bone(0, 0, -170 + c, c);
-                    e.Sprite(ItemLinkEffect.Fx.Spark1, c3, c2, V(0.4f, 0.4f, 0.4f));
+                    float jitter = e.Rand(60) / 20f - 1.5f;
+                    float size = e.Rand(15) / 20f + 1.8f;
+                    Vector3 position = e.Bone(0, 0, -170 + jitter, jitter);
+                    e.Sprite(ItemLinkEffect.Fx.Spark1, position, size, V(0.4f, 0.4f, 0.4f));
 
-                    c2 = e.Rand(15) / 20f + 1f;
-                    Vector3 c4 = V(1f, 0.4f, 1f);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c3, c2, c4);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2, c4);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2 - 0.3f, c4, 90f);
+                    size = e.Rand(15) / 20f + 1f;
+                    Vector3 color = V(1f, 0.4f, 1f);
+                    e.Sprite(ItemLinkEffect.Fx.Light, position, size, color);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, size, color);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, size - 0.3f, color, 90f);
                     if (e.Chance(1))
-                        e.SparkParticle(c3, c4, 0xB, 2f);
+                        e.SparkParticle(position, color, 0xB, 2f);
 
-                    e.EnergyTrail(0, c3, V(0.8f, 0.2f, 1f), 30f);
-                    // c5 spans 0.3..0.7, so red and blue run from 0.2 to 0.6 over a fixed green of
-                    // 0.1.
-                    float c5 = Sin(t * 0.7) * 0.2f + 0.5f;
-                    float c6 = (float)(t * 0.0006 * 360);
-                    c4 = V(c5 - 0.1f, 0.1f, c5 - 0.1f);
-                    c3 = e.Bone(2, 0f, 10f, 0f);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1.5f, c4, c6);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1.2f, c4, 90 + c6);
-                    c3 = e.Bone(1, -40, -10, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1f, c4, c6);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 0.7f, c4, 90 + c6);
-                    c3 = e.Bone(1, -160, -5, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1.2f, c4, c6);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1f, c4, 90 + c6);
+                    e.EnergyTrail(0, position, V(0.8f, 0.2f, 1f), 30f);
+                    // pulse spans 0.3..0.7, so red and blue run from 0.2 to 0.6 over a fixed green
+                    // of 0.1.
+                    float pulse = Sin(t * 0.7) * 0.2f + 0.5f;
+                    float rotation = (float)(t * 0.0006 * 360);
+                    color = V(pulse - 0.1f, 0.1f, pulse - 0.1f);
+                    position = e.Bone(2, 0f, 10f, 0f);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, 1.5f, color, rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, 1.2f, color, 90 + rotation);
+                    position = e.Bone(1, -40, -10, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, 1f, color, rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, 0.7f, color, 90 + rotation);
+                    position = e.Bone(1, -160, -5, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, 1.2f, color, rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, position, 1f, color, 90 + rotation);
                 }
                 break;
 
             case 13:
                 {
-                    float c = Sin(t * 0.7) * 0.2f + 0.3f;
-                    Vector3 c2 = e.Bone(9, 0, 0, 0);
-                    float c3 = e.Rand(10) / 500f;
-                    e.Sprite(ItemLinkEffect.Fx.Light, c2, 0.3f + c3, V(0.7f, 0.7f, 0.7f));
-                    c3 = e.Rand(10) / 500f;
-                    e.Sprite(ItemLinkEffect.Fx.Light, c2, 4f + c3, V(0.2f, 0.6f + c, 0.2f));
-                    c3 = e.Rand(30) / 60f;
-                    float c4 = (float)(t * 0.0004 * 360);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c2, 1.2f + c3, V(0.4f, 0.5f + c, 0.4f), -c4);
-                    c3 = e.Rand(10) / 500f;
-                    c4 = (float)(t * 0.0006 * 360);
-                    e.Sprite(ItemLinkEffect.Fx.Magic, c2, 0.25f + c3, V(0.6f, 1f, 0.6f), c4);
+                    float pulse = Sin(t * 0.7) * 0.2f + 0.3f;
+                    Vector3 pos = e.Bone(9, 0, 0, 0);
+                    float sizeJitter = e.Rand(10) / 500f;
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.3f + sizeJitter, V(0.7f, 0.7f, 0.7f));
+                    sizeJitter = e.Rand(10) / 500f;
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 4f + sizeJitter, V(0.2f, 0.6f + pulse, 0.2f));
+                    sizeJitter = e.Rand(30) / 60f;
+                    float rotation = (float)(t * 0.0004 * 360);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 1.2f + sizeJitter, V(0.4f, 0.5f + pulse, 0.4f), -rotation);
+                    sizeJitter = e.Rand(10) / 500f;
+                    rotation = (float)(t * 0.0006 * 360);
+                    e.Sprite(ItemLinkEffect.Fx.Magic, pos, 0.25f + sizeJitter, V(0.6f, 1f, 0.6f), rotation);
 
                     for (int i = 0; i < 4; i++)
                     {
                         e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(5 + i, 0, 0, 0), 0.2f, V(0.1f, 0.8f, 0.1f));
                         e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(10 + i, 0, 0, 0), 0.3f, V(0.5f, 0.5f, 0.5f));
                     }
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(4, 0, 0, 0), 0.6f + c3, V(0.1f, 0.8f, 0.1f), c4);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(4, 0, 0, 0), 0.6f + sizeJitter, V(0.1f, 0.8f, 0.1f), rotation);
 
-                    Vector3 c5 = e.Bone(2, 0, 0, 0);
-                    c3 = e.Rand(10) / 500f;
-                    e.Sprite(ItemLinkEffect.Fx.Magic, c5, 0.15f + c3, V(0.6f, 1f, 0.6f), c4);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c5, 0.7f + c3, V(0.8f, 0.8f, 0.8f), -c4);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c5, 0.5f + c3, V(0.1f, 1f, 0.1f), c4);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c5, 2f + c3, V(0.2f, 0.6f + c, 0.2f));
+                    Vector3 pos2 = e.Bone(2, 0, 0, 0);
+                    sizeJitter = e.Rand(10) / 500f;
+                    e.Sprite(ItemLinkEffect.Fx.Magic, pos2, 0.15f + sizeJitter, V(0.6f, 1f, 0.6f), rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos2, 0.7f + sizeJitter, V(0.8f, 0.8f, 0.8f), -rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos2, 0.5f + sizeJitter, V(0.1f, 1f, 0.1f), rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos2, 2f + sizeJitter, V(0.2f, 0.6f + pulse, 0.2f));
                 }
                 break;
 
             case 11:
                 {
-                    float c = Sin(t * 0.002) * 0.3f + 0.7f;
+                    float pulse = Sin(t * 0.002) * 0.3f + 0.7f;
                     // One random angle per frame; the paired sprites at seed and 360-seed mirror
                     // each other.
                     float seed = e.Rand(360);
-                    Vector3 qq = V(0, c * 0.5f, c);
+                    Vector3 color = V(0, pulse * 0.5f, pulse);
                     // The third tuple value is passed as the Shiny1 size.
-                    foreach (var (bone, scale, speed) in new[] {
+                    foreach (var (bone, scale, shinyScale) in new[] {
                                  (5, 1f, 0.5f),
                                  (6, 1f, 0.5f),
                                  (8, 2f, 1f) })
                     {
-                        Vector3 c3 = e.Bone(bone, 0f);
-                        e.Sprite(ItemLinkEffect.Fx.Light, c3, scale, qq);
-                        e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, speed, V(0.5f, 0.5f, 0.5f), seed);
-                        e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, speed, V(0.5f, 0.5f, 0.5f), 360f - seed);
+                        Vector3 pos = e.Bone(bone, 0f);
+                        e.Sprite(ItemLinkEffect.Fx.Light, pos, scale, color);
+                        e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, shinyScale, V(0.5f, 0.5f, 0.5f), seed);
+                        e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, shinyScale, V(0.5f, 0.5f, 0.5f), 360f - seed);
                     }
                 }
                 break;
@@ -489,15 +489,15 @@ public static class ItemLinkEffectEmitter
                     e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(8, 0, 0, 0), 2f, red);
                     e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(9, 0, 0, 0), 0.8f, red);
 
-                    // c spans 0.2..1.0, so this glow never goes fully dark.
-                    float c = AbsSin(t * 0.001) * 0.8f + 0.2f;
-                    Vector3 hh = V(c * 0.8f, c * 0.1f, c * 0.3f);
+                    // pulse spans 0.2..1.0, so this glow never goes fully dark.
+                    float pulse = AbsSin(t * 0.001) * 0.8f + 0.2f;
+                    Vector3 glow = V(pulse * 0.8f, pulse * 0.1f, pulse * 0.3f);
                     float shine = e.Rand(10) / 20f + 0.8f;
                     red = V(0.8f, 0.2f, 0.4f);
                     for (int i = 2; i < 4; i++)
                     {
                         Vector3 pos = e.Bone(i, 0, 0, 0);
-                        e.Sprite(ItemLinkEffect.Fx.Light, pos, 2f, hh);
+                        e.Sprite(ItemLinkEffect.Fx.Light, pos, 2f, glow);
                         e.Sprite(ItemLinkEffect.Fx.Shiny6, pos, shine, red);
                     }
                     e.EnergyTrail(0, e.Bone(3, 0, 0, 0), V(0.9f, 0f, 0f), 25f);
@@ -518,10 +518,10 @@ public static class ItemLinkEffectEmitter
                     e.Sprite(ItemLinkEffect.Fx.Light, pos, 2f, V(0.7f, 0.1f, 0.2f));
                     blue = V(0.9f, 0.3f, 0.5f);
                     e.Sprite(ItemLinkEffect.Fx.Shiny6, pos, 0.8f, blue);
-                    // hh spans 1 to about 1.7; the crossed copy is 0.3 smaller and turned 90°.
-                    float hh = e.Rand(15) / 20f + 1f;
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, hh, blue);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, hh - 0.3f, blue, 90f);
+                    // size spans 1 to about 1.7; the crossed copy is 0.3 smaller and turned 90°.
+                    float size = e.Rand(15) / 20f + 1f;
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size, blue);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size - 0.3f, blue, 90f);
                     if (e.Chance(1))
                         e.SparkParticle(pos, blue, 0xB, 2f);
                     e.EnergyTrail(0, pos, V(0.8f, 0.2f, 1f), 30f);
@@ -596,8 +596,8 @@ public static class ItemLinkEffectEmitter
                     // scaling one colour.
                     float angle = MathHelper.ToRadians(((int)(t * 0.05) % 60) + 30);
                     float alpha = MathF.Abs(MathF.Sin(angle + MathHelper.PiOver2));
-                    float hh = MathF.Abs(MathF.Sin(angle)) * 0.5f;
-                    e.Sprite(ItemLinkEffect.Fx.Magic, pos, hh, V(0.1f + 0.7f * alpha, 0.1f * alpha, 0.1f + 0.3f * alpha));
+                    float size = MathF.Abs(MathF.Sin(angle)) * 0.5f;
+                    e.Sprite(ItemLinkEffect.Fx.Magic, pos, size, V(0.1f + 0.7f * alpha, 0.1f * alpha, 0.1f + 0.3f * alpha));
 
                     e.Sprite(ItemLinkEffect.Fx.Shiny6, e.Bone(2, 0, 0, 0), 0.8f, V(0.9f, 0f, 0.1f));
                     e.Sprite(ItemLinkEffect.Fx.Shiny6, e.Bone(3, 0, 0, 0), 0.6f, V(0.9f, 0.4f, 0.7f));
@@ -615,32 +615,32 @@ public static class ItemLinkEffectEmitter
                     Vector3 red = V(1f, 0.3f, 0f);
                     // One cluster sits 100 units one way along bone 0 and the other 100 units the
                     // opposite way. Each gets its own jitter of about ±1.5, or ±1 for the far one.
-                    float c = e.Rand(60) / 20f - 1.5f;
-                    float c2 = e.Rand(10) / 20f + 1.4f;
-                    Vector3 c3 = e.Bone(0, 0, -100 + c, c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2, red);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2 - 0.3f, red, 20);
+                    float jitter = e.Rand(60) / 20f - 1.5f;
+                    float size = e.Rand(10) / 20f + 1.4f;
+                    Vector3 pos = e.Bone(0, 0, -100 + jitter, jitter);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size, red);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size - 0.3f, red, 20);
 
-                    c = e.Rand(60) / 20f - 1.5f;
-                    c2 = e.Rand(10) / 20f + 1f;
-                    c3 = e.Bone(0, 0, -100 + c, c);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c3, c2 + 0.3f, red);
+                    jitter = e.Rand(60) / 20f - 1.5f;
+                    size = e.Rand(10) / 20f + 1f;
+                    pos = e.Bone(0, 0, -100 + jitter, jitter);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, size + 0.3f, red);
 
-                    c = e.Rand(40) / 20f - 1f;
-                    c2 = e.Rand(8) / 20f + 0.4f;
-                    c3 = e.Bone(0, 0, 100 + c, c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2, red);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2 - 0.2f, red, 90);
+                    jitter = e.Rand(40) / 20f - 1f;
+                    size = e.Rand(8) / 20f + 0.4f;
+                    pos = e.Bone(0, 0, 100 + jitter, jitter);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size, red);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size - 0.2f, red, 90);
                 }
                 break;
 
             case 15:
                 {
-                    float c = Sin(t * 0.002) * 0.3f + 0.1f;
-                    float c2 = e.Rand(10) / 30f + 1.7f;
-                    Vector3 c3 = e.Bone(1, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, c2, V(0.8f + c, 0.5f + c, 0.1f + c));
-                    e.Sprite(ItemLinkEffect.Fx.Light, c3, 3, V(0.7f, 0.5f, 0.3f));
+                    float pulse = Sin(t * 0.002) * 0.3f + 0.1f;
+                    float size = e.Rand(10) / 30f + 1.7f;
+                    Vector3 pos = e.Bone(1, 0, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size, V(0.8f + pulse, 0.5f + pulse, 0.1f + pulse));
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 3, V(0.7f, 0.5f, 0.3f));
                     e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(2, 0, 0, 0), 1.5f, V(0.8f, 0.6f, 0.4f));
                     e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(3, 0, 0, 0), 1.2f, V(0.8f, 0.6f, 0.4f));
                 }
@@ -648,20 +648,20 @@ public static class ItemLinkEffectEmitter
 
             case 12:
                 {
-                    float c = e.Rand(360);
-                    float c2 = Sin(t * 0.002) * 0.3f + 0.7f;
-                    Vector3 c3 = e.Bone(1, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c3, 2, V(0, c2 * 0.5f, c2));
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1, V(0.5f, 0.5f, 0.5f), c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c3, 1, V(0.5f, 0.5f, 0.5f), 360 - c);
+                    float rotation = e.Rand(360);
+                    float pulse = Sin(t * 0.002) * 0.3f + 0.7f;
+                    Vector3 pos = e.Bone(1, 0, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 2, V(0, pulse * 0.5f, pulse));
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 1, V(0.5f, 0.5f, 0.5f), rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 1, V(0.5f, 0.5f, 0.5f), 360 - rotation);
                 }
                 break;
 
             case 7:
                 {
-                    Vector3 c = e.Bone(1, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c, 2, V(lum, lum * 0.9f, 0));
-                    e.Sprite(ItemLinkEffect.Fx.Light, c, Sin(t * 0.002) + 0.5f, V(0.5f, 0.5f, 0.5f));
+                    Vector3 pos = e.Bone(1, 0, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 2, V(lum, lum * 0.9f, 0));
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, Sin(t * 0.002) + 0.5f, V(0.5f, 0.5f, 0.5f));
                 }
                 break;
 
@@ -673,10 +673,10 @@ public static class ItemLinkEffectEmitter
                     Vector3 pos = e.Bone(1, 10, 0, 0);
                     e.Sprite(ItemLinkEffect.Fx.Light, pos, sin, blue);
 
-                    float c = Sin(t * 0.01) * 360;
+                    float rotation = Sin(t * 0.01) * 360;
                     float w = Sin(t * 0.001) * 0.5f + 0.5f;
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.6f, V(w, w, w), 360 - c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.6f, V(w, w, w), c);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.6f, V(w, w, w), 360 - rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.6f, V(w, w, w), rotation);
                 }
                 break;
 
@@ -704,10 +704,10 @@ public static class ItemLinkEffectEmitter
                     // This light slides along bone 1 with the pulse, from about -2 to -12 on X.
                     pos = e.Bone(1, w * -10f, 0, 0);
                     blue = V(0.6f, 0.8f, 1f);
-                    float c = e.Rand(360);
+                    float rotation = e.Rand(360);
                     e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.7f, blue);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.5f, blue, c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.4f, blue, 360 - c);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.5f, blue, rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.4f, blue, 360 - rotation);
                 }
                 break;
 
@@ -780,31 +780,31 @@ public static class ItemLinkEffectEmitter
                     Vector3 white = V(0.8f, 0.8f, 0.8f);
                     Vector3 pos = e.Bone(3, 0, 0, 0);
                     Vector3 pos2 = e.Bone(4, 0, 0, 0);
-                    // This cast steps through the three consecutive Fx values from 17, changing
+                    // This cast steps through the three consecutive Fx values from Mega1, changing
                     // every 1000 time units. It depends on those enum members keeping their
-                    // numeric positions.
-                    ItemLinkEffect.Fx bone = (ItemLinkEffect.Fx)(17 + ((int)(t / 1000) % 3));
+                    // relative positions.
+                    ItemLinkEffect.Fx megaTexture = (ItemLinkEffect.Fx)((int)ItemLinkEffect.Fx.Mega1 + ((int)(t / 1000) % 3));
                     e.Sprite(ItemLinkEffect.Fx.Light, pos, e.Rand(10) / 10f + 1f, darkPurple);
                     e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.5f, color);
                     Vector3 scatter = new Vector3(e.Rand(10) - 5, e.Rand(10) - 5, e.Rand(10) - 5);
                     // Sizes span 0.3..0.4 here and 0.4..0.6 for pos2 below.
-                    e.Sprite(bone, pos + scatter, (e.Rand(11) - 20) / 100f + 0.5f, white, e.Rand(380));
+                    e.Sprite(megaTexture, pos + scatter, (e.Rand(11) - 20) / 100f + 0.5f, white, e.Rand(380));
                     e.Sprite(ItemLinkEffect.Fx.Light, pos2, e.Rand(10) / 5f + 1.5f, darkPurple);
                     e.Sprite(ItemLinkEffect.Fx.Shiny1, pos2, 1f, color);
                     Vector3 scatter2 = new Vector3(e.Rand(10) - 5, e.Rand(10) - 5, e.Rand(10) - 5) * 1.2f;
-                    e.Sprite(bone, pos2 + scatter2, (e.Rand(11) - 20) / 50f + 0.8f, white, e.Rand(380));
+                    e.Sprite(megaTexture, pos2 + scatter2, (e.Rand(11) - 20) / 50f + 0.8f, white, e.Rand(380));
                 }
                 break;
 
             case 18:
                 {
-                    Vector3 t1 = e.Bone(5, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, t1, 0.5f, V(0.5f, 0.8f, 0.9f));
-                    e.Sprite(ItemLinkEffect.Fx.LightMarks, t1, 1f, V(0.4f, 0.7f, 0.9f));
+                    Vector3 pos = e.Bone(5, 0, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.5f, V(0.5f, 0.8f, 0.9f));
+                    e.Sprite(ItemLinkEffect.Fx.LightMarks, pos, 1f, V(0.4f, 0.7f, 0.9f));
                     e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(6, 0, 0, 0), 1.1f, V(0.5f, 0.6f, 0.9f));
-                    Vector3 purple = V(0.8f, 0.5f, 0.2f);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(2, 0, 0, 0), 0.5f, purple);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(3, 0, 0, 0), 0.5f, purple);
+                    Vector3 orange = V(0.8f, 0.5f, 0.2f);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(2, 0, 0, 0), 0.5f, orange);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, e.Bone(3, 0, 0, 0), 0.5f, orange);
                     e.Sprite(ItemLinkEffect.Fx.Flare, e.Bone(4, 0, 0, 0), 0.5f * AbsSin(t * 0.0015), Vector3.One);
                 }
                 break;
@@ -817,28 +817,28 @@ public static class ItemLinkEffectEmitter
         {
             case 22:
                 {
-                    float c = Sin(t * 0.4) * 0.25f + 0.7f;
-                    Vector3 c2 = V(c, c - 0.5f, c - 0.5f);
-                    e.Sprite(ItemLinkEffect.Fx.Light1, e.Bone(0, 5f, -22f, -10f), 0.75f, c2);
-                    e.Sprite(ItemLinkEffect.Fx.Light1, e.Bone(0, -5f, -22f, -10f), 0.75f, c2);
+                    float pulse = Sin(t * 0.4) * 0.25f + 0.7f;
+                    Vector3 color = V(pulse, pulse - 0.5f, pulse - 0.5f);
+                    e.Sprite(ItemLinkEffect.Fx.Light1, e.Bone(0, 5f, -22f, -10f), 0.75f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light1, e.Bone(0, -5f, -22f, -10f), 0.75f, color);
                 }
                 break;
 
             case 23:
                 {
-                    float c = e.Rand(60) / 20f - 1.5f;
-                    float c2 = e.Rand(30) / 20f + 1.5f;
-                    float c3 = Sin(t * 0.7) * 0.2f + 0.5f;
-                    float c4 = (float)(t * 0.0006 * 360);
-                    Vector3 c5 = V(0.2f, 0.2f, c3);
-                    Vector3 c6 = e.Bone(4, 0f, c, c);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c6, c2, c5, c4);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c6, c2 - 0.4f, c5, 90 + c4);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c6, 2.3f, c5);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(4, 30, 0, 0), 2f, c5);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(6, 0, 0, 0), 2f, c5);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(7, 0, 0, 0), 2f, c5);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(8, 0, 0, 0), 1f, c5);
+                    float jitter = e.Rand(60) / 20f - 1.5f;
+                    float size = e.Rand(30) / 20f + 1.5f;
+                    float pulse = Sin(t * 0.7) * 0.2f + 0.5f;
+                    float rotation = (float)(t * 0.0006 * 360);
+                    Vector3 color = V(0.2f, 0.2f, pulse);
+                    Vector3 pos = e.Bone(4, 0f, jitter, jitter);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size, color, rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size - 0.4f, color, 90 + rotation);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 2.3f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(4, 30, 0, 0), 2f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(6, 0, 0, 0), 2f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(7, 0, 0, 0), 2f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(8, 0, 0, 0), 1f, color);
                 }
                 break;
 
@@ -847,57 +847,57 @@ public static class ItemLinkEffectEmitter
                     Vector3 white = V(0.6f, 0.6f, 0.6f);
                     e.Sprite(ItemLinkEffect.Fx.Light1, e.Bone(2, 0, 0, 3), 0.45f, white);
                     e.Sprite(ItemLinkEffect.Fx.Light1, e.Bone(2, 0, 0, -3), 0.45f, white);
-                    Vector3 c = e.Bone(2, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c, 0.7f, white);
-                    float c2 = 0.5f + e.Rand(100) / 180f;
-                    float c3 = (float)(t * 0.0006 * 360);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, c, c2, white, c3);
+                    Vector3 pos = e.Bone(2, 0, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.7f, white);
+                    float size = 0.5f + e.Rand(100) / 180f;
+                    float rotation = (float)(t * 0.0006 * 360);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, size, white, rotation);
                     float sin = Sin(t * 0.4) * 0.25f + 0.6f;
-                    e.Sprite(ItemLinkEffect.Fx.Light, c, 3f, V(sin, sin, sin));
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 3f, V(sin, sin, sin));
                 }
                 break;
 
             case 25:
                 {
-                    Vector3 c = e.Bone(1, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Light, c, 1, V(1f, 0.1f, 0));
+                    Vector3 glowPos = e.Bone(1, 0, 0, 0);
+                    e.Sprite(ItemLinkEffect.Fx.Light, glowPos, 1, V(1f, 0.1f, 0));
 
-                    float c2 = e.Rand(30) / 60f + 0.2f;
-                    float c3 = Sin(t * 0.7) * 0.2f + 0.3f;
-                    float c4 = (float)(t * 0.0006 * 360);
-                    e.Sprite(ItemLinkEffect.Fx.Light3, c, c2, V(0.1f + c3, 0.2f, 0), c4);
+                    float size = e.Rand(30) / 60f + 0.2f;
+                    float pulse = Sin(t * 0.7) * 0.2f + 0.3f;
+                    float rotation = (float)(t * 0.0006 * 360);
+                    e.Sprite(ItemLinkEffect.Fx.Light3, glowPos, size, V(0.1f + pulse, 0.2f, 0), rotation);
 
                     // Waterfall4 blade-tip whirl; a bone chosen every 14 frames.
                     int mS = (int)(t / 40);
                     // The block index mS / 14 is multiplied by 2654435761, Knuth's multiplicative
                     // hashing constant, and the cast to uint keeps the low 32 bits. Modulo 5 then
-                    // gives a bone from 2 to 6 that stays fixed for the whole block. c5 climbs 0,
-                    // 1.5 … 19.5 along the bone within the block, so mS = 30 gives block 2, step 2
-                    // and an offset of 3.
+                    // gives a bone from 2 to 6 that stays fixed for the whole block. offset climbs
+                    // 0, 1.5 … 19.5 along the bone within the block, so mS = 30 gives block 2, step
+                    // 2 and an offset of 3.
                     int chosen = (int)(2 + ((uint)(mS / 14 * 2654435761L) % 5));
-                    float c5 = (mS % 14) * 1.5f;
-                    Vector3 pos = e.Bone(chosen, 0f, c5, 0f);
-                    e.Sprite(ItemLinkEffect.Fx.Waterfall4, pos, 0.7f, V(1f - c3, 0f, 0f));
+                    float offset = (mS % 14) * 1.5f;
+                    Vector3 pos = e.Bone(chosen, 0f, offset, 0f);
+                    e.Sprite(ItemLinkEffect.Fx.Waterfall4, pos, 0.7f, V(1f - pulse, 0f, 0f));
                     e.Sprite(ItemLinkEffect.Fx.Waterfall2, pos, 0.3f, V(0.1f, 0.1f, 0.1f));
 
-                    c3 = Sin(t * 0.4) * 0.25f + 0.2f;
+                    pulse = Sin(t * 0.4) * 0.25f + 0.2f;
                     // These are the same bones 2–6 the whirl picks from, so it always lands on a
                     // lit bone.
                     for (int i = 0; i < 5; i++)
-                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(2 + i, 0, 0, 0), 1.1f, V(0.8f + c3, 0.1f, 0));
+                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(2 + i, 0, 0, 0), 1.1f, V(0.8f + pulse, 0.1f, 0));
                     EmitRunSparks(e, 6);
                 }
                 break;
 
             case 19:
                 {
-                    Vector3 c = V(lum, lum * 0.3f, lum * 0.1f);
+                    Vector3 color = V(lum, lum * 0.3f, lum * 0.1f);
                     for (int i = 0; i < 7; i++)
                     {
                         Vector3 pos = e.Bone(i + 2, 0, 0, 0);
                         if (e.Chance(3))
                             e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 0.6f, V(0.4f, 0.4f, 0.4f), e.Rand(360));
-                        e.Sprite(ItemLinkEffect.Fx.Light, pos, 2f, c);
+                        e.Sprite(ItemLinkEffect.Fx.Light, pos, 2f, color);
                     }
                 }
                 break;
@@ -906,8 +906,8 @@ public static class ItemLinkEffectEmitter
                 for (int i = 0; i < 2; i++)
                 {
                     Vector3 pos = e.Bone(i + 1, 0, 0, 0);
-                    float c = Sin(t * 0.002) * 0.35f + 0.65f;
-                    e.Sprite(ItemLinkEffect.Fx.Light, pos, c * 0.9f, V(c * 0.43f, c * 0.14f, c * 0.6f));
+                    float pulse = Sin(t * 0.002) * 0.35f + 0.65f;
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, pulse * 0.9f, V(pulse * 0.43f, pulse * 0.14f, pulse * 0.6f));
                     e.Sprite(ItemLinkEffect.Fx.Light, pos, (Sin(t * 0.002) * 0.5f) + 0.4f, V(0.3f, 0.3f, 0.3f));
                 }
                 break;
@@ -919,32 +919,32 @@ public static class ItemLinkEffectEmitter
 
             case 26:
                 {
-                    Vector3 yellow = V(0.8f, 0.6f, 0.2f);
+                    Vector3 color = V(0.8f, 0.6f, 0.2f);
                     Vector3 pos = e.Bone(11, 0, 0, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.6f, yellow);
-                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.6f, yellow);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.6f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, 0.6f, color);
 
-                    yellow = V(0.3f, 0.8f, 0.7f);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(12, 0, 0, 0), 0.5f, yellow);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(13, 0, 0, 0), 0.5f, yellow);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(12, 0, 0, 0), 0.3f, yellow);
-                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(13, 0, 0, 0), 0.3f, yellow);
+                    color = V(0.3f, 0.8f, 0.7f);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(12, 0, 0, 0), 0.5f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(13, 0, 0, 0), 0.5f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(12, 0, 0, 0), 0.3f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(13, 0, 0, 0), 0.3f, color);
 
-                    yellow = V(0.9f, 0.1f, 0.1f);
-                    // darkRed holds the LightMarks sizes for bones 1 to 7, tapering toward the
+                    color = V(0.9f, 0.1f, 0.1f);
+                    // markSizes holds the LightMarks sizes for bones 1 to 7, tapering toward the
                     // tip.
-                    float[] darkRed = new[] { 0.8f, 0.7f, 0.7f, 0.7f, 0.6f, 0.5f, 0.5f };
-                    for (int i = 0; i < darkRed.Length; i++)
-                        e.Sprite(ItemLinkEffect.Fx.LightMarks, e.Bone(i + 1, 0, 0, 0), darkRed[i], yellow);
+                    float[] markSizes = new[] { 0.8f, 0.7f, 0.7f, 0.7f, 0.6f, 0.5f, 0.5f };
+                    for (int i = 0; i < markSizes.Length; i++)
+                        e.Sprite(ItemLinkEffect.Fx.LightMarks, e.Bone(i + 1, 0, 0, 0), markSizes[i], color);
                 }
                 break;
 
             case 27:
                 {
                     Vector3 green = V(0.1f, 0.9f, 0.1f);
-                    float[] scale2 = new[] { 0.6f, 0.5f, 0.5f, 0.5f, 0.4f, 0.3f, 0.3f };
-                    for (int i = 0; i < scale2.Length; i++)
-                        e.Sprite(ItemLinkEffect.Fx.LightMarks, e.Bone(i + 1, 0, 0, 0), scale2[i], green);
+                    float[] markSizes = new[] { 0.6f, 0.5f, 0.5f, 0.5f, 0.4f, 0.3f, 0.3f };
+                    for (int i = 0; i < markSizes.Length; i++)
+                        e.Sprite(ItemLinkEffect.Fx.LightMarks, e.Bone(i + 1, 0, 0, 0), markSizes[i], green);
                 }
                 break;
             case 28:
@@ -952,11 +952,11 @@ public static class ItemLinkEffectEmitter
                     // pulse spans 0.5 to about 0.97 and is re-rolled every frame.
                     float pulse = (e.Rand(15) / 30f) + 0.5f;
                     Vector3 teal = V(0.1f, 0.4f, 0.9f);
-                    Vector3 yellow = V(0.6f, 0.6f, 0.6f);
+                    Vector3 grey = V(0.6f, 0.6f, 0.6f);
                     for (int i = 8; i <= 11; i++)
                     {
                         Vector3 pos = e.Bone(i, 0, 0, 0);
-                        e.Sprite(ItemLinkEffect.Fx.FlareBlue, pos, 0.4f, yellow);
+                        e.Sprite(ItemLinkEffect.Fx.FlareBlue, pos, 0.4f, grey);
                         // Bones 8 and 9 flicker with pulse; 10 and 11 stay at 0.4.
                         e.Sprite(ItemLinkEffect.Fx.Shiny6, pos, i <= 9 ? pulse : 0.4f, teal);
                     }
@@ -985,13 +985,13 @@ public static class ItemLinkEffectEmitter
             extendStateTime = 0f;
             return;
         }
-        int action = (int)player.CurrentAction;
+        var action = player.CurrentAction;
         // The helix needs both an eligible action and at least 100 accumulated ticks. Eligible
         // actions are any PlayerAction ordered below WalkMale, plus the two skills and the dance,
         // so this depends on the enum order.
-        if (((PlayerAction)action < PlayerAction.WalkMale ||
-             (PlayerAction)action == PlayerAction.SkillVitality || (PlayerAction)action == PlayerAction.SkillAbility ||
-             (PlayerAction)action == PlayerAction.DanceMale) &&
+        if ((action < PlayerAction.WalkMale ||
+             action == PlayerAction.SkillVitality || action == PlayerAction.SkillAbility ||
+             action == PlayerAction.DanceMale) &&
             extendStateTime >= 100)
         {
             // Angle.Z is converted from radians to degrees. yaw + 360 points the same way as yaw,
@@ -1054,8 +1054,8 @@ public static class ItemLinkEffectEmitter
         EmitNextGradeWeapon(e, player.Weapon1, 27, 28, t);
         // Weapon2 normally glows on bones 36/37. A bow in that slot uses 27/28 like Weapon1,
         // matching the override inside EmitNextGradeWeapon.
-        bool materialWeapon = player.Weapon2?.MaterialItemGroup == Bow;
-        EmitNextGradeWeapon(e, player.Weapon2, materialWeapon ? 27 : 36, materialWeapon ? 28 : 37, t);
+        bool weapon2IsBow = player.Weapon2?.MaterialItemGroup == Bow;
+        EmitNextGradeWeapon(e, player.Weapon2, weapon2IsBow ? 27 : 36, weapon2IsBow ? 28 : 37, t);
 
         // One pulse is shared by every armour part, so all ornaments blink in step.
         float pulse = AbsSin(t * 0.01);
@@ -1086,15 +1086,15 @@ public static class ItemLinkEffectEmitter
         e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(bone, 20f), 0.6f, orange);
 
         Vector3 pos = e.Bone(bone2, 10f);
-        float l = AbsSin(t * 0.002);
-        e.Sprite(ItemLinkEffect.Fx.Magic, pos, 0.35f, V((0.7f * l) + 0.3f, (0.1f * l) + 0.1f, 0f));
+        float pulse = AbsSin(t * 0.002);
+        e.Sprite(ItemLinkEffect.Fx.Magic, pos, 0.35f, V((0.7f * pulse) + 0.3f, (0.1f * pulse) + 0.1f, 0f));
         e.Sprite(ItemLinkEffect.Fx.FlareRed, pos, (e.Rand(60) * 0.01f * 0.6f) + 0.4f, Vector3.One);
-        // This picks one of the Fx values from 17 upward at random each frame, so it also depends
-        // on the enum order.
-        e.Sprite((ItemLinkEffect.Fx)(17 + e.Rand(3)), pos, ((e.Rand(80) + 10) * 0.01f), V(1f, 0.2f, 0f), e.Rand(360));
+        // This picks one of the Fx values from Mega1 upward at random each frame, so it also
+        // depends on the enum order.
+        e.Sprite((ItemLinkEffect.Fx)((int)ItemLinkEffect.Fx.Mega1 + e.Rand(3)), pos, ((e.Rand(80) + 10) * 0.01f), V(1f, 0.2f, 0f), e.Rand(360));
     }
 
-    private static void EmitNextGradeArmor(ItemLinkEffect e, ModelObject part, (int Bone, Vector3 Offset)[] ornaments, float l)
+    private static void EmitNextGradeArmor(ItemLinkEffect e, ModelObject part, (int Bone, Vector3 Offset)[] ornaments, float pulse)
     {
         // The skip rules match the weapon glow: null, hidden, no model or below level 15.
         if (part == null || part.Hidden || part.Model == null || part.ItemLevel < 15)
@@ -1103,7 +1103,7 @@ public static class ItemLinkEffectEmitter
         foreach ((int bone, Vector3 offset) in ornaments)
         {
             Vector3 pos = e.Bone(bone, offset.X, offset.Y, offset.Z);
-            e.Sprite(ItemLinkEffect.Fx.Magic, pos, 0.12f, V(0.2f * l, 0.4f * l, 1f * l));
+            e.Sprite(ItemLinkEffect.Fx.Magic, pos, 0.12f, V(0.2f * pulse, 0.4f * pulse, 1f * pulse));
             e.Sprite(ItemLinkEffect.Fx.Shiny6, pos, 0.4f, V(0.4f, 0.7f, 1f));
             e.Sprite(ItemLinkEffect.Fx.PinLight, pos, 0.6f, V(0.1f, 0.3f, 1f), 90f);
         }
@@ -1130,9 +1130,9 @@ public static class ItemLinkEffectEmitter
         {
             case 10:
                 {
-                    Vector3 c = V(lum * 0.2f, lum * 0.1f, lum * 0.8f);
+                    Vector3 color = V(lum * 0.2f, lum * 0.1f, lum * 0.8f);
                     for (int i = 1; i < 9; i++)
-                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.3f, c);
+                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.3f, color);
                 }
                 break;
 
@@ -1158,23 +1158,23 @@ public static class ItemLinkEffectEmitter
             case 15:
                 {
                     // Blue runs from lum·2, 0.7 to 0.99, so the shield glows mostly blue.
-                    Vector3 c = V(lum * 0.6f, lum * 0.6f, lum * 2f);
+                    Vector3 color = V(lum * 0.6f, lum * 0.6f, lum * 2f);
                     Vector3 pos = e.Bone(1, 15, -15, 0);
-                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 1.5f, c);
-                    e.Sprite(ItemLinkEffect.Fx.Light, pos, lum + 1.5f, c);
+                    e.Sprite(ItemLinkEffect.Fx.Shiny1, pos, 1.5f, color);
+                    e.Sprite(ItemLinkEffect.Fx.Light, pos, lum + 1.5f, color);
                 }
                 break;
 
             case 17:
                 {
-                    Vector3 c = V(0.8f, 0.6f, 0.2f);
+                    Vector3 color = V(0.8f, 0.6f, 0.2f);
                     for (int i = 4; i <= 10; i++)
-                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.5f, c);
-                    float c2 = AbsSin(t * 0.0005);
-                    Vector3 wh = V(c2, c2, c2);
-                    e.Sprite(ItemLinkEffect.Fx.FlareRed, e.Bone(1, 0, 0, 0), 0.5f, wh);
-                    e.Sprite(ItemLinkEffect.Fx.FlareRed, e.Bone(2, 0, 0, 0), 0.3f, wh);
-                    e.Sprite(ItemLinkEffect.Fx.FlareRed, e.Bone(3, 0, 0, 0), 0.3f, wh);
+                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.5f, color);
+                    float pulse = AbsSin(t * 0.0005);
+                    Vector3 flareColor = V(pulse, pulse, pulse);
+                    e.Sprite(ItemLinkEffect.Fx.FlareRed, e.Bone(1, 0, 0, 0), 0.5f, flareColor);
+                    e.Sprite(ItemLinkEffect.Fx.FlareRed, e.Bone(2, 0, 0, 0), 0.3f, flareColor);
+                    e.Sprite(ItemLinkEffect.Fx.FlareRed, e.Bone(3, 0, 0, 0), 0.3f, flareColor);
                 }
                 break;
 
@@ -1187,23 +1187,23 @@ public static class ItemLinkEffectEmitter
 
             case 20:
                 {
-                    // c spans 0.1..1.1, so the glow never goes fully dark.
-                    float c = Math.Abs(Sin(t * 0.001)) + 0.1f;
-                    Vector3 c2 = V(0.8f * c, 0.3f * c, 0.8f * c);
+                    // pulse spans 0.1..1.1, so the glow never goes fully dark.
+                    float pulse = Math.Abs(Sin(t * 0.001)) + 0.1f;
+                    Vector3 color = V(0.8f * pulse, 0.3f * pulse, 0.8f * pulse);
                     for (int i = 1; i <= 9; i++)
-                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.5f, c2);
+                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.5f, color);
                 }
                 break;
 
             case 21:
                 {
-                    float c = Math.Abs(Sin(t * 0.001)) + 0.1f;
-                    Vector3 c2 = V(0.2f * c, 0.2f * c, 0.8f * c);
+                    float pulse = Math.Abs(Sin(t * 0.001)) + 0.1f;
+                    Vector3 color = V(0.2f * pulse, 0.2f * pulse, 0.8f * pulse);
                     for (int i = 4; i <= 7; i++)
-                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.2f, c2);
-                    c2 = V(0.2f * c, 0.6f * c, 0.6f * c);
+                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.2f, color);
+                    color = V(0.2f * pulse, 0.6f * pulse, 0.6f * pulse);
                     for (int i = 8; i <= 13; i++)
-                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.4f, c2);
+                        e.Sprite(ItemLinkEffect.Fx.Light, e.Bone(i, 0, 0, 0), 1.4f, color);
                 }
                 break;
         }
