@@ -175,7 +175,7 @@ internal sealed class AliceDebuffEffect(WalkerObject target, AliceDebuffEffect.K
             return;
         // The power keeps damping independent of frame rate: a factor of 2 gives 0.36, the same as
         // two ticks at 0.6.
-        var brightness = MathF.Pow(0.6f, factor);
+        var damping = MathF.Pow(0.6f, factor);
         foreach (ref var p in _particles.AsSpan())
         {
             if (!p.Live)
@@ -191,8 +191,8 @@ internal sealed class AliceDebuffEffect(WalkerObject target, AliceDebuffEffect.K
                     p.Alpha -= factor * 0.1f;
                 if (p.LifeTime < 20)
                 {
-                    p.TurningForce.X *= brightness;
-                    p.TurningForce.Y *= brightness;
+                    p.TurningForce.X *= damping;
+                    p.TurningForce.Y *= damping;
                 }
                 p.Light = new Vector3(p.Alpha);
                 p.Rotation += 2f * factor;

@@ -310,12 +310,12 @@ internal sealed class NovaChargeEffect : SourceSkillEffectBase
                 continue;
             }
 
-            SourceJointMath.AngleBasis(healing.Angle, out Vector3 direction, out Vector3 movement, out Vector3 up);
+            SourceJointMath.AngleBasis(healing.Angle, out Vector3 right, out Vector3 forward, out Vector3 up);
             const float speed = 10.0f;
 
             // Velocity grows by 4 per unit of factor, pushing the wisp backwards along its
-            // movement axis.
-            healing.Position += -movement * (healing.Velocity * factor);
+            // forward axis.
+            healing.Position += -forward * (healing.Velocity * factor);
             healing.Velocity += factor * 4;
 
             // Over its 17-unit life, a wisp homes toward the target above 10, coasts between 10
@@ -334,7 +334,7 @@ internal sealed class NovaChargeEffect : SourceSkillEffectBase
                 healing.Light *= fade;
             }
 
-            healing.Trail.Push(healing.Position, direction, up, speed);
+            healing.Trail.Push(healing.Position, right, up, speed);
             healing.LifeTime -= factor;
             if (healing.LifeTime < 0)
             {

@@ -154,7 +154,7 @@ internal sealed class PartySummonEffect : SourceSkillEffectBase
 
             joint.Live = true;
             joint.Position = position;
-            joint.DirectionZ = -(MuGame.Random.Next(JointMaxTails) + 35);
+            joint.DirectionZ = -(MuGame.Random.Next(20) + 35);
             joint.LifeTime = 25 + MuGame.Random.Next(50);
             return;
         }

@@ -34,10 +34,9 @@ internal sealed class PenetrationGatherEffect : SourceSkillEffectBase
 
     protected override void OnStart()
     {
-        var forward = new Vector3(0f, 0f, this.CasterYawDegrees);
         // The gather point is 100 units along the caster's yaw-rotated negative Y axis and 150
         // units up.
-        this._position = this.CasterPosition + SourceJointMath.Rotate(new Vector3(0f, -100f, 0f), forward);
+        this._position = this.CasterPosition + SourceJointMath.Rotate(new Vector3(0f, -100f, 0f), new Vector3(0f, 0f, this.CasterYawDegrees));
         this._position.Z += 150f;
         this._lifeTime = 10f;
         SoundController.Instance.PlayBuffer(SoundPath);

@@ -148,7 +148,7 @@ internal sealed class PlasmaStormEffect : SourceSkillEffectBase
         };
         joint.Velocity = 50F;
         joint.Life = 20F;
-        joint.Trail = new SourceTrail(SourceJointMath.ScaledMaxTails(MaxJoints));
+        joint.Trail = new SourceTrail(SourceJointMath.ScaledMaxTails(50));
         joint.Trail.Push(start, angle, scale);
     }
 

@@ -40,7 +40,7 @@ internal sealed class PoisonEffect : SourceSkillEffectBase
     protected override async System.Threading.Tasks.Task LoadEffectContent()
     {
         this._smokeTexture = await LoadTexture(SmokeTexturePath);
-        this._model = await this.LoadModel(ModelPath, SkillId, -1);
+        this._model = await this.LoadModel(ModelPath, 1, -1);
         if (this._model != null)
         {
             // The animation is frozen here because OnTick sets the frame from _poisonFrame.

@@ -234,7 +234,7 @@ namespace Client.Main.Objects.Effects
             if (_lifeTime > 0f && Batch.Begin(_shinyTexture!, Blendings.OneOneAdditive,
                     DepthStencilState.DepthRead, SamplerState.LinearClamp))
             {
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < WaveCount; i++)
                 {
                     Vector3 position = _positions[i] + Vector3.UnitZ * 50f;
                     Batch.AddSprite(position, 1.5f, Vector3.One, MuGame.Random.Next(360));
@@ -247,7 +247,7 @@ namespace Client.Main.Objects.Effects
             if (_lifeTime > 0f && Batch.Begin(_lightTexture!, Blendings.OneOneAdditive,
                     DepthStencilState.DepthRead, SamplerState.LinearClamp))
             {
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < WaveCount; i++)
                     Batch.AddSprite(_positions[i] + Vector3.UnitZ * 50f, 3.5f, _glowLight, MuGame.Random.Next(360));
 
                 Batch.End();

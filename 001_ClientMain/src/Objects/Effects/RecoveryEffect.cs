@@ -245,8 +245,7 @@ namespace Client.Main.Objects.Effects
                 _summonModel.Update(LastGameTime);
                 // Terrain may be null here; the light then falls back to full white.
                 Vector3 terrainLight = terrain?.EvaluateTerrainLight(_center.X, _center.Y) ?? Vector3.One;
-                var lightVec = terrainLight * _summonLight;
-                _summonModel.DrawInstance(_center, new Vector3(0f, 0f, MathHelper.ToRadians(_summonAngle)), 0.7f, lightVec);
+                _summonModel.DrawInstance(_center, new Vector3(0f, 0f, MathHelper.ToRadians(_summonAngle)), 0.7f, terrainLight * _summonLight);
             }
 
             if (Batch.Begin(_lightTexture!, Blendings.OneOneAdditive,

@@ -92,7 +92,7 @@ internal sealed class SpiralSlashEffect : SourceSkillEffectBase
             _attackTime += factor;
             // Counting from 1, spawning stops after 14 accumulated factor units even if the
             // animation never passes frame 5.
-            if ((int)_attackTime >= BaseMaxTails)
+            if ((int)_attackTime >= 15)
                 _released = true;
         }
 

@@ -193,20 +193,20 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
                 {
                     // Passed as the light argument of SpawnModel, so every model is tinted 0.3,
                     // 0.3, 1.
-                    var caseScale = new Vector3(ModelVelocity, ModelVelocity, 1f);
+                    var modelLight = new Vector3(0.3f, 0.3f, 1f);
                     if (SourceSkillEffectBase.FpsCheck(1, factor))
                     {
-                        SpawnModel(Kind.NightWater, _blow1.Position, _ownerAngle, caseScale, 2f);
+                        SpawnModel(Kind.NightWater, _blow1.Position, _ownerAngle, modelLight, 2f);
                     }
 
                     if (SourceSkillEffectBase.FpsCheck(1, factor))
                     {
-                        SpawnModel(Kind.NightWater, _blow1.Position, _ownerAngle, caseScale, 1f);
+                        SpawnModel(Kind.NightWater, _blow1.Position, _ownerAngle, modelLight, 1f);
                     }
 
                     if (SourceSkillEffectBase.FpsCheck(1, factor))
                     {
-                        SpawnModel(Kind.CrackGrand, _blow1.Position, _ownerAngle, caseScale, 0.2f);
+                        SpawnModel(Kind.CrackGrand, _blow1.Position, _ownerAngle, modelLight, 0.2f);
                     }
                 }
 
@@ -236,21 +236,21 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
     // turned alternately left and right.
     private void SpawnCasterCracks(float factor)
     {
-        var caseScale = new Vector3(ModelVelocity, ModelVelocity, 1f);
+        var modelLight = new Vector3(0.3f, 0.3f, 1f);
         Vector3 origin = _blow0.Position;
         if (SourceSkillEffectBase.FpsCheck(1, factor))
         {
-            SpawnModel(Kind.NightWater, origin, _ownerAngle, caseScale, 0.9f);
+            SpawnModel(Kind.NightWater, origin, _ownerAngle, modelLight, 0.9f);
         }
 
         if (SourceSkillEffectBase.FpsCheck(1, factor))
         {
-            SpawnModel(Kind.NightWater, origin, _ownerAngle, caseScale, 0.9f);
+            SpawnModel(Kind.NightWater, origin, _ownerAngle, modelLight, 0.9f);
         }
 
         if (SourceSkillEffectBase.FpsCheck(1, factor))
         {
-            SpawnModel(Kind.CrackA, origin, _ownerAngle, caseScale, 1.2f);
+            SpawnModel(Kind.CrackA, origin, _ownerAngle, modelLight, 1.2f);
         }
 
         Vector3 line = _startPosition - origin;
@@ -281,7 +281,7 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
 
             if (SourceSkillEffectBase.FpsCheck(1, factor))
             {
-                SpawnModel(Kind.CrackB, position, angle, caseScale, 1f);
+                SpawnModel(Kind.CrackB, position, angle, modelLight, 1f);
             }
         }
     }
@@ -636,7 +636,7 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
                 Vector3 terrainLight = terrain?.EvaluateTerrainLight(
                     model.Position.X, model.Position.Y) ?? Vector3.One;
                 Vector3 modelLight = terrainLight * model.Light;
-                renderer.DrawInstance(model.Position, Deg(model.Angle), model.Scale,
+                renderer.DrawInstance(model.Position, DegreesToRadians(model.Angle), model.Scale,
                     modelLight * model.Alpha, 1f, 1f);
             }
         }
@@ -719,7 +719,7 @@ internal sealed class StrikeOfDestructionEffect : SourceSkillEffectBase
     /// Angles are kept in degrees for the random and offset math and converted to radians only for
     /// drawing.
     /// </summary>
-    private static Vector3 Deg(Vector3 degrees) => new(
+    private static Vector3 DegreesToRadians(Vector3 degrees) => new(
         MathHelper.ToRadians(degrees.X), MathHelper.ToRadians(degrees.Y), MathHelper.ToRadians(degrees.Z));
 
     /// <summary>

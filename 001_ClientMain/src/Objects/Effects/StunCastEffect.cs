@@ -51,7 +51,7 @@ internal sealed class StunCastEffect : SourceSkillEffectBase
 
     protected override void OnStart()
     {
-        var o = CasterPosition;
+        var origin = CasterPosition;
         var angle = new Vector3(0f, 0f, CasterYawDegrees);
         var maxTails = SourceJointMath.ScaledMaxTails(BoltMaxTails);
 
@@ -59,7 +59,7 @@ internal sealed class StunCastEffect : SourceSkillEffectBase
         {
             // The three bolts start at X offsets -100, 0 and 100 and Y -50 in the caster's frame,
             // rotated by its yaw, so they spread across the caster's facing.
-            var position = o + SourceJointMath.Rotate(new Vector3((i - 1) * 100f, -50f, 0f), angle);
+            var position = origin + SourceJointMath.Rotate(new Vector3((i - 1) * 100f, -50f, 0f), angle);
             // Velocity holds an angle of 70 to 72 degrees in radians. Only its sine is used, for
             // the initial climb and for the bounce off the ground.
             var velocity = ((70 + MuGame.Random.Next(3)) * MathF.PI) / 180f;

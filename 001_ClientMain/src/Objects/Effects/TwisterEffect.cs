@@ -239,8 +239,8 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
                 continue;
             }
 
-            SourceJointMath.AngleBasis(thunder.Angle, out Vector3 basisX, out Vector3 secondaryX, out Vector3 primary);
-            thunder.Position += -secondaryX * (ThunderVelocity * factor);
+            SourceJointMath.AngleBasis(thunder.Angle, out Vector3 right, out Vector3 forward, out Vector3 up);
+            thunder.Position += -forward * (ThunderVelocity * factor);
 
             // Runs up to MaxTails sub-steps per tick, and each one pushes a trail point.
             int count = thunder.Trail.MaxTails;
@@ -262,7 +262,7 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
                 thunder.Position += -wanderY * (ThunderVelocity * factor * factor);
             }
 
-            thunder.Trail.Push(thunder.Position, basisX, primary, 10f);
+            thunder.Trail.Push(thunder.Position, right, up, 10f);
             thunder.LifeTime -= factor;
             // The check is strict, so a lifetime of exactly 0 survives one more tick.
             if (thunder.LifeTime < 0f)
@@ -385,7 +385,7 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
             // Wraps WorldTime every 1000 units into 0 to 0.999 to scroll the wrapped thunder
             // texture.
             float textureFlow = ((long)FPSCounter.Instance.WorldTime % 1000) * 0.001f;
-            float light = MathF.Pow(2f, SourceJointMath.FrameFactor);
+            float scaleRate = MathF.Pow(2f, SourceJointMath.FrameFactor);
             for (int i = 0; i < this._thunders.Length; i++)
             {
                 ref Thunder thunder = ref this._thunders[i];
@@ -399,7 +399,7 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
                     SourceQuadBatch.TrailFaces.Both,
                     Vector3.One,
                     SourceQuadBatch.TrailShade.Flat,
-                    (thunder.Trail.MaxTails - 1) / light,
+                    (thunder.Trail.MaxTails - 1) / scaleRate,
                     textureFlow,
                     false,
                     textureFlow * 2f,
@@ -414,7 +414,7 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
             float textureFlow = this._stormLifeTime + SourceJointMath.FrameFactor;
             // Scroll is quantised to steps of 1/50. For example, flow 59 gives round(-295)/50 =
             // -5.9.
-            this._stormModel.ScrollU = MathF.Round(-textureFlow * 0.1f * ThunderVelocity) / ThunderVelocity;
+            this._stormModel.ScrollU = MathF.Round(-textureFlow * 0.1f * 50f) / 50f;
             this._stormModel.SetAnimationTime(this._stormFrame);
             this._stormModel.Update(this.LastGameTime);
             Vector3 terrainLight = terrain?.EvaluateTerrainLight(this._stormPosition.X, this._stormPosition.Y) ?? Vector3.One;
@@ -423,7 +423,7 @@ internal sealed class TwisterEffect : SourceSkillEffectBase
                 new Vector3(0f, 0f, MathHelper.ToRadians(this._stormAngle.Z)),
                 0.9f,
                 terrainLight,
-                MathF.Max(MathF.Round(textureFlow * 0.1f * ThunderVelocity) / ThunderVelocity, 0.003f),
+                MathF.Max(MathF.Round(textureFlow * 0.1f * 50f) / 50f, 0.003f),
                 1f);
         }
 

@@ -28,7 +28,7 @@ namespace Client.Main.Objects.Player
     {
         private const int RightHandBone = 33, LeftHandBone = 42;
         /// <summary>Where the 25 item bytes start in the appearance: after the class byte and a zero.</summary>
-        private const int ItemBytes = 2;
+        private const int ItemBytesStart = 2;
 
         private readonly PlayerWeaponBlur _weaponBlur;
         private float _ancientSetTicks;
@@ -109,7 +109,7 @@ namespace Client.Main.Objects.Player
         /// </summary>
         private void Equip()
         {
-            var items = Appearance.RawData.AsSpan(Math.Min(ItemBytes, Appearance.RawData.Length));
+            var items = Appearance.RawData.AsSpan(Math.Min(ItemBytesStart, Appearance.RawData.Length));
             EquipSlot(Weapon1, items, 0, g => g <= 6);
             EquipSlot(Weapon2, items, 3, g => g <= 6);
             ModelObject[] armor = { Helm, Armor, Pants, Gloves, Boots };

@@ -108,7 +108,7 @@ internal sealed class PlayerWeaponBlur
         {
             kind = 1; thickness = Is(2, 5) ? 1 : 2;
         }
-        else if (group == 0)
+        else if (group == GroupSword)
         {
             // These ranges rely on the declaration order of PlayerAction.
             if ((action >= PlayerAction.PlayerAttackSwordRight1 && action <= PlayerAction.PlayerAttackTowardBlow)
@@ -121,14 +121,14 @@ internal sealed class PlayerWeaponBlur
                     thickness = Is(0, 25) ? 2 : 1;
             }
         }
-        else if (Is(1, 3) || (group == 1 && index >= 5) || group == 2)
+        else if (Is(1, 3) || (group == GroupAxe && index >= 5) || group == GroupMace)
         {
             if (action >= PlayerAction.PlayerAttackSwordRight1 && action <= PlayerAction.PlayerAttackCyclone)
             {
                 kind = 1; thickness = 2;
             }
         }
-        else if (group == 3 && action >= PlayerAction.PlayerAttackSpear1 && action <= PlayerAction.PlayerAttackSpear4)
+        else if (group == GroupSpear && action >= PlayerAction.PlayerAttackSpear1 && action <= PlayerAction.PlayerAttackSpear4)
         {
             kind = 3;
             if (Is(3, 10))
@@ -194,7 +194,7 @@ internal sealed class PlayerWeaponBlur
             return;
         }
 
-        if (group == 0 && index >= 32 && index <= 35)
+        if (group == GroupSword && index >= 32 && index <= 35)
         {
             // Only swings that started at or before frame 5.5 leave a trail.
             if (startPos > 5.5)
