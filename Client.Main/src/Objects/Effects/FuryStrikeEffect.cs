@@ -237,7 +237,7 @@ namespace Client.Main.Objects.Effects
             }
             else if (phase == 10)
             {
-                SpawnCracks(factor);
+                SpawnCracks();
                 // Zeroing the life here means the decrement below takes it negative, so the sweep
                 // stops on this same tick. The cracks and the third sound happen at most once.
                 _furyLifeTime = 0f;
@@ -301,7 +301,7 @@ namespace Client.Main.Objects.Effects
             }
         }
 
-        private void SpawnCracks(float factor)
+        private void SpawnCracks()
         {
             Span<Vector3> positions = stackalloc Vector3[5];
             Span<float> offsets = stackalloc float[5];

@@ -158,7 +158,7 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
         if (_orb.Z < TerrainHeight(_orb))
         {
             _orbAlive = false;
-            StartImpact(factor);
+            StartImpact();
         }
         else
         {
@@ -170,7 +170,7 @@ internal sealed class LightningShockEffect : SourceSkillEffectBase
         }
     }
 
-    private void StartImpact(float factor)
+    private void StartImpact()
     {
         _impact = _orb;
         _impactLife = 12f;
