@@ -12,9 +12,8 @@ internal sealed class SourceTerrainLights
 {
     private readonly WorldObject _owner;
     private readonly DynamicLight[] _lights;
-    private readonly bool[] _registered;
     /// <summary>
-    /// The terrain each slot's light is registered with.
+    /// The terrain each slot's light is registered with; null while the slot is free.
     /// </summary>
     private readonly TerrainControl[] _terrains;
 
@@ -22,7 +21,6 @@ internal sealed class SourceTerrainLights
     {
         _owner = owner;
         _lights = new DynamicLight[slots];
-        _registered = new bool[slots];
         _terrains = new TerrainControl[slots];
     }
 
@@ -42,13 +40,12 @@ internal sealed class SourceTerrainLights
         dynamicLight.Intensity = 1f;
         // The light is re-added only when it is unregistered or the terrain changed, so calling
         // Set every frame adds no duplicate entries.
-        if (!_registered[slot] || !ReferenceEquals(_terrains[slot], terrain))
+        if (!ReferenceEquals(_terrains[slot], terrain))
         {
             // The light is taken off the old terrain before it moves to the new one.
-            if (_registered[slot]) _terrains[slot]?.RemoveDynamicLight(dynamicLight);
+            _terrains[slot]?.RemoveDynamicLight(dynamicLight);
             _terrains[slot] = terrain;
             terrain.AddDynamicLight(dynamicLight);
-            _registered[slot] = true;
         }
     }
 
@@ -56,9 +53,9 @@ internal sealed class SourceTerrainLights
     public void Clear(int slot)
     {
         // The DynamicLight object is kept so the next Set can reuse it.
-        if ((uint)slot >= (uint)_lights.Length || !_registered[slot]) return;
-        _terrains[slot]?.RemoveDynamicLight(_lights[slot]);
-        _registered[slot] = false;
+        if ((uint)slot >= (uint)_lights.Length || _terrains[slot] == null) return;
+        _terrains[slot].RemoveDynamicLight(_lights[slot]);
+        _terrains[slot] = null;
     }
 
     public void Dispose()
