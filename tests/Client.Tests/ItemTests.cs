@@ -22,7 +22,7 @@ public class ShopPriceTests
     }
 }
 
-/// <summary>The item tooltip's lines for a hero in Dragon Helm and Armor (an ancient set): name, options, set, harmony, add option, durability and repair.</summary>
+/// <summary>The item tooltip's lines for a hero in Dragon Helm and Armor (an ancient set): name, options, set, harmony, add option, a shield's defense rate, durability and repair.</summary>
 public class TooltipTests
 {
     [Theory]
@@ -33,6 +33,7 @@ public class TooltipTests
     [InlineData("0018004600000000800000", 4, "PvP additional damage +200")]
     [InlineData("B0010400", 1, "Broken: repair it before it can be used")]
     [InlineData("000D0714", 2, "Repair cost:")]
+    [InlineData("6006032800", 1, "Defense rate: 29")]
     public void TheTooltipShowsTheItemsLines(string hex, int type, string expected)
     {
         var hero = new Client.Main.Core.Client.CharacterState { Class = MUnique.OpenMU.Network.Packets.CharacterClassNumber.BladeKnight, Level = 120, Strength = 200, Agility = 60, InventoryZen = 2_000_000 };
