@@ -51,7 +51,7 @@ public sealed class GameFixture : IDisposable
         {
             if (done())
                 return true;
-            Game.RunOneFrame();
+            RunFrame();
             Thread.Sleep(2);
         }
 
@@ -72,7 +72,7 @@ public sealed class GameFixture : IDisposable
         foreach (var character in text)
         {
             raise.Invoke(Game.Window, new object[] { new TextInputEventArgs(character, character == '\r' ? Keys.Enter : Keys.None) });
-            Game.RunOneFrame();
+            RunFrame();
         }
     }
 
@@ -80,6 +80,16 @@ public sealed class GameFixture : IDisposable
     public void Click(OrnateWindowControl window, int hit)
     {
         typeof(OrnateWindowControl).GetMethod("OnActivate", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, new object[] { hit });
+        RunFrame();
+    }
+
+    /// <summary>
+    /// Runs one frame with no synchronization context, as the game's own loop has none. Under xUnit's, a test
+    /// would end only once the work posted to it had run, and on that work's thread, off the game's.
+    /// </summary>
+    private void RunFrame()
+    {
+        SynchronizationContext.SetSynchronizationContext(null);
         Game.RunOneFrame();
     }
 
